@@ -1,6 +1,5 @@
 using UnityEngine;
 using Enterprise.Missions;
-using Enterprise.Missions.Relics;
 using Enterprise.Player;
 using Enterprise.Padd;
 using Enterprise.Deck;

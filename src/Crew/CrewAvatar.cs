@@ -180,7 +180,7 @@ namespace Enterprise.Crew
 
         void Update()
         {
-            bool alert = CrewManager.Instance != null && CrewManager.Instance.Data.alert != AlertLevel.Green;
+            bool alert = CrewManager.Instance != null && CrewManager.Instance.Data.alert != ShipAlert.Green;
             switch (state)
             {
                 case State.Walking:

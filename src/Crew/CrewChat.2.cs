@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using System.Text;
-using Enterprise.Core;
-using Enterprise.Intel;
-using Enterprise.Game;
 using Enterprise.Padd;
 using UnityEngine;
 using UnityEngine.UI;

@@ -142,7 +142,7 @@ namespace Enterprise.Crew
 
         // Whether discretionary chat (barks, routine) is on at all. The
         // setting is global, not per officer.
-        private bool Talkative { get { return Chat != null && Chat.chattiness != Chattiness.None; } }
+        private bool Talkative { get { return Chat != null && Chat.chattiness != Chattiness.Quiet; } }
 
         // ---------- helm ----------
         private void DutyHelm(bool quiet)
@@ -243,7 +243,7 @@ namespace Enterprise.Crew
             // New contacts, once each.
             for (int i = 0; i < ShipLink.BodyCount && i <= 30; i++)
             {
-                BodyState b = ShipLink.Body(i);
+                SpaceBody b = ShipLink.Body(i);
                 if (b.isStar) continue;
                 if (ShipLink.DistanceTo(i) <= sensors.scanRange)
                 {
@@ -267,7 +267,7 @@ namespace Enterprise.Crew
             float best = float.MaxValue;
             for (int i = 0; i < ShipLink.BodyCount && i <= 30; i++)
             {
-                BodyState b = ShipLink.Body(i);
+                SpaceBody b = ShipLink.Body(i);
                 if (b.isStar || ShipLink.IsStarbase(i) || ShipLink.IsScanned(i)) continue;
                 float d = ShipLink.DistanceTo(i);
                 if (d > sensors.scanRange || d >= best) continue;
@@ -371,7 +371,7 @@ namespace Enterprise.Crew
             }
             // Only raising an alert schedules the Command line, 3 seconds later; standing down
             // does not.
-            if (level != ShipAlert.None)
+            if (level != ShipAlert.Green)
                 later.Add(new KeyValuePair<float, Action>(Time.time + 3f, delegate
                 {
                     // The manager is looked up again, since it may be gone by the time this runs.
@@ -479,7 +479,7 @@ namespace Enterprise.Crew
 
         private void Routine()
         {
-            if (Chat == null || Chat.chattiness == Chattiness.None) return;
+            if (Chat == null || Chat.chattiness == Chattiness.Quiet) return;
             bool chatty = Chat.chattiness == Chattiness.Chatty;
             float gap = chatty ? 10f : 30f;
             // Global gap between any two reports: 10 seconds when chatty, 30 otherwise.

@@ -6,7 +6,6 @@ using Enterprise.Missions;
 using Enterprise.Padd;
 using Enterprise.Ship;
 using Enterprise.Net;
-using Enterprise.Util;
 
 namespace Enterprise.Crew
 {

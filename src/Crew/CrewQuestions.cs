@@ -86,10 +86,10 @@ namespace Enterprise.Crew
         public bool DefaultJudgment(CrewMember c)
         {
             // Each trait adds or subtracts once even if traitA and traitB are equal. Example:
-            // initiative 50, Decisive and Cautious gives 45, so going ahead happens about 45% of
+            // initiative 50, Bold and Cautious gives 45, so going ahead happens about 45% of
             // the time; a p of 0 or less never goes ahead, 100 or more always does.
             float p = c.initiative;
-            if (c.traitA == CrewTrait.Decisive || c.traitB == CrewTrait.Decisive) p += 15f;
+            if (c.traitA == CrewTrait.Bold || c.traitB == CrewTrait.Bold) p += 15f;
             if (c.traitA == CrewTrait.Curious || c.traitB == CrewTrait.Curious) p += 10f;
             if (c.traitA == CrewTrait.Ambitious || c.traitB == CrewTrait.Ambitious) p += 10f;
             if (c.traitA == CrewTrait.Cautious || c.traitB == CrewTrait.Cautious) p -= 20f;

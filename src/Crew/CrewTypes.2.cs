@@ -26,33 +26,6 @@ namespace Enterprise.Crew
     }
 
     /// <summary>
-    /// Unknown is first so a default-initialised order reads as Unknown rather than a real command.
-    /// </summary>
-    public enum OrderKind
-    {
-        Unknown,
-        Hail,
-        AllStop,
-        Warp,
-        Impulse,
-        Autopilot,
-        Engage,
-        Heading,
-        CourseTo,
-        Scan,
-        AutoEngineer,
-        ResetPower,
-        Alert,
-        Report,
-        Dock,
-        Query,
-        Yes,
-        No,
-    }
-
-    public enum QueryKind { Location, Time, OnDuty, Nearest }
-
-    /// <summary>
     /// Declared in rising order, so numeric comparison follows severity.
     /// </summary>
     public enum ShipAlert { Green, Yellow, Red }

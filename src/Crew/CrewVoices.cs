@@ -227,12 +227,12 @@ namespace Enterprise.Crew
         /// line does not have to be read by a crew member at all.</summary>
         void ComputerVoice(out PiperVoiceInfo voice, out int speaker)
         {
-            for (int i = 0; i < engine.Voices.Length; i++)
+            for (int i = 0; i < engine.Voices.Count; i++)
             {
                 var v = engine.Voices[i];
                 if (v.speakers == 1 && v.female.Count > 0 && v.name.Contains("lessac")) { voice = v; speaker = 0; return; }
             }
-            for (int i = 0; i < engine.Voices.Length; i++)
+            for (int i = 0; i < engine.Voices.Count; i++)
             {
                 var v = engine.Voices[i];
                 if (v.female.Count > 0) { voice = v; speaker = v.female[0]; return; }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Enterprise.Carry;
-using Enterprise.Chat;
 using Enterprise.Deck;
 using Enterprise.Missions;
 using Enterprise.Net;
@@ -325,7 +324,7 @@ namespace Enterprise.Crew
                     // longer found is dropped without a word.
                     var c = CrewManager.Instance != null ? CrewManager.Instance.ByIdOrExtra(speakerId) : null;
                     if (c != null && CrewChat.Instance != null)
-                        CrewChat.Instance.Say(c, line, ChatKind.Banter);
+                        CrewChat.Instance.Say(c, line, ChatKind.Banter, false);
                 }));
         }
 

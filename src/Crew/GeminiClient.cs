@@ -333,7 +333,7 @@ namespace Enterprise.Crew
                     o.kind = OrderKind.Query;
                     string q = (j.query ?? "").ToLowerInvariant();
                     // Any unrecognized query falls back to Location.
-                    o.query = q == "time" ? QueryKind.Time : q == "onduty" ? QueryKind.OnDuty : q == "nearest" ? QueryKind.NearestPlanet : QueryKind.Location;
+                    o.query = q == "time" ? QueryKind.Time : q == "onduty" ? QueryKind.OnDuty : q == "nearest" ? QueryKind.Nearest : QueryKind.Location;
                     break;
             }
             // A course with no body that matches the list is dropped instead of flying somewhere

@@ -1,10 +1,5 @@
 namespace Enterprise.Deck
 {
-    /// <summary>
-    /// Default value is Bunk, the first member.
-    /// </summary>
-    public enum CabinType { Bunk, Standard, Large, Captain }
-
     /// <summary>The controls a door panel can host.</summary>
     public enum DoorControl
     {

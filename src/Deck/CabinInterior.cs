@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Enterprise.Deck.Live;
 using UnityEngine;
 using Random = System.Random;
 
@@ -180,7 +179,7 @@ namespace Enterprise.Deck
 
             // The porthole wall takes the array chosen in the constructor. An empty array, as on
             // the suite, builds a wall with no portholes.
-            CabinFurniture.PortholeWall(b, tw, H, D, portholeY0, portholes, mat, glowing: Captn);
+            CabinFurniture.PortholeWall(b, tw, H, D, portholeY0, portholes, mat, big: Captn);
         }
 
         void Rug(float cx, float cz, float w, float l, bool border = false)
@@ -655,7 +654,7 @@ namespace Enterprise.Deck
             foreach (float pz in new[] { 6.9f, 8.65f })
                 using (b.Frame(Along(pz), shelfYaw))
             {
-                CabinFurniture.DisplayWall(b, 1.3f, 0.85f, 2.5f, true, shelf: true);
+                CabinFurniture.DisplayWall(b, 1.3f, 0.85f, 2.5f, true, lowPoly: true);
                 b.Box(LookKit.RedWood, new Vector3(0, 0.425f, -0.22f), new Vector3(1.3f, 0.85f, 0.4f));
                 b.SolidYaw(new Vector3(0, 0.425f, -0.22f), new Vector3(1.3f, 0.85f, 0.4f), 0);
             }

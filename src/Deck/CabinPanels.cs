@@ -28,10 +28,10 @@ namespace Enterprise.Deck
         {
             switch (b.kind)
             {
-                // Door and Lock share one look and caption: both reflect the cabin's lock state,
+                // The two lock buttons share one look and caption: both reflect the cabin's lock state,
                 // not the door's motion.
-                case DoorControl.Door:
-                case DoorControl.Lock:
+                case DoorControl.LockOutside:
+                case DoorControl.LockInside:
                     return Locked(v) ? PanelLook.RedOn : PanelLook.Idle;
                 case DoorControl.Lights:
                     return v.LightsOn(b.bit) ? PanelLook.On : PanelLook.Idle;
@@ -44,8 +44,8 @@ namespace Enterprise.Deck
         {
             switch (b.kind)
             {
-                case DoorControl.Door:
-                case DoorControl.Lock:
+                case DoorControl.LockOutside:
+                case DoorControl.LockInside:
                     return Locked(v) ? "UNLOCK" : "LOCK";
                 case DoorControl.Lights:
                     // Light buttons carry two lines, their own label then the live state, which is
@@ -58,7 +58,7 @@ namespace Enterprise.Deck
 
         // A cabin's control pad: one button per Btn, each wired to a DeckControl.
         public static MiniPanel Control(CabinView view, Transform parent, string name,
-                                        Vector3 pos, float yaw, float width, string title, Btn[] btns)
+                                        Vector3 pos, float yaw, float width, string title, params Btn[] btns)
         {
             // The panel is sized for btns.Length buttons up front; AddButton indexes into that
             // layout by i.

@@ -2,7 +2,6 @@ using Enterprise.Access;
 using Enterprise.Missions;
 using Enterprise.Net;
 using Enterprise.Player;
-using Enterprise.Security;
 using Enterprise.Ship;
 using UnityEngine;
 using UnityEngine.UI;

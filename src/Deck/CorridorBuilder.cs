@@ -211,7 +211,7 @@ namespace Enterprise.Deck
 
         // ---- Raised panel ----
         // A groove ring round a rounded cream plate standing proud of the wall.
-        static void RaisedPanel(Batch b, float x, float y, float w, float h, float r)
+        internal static void RaisedPanel(Batch b, float x, float y, float w, float h, float r)
         {
             Vector2[] ext = LookKit.Shift(LookKit.RoundRect(w + 0.07f, h + 0.07f, r + 0.035f, 4), new Vector2(x, y));
             Vector2[] inn = LookKit.Shift(LookKit.RoundRect(w, h, r, 4), new Vector2(x, y));
@@ -220,7 +220,7 @@ namespace Enterprise.Deck
         }
 
         // ---- Small screen ----
-        static void SmallScreen(Batch b, float x, float y)
+        internal static void SmallScreen(Batch b, float x, float y)
         {
             const float wx = 0.26f, wy = 0.34f, bz = -0.013f;
             b.Box(LookKit.Dark, new Vector3(x, y, bz), new Vector3(wx, wy, 0.026f));
@@ -230,7 +230,7 @@ namespace Enterprise.Deck
 
         // ---- Drawer panel ----
         // A tall cream plate with a row of drawer fronts down it, each with a groove above and a chrome pull.
-        static void DrawerPanel(Batch b, float x, float y0, float w, float h)
+        internal static void DrawerPanel(Batch b, float x, float y0, float w, float h)
         {
             const int drawers = 6;
             b.Prism(LookKit.Cream, LookKit.Shift(LookKit.RoundRect(w, h, 0.060f, 3), new Vector2(x, y0 + h * 0.5f)),

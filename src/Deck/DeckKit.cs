@@ -69,7 +69,7 @@ namespace Enterprise.Deck
         }
 
         public static GameObject Box(string name, Transform parent, Vector3 pos,
-                                     Vector3 size, Material mat, bool collide)
+                                     Vector3 size, Material mat, bool collide = false)
         {
             GameObject g = new GameObject(name);
             g.transform.SetParent(parent, false);
@@ -141,7 +141,7 @@ namespace Enterprise.Deck
         }
 
         // An empty node at a position and yaw to hang an area's parts on.
-        public static Transform Node(string name, Transform parent, Vector3 pos, float yaw)
+        public static Transform Node(string name, Transform parent, Vector3 pos, float yaw = 0f)
         {
             GameObject g = new GameObject(name);
             g.transform.SetParent(parent, false);

@@ -102,7 +102,7 @@ namespace Enterprise.Deck
         }
 
         public PanelButton AddButton(string text, Vector2 pos, Vector2 size, int fontSize,
-                                     Func<PanelLook> look, Func<string> dynamicText)
+                                     Func<PanelLook> look, Func<string> dynamicText = null)
         {
             RectTransform r = NewRect("Button", root, pos, size);
             Image bg = SnwStyle.Img(r, SnwStyle.ButtonSprite, SnwStyle.ButtonIdle, true);

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Enterprise.Core;
 using Enterprise.Crew;
 using Enterprise.Net;
 using Enterprise.Player;

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Enterprise.Player;
-using Enterprise.Core;
 
 namespace Enterprise.Deck
 {

@@ -43,7 +43,7 @@ namespace Enterprise.Deck
         /// the URP names, and _Glossiness is the Standard name. Tiling applies only when a texture
         /// is given.
         /// </summary>
-        internal static Material Mk(Color c, float smooth, float metal, Texture2D tex = null, Vector2? tiling = null)
+        internal static Material Mk(Color c, float smooth, float metal = 0f, Texture2D tex = null, Vector2? tiling = null)
         {
             var sh = Shader.Find("Universal Render Pipeline/Lit");
             if (sh == null) sh = Shader.Find("Standard");

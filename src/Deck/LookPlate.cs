@@ -1,8 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Enterprise.Core;
 using Enterprise.Data;
-using Enterprise.UI;
 
 namespace Enterprise.Deck
 {

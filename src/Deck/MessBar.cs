@@ -147,7 +147,7 @@ namespace Enterprise.Deck
                 b.Cyl(LookKit.Chrome, new Vector3(x, 0.30f, z), 0.15f, 0.025f, 14, shadow: true, solid: true); // foot ring, halfway up
                 b.Cyl(MessLook.Booth, new Vector3(x, 0.705f, z), 0.20f, 0.09f, 18, shadow: true, solid: true); // seat
                 // one stool, one seat: a "Bar stool" spot to sit on, facing the bar; moving gets you off it.
-                var seat = CabinSeat.Create(mess, new Vector3(x, 0.75f, z), -90f, "Bar stool");
+                var seat = CabinSeat.Create(mess, new Vector3(x, 0.75f, z), -90f, "Bar stool", false);
                 seat.wasdGetsUp = true;
                 MessFurniture.AddBarSeat(seat);
             }

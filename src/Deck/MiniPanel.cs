@@ -169,7 +169,7 @@ namespace Enterprise.Deck {
     // Lit when on, red variants for red looks, highlighted while aimed at; the dynamic
     // label is refreshed only when its text changes.
     static void Paint(PanelButton b) {
-      var look = b.look != null ? b.look() : PanelLook.Off;
+      var look = b.look != null ? b.look() : PanelLook.Idle;
       bool on = look == PanelLook.On || look == PanelLook.RedOn, red = look == PanelLook.Red || look == PanelLook.RedOn;
       // Hover is identity of the hit object with the current aim target.
       bool hover = b.hit == DeckPanel.AimedDoor;

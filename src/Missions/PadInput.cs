@@ -266,6 +266,8 @@ namespace Enterprise.Missions
 
         // ---- debug chords (left Ctrl held) -------------------------------
         // 1..9 are Ctrl+F1..F9; the higher codes map to the chords below.
+        public const int DebugFoodTest = 12;   // Ctrl+F12: FoodFx lays out items to try
+        public const int DebugFoodFeed = 13;   // Ctrl+Shift+F12: FoodFx feeds the nearest crew
         public static bool DebugPressed(int fKey)
         {
             var kb = Keyboard.current;

@@ -28,8 +28,8 @@ namespace Enterprise.Net
     {
         public string key;
         public string id;      // the Replicables id (spawned types)
-        public int by;         // holder peer, or -1
-        public int q;          // portions left (food), or -1
+        public int by = -1;    // holder peer, or -1
+        public int q = -1;     // portions left (food), or -1
         public bool rep;       // spawned item vs a ship-made one
         public float x, y, z, ex, ey, ez;
         public float vx, vy, vz; // velocity on a drop

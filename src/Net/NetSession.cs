@@ -304,7 +304,7 @@ namespace Enterprise.Net
         {
             var p = new NetPlayer { peer = MyPeer, name = LocalName, div = LocalDivision };
             // The host always takes the captain's role.
-            Profiles.ApplyRole(p, Enterprise.Data.Role.Captain);
+            Profiles.ApplyRole(p, Role.Captain);
             return p;
         }
 

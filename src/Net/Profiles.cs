@@ -62,7 +62,7 @@ namespace Enterprise.Net
         /// one, so a Doctor shows up beside the Nurse.</summary>
         public static int DivOf(NetPlayer p)
         {
-            return p == null ? 0 : IsMedical(p.role) ? (int)Division.Medical : p.div;
+            return p == null ? 0 : IsMedical(p.role) ? (int)Division.Sciences : p.div;
         }
 
         public static string ClearanceName(int c) { return ClearanceNames[Mathf.Clamp(c, MinClearance, MaxClearance)]; }

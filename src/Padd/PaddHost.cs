@@ -340,7 +340,7 @@ namespace Enterprise.Padd
             PaddStyle.RImg(screen, PaddStyle.ScreenBlack, 27);
 
             // Logo at the top of the screen
-            PaddStyle.Delta(screen, "Logo", sw / 2 - 28, AreaX, 56, UiKit.Orange, solid: true);
+            PaddStyle.Delta(screen, "Logo", sw / 2 - 28, AreaX, 56, UiKit.Orange, ring: false);
             clockText = UiKit.Txt(screen, "Clock", 0, 74, sw, 22, 15, UiKit.Dim, TextAnchor.MiddleCenter);
             titleText = UiKit.Txt(screen, "Title", 10, 98, sw - 20, 34, 25, UiKit.Orange, TextAnchor.MiddleCenter);
             titleText.fontStyle = FontStyle.Bold;

@@ -55,7 +55,7 @@ namespace Enterprise.Padd
         }
 
         public static Text Txt(Transform parent, string name, float x, float y, float w, float h,
-                               int size, Color c, TextAnchor a)
+                               int size, Color c, TextAnchor a = TextAnchor.UpperLeft)
         {
             var rt = Rect(parent, name, x, y, w, h);
             var t = rt.gameObject.AddComponent<Text>();
@@ -99,7 +99,7 @@ namespace Enterprise.Padd
         }
 
         // Hover wash every tick.
-        public static void Paint(UiBtn b, Vector2 mp, bool selected)
+        public static void Paint(UiBtn b, Vector2 mp, bool selected = false)
         {
             if (b == null) return;
             bool hot = Hot(b, mp);

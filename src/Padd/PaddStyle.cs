@@ -174,7 +174,7 @@ namespace Enterprise.Padd
 
         // The badge is a ring with the triangle inside it; without the ring
         // it is the plain triangle. In white so it takes the tint cleanly.
-        public static Image Delta(Transform parent, string name, float x, float y, float size, Color c, bool ring)
+        public static Image Delta(Transform parent, string name, float x, float y, float size, Color c, bool ring = false)
         {
             Sprite s;
             if (ring)

@@ -247,7 +247,7 @@ namespace Enterprise.Padd
             bar.SetHeight(height);
         }
 
-        public void SetText(string s, bool toBottom, bool forceBottom)
+        public void SetText(string s, bool toBottom = false, bool forceBottom = false)
         {
             // Identical text is skipped unless forceBottom asks to jump to the end again.
             if (s == last && !forceBottom) return;

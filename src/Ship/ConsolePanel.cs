@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Enterprise.Access;
+using Enterprise.Audio;
 using Enterprise.Data;
 using Enterprise.Player;
 using UnityEngine;
@@ -432,7 +433,7 @@ namespace Enterprise.Ship
         /// Button: dark plate, a fill layer that lights when active or hovered, and an
         /// amber centred legend.
         protected Widget AddButton(Transform parent, string text, Vector2 pos, Vector2 size, int fontSize,
-                                   Action click, Func<bool> active)
+                                   Action click, Func<bool> active = null)
         {
             RectTransform rt = NewRect("Button", parent, pos, size);
             Image bg = AddImage(rt, SnwStyle.ButtonSprite, Dim, true);

@@ -4,6 +4,7 @@ using System.Globalization;
 using UnityEngine;
 using UnityEngine.UI;
 using Enterprise.Access;
+using Enterprise.Audio;
 using Enterprise.Data;
 using Enterprise.Player;
 

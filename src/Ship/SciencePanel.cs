@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Enterprise.Audio;
 using Enterprise.Data;
 using UnityEngine;
 using UnityEngine.UI;
