@@ -7,7 +7,7 @@ namespace UnityEngine
     [Serializable]
     public struct Bounds : IEquatable<Bounds>, IFormattable
     {
-        [SerializeField] Vector3 m_Center, m_Extents;
+        Vector3 m_Center, m_Extents;
 
         public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
 

@@ -72,35 +72,37 @@ namespace UnityEngine
         {
             get
             {
-                Quaternion q = Normalize(this);
-                float xx = q.x * q.x, yy = q.y * q.y, zz = q.z * q.z;
-                float m12 = 2f * (q.y * q.z - q.w * q.x);
-                float ex, ey, ez;
-                if (m12 < -0.99999f || m12 > 0.99999f)
+                double n = Math.Sqrt((double)x * x + (double)y * y + (double)z * z + (double)w * w);
+                if (n < 1e-20) return Vector3.zero;
+                double qx = x / n, qy = y / n, qz = z / n, qw = w / n;
+                double m12 = 2.0 * (qy * qz - qw * qx);
+                double m10 = 2.0 * (qx * qy + qw * qz), m11 = 1.0 - 2.0 * (qx * qx + qz * qz);
+                double m02 = 2.0 * (qx * qz + qw * qy), m22 = 1.0 - 2.0 * (qx * qx + qy * qy);
+                double cosX = Math.Sqrt(m10 * m10 + m11 * m11);
+                double ex = Math.Atan2(-m12, cosX), ey, ez;
+                if (cosX > 1e-6)
                 {
-                    ex = m12 < 0f ? 90f : -90f;
-                    float m00 = 1f - 2f * (yy + zz), m20 = 2f * (q.x * q.z - q.w * q.y);
-                    ey = (float)Math.Atan2(-m20, m00) * Mathf.Rad2Deg;
-                    ez = 0f;
+                    ey = Math.Atan2(m02, m22);
+                    ez = Math.Atan2(m10, m11);
                 }
                 else
                 {
-                    ex = (float)Math.Asin(-m12) * Mathf.Rad2Deg;
-                    float m02 = 2f * (q.x * q.z + q.w * q.y), m22 = 1f - 2f * (xx + yy);
-                    float m10 = 2f * (q.x * q.y + q.w * q.z), m11 = 1f - 2f * (xx + zz);
-                    ey = (float)Math.Atan2(m02, m22) * Mathf.Rad2Deg;
-                    ez = (float)Math.Atan2(m10, m11) * Mathf.Rad2Deg;
+                    double m00 = 1.0 - 2.0 * (qy * qy + qz * qz), m20 = 2.0 * (qx * qz - qw * qy);
+                    ey = Math.Atan2(-m20, m00);
+                    ez = 0.0;
                 }
-                return new Vector3(Wrap360(ex), Wrap360(ey), Wrap360(ez));
+                const double r2d = 180.0 / Math.PI;
+                return new Vector3(Wrap360(ex * r2d), Wrap360(ey * r2d), Wrap360(ez * r2d));
             }
             set { this = Euler(value); }
         }
-        static float Wrap360(float a)
+        static float Wrap360(double a)
         {
-            a %= 360f;
-            if (a < 0f) a += 360f;
-            if (a >= 360f) a -= 360f;
-            return a;
+            a %= 360.0;
+            if (a < 0.0) a += 360.0;
+            float f = (float)a;
+            if (f >= 360f) f -= 360f;
+            return f + 0f;
         }
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);

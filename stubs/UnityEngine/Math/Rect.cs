@@ -7,7 +7,7 @@ namespace UnityEngine
     [Serializable]
     public struct Rect : IEquatable<Rect>, IFormattable
     {
-        [SerializeField] float m_XMin, m_YMin, m_Width, m_Height;
+        float m_XMin, m_YMin, m_Width, m_Height;
 
         public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
         public Rect(Vector2 position, Vector2 size) { m_XMin = position.x; m_YMin = position.y; m_Width = size.x; m_Height = size.y; }

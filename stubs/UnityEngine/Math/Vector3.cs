@@ -1,4 +1,4 @@
-// Stand-in for Unity (UnityEngine): Vector3.
+// Stand-in for Unity (UnityEngine): Vector3 and Vector4.
 using System;
 using System.Globalization;
 

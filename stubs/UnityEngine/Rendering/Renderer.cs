@@ -1,0 +1,153 @@
+// Stand-in for Unity (UnityEngine): Renderer and MeshRenderer (materials, shadows, world bounds) as data.
+using System;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
+}
+
+namespace UnityEngine
+{
+    public class Renderer : Component
+    {
+        Material[] mats = new Material[0];
+        bool[] instanced = new bool[0];
+        MaterialPropertyBlock block;
+        bool on = true;
+
+        public bool enabled { get => on; set => on = value; }
+
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
+        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
+        public int sortingOrder { get; set; }
+        public int sortingLayerID { get; set; }
+        public string sortingLayerName { get; set; } = "Default";
+        public uint renderingLayerMask { get; set; } = 1;
+        public bool allowOcclusionWhenDynamic { get; set; } = true;
+        public bool forceRenderingOff { get; set; }
+
+        // Nothing is drawn, so "visible" means what Unity's culling would most plausibly say:
+        // enabled on an active object, in front of some enabled camera's frustum.
+        public bool isVisible
+        {
+            get
+            {
+                if (!on || gameObject == null || !gameObject.activeInHierarchy) return false;
+                var b = bounds;
+                foreach (var cam in Object.LiveComponents<Camera>())
+                    if (cam.enabled && cam.gameObject.activeInHierarchy && cam.SeesInternal(b)) return true;
+                return false;
+            }
+        }
+
+        public Material sharedMaterial
+        {
+            get => mats.Length > 0 ? mats[0] : null;
+            set
+            {
+                if (mats.Length == 0) { mats = new Material[1]; instanced = new bool[1]; }
+                mats[0] = value; instanced[0] = false;
+            }
+        }
+
+        public Material[] sharedMaterials
+        {
+            get => (Material[])mats.Clone();
+            set
+            {
+                mats = value == null ? new Material[0] : (Material[])value.Clone();
+                instanced = new bool[mats.Length];
+            }
+        }
+
+        // Reading .material gives this renderer its own copy of its first material, as in Unity.
+        public Material material
+        {
+            get
+            {
+                if (mats.Length == 0) return null;
+                return Instance(0);
+            }
+            set => sharedMaterial = value;
+        }
+
+        public Material[] materials
+        {
+            get
+            {
+                var r = new Material[mats.Length];
+                for (int i = 0; i < r.Length; i++) r[i] = Instance(i);
+                return r;
+            }
+            set => sharedMaterials = value;
+        }
+
+        Material Instance(int i)
+        {
+            if (mats[i] == null) return null;
+            if (!instanced[i])
+            {
+                var copy = new Material(mats[i]);
+                copy.name = mats[i].name + " (Instance)";
+                mats[i] = copy; instanced[i] = true;
+            }
+            return mats[i];
+        }
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties)
+        {
+            if (properties == null) { block = null; return; }
+            block = new MaterialPropertyBlock();
+            properties.CopyTo(block);
+        }
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
+        public void GetPropertyBlock(MaterialPropertyBlock dest)
+        {
+            if (dest == null) throw new ArgumentNullException(nameof(dest));
+            if (block == null) dest.Clear(); else block.CopyTo(dest);
+        }
+        public bool HasPropertyBlock() => block != null && !block.isEmpty;
+
+        // The object-space box this renderer draws; a point at the pivot for renderers without a mesh.
+        internal virtual Bounds LocalBoundsInternal()
+        {
+            var mf = GetComponent<MeshFilter>();
+            if (mf != null && mf.sharedMesh != null) return mf.sharedMesh.bounds;
+            return new Bounds(Vector3.zero, Vector3.zero);
+        }
+
+        public Bounds localBounds => LocalBoundsInternal();
+
+        // The world-space box around the mesh bounds' eight corners through the transform.
+        public Bounds bounds
+        {
+            get
+            {
+                var lb = LocalBoundsInternal();
+                var m = transform.localToWorldMatrix;
+                Vector3 c = lb.center, e = lb.extents;
+                Vector3 min = Vector3.zero, max = Vector3.zero;
+                for (int i = 0; i < 8; i++)
+                {
+                    var p = m.MultiplyPoint3x4(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z));
+                    if (i == 0) { min = max = p; } else { min = Vector3.Min(min, p); max = Vector3.Max(max, p); }
+                }
+                return new Bounds((min + max) * 0.5f, max - min);
+            }
+        }
+
+        public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
+        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
+    }
+
+    public class MeshRenderer : Renderer
+    {
+        public Mesh additionalVertexStreams { get; set; }
+        public int subMeshStartIndex => 0;
+    }
+}
