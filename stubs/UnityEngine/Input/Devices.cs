@@ -39,7 +39,7 @@ namespace UnityEngine.InputSystem
         // This machine has one keyboard, present from the start.
         public static Keyboard current { get; internal set; } = new Keyboard();
 
-        static readonly int KeyCount = (int)Key.IMESelected + 1;
+        const int KeyCount = (int)Key.IMESelected + 1;
         readonly KeyControl[] keys = new KeyControl[KeyCount];
 
         public Keyboard()

@@ -37,8 +37,6 @@ namespace UnityEngine
         }
 
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
-        public bool keepAnimatorStateOnDisable { get; set; }
 
         public RuntimeAnimatorController runtimeAnimatorController
         {
@@ -78,12 +76,6 @@ namespace UnityEngine
             return null;
         }
 
-        AnimatorControllerParameter Find(int id, AnimatorControllerParameterType type)
-        {
-            if (controller != null) foreach (var p in controller.parameters) if (p.nameHash == id) return Find(p.name, type);
-            return Find("Hash " + id, type);
-        }
-
         public void SetFloat(string name, float value) { if (Find(name, AnimatorControllerParameterType.Float) != null) floats[name] = value; }
         public void SetFloat(string name, float value, float dampTime, float deltaTime)
         {
@@ -92,15 +84,12 @@ namespace UnityEngine
             floats[name] = dampTime > 0f ? Mathf.Lerp(cur, value, Mathf.Clamp01(deltaTime / dampTime)) : value;
         }
         public float GetFloat(string name) => Find(name, AnimatorControllerParameterType.Float) is AnimatorControllerParameter p ? (floats.TryGetValue(name, out var v) ? v : p.defaultFloat) : 0f;
-        public void SetFloat(int id, float value) { var p = Find(id, AnimatorControllerParameterType.Float); if (p != null) floats[p.name] = value; }
-        public float GetFloat(int id) { var p = Find(id, AnimatorControllerParameterType.Float); return p != null ? GetFloat(p.name) : 0f; }
 
         public void SetInteger(string name, int value) { if (Find(name, AnimatorControllerParameterType.Int) != null) ints[name] = value; }
         public int GetInteger(string name) => Find(name, AnimatorControllerParameterType.Int) is AnimatorControllerParameter p ? (ints.TryGetValue(name, out var v) ? v : p.defaultInt) : 0;
 
         public void SetBool(string name, bool value) { if (Find(name, AnimatorControllerParameterType.Bool) != null) bools[name] = value; }
         public bool GetBool(string name) => Find(name, AnimatorControllerParameterType.Bool) is AnimatorControllerParameter p && (bools.TryGetValue(name, out var v) ? v : p.defaultBool);
-        public void SetBool(int id, bool value) { var p = Find(id, AnimatorControllerParameterType.Bool); if (p != null) bools[p.name] = value; }
 
         public void SetTrigger(string name) { if (Find(name, AnimatorControllerParameterType.Trigger) != null) bools[name] = true; }
         public void ResetTrigger(string name) { if (Find(name, AnimatorControllerParameterType.Trigger) != null) bools[name] = false; }

@@ -5,14 +5,12 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
-    public enum AudioClipLoadType { DecompressOnLoad = 0, CompressedInMemory = 1, Streaming = 2 }
     public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
 
     public sealed class AudioClip : Object
     {
         float[] data;
         int frames, chans, freq;
-        bool streamed;
 
         AudioClip() { }
 
@@ -22,7 +20,7 @@ namespace UnityEngine
             if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
             if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
             if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0");
-            return new AudioClip { name = name, frames = lengthSamples, chans = channels, freq = frequency, streamed = stream,
+            return new AudioClip { name = name, frames = lengthSamples, chans = channels, freq = frequency,
                                    data = new float[(long)lengthSamples * channels] };
         }
 
@@ -30,11 +28,7 @@ namespace UnityEngine
         public int samples => frames;
         public int channels => chans;
         public int frequency => freq;
-        public bool ambisonic => false;
         public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public AudioClipLoadType loadType => streamed ? AudioClipLoadType.Streaming : AudioClipLoadType.DecompressOnLoad;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
         public bool LoadAudioData() => true;
         public bool UnloadAudioData() => true;
 
@@ -102,14 +96,8 @@ namespace UnityEngine
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
-        public float panStereo { get; set; }
-        public float reverbZoneMix { get; set; } = 1f;
         public bool mute { get; set; }
         public int priority { get; set; } = 128;
-        public bool bypassEffects { get; set; }
-        public bool bypassListenerEffects { get; set; }
-        public bool bypassReverbZones { get; set; }
-        public bool ignoreListenerVolume { get; set; }
         public bool ignoreListenerPause { get { return ignorePause; } set { Advance(); ignorePause = value; stamp = Clock; } }
         bool ignorePause;
 

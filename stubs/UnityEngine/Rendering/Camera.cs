@@ -5,8 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
 
     public class Camera : Behaviour
     {
@@ -29,12 +27,6 @@ namespace UnityEngine
         public RenderTexture targetTexture { get; set; }
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
-        public bool allowDynamicResolution { get; set; }
-        public bool useOcclusionCulling { get; set; } = true;
-        public DepthTextureMode depthTextureMode { get; set; }
-        public CameraType cameraType { get; set; } = CameraType.Game;
-        public int targetDisplay { get; set; }
-        public float[] layerCullDistances { get; set; } = new float[32];
 
         public Rect rect
         {
@@ -57,8 +49,6 @@ namespace UnityEngine
         }
         public int pixelWidth => (int)Math.Round(viewport.width * TargetWidth);
         public int pixelHeight => (int)Math.Round(viewport.height * TargetHeight);
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
 
         // Width over height of the viewport unless set by script (ResetAspect goes back to that).
         public float aspect
@@ -83,7 +73,6 @@ namespace UnityEngine
             set { projection = value; customProjection = true; }
         }
         public void ResetProjectionMatrix() => customProjection = false;
-        public Matrix4x4 nonJitteredProjectionMatrix => projectionMatrix;
 
         // Camera space is OpenGL's: the camera looks down its -Z axis, so Unity flips Z.
         public Matrix4x4 worldToCameraMatrix
@@ -98,9 +87,6 @@ namespace UnityEngine
         }
         public void ResetWorldToCameraMatrix() => customWorldToCamera = false;
         public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-        public Matrix4x4 previousViewProjectionMatrix => projectionMatrix * worldToCameraMatrix;
-
-        public Vector3 velocity => Vector3.zero;
 
         // ---- conversions: viewport (0..1), screen (pixels from bottom-left), world; z is depth in world units
 
@@ -195,15 +181,6 @@ namespace UnityEngine
         public bool RenderToCubemap(RenderTexture cubemap) => RenderToCubemap(cubemap, 63);
         public bool RenderToCubemap(Cubemap cubemap, int faceMask) => cubemap != null;
         public bool RenderToCubemap(Cubemap cubemap) => cubemap != null;
-        public void CopyFrom(Camera other)
-        {
-            if (other == null) return;
-            fov = other.fov; near = other.near; far = other.far; orthoSize = other.orthoSize; aspectSet = other.aspectSet;
-            orthographic = other.orthographic; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor;
-            cullingMask = other.cullingMask; depth = other.depth; targetTexture = other.targetTexture; viewport = other.viewport;
-            allowHDR = other.allowHDR; allowMSAA = other.allowMSAA;
-            transform.position = other.transform.position; transform.rotation = other.transform.rotation;
-        }
 
         static bool Usable(Camera c) => c != null && c.enabled && c.gameObject.activeInHierarchy;
 
@@ -218,8 +195,6 @@ namespace UnityEngine
             }
         }
 
-        public static Camera current => null;
-
         public static Camera[] allCameras
         {
             get
@@ -228,14 +203,6 @@ namespace UnityEngine
                 foreach (var c in LiveComponents<Camera>()) if (Usable(c)) list.Add(c);
                 return list.ToArray();
             }
-        }
-        public static int allCamerasCount => allCameras.Length;
-        public static int GetAllCameras(Camera[] cameras)
-        {
-            var all = allCameras;
-            int n = Math.Min(all.Length, cameras.Length);
-            Array.Copy(all, cameras, n);
-            return n;
         }
     }
 

@@ -44,7 +44,6 @@ namespace UnityEngine.Rendering.Universal
             set => msaa = value >= 8 ? 8 : value >= 4 ? 4 : value >= 2 ? 2 : 1;
         }
         public float shadowDistance { get => shadowDist; set => shadowDist = Mathf.Max(0f, value); }
-        public bool supportsHDR { get; set; } = true;
     }
 }
 
@@ -62,14 +61,10 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.80208f;
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public float shadowStrength { get; set; } = 1f;
         public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
         public int cullingMask { get; set; } = -1;
         public float bounceIntensity { get; set; } = 1f;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
     }
 
     public sealed class ReflectionProbe : Behaviour
@@ -90,7 +85,6 @@ namespace UnityEngine
         public int importance { get; set; } = 1;
         public float intensity { get; set; } = 1f;
         public float blendDistance { get; set; } = 1f;
-        public float shadowDistance { get; set; } = 100f;
         public int cullingMask { get; set; } = -1;
         public ReflectionProbeClearFlags clearFlags { get; set; } = ReflectionProbeClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
@@ -119,7 +113,6 @@ namespace UnityEngine
             return ++nextRender;
         }
         public bool IsFinishedRendering(int renderId) => renderId > 0 && renderId <= nextRender;
-        public void Reset() { }
     }
 
     public static class RenderSettings

@@ -55,15 +55,7 @@ namespace UnityEngine
             return s;
         }
 
-        public bool isSupported => true;
         public int renderQueue => queue;
-        public int GetPropertyCount() => props.Count;
-        public int FindPropertyIndex(string propertyName)
-        {
-            int i = 0;
-            foreach (var k in props.Keys) { if (k == propertyName) return i; i++; }
-            return -1;
-        }
 
         static readonly Color White = new Color(1f, 1f, 1f, 1f), Black = new Color(0f, 0f, 0f, 1f);
 
@@ -158,7 +150,6 @@ namespace UnityEngine
         Shader sh;
         internal readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
         internal readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-        internal readonly Dictionary<string, int> ints = new Dictionary<string, int>();
         internal readonly Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
         internal readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
         internal readonly Dictionary<string, Vector2> texScale = new Dictionary<string, Vector2>();
@@ -184,19 +175,15 @@ namespace UnityEngine
         void CopyFrom(Material s)
         {
             sh = s.sh;
-            Copy(s.colors, colors); Copy(s.floats, floats); Copy(s.ints, ints); Copy(s.vectors, vectors);
+            Copy(s.colors, colors); Copy(s.floats, floats); Copy(s.vectors, vectors);
             Copy(s.textures, textures); Copy(s.texScale, texScale); Copy(s.texOffset, texOffset);
             keywords.Clear(); keywords.UnionWith(s.keywords);
             Copy(s.tags, tags);
             queue = s.queue;
             globalIlluminationFlags = s.globalIlluminationFlags;
-            enableInstancing = s.enableInstancing;
-            doubleSidedGI = s.doubleSidedGI;
         }
 
         static void Copy<T>(Dictionary<string, T> from, Dictionary<string, T> to) { to.Clear(); foreach (var kv in from) to[kv.Key] = kv.Value; }
-
-        public void CopyPropertiesFromMaterial(Material mat) { if (mat != null) { var s = sh; CopyFrom(mat); sh = s ?? mat.sh; } }
 
         public Shader shader
         {
@@ -213,7 +200,7 @@ namespace UnityEngine
                     {
                         case ShaderPropertyType.Color: if (!colors.ContainsKey(n)) colors[n] = (Color)kv.Value.value; break;
                         case ShaderPropertyType.Float: case ShaderPropertyType.Range: if (!floats.ContainsKey(n)) floats[n] = (float)kv.Value.value; break;
-                        case ShaderPropertyType.Int: if (!ints.ContainsKey(n)) ints[n] = (int)kv.Value.value; break;
+                        case ShaderPropertyType.Int: if (!floats.ContainsKey(n)) floats[n] = (int)kv.Value.value; break;
                         case ShaderPropertyType.Vector: if (!vectors.ContainsKey(n)) vectors[n] = (Vector4)kv.Value.value; break;
                         case ShaderPropertyType.Texture:
                             if (!textures.ContainsKey(n)) textures[n] = null;
@@ -227,10 +214,6 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => sh != null && name != null && sh.props.ContainsKey(name);
         public bool HasProperty(int nameID) => HasProperty(Shader.NameOfID(nameID));
-        public bool HasColor(string name) => HasProperty(name) && sh.props[name].type == ShaderPropertyType.Color;
-        public bool HasFloat(string name) => HasProperty(name) && (sh.props[name].type == ShaderPropertyType.Float || sh.props[name].type == ShaderPropertyType.Range);
-        public bool HasTexture(string name) => HasProperty(name) && sh.props[name].type == ShaderPropertyType.Texture;
-        public bool HasVector(string name) => HasProperty(name) && sh.props[name].type == ShaderPropertyType.Vector;
 
         static string N(int id) => Shader.NameOfID(id) ?? ("<id " + id + ">");
 
@@ -258,9 +241,7 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => SetFloat(N(nameID), value);
         public float GetFloat(string name)
         {
-            if (floats.TryGetValue(name, out var f)) return f;
-            if (ints.TryGetValue(name, out var i)) return i;
-            return 0f;
+            return floats.TryGetValue(name, out var f) ? f : 0f;
         }
         public float GetFloat(int nameID) => GetFloat(N(nameID));
 
@@ -269,8 +250,6 @@ namespace UnityEngine
         public void SetInt(int nameID, int value) => SetInt(N(nameID), value);
         public int GetInt(string name) => (int)GetFloat(name);
         public int GetInt(int nameID) => GetInt(N(nameID));
-        public void SetInteger(string name, int value) => ints[name] = value;
-        public int GetInteger(string name) => ints.TryGetValue(name, out var i) ? i : (int)GetFloat(name);
 
         public void SetVector(string name, Vector4 value) => vectors[name] = value;
         public void SetVector(int nameID, Vector4 value) => SetVector(N(nameID), value);
@@ -294,11 +273,6 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) { if (keyword != null) keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { if (keyword != null) keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) => keyword != null && keywords.Contains(keyword);
-        public string[] shaderKeywords
-        {
-            get { var a = new string[keywords.Count]; keywords.CopyTo(a); return a; }
-            set { keywords.Clear(); if (value != null) keywords.UnionWith(value); }
-        }
 
         public void SetOverrideTag(string tag, string val)
         {
@@ -313,12 +287,8 @@ namespace UnityEngine
             get => queue >= 0 ? queue : (sh != null ? sh.queue : (int)RenderQueue.Geometry);
             set => queue = value < -1 ? -1 : value;
         }
-        public int rawRenderQueue => queue;
 
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public int passCount => 1;
     }
 
     public sealed class MaterialPropertyBlock

@@ -25,7 +25,6 @@ namespace UnityEngine
 
         public int vertexCount => verts.Length;
         public IndexFormat indexFormat { get => idxFormat; set => idxFormat = value; }
-        public bool isReadable => true;
 
         public Vector3[] vertices
         {
@@ -133,7 +132,6 @@ namespace UnityEngine
             if (submesh < 0 || submesh >= subs.Count) throw new IndexOutOfRangeException("Specified sub mesh is out of range. Must be greater or equal to 0 and less than subMeshCount.");
             return (int[])subs[submesh].Clone();
         }
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
 
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetTrianglesImpl(triangles, submesh, calculateBounds);
@@ -158,7 +156,6 @@ namespace UnityEngine
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
         public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
         public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
@@ -169,9 +166,6 @@ namespace UnityEngine
             else if (channel == 1) uv2 = uvs;
             else if (channel < 0 || channel > 7) Debug.LogError("The uv index is invalid. Must be in the range 0 to 7.");
         }
-        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(verts); }
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(norms); }
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
 
         public Bounds bounds { get => bnds; set => bnds = value; }
 
@@ -214,8 +208,6 @@ namespace UnityEngine
         }
 
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
 
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
@@ -245,6 +237,9 @@ namespace UnityEngine
         bool instanced;
 
         public Mesh sharedMesh { get => shared; set { shared = value; instanced = false; } }
+
+        // A clone made by Instantiate shares its source's mesh; .mesh then makes the clone's own copy.
+        internal override void OnAttachedInternal() { base.OnAttachedInternal(); instanced = false; }
 
         // Reading .mesh gives this filter its own copy of the shared mesh, as in Unity.
         public Mesh mesh

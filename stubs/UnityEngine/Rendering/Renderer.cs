@@ -6,11 +6,17 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
     public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
 }
 
 namespace UnityEngine
 {
+    // Implemented by components that build their renderer's mesh themselves (TextMesh): the object-space
+    // box of what they draw, for Renderer.bounds and localBounds.
+    internal interface IRendererBoundsSourceInternal
+    {
+        Bounds RendererLocalBoundsInternal();
+    }
+
     public class Renderer : Component
     {
         Material[] mats = new Material[0];
@@ -20,16 +26,17 @@ namespace UnityEngine
 
         public bool enabled { get => on; set => on = value; }
 
+        // A clone made by Instantiate shares its source's materials; .material then makes the clone's own copy.
+        internal override void OnAttachedInternal()
+        {
+            base.OnAttachedInternal();
+            instanced = new bool[mats.Length];
+        }
+
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public bool forceRenderingOff { get; set; }
 
         // Nothing is drawn, so "visible" means what Unity's culling would most plausibly say:
         // enabled on an active object, in front of some enabled camera's frustum.
@@ -105,19 +112,19 @@ namespace UnityEngine
             block = new MaterialPropertyBlock();
             properties.CopyTo(block);
         }
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
             if (dest == null) throw new ArgumentNullException(nameof(dest));
             if (block == null) dest.Clear(); else block.CopyTo(dest);
         }
-        public bool HasPropertyBlock() => block != null && !block.isEmpty;
 
         // The object-space box this renderer draws; a point at the pivot for renderers without a mesh.
         internal virtual Bounds LocalBoundsInternal()
         {
             var mf = GetComponent<MeshFilter>();
             if (mf != null && mf.sharedMesh != null) return mf.sharedMesh.bounds;
+            foreach (var c in GetComponents<Component>())
+                if (c is IRendererBoundsSourceInternal src) return src.RendererLocalBoundsInternal();
             return new Bounds(Vector3.zero, Vector3.zero);
         }
 
@@ -140,14 +147,9 @@ namespace UnityEngine
                 return new Bounds((min + max) * 0.5f, max - min);
             }
         }
-
-        public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
     }
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
-        public int subMeshStartIndex => 0;
     }
 }

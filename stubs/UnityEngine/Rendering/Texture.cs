@@ -38,12 +38,9 @@ namespace UnityEngine
         public TextureWrapMode wrapModeW { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public virtual int mipmapCount => 1;
         public virtual bool isReadable => true;
-        public Vector2 texelSize => new Vector2(w > 0 ? 1f / w : 0f, h > 0 ? 1f / h : 0f);
         public uint updateCount { get; protected set; }
-        public void IncrementUpdateCount() => updateCount++;
 
         protected static int Mips(int w, int h, bool mipChain)
         {
@@ -80,7 +77,7 @@ namespace UnityEngine
         public override int mipmapCount => mips;
         public override bool isReadable => readable;
 
-        static Texture2D white, black, gray, normal;
+        static Texture2D white, black;
         static Texture2D Solid(ref Texture2D t, string n, Color c)
         {
             if (t == null) { t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = n }; for (int i = 0; i < t.px.Length; i++) t.px[i] = c; }
@@ -88,8 +85,6 @@ namespace UnityEngine
         }
         public static Texture2D whiteTexture => Solid(ref white, "UnityWhite", new Color(1f, 1f, 1f, 1f));
         public static Texture2D blackTexture => Solid(ref black, "UnityBlack", new Color(0f, 0f, 0f, 0f));
-        public static Texture2D grayTexture => Solid(ref gray, "UnityGrey", new Color(0.5f, 0.5f, 0.5f, 0.5f));
-        public static Texture2D normalTexture => Solid(ref normal, "UnityNormalMap", new Color(0.5f, 0.5f, 1f, 0.5f));
 
         void CheckReadable()
         {
@@ -182,14 +177,6 @@ namespace UnityEngine
             updateCount++;
             if (makeNoLongerReadable) readable = false;
         }
-
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, fmt, mips > 1);
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            w = width; h = height; fmt = format; mips = Mips(width, height, hasMipMap);
-            px = new Color[width * height];
-            return true;
-        }
     }
 
     public sealed class Cubemap : Texture
@@ -265,9 +252,6 @@ namespace UnityEngine
         public int antiAliasing { get => aa; set { Unlocked("anti-aliasing"); aa = Math.Max(1, value); } }
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
-        public int volumeDepth { get; set; } = 1;
-        public bool sRGB => format != RenderTextureFormat.ARGBHalf && format != RenderTextureFormat.ARGBFloat;
         public override int mipmapCount => useMipMap ? Mips(w, h, true) : 1;
 
         public static RenderTexture active { get; set; }
@@ -281,11 +265,6 @@ namespace UnityEngine
             if (autoGenerateMips) throw new InvalidOperationException("Cannot generate mips manually when auto-generation is on.");
             if (!created) Create();
         }
-        public void DiscardContents() { }
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default)
-            => new RenderTexture(width, height, depthBuffer, format);
-        public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.Release(); }
     }
 
     public sealed class Sprite : Object
@@ -325,12 +304,10 @@ namespace UnityEngine
         public Texture2D texture => tex;
         public Rect rect => r;
         public Rect textureRect => r;
-        public Vector2 textureRectOffset => Vector2.zero;
         // In pixels from the rect's bottom-left corner, as in Unity.
         public Vector2 pivot => piv;
         public float pixelsPerUnit => ppu;
         public Vector4 border => brd;
-        public bool packed => false;
         public Bounds bounds
         {
             get

@@ -30,11 +30,6 @@ namespace UnityEngine.Rendering
         public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { }
     }
 
-    public class IntParameter : VolumeParameter<int>
-    {
-        public IntParameter(int value, bool overrideState = false) : base(value, overrideState) { }
-    }
-
     public class FloatParameter : VolumeParameter<float>
     {
         public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { }
@@ -60,11 +55,6 @@ namespace UnityEngine.Rendering
         public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { }
         public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false)
             : base(value, overrideState) { this.hdr = hdr; this.showAlpha = showAlpha; this.showEyeDropper = showEyeDropper; }
-    }
-
-    public class TextureParameter : VolumeParameter<Texture>
-    {
-        public TextureParameter(Texture value, bool overrideState = false) : base(value, overrideState) { }
     }
 
     public class VolumeComponent : ScriptableObject
@@ -123,7 +113,6 @@ namespace UnityEngine.Rendering
 
         public bool Has<T>() where T : VolumeComponent => Has(typeof(T));
         public bool Has(Type type) { foreach (var c in components) if (c != null && c.GetType() == type) return true; return false; }
-        public bool HasSubclassOf(Type type) { foreach (var c in components) if (c != null && c.GetType().IsSubclassOf(type)) return true; return false; }
 
         public bool TryGet<T>(out T component) where T : VolumeComponent => TryGet(typeof(T), out component);
         public bool TryGet<T>(Type type, out T component) where T : VolumeComponent
@@ -133,8 +122,6 @@ namespace UnityEngine.Rendering
             component = null;
             return false;
         }
-
-        public void Reset() => isDirty = true;
     }
 
     public class Volume : MonoBehaviour
@@ -212,11 +199,7 @@ namespace UnityEngine.Rendering.Universal
         public bool renderPostProcessing { get; set; }
         public AntialiasingMode antialiasing { get; set; } = AntialiasingMode.None;
         public AntialiasingQuality antialiasingQuality { get; set; } = AntialiasingQuality.High;
-        public bool stopNaN { get; set; }
-        public bool dithering { get; set; }
         public bool renderShadows { get; set; } = true;
-        public bool requiresDepthTexture { get; set; }
-        public bool requiresColorTexture { get; set; }
     }
 
     public static class CameraExtensions

@@ -295,8 +295,7 @@ namespace UnityEngine.Networking
         {
             if (Interlocked.Exchange(ref raised, 1) != 0) return;
             UnityWebRequest.ForgetInternal(this);
-            try { InvokeCompleted(); }
-            catch (Exception e) { Debug.LogException(e); }
+            InvokeCompleted();
         }
     }
 }
