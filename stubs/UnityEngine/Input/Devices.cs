@@ -119,7 +119,7 @@ namespace UnityEngine.InputSystem
         // A key goes down or up; a press of a character key types its character (US layout), as the OS does.
         internal void SetKeyInternal(Key key, bool down)
         {
-            if (!this[key].SetInternal(down)) return;
+            if (key <= Key.None || (int)key >= KeyCount || !keys[(int)key].SetInternal(down)) return;
             ctrlKey.SetInternal(this[Key.LeftCtrl].isPressed || this[Key.RightCtrl].isPressed);
             altKey.SetInternal(this[Key.LeftAlt].isPressed || this[Key.RightAlt].isPressed);
             if (!down || ctrlKey.isPressed || altKey.isPressed) return;

@@ -33,7 +33,8 @@ namespace UnityEngine.InputSystem
 
         public static void MouseButton(int button, bool down)
         {
-            At(due, () => (button == 0 ? Mouse.current.leftButton : Mouse.current.rightButton).SetInternal(down));
+            if (button == 0) At(due, () => Mouse.current.leftButton.SetInternal(down));
+            else if (button == 1) At(due, () => Mouse.current.rightButton.SetInternal(down));
         }
 
         // What was fed since the last frame takes effect: the ThisFrame flags, delta and scroll hold for this frame.
