@@ -22,6 +22,8 @@ namespace Enterprise.Tests
         public GameRun()
         {
             Directory.CreateDirectory(Path.Combine(Data, "Config"));
+            // The update check goes to this machine, to a port where nothing listens, unless a test serves it.
+            File.WriteAllText(Path.Combine(Data, "Config", "update.txt"), "http://127.0.0.1:" + FreePort() + "/\n");
         }
 
         /// <summary>Points the game's update check (Config/update.txt) at a server on this machine with the given build.</summary>

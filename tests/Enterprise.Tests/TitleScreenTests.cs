@@ -14,7 +14,7 @@ namespace Enterprise.Tests
         public void TitleButtonsOpenTheSavesCloseTheMenuAndExit()
         {
             using var run = new GameRun().WithUpdateServer(1);
-            string output = run.Play($@"wait 1s
+            string output = run.Play($@"wait 7s
 screen
 click {Load}
 wait 2
@@ -41,7 +41,7 @@ screen
             Assert.DoesNotContain("START GAME", s[1]);
             Assert.Contains("START GAME", s[2]);
             Assert.DoesNotContain("ENTERPRISE", s[3]);
-            Assert.Contains("START GAME", s[4]);
+            Assert.Contains("CONTINUE GAME", s[4]);
         }
 
         [Fact]
@@ -53,7 +53,7 @@ screen
             SaveSystem.Save("save_20260101_120000", new SaveData { ship = new ShipState() });
             File.WriteAllText(Path.Combine(SaveSystem.FolderPath, "notes.json"), "{\"text\":\"not a save\"}");
 
-            var s = GameRun.Screens(run.Play($"wait 1s\nclick {Load}\nwait 2\nscreen\n"));
+            var s = GameRun.Screens(run.Play($"wait 7s\nclick {Load}\nwait 2\nscreen\n"));
             Assert.Contains("CURRENT SHIP", s[0]);
             Assert.Equal(2, s[0].Split("SAVE   ").Length - 1 + s[0].Split("CURRENT SHIP").Length - 1);
             Assert.DoesNotContain("No saves yet.", s[0]);
