@@ -73,7 +73,8 @@ namespace Enterprise.Missions
             // Fails without touching the helm when there is no controller or the index names no
             // body.
             if (ship == null || Body(i) == null) return false;
-            ship.SetTarget(i);
+            // SetTarget clears a body that is already the target, so it is only called for a new one.
+            if (State == null || State.navTarget != i) ship.SetTarget(i);
             ship.AimAtTarget();
             // Only toggles when the autopilot is off, because calling toggle while it is on would
             // switch it off.
@@ -88,7 +89,8 @@ namespace Enterprise.Missions
             // Returns false without selecting anything when sensors are missing or the index is
             // invalid.
             if (sensors == null || Body(i) == null) return false;
-            sensors.Select(i);
+            // Select clears a body that is already selected, so it is only called for a new one.
+            if (State == null || State.sciTarget != i) sensors.Select(i);
             sensors.StartScan();
             return true;
         }
@@ -219,7 +221,8 @@ namespace Enterprise.Missions
         public static int SciMessageCount => SensorSystem.Instance != null ? SensorSystem.Instance.MessageCount : 0;
         public static string SciMessage => SensorSystem.Instance != null ? SensorSystem.Instance.Message : null;
         public static bool SciMessageDanger => SensorSystem.Instance != null && SensorSystem.Instance.MessageDanger;
-        public static float Brownout => EngineeringSystem.Instance != null ? EngineeringSystem.Instance.Brownout : 0f;
+        // EngineeringSystem.Brownout is the fraction of power delivered (1 = healthy); readers want the shortfall.
+        public static float Brownout => EngineeringSystem.Instance != null ? 1f - EngineeringSystem.Instance.Brownout : 0f;
         public static float Shields => State?.shields ?? 0;
         public static float CoreTemp => State?.coreTemp ?? 0f;
         public static float Speed => State?.speed ?? 0f;

@@ -78,8 +78,7 @@ namespace UnityEngine
             if (typeof(T) == typeof(Font) && path != null && path.EndsWith(".ttf", StringComparison.OrdinalIgnoreCase))
             {
                 if (builtin.TryGetValue(typeof(T), out var f) && f != null) return (T)f;
-                var font = (Font)Activator.CreateInstance(typeof(Font), true);
-                font.name = "LegacyRuntime";
+                var font = new Font("LegacyRuntime");
                 builtin[typeof(T)] = font;
                 return (T)(Object)font;
             }
