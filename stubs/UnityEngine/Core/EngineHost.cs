@@ -84,6 +84,7 @@ namespace UnityEngine
 
             PlayerLoop.RunPass(PlayerLoop.Pass.Update);
             Coroutines.Tick(false);
+            Networking.UnityWebRequest.PumpInternal();
             PlayerLoop.RunPass(PlayerLoop.Pass.LateUpdate);
 
             GUI.BeginFrameInternal();
