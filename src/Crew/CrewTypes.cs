@@ -72,9 +72,9 @@ namespace Enterprise.Crew
         public int lastShiftIndex = -1;
         public ShipAlert alert;
         /// <summary>
-        /// New crew ids are numbered from here.
+        /// New crew ids are numbered from here, after the generated c0-c35.
         /// </summary>
-        public int nextCrewId = 28;
+        public int nextCrewId = 36;
         public List<string> coverKeys = new List<string>();   // "Engineering:A"
         public List<CrewMember> roster = new List<CrewMember>();
     }
