@@ -142,7 +142,11 @@ namespace Enterprise.Crew
             source.Play();
             // The time reported is real play time: a 3 s clip at pitch 1.2 lasts 2.5 s. The pitch
             // is floored at 0.5 to keep the division sane.
-            if (ClipStarted != null) ClipStarted(it.line, it.clip.length / Mathf.Max(0.5f, it.pitch));
+            float secs = it.clip.length / Mathf.Max(0.5f, it.pitch);
+            // Logged with the game time, so a silent or overlapping crew can be traced.
+            Debug.Log("[Crew voices] At " + Time.time.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)
+                + " s, " + it.line.speaker + " for " + secs.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " s: " + it.line.text);
+            if (ClipStarted != null) ClipStarted(it.line, secs);
         }
 
         /// <summary>Fires as a spoken clip begins, with how long the clip is. A caller

@@ -19,7 +19,8 @@ namespace Enterprise.Crew
     ///
     /// Get a key in Google AI Studio and put it in Config/gemini_key.txt under the
     /// persistent data path (the file is created on first start), or set the
-    /// GEMINI_API_KEY environment variable.
+    /// GEMINI_API_KEY environment variable. Config/gemini_model.txt names another model, and
+    /// Config/gemini_url.txt another server (the address up to "models/").
     ///
     /// Calls are limited per session and spaced out; a rate limit error pauses them.
     /// </summary>
@@ -42,6 +43,8 @@ namespace Enterprise.Crew
         public float backoffSeconds = 600f;
 
         private string key;
+        // Where the models are asked, up to "models/". Config/gemini_url.txt can point it elsewhere (a server on this machine).
+        private string baseUrl = "https://generativelanguage.googleapis.com/v1beta/models/";
         private float lastCall = -100f;
         private float blockedUntil;
         private int calls;
@@ -74,6 +77,9 @@ namespace Enterprise.Crew
                 string mf = System.IO.Path.Combine(ConfigDir, "gemini_model.txt");
                 string m = System.IO.File.Exists(mf) ? FirstValue(mf) : null;
                 if (!string.IsNullOrEmpty(m)) model = m;
+                string uf = System.IO.Path.Combine(ConfigDir, "gemini_url.txt");
+                string u = System.IO.File.Exists(uf) ? FirstValue(uf) : null;
+                if (!string.IsNullOrEmpty(u)) baseUrl = u.EndsWith("/") ? u : u + "/";
             }
             catch (Exception e) { Debug.LogWarning("[Gemini] Config problem: " + e.Message); }
             // Trimmed again because the environment variable is not cleaned by FirstValue.
@@ -169,7 +175,7 @@ namespace Enterprise.Crew
 
         private IEnumerator Post(string system, string user, float temperature, int maxTokens, Action<bool, string> done, int timeoutSeconds)
         {
-            string url = "https://generativelanguage.googleapis.com/v1beta/models/" + model + ":generateContent";
+            string url = baseUrl + model + ":generateContent";
             string body =
                 "{\"systemInstruction\":{\"parts\":[{\"text\":\"" + J(system) + "\"}]}," +
                 "\"contents\":[{\"role\":\"user\",\"parts\":[{\"text\":\"" + J(user) + "\"}]}]," +

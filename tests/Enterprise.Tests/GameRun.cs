@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -26,14 +28,21 @@ namespace Enterprise.Tests
             File.WriteAllText(Path.Combine(Data, "Config", "update.txt"), "http://127.0.0.1:" + FreePort() + "/\n");
         }
 
-        /// <summary>Points the game's update check (Config/update.txt) at a server on this machine with the given build.</summary>
-        public GameRun WithUpdateServer(int build)
+        /// <summary>Files the update server serves by name (its path without the leading slash).</summary>
+        public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
+        /// <summary>The update server's address, as Config/update.txt has it.</summary>
+        public string UpdateAddress { get; private set; }
+
+        /// <summary>
+        /// Points the game's update check (Config/update.txt) at a server on this machine whose version.json
+        /// has the builds given in turn, the last from then on, each with notes; other names come from Files.
+        /// </summary>
+        public GameRun WithUpdateServer(params int[] builds)
         {
-            int port = FreePort();
+            int port = FreePort(), asked = 0;
             updates = new HttpListener();
             updates.Prefixes.Add("http://127.0.0.1:" + port + "/");
             updates.Start();
-            string json = "{\"build\":" + build + ",\"version\":\"0." + build + ".0\"}";
             new Thread(() =>
             {
                 try
@@ -41,15 +50,19 @@ namespace Enterprise.Tests
                     while (updates.IsListening)
                     {
                         var c = updates.GetContext();
-                        byte[] b = Encoding.UTF8.GetBytes(json);
-                        c.Response.ContentType = "application/json";
+                        int build = builds[Math.Min(asked, builds.Length - 1)];
+                        byte[] b = Files.TryGetValue(c.Request.Url.AbsolutePath.TrimStart('/'), out var f) ? f : Encoding.UTF8.GetBytes(
+                            "{\"build\":" + build + ",\"version\":\"0." + build + ".0\",\"notes\":\"What build " + build + " brings.\"}");
+                        if (f == null) asked++;
+                        c.Response.ContentType = f == null ? "application/json" : "application/octet-stream";
                         c.Response.OutputStream.Write(b, 0, b.Length);
                         c.Response.Close();
                     }
                 }
                 catch (Exception) { }
             }) { IsBackground = true }.Start();
-            File.WriteAllText(Path.Combine(Data, "Config", "update.txt"), "http://127.0.0.1:" + port + "/\n");
+            UpdateAddress = "http://127.0.0.1:" + port + "/";
+            File.WriteAllText(Path.Combine(Data, "Config", "update.txt"), UpdateAddress + "\n");
             RealTime = true;
             return this;
         }
@@ -76,25 +89,93 @@ namespace Enterprise.Tests
         /// <summary>Runs the Player (with --fast unless RealTime) on the script (one command a line) and returns what it printed.</summary>
         public string Play(string script, params string[] gameArgs)
         {
-            string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;   // Debug or Release
-            string player = Path.Combine(Root, "stubs", "Player", "bin", config, "net10.0", "Player.dll");
-            var psi = new ProcessStartInfo("dotnet")
-            {
-                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-                UseShellExecute = false,
-            };
-            psi.ArgumentList.Add(player);
-            if (!RealTime) psi.ArgumentList.Add("--fast");
-            psi.ArgumentList.Add("--data");
-            psi.ArgumentList.Add(Data);
-            foreach (var a in gameArgs) psi.ArgumentList.Add(a);
-            using var p = Process.Start(psi);
+            using var p = Process.Start(PlayerInfo(!RealTime, gameArgs));
             var err = p.StandardError.ReadToEndAsync();
             var output = p.StandardOutput.ReadToEndAsync();
             try { p.StandardInput.Write(script.Replace("\r", "")); p.StandardInput.Close(); }
             catch (IOException) { }   // the game may end before it has read all the script
             if (!p.WaitForExit(120000)) { p.Kill(true); throw new TimeoutException("the game did not end:\n" + output.Result); }
             return output.Result + err.Result;
+        }
+
+        /// <summary>Starts the Player at 60 frames a second of real time, for a test that types commands and reads lines as they come.</summary>
+        public Live Start(params string[] gameArgs) { return new Live(PlayerInfo(false, gameArgs)); }
+
+        ProcessStartInfo PlayerInfo(bool fast, string[] gameArgs)
+        {
+            var psi = Dotnet(Built("Player"));
+            if (fast) psi.ArgumentList.Add("--fast");
+            psi.ArgumentList.Add("--data");
+            psi.ArgumentList.Add(Data);
+            foreach (var a in gameArgs) psi.ArgumentList.Add(a);
+            return psi;
+        }
+
+        /// <summary>The dll that stubs/NAME builds, in this build's configuration (Debug or Release).</summary>
+        public static string Built(string name)
+        {
+            string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+            return Path.Combine(Root, "stubs", name, "bin", config, "net10.0", name + ".dll");
+        }
+
+        public static ProcessStartInfo Dotnet(string dll, params string[] args)
+        {
+            var psi = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            psi.ArgumentList.Add(dll);
+            foreach (var a in args) psi.ArgumentList.Add(a);
+            return psi;
+        }
+
+        /// <summary>A running program: commands go in a line at a time, its output (stdout and stderr) is read as it comes.</summary>
+        public sealed class Live : IDisposable
+        {
+            readonly Process p;
+            readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+            public readonly StringBuilder Output = new StringBuilder();
+
+            public Live(ProcessStartInfo psi)
+            {
+                p = new Process { StartInfo = psi };
+                p.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); };
+                p.ErrorDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); };
+                p.Start();
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
+            }
+
+            public void Send(string command) { p.StandardInput.WriteLine(command); p.StandardInput.Flush(); }
+
+            /// <summary>Reads lines until one contains the text, and returns it.</summary>
+            public string WaitFor(string text, int ms = 60000)
+            {
+                var until = DateTime.UtcNow.AddMilliseconds(ms);
+                while (lines.TryTake(out string l, Math.Max(0, (int)(until - DateTime.UtcNow).TotalMilliseconds)))
+                {
+                    Output.AppendLine(l);
+                    if (l.Contains(text)) return l;
+                }
+                throw new TimeoutException("no line with \"" + text + "\" in:\n" + Output);
+            }
+
+            /// <summary>Types `screen` and returns what it printed between "--- screen ---" and "--- end ---".</summary>
+            public string Screen()
+            {
+                Send("screen");
+                WaitFor("--- screen ---");
+                int from = Output.Length;
+                WaitFor("--- end ---");
+                return Output.ToString(from, Output.Length - from);
+            }
+
+            public void Dispose()
+            {
+                try { if (!p.HasExited) p.Kill(true); p.WaitForExit(); } catch (Exception) { }
+                p.Dispose();
+            }
         }
 
         /// <summary>The parts of the output between "--- screen ---" and "--- end ---", in order.</summary>

@@ -40,7 +40,7 @@ screen
             Assert.Contains("BACK", s[1]);
             Assert.DoesNotContain("START GAME", s[1]);
             Assert.Contains("START GAME", s[2]);
-            Assert.DoesNotContain("ENTERPRISE", s[3]);
+            Assert.DoesNotContain("TitleCanvas", s[3]);
             Assert.Contains("CONTINUE GAME", s[4]);
         }
 

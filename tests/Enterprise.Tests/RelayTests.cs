@@ -1,0 +1,34 @@
+using System.Linq;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    public class RelayTests
+    {
+        [Fact]
+        public void HostAndJoinerBothSeeBothOnTheRoster()
+        {
+            int port = GameRun.FreePort();
+            using var relay = new GameRun.Live(GameRun.Dotnet(GameRun.Built("Relay"), "--port", port.ToString()));
+            relay.WaitFor("listening");
+            string at = "127.0.0.1:" + port;
+            using GameRun alice = new GameRun(), bob = new GameRun();
+            using var host = alice.Start("-nethost", "-netname", "Alice", "-netrelay", at);
+            string code = host.WaitFor("[Net] Hosting room ").Split(' ')[3];   // "[Net] Hosting room CODE as Alice"
+            using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
+            join.WaitFor("[Net] Roster: 2 aboard");
+            host.WaitFor("[Net] Roster: 2 aboard");
+            foreach (var (game, me) in new[] { (host, "Alice"), (join, "Bob") })
+            {
+                game.Send("key f10");
+                game.Send("wait 5");
+                string screen = game.Screen();
+                Assert.Contains("CODE  " + code, screen);
+                string roster = screen.Split('\n').Single(l => l.Contains("(host)"));   // the lobby's ON BOARD list, a player a row
+                Assert.Contains("Capt. Alice", roster);
+                Assert.Contains("Bob", roster);
+                Assert.Contains(me, roster.Split(" | ").Single(r => r.Contains("(you)")));
+            }
+        }
+    }
+}
