@@ -586,7 +586,8 @@ namespace Enterprise.Padd
 
             if (!IsOpen)
             {
-                // C and O only open the PADD when it is in hand
+                // P, C and O only open the PADD when it is in hand
+                if (PadInput.TogglePressed && HoldingPadd) { TryOpen(null); return; }
                 if (PadInput.CrewKey && HasApp("crew") && HoldingPadd) { TryOpen("crew"); return; }
                 if (PadInput.OrdersKey && HasApp("commands") && HoldingPadd) { TryOpen("commands"); return; }
 
@@ -608,6 +609,7 @@ namespace Enterprise.Padd
                 // app is cleared right after GoHome so later steps this frame treat the PADD as
                 // showing the home list.
                 if (PadInput.HomeKey && app != null) { GoHome(); app = null; }
+                else if (PadInput.TogglePressed) { Close(); return; }
                 // C and O toggle their app
                 else if (PadInput.CrewKey && HasApp("crew"))
                 {
