@@ -66,7 +66,7 @@ namespace Enterprise.Carry
             // Each bite is worth 1/Total of the item, for example 0.25 for a four-portion meal;
             // Max(1, ...) keeps a zero total from dividing by zero.
             Consumables.Raise(who ?? Consumables.LocalId, Visual.Id, 1f / Mathf.Max(1, Visual.Total), Visual.Info);
-            if (Free && CarryNet.Eaten != null) CarryNet.Eaten(this);
+            if (CarryNet.Eaten != null) CarryNet.Eaten(this);
             return true;
         }
 

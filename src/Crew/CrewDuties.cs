@@ -345,7 +345,7 @@ namespace Enterprise.Crew
                 lastEngMsg = count;
                 string m = ShipLink.EngMessage;
                 if (!string.IsNullOrEmpty(m))
-                    Say(eng, "Captain, " + char.ToLowerInvariant(m[0]) + m.Substring(1),
+                    Say(eng, "Captain, " + m.ToLowerInvariant(),
                         ShipLink.EngMessageDanger ? ChatKind.Concern : ChatKind.Report);
             }
             if (low != lastBrown)

@@ -168,8 +168,13 @@ namespace Enterprise.Crew
             switch (state)
             {
                 case State.Lying:
+                    // Someone still on their feet (given a bed while waiting) walks to its side
+                    // first, then lies down onto it.
+                    var side = StandBesideBed();
+                    if (lie <= 0f && !MoveToward(side, 1.2f, false)) break;
                     lie = Mathf.MoveTowards(lie, 1f, dt * 1.5f);
                     PlaceOnBed();
+                    if (lie < 1f) transform.position = Vector3.Lerp(side, transform.position, Mathf.SmoothStep(0f, 1f, lie));
                     break;
 
                 case State.Waiting:

@@ -222,14 +222,17 @@ namespace Enterprise.Crew
             {
                 want.Add(c.id);
                 PatientFigure f;
+                // A new figure is put in its place at once, like everyone on the first sync.
+                bool snap = first;
                 if (!figures.TryGetValue(c.id, out f) || f == null)
                 {
                     f = PatientFigure.Create(c, transform);
                     figures[c.id] = f;
+                    snap = true;
                 }
                 f.crew = c;
-                if (c.bedPlus1 > 0) f.LieOn(c.bedPlus1 - 1, first);
-                else f.Wait(Sickbay.ToWorld(WaitSpots[Mathf.Min(wait++, WaitSpots.Length - 1)]), first);
+                if (c.bedPlus1 > 0) f.LieOn(c.bedPlus1 - 1, snap);
+                else f.Wait(Sickbay.ToWorld(WaitSpots[Mathf.Min(wait++, WaitSpots.Length - 1)]), snap);
             }
 
             // Anyone who is no longer here is fit again, or gone, or dead.

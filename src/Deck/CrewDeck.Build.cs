@@ -7,7 +7,8 @@ namespace Enterprise.Deck
     public partial class CrewDeck
     {
         // The corridor and its lobbies, the cabins with their quarters, a lift at each lobby end
-        // (the aft one is where rides to this deck arrive) and the reflection probes.
+        // (the aft one is where rides to this deck arrive), the reflection probes, and the deck's
+        // frame-rate log (DeckPerf) and post effects (DeckPostFx).
         void Build()
         {
             List<CorridorBuilder.ProbeSpec> specs = CorridorBuilder.Build(Root);
@@ -32,6 +33,8 @@ namespace Enterprise.Deck
                 probes.Add(rp);
             }
             StartCoroutine(RenderProbes(probes));
+            gameObject.AddComponent<DeckPerf>();
+            gameObject.AddComponent<DeckPostFx>();
 
             Debug.Log("[Deck] Crew deck built: " + views.Count + " cabins along " + CorridorLength.ToString("0.0")
                       + " m, lifts at both lobbies.");

@@ -268,9 +268,9 @@ namespace Enterprise.Net
         {
             NetSession ns = Live(it);
             if (ns == null) return;
-            ItemMsg m = new ItemMsg { op = "handreq", key = it.Key, id = it.ItemId };
+            ItemMsg m = new ItemMsg { op = "handreq", key = it.Key, id = it.ItemId, by = peer };
             handPendingKey = it.Key; handPendingPeer = peer;
-            ns.SendTo(peer, "item", JsonUtility.ToJson(m));
+            ns.Send("item", JsonUtility.ToJson(m));
         }
 
         static void Log(string richText)
@@ -387,9 +387,10 @@ namespace Enterprise.Net
                 case "bite":   // a portion gone; appearance applied above
                     break;
                 case "handreq":
+                    if (m.by != ns.MyPeer) break;   // held out to someone else
                     CarryManager cm = CarryManager.Instance;
                     if (it == null || cm == null || !cm.Receive(it))
-                         ns.SendTo(from, "item", JsonUtility.ToJson(new ItemMsg { op = "handno", key = m.key }));
+                         ns.Send("item", JsonUtility.ToJson(new ItemMsg { op = "handno", key = m.key }));
                     else
                     {
                         ItemMsg give = Describe(it, ns.MyPeer);

@@ -378,7 +378,7 @@ namespace Enterprise.Net
                     int peer = Roster[i].peer;
                     // Fan the message out to everyone else through the relay, marked
                     // with the sender the relay reported.
-                    if (peer != 0 && peer != from) SendRaw(peer, m.t, m.j, from);
+                    if (peer > 0 && peer != from) SendRaw(peer, m.t, m.j, from);
                 }
                 Dispatch(from, m.t, m.j);
             }

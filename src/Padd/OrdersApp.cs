@@ -71,7 +71,7 @@ namespace Enterprise.Padd
             for (int i = msgs.Count - 1; i >= 0; i--)
             {
                 var p = msgs[i];
-                sb.Append(UiKit.Dm("Stardate " + p.stardate + "  " + UiKit.Esc(p.sender))).Append('\n')
+                sb.Append(UiKit.Dm(p.stardate + "  " + UiKit.Esc(p.sender))).Append('\n')
                   .Append("<b>").Append(UiKit.Esc(p.title)).Append("</b>\n")
                   .Append(UiKit.Esc(p.body)).Append("\n\n");
             }

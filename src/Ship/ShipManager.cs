@@ -60,8 +60,9 @@ namespace Enterprise.Ship
         public void NewGame()
         {
             if (NetGate.IsClient) return;
-            // Archived before the state is replaced and saved, so the old game survives when the
-            // new ship overwrites the autosave.
+            // Saved and archived before the state is replaced and saved, so the old game survives
+            // when the new ship overwrites the autosave.
+            SaveNow();
             SaveSystem.ArchiveAutosave();
             State = ShipState.CreateDefault();
             SaveNow();

@@ -334,16 +334,16 @@ static class Program
             {
                 var said = new[]
                 {
-                    place + " is on the screen, Captain.",
-                    trouble != "" ? "About that: " + Sentence(trouble, 100) : "Sensors are clear so far. Odd.",
-                    twist != "" ? "There is more to it: " + Sentence(twist, 100) : "Ready when you are, Captain.",
+                    "On our way to " + place + ", Captain.",
+                    Sentence(trouble != "" ? trouble : "Sensors are clear so far. Odd.", 130),
+                    Sentence(twist != "" ? twist : "Ready when you are, Captain.", 130),
                     "For " + title + ", I'd keep the shields up.",
                 };
                 var lines = new JsonArray();
                 for (int i = 0; i < Math.Max(1, arr.Count); i++) lines.Add(said[i % said.Length]);
                 reply[key] = lines;
             }
-            else if (note != null) reply[key] = Sentence(note.Contains(place) ? note : note + " It happens at " + place + ".", 300);
+            else if (note != null) reply[key] = Sentence(note, 250) + (note.Contains(place) ? "" : " It happens at " + place + ".");
             else if (key == "wrong") reply[key] = Sentence(trouble != "" ? trouble : "Nothing at " + place + " is what it seemed.", 300);
             else if (key.StartsWith("end") && key.Length > 3)
             {

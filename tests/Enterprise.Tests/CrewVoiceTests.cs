@@ -22,19 +22,23 @@ namespace Enterprise.Tests
             Directory.CreateDirectory(Path.Combine(run.Data, "persistent", "Config"));
             File.WriteAllText(Path.Combine(run.Data, "persistent", "Config", "piper_path.txt"), piper + "\n");
 
-            string output = run.Play("wait 2s\nkey t\nwait 5\ntype Helm, full impulse\nkey enter\nkey t\nwait 5\ntype Science, scan Alpha\nkey enter\nwait 10s\n", "-notitle");
+            // The computer acknowledges at once; the science officer answers while the computer's line is still playing.
+            string output = run.Play("wait 2s\nkey t\nwait 5\ntype Computer, full impulse\nkey enter\nkey t\nwait 5\ntype Science, scan Alpha\nkey enter\nwait 8s\n", "-notitle");
             Assert.Contains("[Crew voices] Voices ready: 1 voice file(s). Piper: " + piper, output);
             // "[Crew voices] At <game time> s, <speaker> for <seconds> s: <line>", one a clip played.
             var spoken = Regex.Matches(output, @"\[Crew voices\] At ([\d.]+) s, (.+?) for ([\d.]+) s: (.*)").Select(m => new
             {
                 at = float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), who = m.Groups[2].Value,
-                secs = float.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture), text = m.Groups[4].Value,
+                end = float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) + float.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture),
+                text = m.Groups[4].Value,
             }).ToList();
-            Assert.True(spoken.Count >= 2, output);
-            Assert.Contains(spoken, x => x.who.EndsWith("(Helm)") && x.text.Contains("Impulse at 100 percent.") && x.secs > 1f);
-            Assert.Contains(spoken, x => x.who.EndsWith("(Science)") && x.secs > 0.5f);
+            int ack = spoken.FindIndex(x => x.who == "Computer" && x.text == "Acknowledged. Impulse at 100 percent.");
+            Assert.True(ack >= 0 && ack + 1 < spoken.Count && spoken[ack].end - spoken[ack].at > 1f, output);
+            Assert.EndsWith(")", spoken[ack + 1].who);   // a crew member: "Lt. Name (Science)", as a rule
+            // The queue moves when a clip ends: the next line waited for it and starts within a few frames.
+            Assert.InRange(spoken[ack + 1].at - spoken[ack].end, -0.02f, 0.1f);
             for (int i = 1; i < spoken.Count; i++)
-                Assert.True(spoken[i].at >= spoken[i - 1].at + spoken[i - 1].secs - 0.02f, "played over the line before:\n" + output);
+                Assert.True(spoken[i].at >= spoken[i - 1].end - 0.02f, "played over the line before:\n" + output);
         }
     }
 }

@@ -1,15 +1,14 @@
 using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Enterprise.Tests
 {
     public class LanguageModelTests
     {
-        const string Order = "Helm, bring us up to factor three";   // OrderParser knows "warp", not "factor"
-        // The helm may voice a concern before acting, so the screen is read every 2 s for 10 s.
-        static readonly string Script = "wait 2s\nkey t\nwait 5\ntype " + Order + "\nkey enter\n" + string.Concat(Enumerable.Repeat("wait 2s\nscreen\n", 5));
+        // OrderParser knows "warp", not "factor". Addressed to the computer the order is carried out at once, with no
+        // crew member's skill roll or concern in between; addressed to the helm it is answered by the officer there.
+        const string Order = "bring us up to factor three";
+        static string Script(string to) => "wait 2s\nkey t\nwait 5\ntype " + to + ", " + Order + "\nkey enter\nwait 2s\nscreen\n";
 
         [Fact]
         public void AnOrderTheParserMissesGoesToTheModelWithAKeyAndIsNotUnderstoodWithout()
@@ -20,17 +19,15 @@ namespace Enterprise.Tests
             using (var run = new GameRun { RealTime = true })
             {
                 File.WriteAllText(Path.Combine(Config(run, port), "gemini_key.txt"), "test-key\n");
-                string output = run.Play(Script, "-notitle");
+                string output = run.Play(Script("Computer"), "-notitle");
                 Assert.Contains("[Gemini] Key found", output);
                 Assert.Contains("\"intent\":\"warp\",\"number\":3,", model.WaitFor(Order));
-                var s = GameRun.Screens(output);
-                Assert.Contains("Computer: Interpreting that order...", s[0]);
-                Assert.Contains(s, x => Regex.IsMatch(x, @"\(Helm\): [^|\n]*Warp 3, engaging\."));
+                Assert.Contains("Computer: Interpreting that order... | Computer: Acknowledged. Warp 3, engaging.", GameRun.Screens(output)[0]);
             }
             using (var run = new GameRun { RealTime = true })
             {
                 Config(run, port);
-                string output = run.Play(Script, "-notitle");
+                string output = run.Play(Script("Helm"), "-notitle");
                 Assert.Contains("[Gemini] An order was not understood. Add a Gemini key", output);
                 Assert.Contains("(Helm): Captain, I didn't understand that order.", GameRun.Screens(output)[0]);
             }

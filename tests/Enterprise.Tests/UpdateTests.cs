@@ -43,9 +43,9 @@ wait 1s
 screen
 key f10
 wait 2
-key f10
-wait 2
 key escape
+wait 2
+key f10
 wait 2
 screen
 ");
@@ -54,7 +54,7 @@ screen
             Assert.Equal(3, Regex.Matches(output, @"Server has build 1, this is build 1 -> UpToDate").Count);
             foreach (var text in new[] { "UPDATE REQUIRED", "BUILD 1  ->  BUILD 2", "Version 0.2.0", "What build 2 brings." })
                 Assert.Contains(text, s[1]);
-            // F10 and Escape would open the lobby and the menu in play; behind the gate they don't.
+            // F10 closed the lobby; Escape and F10 would open the menu and the lobby in play, but not behind the gate.
             Assert.Contains("UPDATE REQUIRED", s[2]);
             Assert.DoesNotContain("CREW NETWORK", s[2]);
             Assert.DoesNotContain("CONTINUE GAME", s[2]);
