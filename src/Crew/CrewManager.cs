@@ -546,7 +546,7 @@ namespace Enterprise.Crew
 
         public bool ToggleCover(string id)
         {
-            if (isRemote || NetGate.Intercept("Crew.ToggleCover", id)) return false;
+            if (NetGate.Intercept("Crew.ToggleCover", id) || isRemote) return false;
             CrewMember c = ById(id);
             if (c == null) return false;
             string key = CoverKey(c);
@@ -652,7 +652,7 @@ namespace Enterprise.Crew
 
         public void SetProtected(string id, bool on)
         {
-            if (isRemote || NetGate.Intercept("Crew.SetProtected", id, on)) return;
+            if (NetGate.Intercept("Crew.SetProtected", id, on) || isRemote) return;
             CrewMember c = ById(id);
             // Dead or doomed crew can no longer have their flags changed.
             if (c == null || c.status == CrewStatus.Dead || c.doomed) return;
@@ -664,7 +664,7 @@ namespace Enterprise.Crew
 
         public void ToggleKillMark(string id)
         {
-            if (isRemote || NetGate.Intercept("Crew.ToggleKillMark", id)) return;
+            if (NetGate.Intercept("Crew.ToggleKillMark", id) || isRemote) return;
             CrewMember c = ById(id);
             if (c == null || c.status == CrewStatus.Dead || c.doomed) return;
             c.killMarked = !c.killMarked;
@@ -674,7 +674,7 @@ namespace Enterprise.Crew
 
         public void Dismiss(string id)
         {
-            if (isRemote || NetGate.Intercept("Crew.Dismiss", id)) return;
+            if (NetGate.Intercept("Crew.Dismiss", id) || isRemote) return;
             CrewMember c = ById(id);
             if (c == null || c.status == CrewStatus.Dead || c.status == CrewStatus.Dismissed) return;
             c.status = CrewStatus.Dismissed;
@@ -685,7 +685,7 @@ namespace Enterprise.Crew
 
         public void Reinstate(string id)
         {
-            if (isRemote || NetGate.Intercept("Crew.Reinstate", id)) return;
+            if (NetGate.Intercept("Crew.Reinstate", id) || isRemote) return;
             CrewMember c = ById(id);
             if (c == null || c.status != CrewStatus.Dismissed) return;
             c.status = CrewStatus.OffShift;
@@ -698,7 +698,7 @@ namespace Enterprise.Crew
         {
             // On a remote screen the rename is forwarded, so true only means it was sent, not
             // applied.
-            if (isRemote || NetGate.Intercept("Crew.Rename", id, newName)) return true;
+            if (NetGate.Intercept("Crew.Rename", id, newName) || isRemote) return true;
             if (!captainCanRename) return false;
             CrewMember c = ById(id);
             if (c == null || newName == null) return false;
@@ -711,7 +711,7 @@ namespace Enterprise.Crew
 
         public void SetAlert(ShipAlert level)
         {
-            if (isRemote || NetGate.Intercept("Crew.SetAlert", level)) return;
+            if (NetGate.Intercept("Crew.SetAlert", level) || isRemote) return;
             if (Data.alert == level) return;
             Data.alert = level;
             LogShip(level == ShipAlert.Green
@@ -731,7 +731,7 @@ namespace Enterprise.Crew
 
         public void CycleRank(string id, int dir)
         {
-            if (isRemote || NetGate.Intercept("Crew.CycleRank", id, dir)) return;
+            if (NetGate.Intercept("Crew.CycleRank", id, dir) || isRemote) return;
             CrewMember c = ById(id);
             if (c == null || !captainCanRename) return;
             int i = Array.IndexOf(Ranks, c.rank);
@@ -743,7 +743,7 @@ namespace Enterprise.Crew
 
         public void ChangeSkill(string id, int which, int delta)
         {
-            if (isRemote || NetGate.Intercept("Crew.ChangeSkill", id, which, delta)) return;
+            if (NetGate.Intercept("Crew.ChangeSkill", id, which, delta) || isRemote) return;
             CrewMember c = ById(id);
             if (c == null || !captainCanRename) return;
             if (which == 0) c.competence = Mathf.Clamp(c.competence + delta, 0, 100);
@@ -754,7 +754,7 @@ namespace Enterprise.Crew
 
         public void CycleTrait(string id, bool second, int dir)
         {
-            if (isRemote || NetGate.Intercept("Crew.CycleTrait", id, second, dir)) return;
+            if (NetGate.Intercept("Crew.CycleTrait", id, second, dir) || isRemote) return;
             CrewMember c = ById(id);
             if (c == null || !captainCanRename) return;
             CrewTrait other = second ? c.traitA : c.traitB;
@@ -772,7 +772,7 @@ namespace Enterprise.Crew
 
         public void CycleSpecies(string id, int dir)
         {
-            if (isRemote || NetGate.Intercept("Crew.CycleSpecies", id, dir)) return;
+            if (NetGate.Intercept("Crew.CycleSpecies", id, dir) || isRemote) return;
             CrewMember c = ById(id);
             if (c == null || !captainCanRename) return;
             c.species = (CrewSpecies)Wrap((int)c.species + dir, 8);
@@ -782,7 +782,7 @@ namespace Enterprise.Crew
         /// <summary>Move the chosen person to another station. Swaps if occupied.</summary>
         public void CycleStation(string id, int dir)
         {
-            if (isRemote || NetGate.Intercept("Crew.CycleStation", id, dir)) return;
+            if (NetGate.Intercept("Crew.CycleStation", id, dir) || isRemote) return;
             CrewMember c = ById(id);
             if (c == null || !captainCanRename) return;
             MoveToSlot(c, (CrewStation)Wrap((int)c.station + dir, 7), c.shift);
@@ -790,7 +790,7 @@ namespace Enterprise.Crew
 
         public void CycleShift(string id, int dir)
         {
-            if (isRemote || NetGate.Intercept("Crew.CycleShift", id, dir)) return;
+            if (NetGate.Intercept("Crew.CycleShift", id, dir) || isRemote) return;
             CrewMember c = ById(id);
             if (c == null || !captainCanRename) return;
             MoveToSlot(c, c.station, (CrewShift)Wrap((int)c.shift + dir, 4));

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using Enterprise.Access;
+using Enterprise.Crew;
 using Enterprise.Data;
 using Enterprise.Missions;
 using Enterprise.Padd;
@@ -149,6 +150,21 @@ namespace Enterprise.Net
             commands["Mission.Job"] = new Cmd { minClearance = 3, run = a => MissionManager.Instance.RequestJob(a[0], N(a, 1)) };
             // Captain's Log: the captain's alone.
             commands["Log.Captain"] = new Cmd { commandOnly = true, run = a => LogBook.Instance.AddCaptain(a[0], B(a, 1)) };
+            // Crew edits: the captain's (and command clearance's), as on the crew app; orders: officers up.
+            commands["Crew.ToggleCover"] = new Cmd { commandOnly = true, run = a => CrewManager.Instance.ToggleCover(a[0]) };
+            commands["Crew.SetProtected"] = new Cmd { commandOnly = true, run = a => CrewManager.Instance.SetProtected(a[0], B(a, 1)) };
+            commands["Crew.ToggleKillMark"] = new Cmd { commandOnly = true, run = a => CrewManager.Instance.ToggleKillMark(a[0]) };
+            commands["Crew.Dismiss"] = new Cmd { commandOnly = true, run = a => CrewManager.Instance.Dismiss(a[0]) };
+            commands["Crew.Reinstate"] = new Cmd { commandOnly = true, run = a => CrewManager.Instance.Reinstate(a[0]) };
+            commands["Crew.Rename"] = new Cmd { commandOnly = true, run = a => CrewManager.Instance.Rename(a[0], a[1]) };
+            commands["Crew.SetAlert"] = new Cmd { commandOnly = true, run = a => CrewManager.Instance.SetAlert((ShipAlert)Enum.Parse(typeof(ShipAlert), a[0])) };
+            commands["Crew.CycleRank"] = new Cmd { commandOnly = true, run = a => CrewManager.Instance.CycleRank(a[0], N(a, 1)) };
+            commands["Crew.ChangeSkill"] = new Cmd { commandOnly = true, run = a => CrewManager.Instance.ChangeSkill(a[0], N(a, 1), N(a, 2)) };
+            commands["Crew.CycleTrait"] = new Cmd { commandOnly = true, run = a => CrewManager.Instance.CycleTrait(a[0], B(a, 1), N(a, 2)) };
+            commands["Crew.CycleSpecies"] = new Cmd { commandOnly = true, run = a => CrewManager.Instance.CycleSpecies(a[0], N(a, 1)) };
+            commands["Crew.CycleStation"] = new Cmd { commandOnly = true, run = a => CrewManager.Instance.CycleStation(a[0], N(a, 1)) };
+            commands["Crew.CycleShift"] = new Cmd { commandOnly = true, run = a => CrewManager.Instance.CycleShift(a[0], N(a, 1)) };
+            commands["Orders.Submit"] = new Cmd { minClearance = NetCrew.OrderClearance, run = a => CrewOrders.Instance.Submit(a[0], a[1]) };
         }
 
         void Awake()

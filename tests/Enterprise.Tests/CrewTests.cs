@@ -165,5 +165,59 @@ namespace Enterprise.Tests
             // The doomed XO falls at the major event; a fallen figure shows no name.
             Assert.DoesNotContain(Label("CommandRelief"), s[12]);
         }
+
+        [Fact]
+        public void TheCrewCommandsAndStarbaseAppsDoWhatTheirButtonsSay()
+        {
+            using var run = new GameRun();
+            WriteCrew(run.Data, 90);
+            string C(string at) => "click " + at + "\nwait 5\n";
+            // Starfleet may send nobody: turn the round down and ask again (the DECLINE spot is empty otherwise).
+            string hire = "";
+            for (int i = 0; i < 3; i++) hire += C("985 809") + C("956 618") + C("985 591");
+            var s = GameRun.Screens(run.Play("wait 5s\n" + TakePadd + "key c\nwait 10\n" + C(ScienceAlphaRow) + C(Protect) + "screen\n"
+                + C(Kill) + C(Cover) + "screen\n" + C(Cover) + C(Rename) + "key backspace\nwait 2\ntype ZZ\nwait 2\nkey enter\nwait 5\n"
+                + C(Edit) + C(RankUp) + C(Edit) + C(Dismiss) + "screen\n" + C("785 837") + "screen\n"
+                + "down leftCtrl\nkey f3\nup leftCtrl\nwait 10\nkey h\nwait 5\n" + C("930 322") + C("810 815") + hire + "key c\nwait 10\n" + C("870 837") + "screen\n"
+                + "key o\nwait 10\n" + C("920 691") + C("1040 811") + "wait 3s\nscreen\n"
+                + "key o\nwait 10\n" + C("790 650") + C("790 759") + "screen\n" + C("1160 831") + "wait 3s\nscreen\n", "-notitle"));
+
+            Assert.Contains("Lt. Kim ScienceAlpha  Science / Alpha  OnDuty [PROTECTED]", s[0]);
+            Assert.Contains("Protected: cannot die.", s[0]);
+            Assert.Contains("Lt. Kim ScienceAlpha  Science / Alpha  Replaced [KILL]", s[1]);
+            Assert.Contains("CANCEL: I'LL NO LONGER COVER THEIR SHIFT", s[1]);
+            Assert.Contains("Lt. Cdr. Kim ScienceAlphZZ  Science / Alpha  Dismissed [KILL]", s[2]);
+            Assert.Contains("REINSTATE", s[2]);
+            Assert.DoesNotContain("Science / Alpha", s[3]);   // ON DUTY
+            Assert.Contains("Lt. Kim ScienceRelief  Science / Relief  OnDuty", s[3]);
+            // The hire takes the dismissed officer's post.
+            var post = Regex.Match(s[4], @"\[748,640 232x13\] (.+)  Science / Alpha  (\w+)");
+            Assert.True(post.Success, s[4]);
+            Assert.DoesNotContain("ScienceAl", post.Groups[1].Value);
+            Assert.Equal("OnDuty", post.Groups[2].Value);
+            // The body picker, nearest first, and the order menu.
+            Assert.Contains("Captain: helm, set course for ALPHA I", s[5]);
+            Assert.Contains("Course laid in for ALPHA I.", s[5]);
+            Assert.Contains("CHATTER: QUIET", s[6]);   // from CHATTY
+            Assert.Contains("Red alert", s[6]);
+            Assert.Contains("Captain: red alert", s[7]);
+            Assert.Contains("Lt. TacticalAlpha (Tactical): Red alert acknowledged.", s[7]);
+        }
+
+        [Fact]
+        public void DebugChordsRaiseTheAlertStrikeTheShipAndSkipAShift()
+        {
+            using var run = new GameRun();
+            WriteCrew(run.Data, 90, s => At(s, CrewStation.Science, CrewShift.Alpha).doomed = true);
+            string Chord(string f) => "down leftCtrl\nkey " + f + "\nup leftCtrl\nwait 1s\n";
+            var s = GameRun.Screens(run.Play("wait 5s\n" + Chord("f4") + "screen\n" + Chord("f4") + "screen\n" + Chord("f4") + "screen\n"
+                + Chord("f5") + Chord("f6") + TakePadd + "key c\nwait 10\nscreen\n", "-notitle"));
+            Assert.Contains("Lt. TacticalAlpha (Tactical): Yellow alert acknowledged. Standing by.", s[0]);
+            Assert.Contains("Lt. TacticalAlpha (Tactical): Red alert acknowledged. All hands to battle stations.", s[1]);
+            Assert.Contains("Lt. TacticalAlpha (Tactical): Alert cancelled. Standing down.", s[2]);
+            Assert.Contains("Lt. Kim ScienceAlpha  Science / Alpha  Dead", s[3]);
+            Assert.Contains("Beta shift   Alert: GREEN", s[3]);
+            Assert.Contains("BETA", s[3]);
+        }
     }
 }

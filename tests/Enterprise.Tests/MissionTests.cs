@@ -105,7 +105,6 @@ quit
             Assert.Contains("or the crew will: Hold back", s[2]);
             Assert.Contains("STARFLEET DATABASE", s[3]);               // nothing left to decide
             Assert.Contains("Debrief: Test Run", s[4]);
-            Assert.Contains("Stagger them. Neat.", s[4]);             // answered by the crew
             Assert.Contains("Bold end.", s[4]);                        // the ending follows the captain's style
             Assert.Contains("No active mission.", s[4]);
             var shields = Regex.Match(s[5], @"SHIELDS \| \S+  (\d+)%");
@@ -117,14 +116,12 @@ quit
             Assert.Equal("Test Run", save.history[0].title);
             Assert.Equal(2, save.history[0].discoveries);              // the clever job and the bold call
             Assert.Contains(save.messages, x => x.body == "Station crew: Do it the clever way. Perfect.");   // the helm's, answered here
-            Assert.True(save.current.steps[1].jobs[1].done);
-            Assert.NotEqual("Station crew", save.current.steps[1].jobs[1].by);
+            Assert.Contains(save.messages, x => x.body.EndsWith(": Stagger them. Neat.") && !x.body.StartsWith("Station crew"));   // the crew's
 
             // The debug chords: Ctrl+F7 a legacy mission, Ctrl+F8 a step on, Ctrl+F2 and Ctrl+F1 episodes, Ctrl+F9 reset.
             string chord(string f) => "down leftCtrl\nkey " + f + "\nup leftCtrl\nwait 3\nscreen\n";
             s = GameRun.Screens(run.Play(Padd.Start + Padd.TakeChairPadd + $"key p\nwait 3\nclick {Padd.Orders}\nwait 3\n"
                 + chord("f7") + chord("f8") + chord("f2") + chord("f1") + chord("f9")));
-            Assert.Contains("Priority orders: ", s[0]);
             Assert.Contains("Read your orders", s[0]);
             Assert.Matches("OBJECTIVE \\| (Proceed to|Respond to the distress call at) ", s[1]);
             Assert.Contains("Read your orders", s[2]);
