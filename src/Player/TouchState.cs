@@ -31,11 +31,12 @@ namespace Enterprise.Player
 
         /// <summary>
         /// Returns everything typed since the last call and empties the buffer, so each character
-        /// is read only once.
+        /// is read only once. Held while backspaces are pending: fields add a frame's text before
+        /// its backspace, so it comes after the last one.
         /// </summary>
         public static string TakeTyped()
         {
-            if (typed.Length == 0)
+            if (typed.Length == 0 || Backspaces > 0)
             {
                 return "";
             }

@@ -62,11 +62,16 @@ namespace Enterprise.Tests
             File.WriteAllText(Path.Combine(alice.Data, "persistent", "Saves", "profiles.json"),
                 "{\"list\":[{\"name\":\"Bob\",\"role\":3,\"rank\":4,\"clr\":2,\"grants\":[\"Helm\"]}]}");
             using var host = Host(alice, at, out string code);
+            host.Send("down leftCtrl\nkey f3\nup leftCtrl");   // docked (the test starbase) before Bob comes
             using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
             join.WaitFor("[Net] Roster: 2 aboard");
 
-            // Orders need clearance 3: the PADD's ORDERS app asks the host, which refuses.
-            join.Send(ToTable + "\nkey e\nwait 10\nkey p\nwait 20\nclick 930 818\nwait 10\nclick 868 147");
+            // Bob takes the spare PADD: its DOCKING app has the host's dock.
+            join.Send(ToTable + "\nkey e\nwait 10\nkey p\nwait 20\nclick 930 632");
+            ScreenWith(join, "Docked at Test Starbase.");
+
+            // Orders need clearance 3: the ORDERS app asks the host, which refuses.
+            join.Send("click 693 393\nwait 10\nclick 930 818\nwait 10\nclick 868 147");
             host.WaitFor("[Net] Refused Mission.");
             ScreenWith(join, "The host refused that: you have no access (Mission.");
 

@@ -219,5 +219,179 @@ namespace Enterprise.Tests
             Assert.Contains("Beta shift   Alert: GREEN", s[3]);
             Assert.Contains("BETA", s[3]);
         }
+
+        // ---------------------------------------------------------------- in-process: the rules
+
+        /// <summary>The crew objects in this process on a data folder of its own, stepped a frame at a time.</summary>
+        sealed class Crew : IDisposable
+        {
+            readonly string data = Path.Combine(Path.GetTempPath(), "enterprise-crew-" + Guid.NewGuid().ToString("N"));
+            readonly GameObject go;
+            public readonly CrewSave Save;
+
+            public Crew(Action<CrewSave> change = null)
+            {
+                Save = WriteCrew(data, 20, change);
+                go = new GameObject("Crew", typeof(CrewManager), typeof(CrewChat), typeof(CrewOrders), typeof(CrewQuestions));
+                Run(1f);
+            }
+
+            public CrewManager M => CrewManager.Instance;
+            public CrewMember this[CrewStation st, CrewShift sh] => M.Find(st, sh);
+            public List<string> Said => CrewChat.Instance.Transcript.Select(l => l.speaker + ": " + l.text).ToList();
+            public void Run(float seconds) { for (int i = 0; i < Mathf.RoundToInt(seconds * 60f); i++) EngineHost.Frame(); }
+
+            public void Dispose()
+            {
+                UnityEngine.Object.DestroyImmediate(go);
+                try { Directory.Delete(data, true); } catch (Exception) { }
+            }
+        }
+
+        [Fact]
+        public void OrderParserReadsEachKindOfOrder()
+        {
+            string[] bodies = { "alpha star", "alpha i", "alpha ii", "alpha i moon", "starbase 1" };
+            ParsedOrder P(string text) => OrderParser.Parse(text, bodies);
+
+            var hail = P("Helm!");
+            Assert.Equal((OrderKind.Hail, true, CrewStation.Helm), (hail.kind, hail.hasStation, hail.station));
+            Assert.Equal((OrderKind.Warp, 2, CrewStation.Helm), (P("Helm, warp 2").kind, P("Helm, warp 2").number, P("Helm, warp 2").station));
+            Assert.Equal(5, P("warp factor five").number);
+            Assert.Equal(0, P("drop out of warp 5").number);
+            Assert.Equal(-1, P("go to warp").number);
+            Assert.Equal(1f, P("full impulse").amount);
+            Assert.Equal(0.5f, P("impulse 50").amount);
+            Assert.Equal(OrderKind.Unknown, P("impulse").kind);
+            var course = P("set course for ALPHA I MOON, warp 3, engage");
+            Assert.Equal((OrderKind.CourseTo, 3, 3, true), (course.kind, course.bodyIndex, course.number, course.engage));
+            Assert.Equal(2, P("course to ALPHA II").bodyIndex);   // not "alpha i"
+            Assert.Equal((OrderKind.Heading, 90f), (P("heading 090").kind, P("heading 090").amount));
+            Assert.Equal((OrderKind.Scan, 1), (P("Science, scan ALPHA I").kind, P("Science, scan ALPHA I").bodyIndex));
+            Assert.Equal(-2, P("scan the nearest planet").bodyIndex);
+            Assert.Equal(-3, P("scan").bodyIndex);
+            Assert.Equal((OrderKind.Alert, ShipAlert.Red), (P("Red alert!").kind, P("Red alert!").alert));
+            Assert.Equal((OrderKind.Alert, ShipAlert.Green), (P("stand down").kind, P("stand down").alert));
+            Assert.Equal(OrderKind.AllStop, P("all stop").kind);
+            Assert.Equal((OrderKind.Dock, true), (P("dock").kind, P("dock").on));
+            Assert.Equal((OrderKind.Dock, false), (P("undock").kind, P("undock").on));
+            Assert.Equal((OrderKind.Autopilot, false), (P("autopilot off").kind, P("autopilot off").on));
+            Assert.Equal(OrderKind.Yes, P("aye").kind);
+            Assert.Equal(OrderKind.No, P("no").kind);
+            Assert.Equal(OrderKind.Warp, P("no, warp 2 right now").kind);   // longer than an answer
+            var where = P("Computer, where are we?");
+            Assert.Equal((OrderKind.Query, QueryKind.Location, true), (where.kind, where.query, where.addressedComputer));
+            Assert.Equal(QueryKind.OnDuty, P("who's on duty").query);
+            Assert.Equal(QueryKind.Time, P("computer, what time is it").query);
+            var report = P("Number one, report");
+            Assert.Equal((OrderKind.Report, CrewStation.Command), (report.kind, report.station));
+            Assert.Equal(OrderKind.Unknown, P("flibber the gronk").kind);
+            Assert.Equal((OrderKind.AllStop, "nl"), (P("alles stop").kind, P("alles stop").language));
+        }
+
+        [Fact]
+        public void ShiftsFatigueMoraleInjuriesAlertsAndDeathsFollowTheRules()
+        {
+            using var c = new Crew(s =>
+            {
+                At(s, CrewStation.Helm, CrewShift.Beta).fatigue = 50f;
+                At(s, CrewStation.Helm, CrewShift.Gamma).fatigue = 50f;
+                foreach (var m in s.roster) m.relations.Clear();
+                At(s, CrewStation.Ops, CrewShift.Alpha).relations.Add(new CrewRelation { otherId = At(s, CrewStation.Helm, CrewShift.Alpha).id, value = 50 });
+            });
+            var m = c.M;
+            CrewMember alpha = c[CrewStation.Helm, CrewShift.Alpha], beta = c[CrewStation.Helm, CrewShift.Beta],
+                       gamma = c[CrewStation.Helm, CrewShift.Gamma], relief = c[CrewStation.Helm, CrewShift.Relief];
+            // Day 2 (index 1) of the four-day block rests the Beta shift.
+            Assert.Equal((CrewShift.Alpha, 1), (m.CurrentShift, m.Day));
+            Assert.Same(alpha, m.GetOccupant(CrewStation.Helm));
+            Assert.Equal((CrewStatus.OnDuty, CrewStatus.Weekend, CrewStatus.OffShift), (alpha.status, beta.status, gamma.status));
+
+            // One ship hour (150 s of a 60 minute day): +6 fatigue on duty, -20 on a rest day, -12 off shift;
+            // morale closes 4% of the gap to 62, or to 70 on a rest day.
+            c.Run(150f);
+            Assert.InRange(alpha.fatigue, 15.8f, 16.2f);
+            Assert.InRange(beta.fatigue, 29.6f, 30.4f);
+            Assert.InRange(gamma.fatigue, 37.7f, 38.3f);
+            Assert.InRange(beta.morale, 60.38f, 60.42f);
+            Assert.InRange(alpha.morale, 60.07f, 60.09f);
+
+            // Injured for two ship hours: the relief takes the seat; a staffed sickbay halves the time.
+            m.Injure(alpha, 2f);
+            c.Run(1f);
+            Assert.Equal(CrewStatus.Injured, alpha.status);
+            Assert.Same(relief, m.GetOccupant(CrewStation.Helm));
+            Assert.Equal(2f, m.RecoveryBoost);
+            c.Run(140f);
+            Assert.Equal(CrewStatus.Injured, alpha.status);
+            c.Run(12f);
+            Assert.Equal(CrewStatus.OnDuty, alpha.status);
+            Assert.Same(alpha, m.GetOccupant(CrewStation.Helm));
+
+            // Covering a post empties the seat for that watch only.
+            var science = c[CrewStation.Science, CrewShift.Alpha];
+            Assert.True(m.ToggleCover(science.id));
+            c.Run(1f);
+            Assert.Null(m.GetOccupant(CrewStation.Science));
+            Assert.Equal(CrewStatus.Replaced, science.status);
+            m.Data.shipSeconds = 3600 + 1200 + 0.5;   // the Beta watch begins
+            c.Run(1f);
+            Assert.Equal(CrewShift.Beta, m.CurrentShift);
+            Assert.Empty(m.Data.coverKeys);
+            Assert.Same(relief, m.GetOccupant(CrewStation.Helm));
+            Assert.Equal(CrewStatus.OffShift, alpha.status);
+
+            // A red alert calls the Alpha shift back to their posts.
+            m.SetAlert(ShipAlert.Red);
+            c.Run(1f);
+            Assert.Same(alpha, m.GetOccupant(CrewStation.Helm));
+
+            // A death costs everyone 3 morale, and 15 to those close to the dead.
+            var ops = c[CrewStation.Ops, CrewShift.Alpha];
+            float opsMorale = ops.morale, gammaMorale = gamma.morale;
+            m.Die(alpha, "test");
+            c.Run(1f);
+            Assert.Equal(CrewStatus.Dead, alpha.status);
+            Assert.InRange(opsMorale - ops.morale, 14.9f, 15.1f);
+            Assert.InRange(gammaMorale - gamma.morale, 2.9f, 3.1f);
+            Assert.NotSame(alpha, m.GetOccupant(CrewStation.Helm));
+        }
+
+        [Fact]
+        public void AQuestionIsAskedAgainThenDecidedAloneAndAnAnswerSettlesIt()
+        {
+            using var c = new Crew();
+            var q = CrewQuestions.Instance;
+            var helm = c[CrewStation.Helm, CrewShift.Alpha];
+            string ran = null;
+            Assert.True(q.Ask(helm, "t1", "Shall I?", () => ran = "yes", () => ran = "no", who => true));
+            Assert.False(q.Ask(helm, "t1", "Shall I?", null, null, null));   // the same topic again
+            c.Run(1f);
+            Assert.Contains("Lt. HelmAlpha (Helm): Shall I?", c.Said);
+            c.Run(23f);
+            Assert.DoesNotContain("Lt. HelmAlpha (Helm): Captain? Shall I?", c.Said);
+            c.Run(2f);
+            Assert.Contains("Lt. HelmAlpha (Helm): Captain? Shall I?", c.Said);
+            c.Run(23f);
+            Assert.Null(ran);
+            c.Run(2f);
+            Assert.Equal("yes", ran);
+            Assert.Equal("Lt. HelmAlpha (Helm): No answer, Captain. Using my judgment: going ahead.", c.Said.Last());
+
+            // Two at once: the second waits for the answer to the first.
+            Assert.True(q.Ask(helm, "t2", "First?", () => ran = "first yes", () => ran = "first no", null));
+            Assert.True(q.Ask(helm, "t3", "Second?", () => ran = "second yes", null, null));
+            c.Run(1f);
+            Assert.DoesNotContain("Lt. HelmAlpha (Helm): Second?", c.Said);
+            CrewOrders.Instance.Submit("No", "typed");
+            Assert.Equal("first no", ran);
+            Assert.Equal("Lt. HelmAlpha (Helm): Understood, standing by.", c.Said.Last());
+            c.Run(0.1f);
+            Assert.Equal("Lt. HelmAlpha (Helm): Second?", c.Said.Last());
+            CrewOrders.Instance.Submit("yes", "typed");
+            CrewOrders.Instance.Submit("yes", "typed");
+            Assert.Equal("second yes", ran);
+            Assert.Equal("Computer: Nothing is waiting for an answer, Captain.", c.Said.Last());
+        }
     }
 }

@@ -234,7 +234,7 @@ namespace Enterprise.Tests
             ship.S.GetSystem("warp").integrity = 0.5f;      // half the drive: warp 4 at most
             ship.Helm.SetWarp(9);
             Assert.Equal(4, ship.S.warpFactor);
-            ship.Run(1f);
+            ship.Run(1f);                                   // under way at warp 4
             ship.S.GetSystem("warp").integrity = 0.05f;     // offline
             ship.Run(0.1f);
             Assert.Equal(0, ship.S.warpFactor);
@@ -243,7 +243,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void DockingNeedsTheStarbaseCloseAndTheShipSlowAndWarpOrDistanceUndocks()
+        public void DockingNeedsTheStarbaseInRangeAndWarpOrDistanceUndocks()
         {
             using var ship = new Ship(typeof(ShipManager), typeof(ShipController), typeof(StarbaseDock));
             Ship.Body("ALPHA I", new Vector3(0f, 0f, -50000f), 1500f);
