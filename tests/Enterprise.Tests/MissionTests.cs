@@ -104,7 +104,7 @@ quit
             Assert.Contains("Captain's call", s[2]);                   // the crew did the Ops job meanwhile
             Assert.Contains("or the crew will: Hold back", s[2]);
             Assert.Contains("STARFLEET DATABASE", s[3]);               // nothing left to decide
-            Assert.Contains("Stardate 2259.1  Starfleet Command | Debrief: Test Run", s[4]);
+            Assert.Contains("MESSAGES | Stardate 2259.1  Starfleet Command | Debrief: Test Run", s[4]);
             Assert.Contains("Bold end.", s[4]);                        // the ending follows the captain's style
             Assert.Contains("No active mission.", s[4]);
             var shields = Regex.Match(s[5], @"SHIELDS \| \S+  (\d+)%");

@@ -43,7 +43,7 @@ namespace UnityEngine
     }
 
     [RequireComponent(typeof(MeshRenderer))]
-    public sealed class TextMesh : Component
+    public sealed class TextMesh : Component, IRendererBoundsSourceInternal
     {
         string m_Text = "";
 
@@ -54,6 +54,18 @@ namespace UnityEngine
         public TextAnchor anchor { get; set; } = TextAnchor.UpperLeft;
         public TextAlignment alignment { get; set; } = TextAlignment.Left;
         public Color color { get; set; } = Color.white;
+
+        // Its MeshRenderer's local bounds: the estimated text block (a line is about a tenth of
+        // characterSize x fontSize high; font size 0 is the font's default, 13), placed by the anchor.
+        Bounds IRendererBoundsSourceInternal.RendererLocalBoundsInternal()
+        {
+            string[] lines = TextLayoutInternal.Visible(m_Text, true).Split('\n');
+            float unit = 0.1f * characterSize * (fontSize > 0 ? fontSize : 13), longest = 0f;
+            foreach (string l in lines) longest = Mathf.Max(longest, l.Length);
+            float w = longest * TextLayoutInternal.GlyphWidth * unit, h = lines.Length * TextLayoutInternal.LineHeight * unit;
+            int a = (int)anchor;   // UpperLeft..LowerRight: row = a / 3, column = a % 3
+            return new Bounds(new Vector3((1 - a % 3) * w * 0.5f, (a / 3 - 1) * h * 0.5f, 0f), new Vector3(w, h, 0f));
+        }
     }
 
     // Text size estimates (no glyphs here): an average glyph is half the font size wide, a line is
