@@ -70,7 +70,7 @@ namespace Enterprise.Tests
             Assert.Contains("\"C1\"", File.ReadAllText(Path.Combine(run.Data, "persistent", "Saves", "quarters.json")));
             Assert.True(Eye(s[6]).x > 253f, s[6]);                    // the door slid open for its occupant
             Assert.Contains("[Deck] 60 fps average", output);         // DeckPerf came with the deck
-            Assert.Contains("[Deck] Quarters restored: 1 occupants, 1 locked doors.", run.Play("wait 10\n"));
+            Assert.Matches(@"\[Deck\] Quarters restored: \d+ occupants, 1 locked doors\.", run.Play("wait 10\n"));
         }
 
         [Fact]

@@ -73,12 +73,12 @@ namespace Enterprise.Tests
             });
 
             // At the helm with the chair's PADD: accept, answer the helm's job and the captain's call.
-            var s = GameRun.Screens(run.Play(Padd.Start + Padd.TakeChairPadd + Padd.SitAtHelm + $@"key p
+            var s = GameRun.Screens(run.Play(PaddPlay.Start + PaddPlay.TakeChairPadd + PaddPlay.SitAtHelm + $@"key p
 wait 3
-click {Padd.Orders}
+click {PaddPlay.Orders}
 wait 3
 screen
-click {Padd.Accept}
+click {PaddPlay.Accept}
 wait 3s
 screen
 type 2
@@ -87,12 +87,12 @@ screen
 type 1
 wait 6s
 screen
-click {Padd.Orders}
+click {PaddPlay.Orders}
 wait 3
 screen
 key h
 wait 3
-click {Padd.Status}
+click {PaddPlay.Status}
 wait 5
 screen
 quit
@@ -120,7 +120,7 @@ quit
 
             // The debug chords: Ctrl+F7 a legacy mission, Ctrl+F8 a step on, Ctrl+F2 and Ctrl+F1 episodes, Ctrl+F9 reset.
             string chord(string f) => "down leftCtrl\nkey " + f + "\nup leftCtrl\nwait 3\nscreen\n";
-            s = GameRun.Screens(run.Play(Padd.Start + Padd.TakeChairPadd + $"key p\nwait 3\nclick {Padd.Orders}\nwait 3\n"
+            s = GameRun.Screens(run.Play(PaddPlay.Start + PaddPlay.TakeChairPadd + $"key p\nwait 3\nclick {PaddPlay.Orders}\nwait 3\n"
                 + chord("f7") + chord("f8") + chord("f2") + chord("f1") + chord("f9")));
             Assert.Contains("Read your orders", s[0]);
             Assert.Matches("OBJECTIVE \\| (Proceed to|Respond to the distress call at) ", s[1]);
@@ -140,7 +140,7 @@ quit
                 new MissionStep { type = StepType.Beat, title = "Later", seconds = 300f });
             Write(run, new MissionSave { hasCurrent = true, current = m });
 
-            var s = GameRun.Screens(run.Play(Padd.Start + Padd.TakeChairPadd + $@"key p
+            var s = GameRun.Screens(run.Play(PaddPlay.Start + PaddPlay.TakeChairPadd + $@"key p
 wait 3
 screen
 click {Choice1}
@@ -164,8 +164,8 @@ quit
         public void TheCaptainsLogKeepsATypedEntryAndTheShipsLogItsAutomaticLines()
         {
             using var run = new GameRun();
-            string open = Padd.Start + Padd.TakeChairPadd + "key p\nwait 3\n" + Padd.ScrollDown;
-            var s = GameRun.Screens(run.Play(open + $@"click {Padd.CaptainsLog}
+            string open = PaddPlay.Start + PaddPlay.TakeChairPadd + "key p\nwait 3\n" + PaddPlay.ScrollDown;
+            var s = GameRun.Screens(run.Play(open + $@"click {PaddPlay.CaptainsLog}
 wait 3
 type Arrived at the test range.
 wait 2
@@ -186,7 +186,7 @@ up leftCtrl
 wait 2
 key p
 wait 3
-{Padd.ScrollDown}click {Padd.ShipsLog}
+{PaddPlay.ScrollDown}click {PaddPlay.ShipsLog}
 wait 3
 screen
 quit
@@ -196,7 +196,7 @@ quit
             Assert.Contains("Speech not installed (typing only)", s[0]);                            // MIC
             Assert.Contains("Docked at Test Starbase.", s[1]);
 
-            s = GameRun.Screens(run.Play(open + $"click {Padd.CaptainsLog}\nwait 3\nscreen\n"));
+            s = GameRun.Screens(run.Play(open + $"click {PaddPlay.CaptainsLog}\nwait 3\nscreen\n"));
             Assert.Contains("Arrived at the test range.", s[0]);
         }
     }

@@ -6,19 +6,19 @@ namespace Enterprise.Tests
 {
     /// <summary>Where things are, as the Player reaches them: the PADD's tiles and buttons on the
     /// 1920x1080 screen, and the walks from the player's start at (0,0,-3) facing +Z.</summary>
-    static class Padd
+    static class PaddPlay
     {
         public const string Start = "wait 1s\nclick 960 760\nwait 10\n";
         // Aim at the PADD on the captain's chair and take it.
         public const string TakeChairPadd = "look 147 -230\nwait 5\nkey e\nwait 5\n";
         // With the chair's PADD in hand: walk to the helm and sit.
         public const string SitAtHelm = "look -147 230\nwait 2\nlook -255 0\nwait 2\ndown w\nwait 1s\nup w\nwait 5\nkey e\nwait 1s\n";
-        // Home tiles with the list at the top, and the last five with it scrolled to the bottom.
-        public const string Orders = "900 818", Decisions = "900 756", Status = "900 694", Docking = "900 632", StarMap = "900 570";
+        // Home tiles with the list at the top, and the last four with it scrolled to the bottom.
+        public const string Orders = "900 818", Status = "900 694", Docking = "900 632", StarMap = "900 570";
         public const string ScrollDown = "mouse 900 500\nscroll -5\nwait 2\nscroll -5\nwait 2\n";
-        public const string Library = "900 386", Guides = "900 324", Snake = "900 262", CaptainsLog = "900 200", ShipsLog = "900 138";
+        public const string Guides = "900 324", Snake = "900 262", CaptainsLog = "900 200", ShipsLog = "900 138";
         // The side buttons, and the wide button along the bottom of the Orders and Docking apps.
-        public const string Home = "693 393", Back = "693 333", Up = "693 273", Down = "693 213";
+        public const string Home = "693 393", Back = "693 333", Down = "693 213";
         public const string Accept = "860 147", Later = "1100 147", BottomButton = "980 147";
 
         /// <summary>The centre of the first text on the screen that reads exactly the label.</summary>
@@ -37,18 +37,18 @@ namespace Enterprise.Tests
         public void TheChairsPaddOpensWhenRaisedAndWithPAndItsShellWorks()
         {
             using var run = new GameRun();
-            var s = GameRun.Screens(run.Play(Padd.Start + "key p\nwait 3\nscreen\n" + Padd.TakeChairPadd + $@"rclick
+            var s = GameRun.Screens(run.Play(PaddPlay.Start + "key p\nwait 3\nscreen\n" + PaddPlay.TakeChairPadd + $@"rclick
 wait 3
 screen
-click {Padd.Orders}
+click {PaddPlay.Orders}
 wait 3
 screen
-click {Padd.Home}
+click {PaddPlay.Home}
 wait 3
 mouse 900 500
 scroll -3
 wait 2
-click {Padd.Down}
+click {PaddPlay.Down}
 wait 3
 screen
 rclick
@@ -70,6 +70,19 @@ screen
 key p
 wait 3
 screen
+mouse 900 500
+scroll 5
+wait 2
+scroll 5
+wait 2
+click {PaddPlay.Orders}
+wait 3
+click {PaddPlay.Later}
+wait 3
+screen
+click {PaddPlay.BottomButton}
+wait 3
+screen
 key escape
 wait 3
 screen
@@ -88,7 +101,10 @@ screen
             Assert.Contains("[P]", s[7]);
             Assert.Contains("STARFLEET DATABASE", s[8]);
             Assert.DoesNotContain("Incoming orders: ", s[8]);
-            Assert.DoesNotContain("STARFLEET DATABASE", s[9]);            // Esc closes
+            Assert.Contains("REQUEST ORDERS", s[9]);                      // LATER puts the offer off
+            Assert.DoesNotContain("NEW ORDERS: ", s[9]);
+            Assert.Contains("NEW ORDERS: ", s[10]);                       // REQUEST ORDERS brings one
+            Assert.DoesNotContain("STARFLEET DATABASE", s[11]);           // Esc closes
         }
 
         [Fact]
@@ -100,16 +116,16 @@ screen
             PlayerPrefs.Save();
             // The Science PADD lies beside the science console, to the right of the start.
             string science = "look 900 0\nwait 2\ndown w\nwait 2s\nup w\nwait 30\nlook -183 -487\nwait 3\nkey e\nwait 5\nrclick\nwait 5\n";
-            var s = GameRun.Screens(run.Play(Padd.Start + science + $@"screen
+            var s = GameRun.Screens(run.Play(PaddPlay.Start + science + $@"screen
 key h
 wait 3
 screen
-click {Padd.Status}
+click {PaddPlay.Status}
 wait 5
 screen
 key h
 wait 3
-click {Padd.StarMap}
+click {PaddPlay.StarMap}
 wait 5
 screen
 "));
@@ -117,20 +133,20 @@ screen
             Assert.Contains("ALPHA I MOON, in orbit of ALPHA I", s[0]);
             Assert.Contains("HULL", s[2]);
             Assert.Contains("On duty:", s[2]);                            // the crew block
-            string sickbay = Padd.Centre(s[1], "SICKBAY"), starbase = "900 308";   // the list's second row
+            string sickbay = PaddPlay.Centre(s[1], "SICKBAY"), starbase = "900 308";   // the list's second row
             Assert.Contains("[755,292 452x33] STARBASE 1", s[3]);
 
             // Star Map: pick the starbase, lay in a course and engage; dock there; undock.
-            s = GameRun.Screens(run.Play(Padd.Start + science + $@"key h
+            s = GameRun.Screens(run.Play(PaddPlay.Start + science + $@"key h
 wait 3
-click {Padd.StarMap}
+click {PaddPlay.StarMap}
 wait 5
 click {starbase}
 wait 3
 screen
 click 860 236
 wait 3
-click {Padd.Back}
+click {PaddPlay.Back}
 wait 3
 screen
 click {starbase}
@@ -139,13 +155,13 @@ click 1100 236
 wait 100s
 key h
 wait 3
-click {Padd.Docking}
+click {PaddPlay.Docking}
 wait 5
 screen
-click {Padd.BottomButton}
+click {PaddPlay.BottomButton}
 wait 5
 screen
-click {Padd.BottomButton}
+click {PaddPlay.BottomButton}
 wait 5
 screen
 key h
@@ -155,17 +171,17 @@ wait 5
 screen
 key h
 wait 3
-{Padd.ScrollDown}click {Padd.Guides}
+{PaddPlay.ScrollDown}click {PaddPlay.Guides}
 wait 3
 click 900 818
 wait 3
 screen
-click {Padd.Back}
+click {PaddPlay.Back}
 wait 3
 screen
 key h
 wait 3
-{Padd.ScrollDown}click {Padd.Snake}
+{PaddPlay.ScrollDown}click {PaddPlay.Snake}
 wait 3
 screen
 key d
@@ -191,7 +207,7 @@ screen
         public void VReportsThatSpeechIsNotInstalled()
         {
             using var run = new GameRun();
-            var s = GameRun.Screens(run.Play(Padd.Start + "key v\nwait 5\nscreen\n"));
+            var s = GameRun.Screens(run.Play(PaddPlay.Start + "key v\nwait 5\nscreen\n"));
             Assert.Contains("Speech not installed (typing only)", s[0]);
         }
     }
