@@ -109,12 +109,13 @@ namespace Enterprise.Tests
             SaveSystem.Save(SaveSystem.AutosaveSlot, new SaveData { ship = ship });
 
             string output = run.Play("wait 5s\n" + Order("helm, warp 2", "12s") + Order("yellow alert", "2s")
-                + Order("helm, course to alpha i and engage", "40s") + TakePadd + "key c\nwait 10\nkey h\nwait 5\nclick 930 446\nwait 30\nscreen\n", "-notitle");
+                + Order("engineering, reset power", "2s") + Order("helm, course to alpha i and engage", "40s") + TakePadd + "key c\nwait 10\nkey h\nwait 5\nclick 930 446\nwait 30\nscreen\n", "-notitle");
             string t = GameRun.Screens(output).Last();
             int Seen(string line) { int at = t.IndexOf(line, StringComparison.Ordinal); Assert.True(at >= 0, "not in the transcript: " + line + "\n" + t); return at; }
 
             Seen("Lt. EngineeringAlpha (Engineering): Engineering has the board, Captain. Auto control engaged.");
             Seen("Lt. HelmAlpha (Helm): Captain, dropping out of warp. We're too close to ALPHA I.");
+            Seen("Lt. EngineeringAlpha (Engineering): Captain, power reset to default settings");   // the console's notice, voiced
             Seen("Lt. TacticalAlpha (Tactical): Yellow alert acknowledged. Standing by.");
             Seen("Lt. CommandAlpha (Command (XO)): Alpha shift is on the bridge, Captain.");
             Seen("Lt. HelmAlpha (Helm): We've arrived at ALPHA I. Holding position.");

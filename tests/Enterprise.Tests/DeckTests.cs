@@ -82,12 +82,13 @@ namespace Enterprise.Tests
                                      + "up leftCtrl\nwait 1s\n" + IntoBridgeLift + "look 200 -180\nwait 3\nkey e\nwait 2s\n"
                                      + Walk("18.12") + "screen\n"
                                      // Left into the doctor's office, left again to the privacy switch.
-                                     + "look -900 0\nwait 2\n" + Walk("3.68") + "look -900 0\nwait 2\n" + Walk("0.48")
+                                     + "look -900 0\nwait 2\nscreen\n" + Walk("3.68") + "look -900 0\nwait 2\n" + Walk("0.48")
                                      + "look -13 -290\nwait 3\nscreen\nkey e\nwait 3\nscreen\n");
             var s = GameRun.Screens(output);
-            Assert.Matches(@"\d\.\d m  [^\n]+\(TextMesh ""Label""\)", s[0]);   // patients on the beds and waiting
-            Assert.Contains("Press E - office privacy glass on", s[1]);
-            Assert.Contains("Press E - office privacy glass off", s[2]);
+            // Patients on the beds and waiting, seen from the door and looking along the ward.
+            Assert.Matches(@"\d\.\d m  [^\n]+\(TextMesh ""Label""\)", s[0] + s[1]);
+            Assert.Contains("Press E - office privacy glass on", s[2]);
+            Assert.Contains("Press E - office privacy glass off", s[3]);
         }
 
         [Fact]

@@ -178,14 +178,21 @@ wait 2
 click 1042 254
 wait 2
 screen
-key escape
+click {PaddPlay.Home}
 wait 2
-down leftCtrl
-key f3
-up leftCtrl
+mouse 900 500
+scroll 5
 wait 2
-key p
+scroll 5
+wait 2
+click {PaddPlay.StarMap}
 wait 3
+click 900 343
+wait 3
+click 860 236
+wait 1s
+click {PaddPlay.Home}
+wait 2
 {PaddPlay.ScrollDown}click {PaddPlay.ShipsLog}
 wait 3
 screen
@@ -194,7 +201,7 @@ quit
             Assert.Contains("Captain's log, Stardate 2259.1. | Arrived at the test range.", s[0]);   // RECORD ENTRY
             Assert.DoesNotContain("scratch", s[0]);                                                 // CLEAR
             Assert.Contains("Speech not installed (typing only)", s[0]);                            // MIC
-            Assert.Contains("Docked at Test Starbase.", s[1]);
+            Assert.Contains("Course laid in for ALPHA I.", s[1]);                                  // from the Star Map's SET COURSE
 
             s = GameRun.Screens(run.Play(open + $"click {PaddPlay.CaptainsLog}\nwait 3\nscreen\n"));
             Assert.Contains("Arrived at the test range.", s[0]);
