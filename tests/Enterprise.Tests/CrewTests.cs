@@ -12,9 +12,9 @@ namespace Enterprise.Tests
 {
     public class CrewTests
     {
-        // Picking up the captain's PADD from the chair in front of the start, then C opens the crew app.
+        // Takes the captain's PADD from the chair in front of the start; with it in hand C opens the crew app.
         const string TakePadd = "look 147 -255\nwait 2\nkey e\nwait 10\n";
-        // Rows of the crew app (04-D): one per station and shift, in order; Science / Alpha is the 13th.
+        // Spots in the crew app (04-D): its rows go by station and shift, so Science / Alpha is the 13th.
         const string ScienceAlphaRow = "860 646", Protect = "1050 652", Kill = "1160 652", Dismiss = "1050 629", Rename = "1160 629",
                      Cover = "1100 605", Edit = "950 837", RankUp = "1208 815";
 
