@@ -228,11 +228,10 @@ namespace Enterprise.Tests
         {
             readonly string data = Path.Combine(Path.GetTempPath(), "enterprise-crew-" + Guid.NewGuid().ToString("N"));
             readonly GameObject go;
-            public readonly CrewSave Save;
 
             public Crew(Action<CrewSave> change = null)
             {
-                Save = WriteCrew(data, 20, change);
+                WriteCrew(data, 20, change);
                 go = new GameObject("Crew", typeof(CrewManager), typeof(CrewChat), typeof(CrewOrders), typeof(CrewQuestions));
                 Run(1f);
             }
