@@ -193,6 +193,12 @@ namespace Enterprise.Crew
             pos = Vector3.zero; return false;
         }
 
+        /// <summary>The figure of a crew member on deck, or null.</summary>
+        public Transform FigureOf(CrewMember c)
+        {
+            return c != null && avatars.TryGetValue(c.id, out var a) && a != null ? a.transform : null;
+        }
+
         // ----- manager -----
 
         void OnOccupant(CrewStation st, CrewMember old, CrewMember now, string reason)

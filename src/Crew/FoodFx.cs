@@ -172,7 +172,9 @@ namespace Enterprise.Crew
             root = ml != null ? ml.ViewOf(who) : null;
             if (root != null) { pos = root.position; return true; }
             var av2 = CrewAvatars.Instance;
-            return av2 != null && av2.TryGetPosition(c, out pos);
+            if (av2 == null || !av2.TryGetPosition(c, out pos)) return false;
+            root = av2.FigureOf(c);
+            return true;
         }
 
         void OnConsumed(string who, string itemId, float fraction, ConsumableInfo info)
@@ -192,7 +194,7 @@ namespace Enterprise.Crew
                 // Players and roster members outside the hall get the puff on their own transform;
                 // hall NPCs let the hall handle it so the state can be shared.
                 if (player) SoftPuffs.Stink(root, StinkSeconds);
-                else if (MessLife.Instance != null) MessLife.Instance.StinkOn(who, StinkSeconds);
+                else if (MessLife.Instance != null && MessLife.Instance.IsHere(who)) MessLife.Instance.StinkOn(who, StinkSeconds);
                 else SoftPuffs.Stink(root, StinkSeconds);
             }
 
