@@ -21,10 +21,10 @@ namespace Enterprise.Tests
         [Fact]
         public void TheHostsCrewReachesAClientWhoseOrdersAndCrewEditsRunOnTheHost()
         {
-            using var relay = Relay(out string at);
+            using var relay = GameRun.StartRelay(out string at);
             using GameRun alice = new GameRun(), bob = new GameRun();
             Remember(alice, "{\"name\":\"Bob\",\"role\":9,\"rank\":6,\"clr\":5,\"grants\":[]}");   // a first officer
-            using var host = Host(alice, at, out string code);
+            using var host = alice.Host(at, out string code);
             using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
             join.WaitFor("[Net] Got the host's crew (36)");
 
@@ -43,11 +43,11 @@ namespace Enterprise.Tests
         [Fact]
         public void AClientsDoorPanelActionRunsOnTheHostAndTheStateComesBack()
         {
-            using var relay = Relay(out string at);
+            using var relay = GameRun.StartRelay(out string at);
             using GameRun alice = new GameRun(), bob = new GameRun();
             // A lieutenant commander of officer clearance: Large Cabin 1 is his, and its door only opens to him by that.
             Remember(alice, "{\"name\":\"Bob\",\"role\":3,\"rank\":5,\"clr\":4,\"grants\":[]}");
-            using var host = Host(alice, at, out string code);
+            using var host = alice.Host(at, out string code);
             using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
             join.WaitFor("[Net] Roster: 2 aboard");
             join.Send(ToCabinLock);
@@ -60,9 +60,9 @@ namespace Enterprise.Tests
         [Fact]
         public void AClientRefusedAtAStationAsksAndTheCaptainAnswersInPersonnelWhichIsRemembered()
         {
-            using var relay = Relay(out string at);
+            using var relay = GameRun.StartRelay(out string at);
             using GameRun alice = new GameRun(), bob = new GameRun();
-            using var host = Host(alice, at, out string code);
+            using var host = alice.Host(at, out string code);
             using (var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at))
             {
                 join.WaitFor("[Net] Roster: 2 aboard");
@@ -93,22 +93,6 @@ namespace Enterprise.Tests
         }
 
         // ------------------------------------------------------------------ helpers
-
-        static GameRun.Live Relay(out string at)
-        {
-            int port = GameRun.FreePort();
-            var relay = new GameRun.Live(GameRun.Dotnet(GameRun.Built("Relay"), "--port", port.ToString()));
-            relay.WaitFor("listening");
-            at = "127.0.0.1:" + port;
-            return relay;
-        }
-
-        static GameRun.Live Host(GameRun run, string at, out string code)
-        {
-            var host = run.Start("-nethost", "-netname", "Alice", "-netrelay", at);
-            code = host.WaitFor("[Net] Hosting room ").Split(' ')[3];   // "[Net] Hosting room CODE as Alice"
-            return host;
-        }
 
         /// <summary>The host's Saves/profiles.json with one remembered player.</summary>
         static void Remember(GameRun host, string profile)

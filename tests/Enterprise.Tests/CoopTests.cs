@@ -23,7 +23,7 @@ namespace Enterprise.Tests
         [Fact]
         public void TheHostKicksAClientOfAnotherBuildAndTheClientChecksForUpdates()
         {
-            using var relay = Relay(out string at);
+            using var relay = GameRun.StartRelay(out string at);
             string build2 = Path.Combine(Path.GetTempPath(), "enterprise-build2-" + Guid.NewGuid().ToString("N"));
             try
             {
@@ -55,13 +55,13 @@ namespace Enterprise.Tests
         [Fact]
         public void AClientsCommandsRunOnTheHostWithinItsRightsAndTheHostsShipReachesIt()
         {
-            using var relay = Relay(out string at);
+            using var relay = GameRun.StartRelay(out string at);
             using GameRun alice = new GameRun(), bob = new GameRun();
             // The host remembers Bob as a helmsman of clearance 2 with a grant for the helm.
             Directory.CreateDirectory(Path.Combine(alice.Data, "persistent", "Saves"));
             File.WriteAllText(Path.Combine(alice.Data, "persistent", "Saves", "profiles.json"),
                 "{\"list\":[{\"name\":\"Bob\",\"role\":3,\"rank\":4,\"clr\":2,\"grants\":[\"Helm\"]}]}");
-            using var host = Host(alice, at, out string code);
+            using var host = alice.Host(at, out string code);
             host.Send("down leftCtrl\nkey f3\nup leftCtrl");   // docked (the test starbase) before Bob comes
             using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
             join.WaitFor("[Net] Roster: 2 aboard");
@@ -84,9 +84,9 @@ namespace Enterprise.Tests
         [Fact]
         public void EachSeesTheOtherWalkAndSitAndChatGoesNearbyAsABubbleOrToTheShip()
         {
-            using var relay = Relay(out string at);
+            using var relay = GameRun.StartRelay(out string at);
             using GameRun alice = new GameRun(), bob = new GameRun();
-            using var host = Host(alice, at, out string code);
+            using var host = alice.Host(at, out string code);
             host.Send(ToHelm + "\nkey e");
             ScreenWith(host, "E: stand");
             using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
@@ -113,9 +113,9 @@ namespace Enterprise.Tests
         [Fact]
         public void ItemsAreTakenPlacedAndHandedOverBothWaysAndAJoinerGetsTheirState()
         {
-            using var relay = Relay(out string at);
+            using var relay = GameRun.StartRelay(out string at);
             using GameRun alice = new GameRun(), bob = new GameRun();
-            using var host = Host(alice, at, out string code);
+            using var host = alice.Host(at, out string code);
             host.Send(ToTable);
             ScreenWith(host, "Press E to take PADD");
             host.Send("key e");
@@ -149,9 +149,9 @@ namespace Enterprise.Tests
         [Fact]
         public void TheHostRelaysAClientsLineOnceToEachOtherClientWithATestPlayerAboard()
         {
-            using var relay = Relay(out string at);
+            using var relay = GameRun.StartRelay(out string at);
             using GameRun alice = new GameRun(), bob = new GameRun(), carol = new GameRun();
-            using var host = Host(alice, at, out string code);
+            using var host = alice.Host(at, out string code);
             using var b = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
             b.WaitFor("[Net] Roster: 2 aboard");   // Bob is peer 1
             using var c = carol.Start("-netjoin", code, "-netname", "Carol", "-netrelay", at);
@@ -183,22 +183,6 @@ namespace Enterprise.Tests
         }
 
         // ------------------------------------------------------------------ helpers
-
-        static GameRun.Live Relay(out string at)
-        {
-            int port = GameRun.FreePort();
-            var relay = new GameRun.Live(GameRun.Dotnet(GameRun.Built("Relay"), "--port", port.ToString()));
-            relay.WaitFor("listening");
-            at = "127.0.0.1:" + port;
-            return relay;
-        }
-
-        static GameRun.Live Host(GameRun run, string at, out string code)
-        {
-            var host = run.Start("-nethost", "-netname", "Alice", "-netrelay", at);
-            code = host.WaitFor("[Net] Hosting room ").Split(' ')[3];   // "[Net] Hosting room CODE as Alice"
-            return host;
-        }
 
         /// <summary>Takes screens until one contains the text (and passes the check), for 30 s at most; returns it.</summary>
         static string ScreenWith(GameRun.Live game, string text, Func<string, bool> check = null)

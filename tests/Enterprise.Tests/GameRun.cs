@@ -101,6 +101,24 @@ namespace Enterprise.Tests
         /// <summary>Starts the Player at 60 frames a second of real time, for a test that types commands and reads lines as they come.</summary>
         public Live Start(params string[] gameArgs) { return new Live(PlayerInfo(false, gameArgs)); }
 
+        /// <summary>Starts the relay stand-in on a free port; `at` is its address for -netrelay.</summary>
+        public static Live StartRelay(out string at)
+        {
+            int port = FreePort();
+            var relay = new Live(Dotnet(Built("Relay"), "--port", port.ToString()));
+            relay.WaitFor("listening");
+            at = "127.0.0.1:" + port;
+            return relay;
+        }
+
+        /// <summary>Starts a Player hosting as Alice on the relay; `code` is the room code it prints.</summary>
+        public Live Host(string at, out string code)
+        {
+            var host = Start("-nethost", "-netname", "Alice", "-netrelay", at);
+            code = host.WaitFor("[Net] Hosting room ").Split(' ')[3];   // "[Net] Hosting room CODE as Alice"
+            return host;
+        }
+
         ProcessStartInfo PlayerInfo(bool fast, string[] gameArgs)
         {
             var psi = Dotnet(Built("Player"));

@@ -8,13 +8,9 @@ namespace Enterprise.Tests
         [Fact]
         public void HostAndJoinerBothSeeBothOnTheRoster()
         {
-            int port = GameRun.FreePort();
-            using var relay = new GameRun.Live(GameRun.Dotnet(GameRun.Built("Relay"), "--port", port.ToString()));
-            relay.WaitFor("listening");
-            string at = "127.0.0.1:" + port;
+            using var relay = GameRun.StartRelay(out string at);
             using GameRun alice = new GameRun(), bob = new GameRun();
-            using var host = alice.Start("-nethost", "-netname", "Alice", "-netrelay", at);
-            string code = host.WaitFor("[Net] Hosting room ").Split(' ')[3];   // "[Net] Hosting room CODE as Alice"
+            using var host = alice.Host(at, out string code);
             using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
             join.WaitFor("[Net] Roster: 2 aboard");
             host.WaitFor("[Net] Roster: 2 aboard");
