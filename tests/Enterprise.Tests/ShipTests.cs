@@ -208,6 +208,19 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void ShipLinkReadsAHealthyGridAsNoBrownoutAndKeepsARepeatedCourseAndScan()
+        {
+            using var ship = new Ship(typeof(ShipManager), typeof(ShipController), typeof(EngineeringSystem), typeof(SensorSystem));
+            Ship.Body("ALPHA I", new Vector3(0f, 0f, 20000f), 1500f);
+            ship.Run(0.1f);
+            Assert.Equal(0f, ShipLink.Brownout);
+            Assert.True(ShipLink.SetCourse(0, false) && ShipLink.SetCourse(0, false));
+            Assert.Equal(0, ship.S.navTarget);
+            Assert.True(ShipLink.StartScan(0) && ShipLink.StartScan(0));
+            Assert.Equal(0, ship.S.sciTarget);
+        }
+
+        [Fact]
         public void ProximityDropsTheShipFromWarpAndTheCollisionGuardStopsItAtTheSurface()
         {
             using var ship = new Ship(typeof(ShipManager), typeof(ShipController));
