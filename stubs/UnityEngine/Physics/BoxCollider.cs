@@ -9,18 +9,11 @@ namespace UnityEngine
         public Vector3 center { get => m_Center; set => m_Center = value; }
         public Vector3 size { get => m_Size; set => m_Size = value; }
 
-        /// <summary>Added next to a MeshFilter with a mesh, the box takes the mesh bounds, as in Unity.</summary>
-        internal override void OnAttachedInternal()
+        /// <summary>The box takes the mesh bounds.</summary>
+        internal override void FitToMesh(Mesh mesh)
         {
-            base.OnAttachedInternal();
-            if (!FirstAttachInternal()) return;
-            MeshFilter mf = GetComponent<MeshFilter>();
-            if (mf != null && mf.sharedMesh != null)
-            {
-                Bounds b = mf.sharedMesh.bounds;
-                m_Center = b.center;
-                m_Size = b.size;
-            }
+            m_Center = mesh.bounds.center;
+            m_Size = mesh.bounds.size;
         }
 
         internal override void Prepare() => SetBox(m_Center, m_Size);

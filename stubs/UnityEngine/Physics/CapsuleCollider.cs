@@ -15,22 +15,15 @@ namespace UnityEngine
         public float height { get => m_Height; set => m_Height = value; }
         public int direction { get => m_Direction; set => m_Direction = value; }
 
-        /// <summary>Added next to a MeshFilter with a mesh, the capsule runs along the bounds' longest axis.</summary>
-        internal override void OnAttachedInternal()
+        /// <summary>The capsule runs along the mesh bounds' longest axis.</summary>
+        internal override void FitToMesh(Mesh mesh)
         {
-            base.OnAttachedInternal();
-            if (!FirstAttachInternal()) return;
-            MeshFilter mf = GetComponent<MeshFilter>();
-            if (mf != null && mf.sharedMesh != null)
-            {
-                Bounds b = mf.sharedMesh.bounds;
-                Vector3 e = b.extents;
-                int dir = e.y >= e.x && e.y >= e.z ? 1 : e.x >= e.z ? 0 : 2;
-                m_Center = b.center;
-                m_Direction = dir;
-                m_Height = e[dir] * 2f;
-                m_Radius = Math.Max(e[(dir + 1) % 3], e[(dir + 2) % 3]);
-            }
+            Vector3 e = mesh.bounds.extents;
+            int dir = e.y >= e.x && e.y >= e.z ? 1 : e.x >= e.z ? 0 : 2;
+            m_Center = mesh.bounds.center;
+            m_Direction = dir;
+            m_Height = e[dir] * 2f;
+            m_Radius = Math.Max(e[(dir + 1) % 3], e[(dir + 2) % 3]);
         }
 
         internal override void Prepare() => SetCapsule(m_Center, m_Radius, m_Height, Math.Clamp(m_Direction, 0, 2), false);

@@ -42,12 +42,17 @@ namespace UnityEngine
         // Set on the first attach; a clone made by Instantiate keeps the copied settings instead of refitting.
         bool m_Fitted;
 
-        internal bool FirstAttachInternal()
+        /// <summary>Added next to a MeshFilter with a mesh, a collider fits itself to that mesh once, as in Unity.</summary>
+        internal override void OnAttachedInternal()
         {
-            if (m_Fitted) return false;
+            base.OnAttachedInternal();
+            if (m_Fitted) return;
             m_Fitted = true;
-            return true;
+            MeshFilter mf = GetComponent<MeshFilter>();
+            if (mf != null && mf.sharedMesh != null) FitToMesh(mf.sharedMesh);
         }
+
+        internal virtual void FitToMesh(Mesh mesh) { }
 
         // ---- world-space geometry, read live from the transform by Prepare() ----
         internal Shape kind;

@@ -28,14 +28,8 @@ namespace UnityEngine
 
         public bool convex { get => m_Convex; set => m_Convex = value; }
 
-        /// <summary>Added next to a MeshFilter, the collider takes its mesh, as in Unity.</summary>
-        internal override void OnAttachedInternal()
-        {
-            base.OnAttachedInternal();
-            if (!FirstAttachInternal()) return;
-            MeshFilter mf = GetComponent<MeshFilter>();
-            if (mf != null && mf.sharedMesh != null) sharedMesh = mf.sharedMesh;
-        }
+        /// <summary>The collider takes the mesh.</summary>
+        internal override void FitToMesh(Mesh mesh) { sharedMesh = mesh; }
 
         void Bake()
         {

@@ -11,19 +11,12 @@ namespace UnityEngine
         public Vector3 center { get => m_Center; set => m_Center = value; }
         public float radius { get => m_Radius; set => m_Radius = value; }
 
-        /// <summary>Added next to a MeshFilter with a mesh, the sphere encloses the mesh bounds' largest extent.</summary>
-        internal override void OnAttachedInternal()
+        /// <summary>The sphere encloses the mesh bounds' largest extent.</summary>
+        internal override void FitToMesh(Mesh mesh)
         {
-            base.OnAttachedInternal();
-            if (!FirstAttachInternal()) return;
-            MeshFilter mf = GetComponent<MeshFilter>();
-            if (mf != null && mf.sharedMesh != null)
-            {
-                Bounds b = mf.sharedMesh.bounds;
-                Vector3 e = b.extents;
-                m_Center = b.center;
-                m_Radius = Math.Max(e.x, Math.Max(e.y, e.z));
-            }
+            Vector3 e = mesh.bounds.extents;
+            m_Center = mesh.bounds.center;
+            m_Radius = Math.Max(e.x, Math.Max(e.y, e.z));
         }
 
         internal override void Prepare() => SetSphere(m_Center, m_Radius);
