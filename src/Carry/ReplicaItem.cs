@@ -39,11 +39,11 @@ namespace Enterprise.Carry
             var obj = def.build();
             var item = obj.AddComponent<ReplicaItem>();
             item.Def = def;
-            item.Visual = ConsumeVisual.Attach(obj, def);
-
-            // Collider sized to the model, like any other carried item.
+            // Collider sized to the model, like any other carried item: measured before the steam and bubbles go on.
             Bounds b = new Bounds(Vector3.up * 0.05f, Vector3.zero);
             foreach (var r in obj.GetComponentsInChildren<Renderer>()) b.Encapsulate(r.bounds);
+            item.Visual = ConsumeVisual.Attach(obj, def);
+
             var col = obj.AddComponent<BoxCollider>();
             col.center = b.center;
             // Pads each axis by 2 cm so thin models still have a collider you can hit.

@@ -785,7 +785,7 @@ namespace Enterprise.Crew
             if (NetGate.Intercept("Crew.CycleStation", id, dir) || isRemote) return;
             CrewMember c = ById(id);
             if (c == null || !captainCanRename) return;
-            MoveToSlot(c, (CrewStation)Wrap((int)c.station + dir, 7), c.shift);
+            MoveToSlot(c, (CrewStation)Wrap((int)c.station + dir, CrewInfo.StationCount), c.shift);
         }
 
         public void CycleShift(string id, int dir)

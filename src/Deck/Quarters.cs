@@ -11,6 +11,7 @@ namespace Enterprise.Deck
     // * cabins are assigned automatically in the order the officers come aboard, and the captain may move or evict anyone
     // * the people assigned to a cabin are its owners; anyone else may ring the bell and must wait
     // * who has been assigned is saved, so assignments and locks survive a reload
+    [DefaultExecutionOrder(-80)]
     public class Quarters : MonoBehaviour
     {
         // how long the door stands open after it has been let in

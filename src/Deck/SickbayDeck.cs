@@ -13,6 +13,7 @@ namespace Enterprise.Deck
     // Sickbay, built at runtime well away from the ship's main scene: the ward with its eight
     // biobeds, the doctor's office behind the glass wall at the west end, the nurse's desk by the
     // door, and outside the door the hallway to the lift and the mess hall (MessDeck).
+    [DefaultExecutionOrder(-80)]
     public class Sickbay : MonoBehaviour
     {
         /// <summary>

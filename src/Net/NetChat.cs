@@ -83,6 +83,17 @@ namespace Enterprise.Net
 
             inputRoot.gameObject.SetActive(false);
             inputHint.gameObject.SetActive(false);
+            // Hooked here, before any Update: a session the command line starts in NetSession's Start
+            // changes mode in its first Update, and that change must be seen against the mode it left.
+            if (NetSession.Instance != null) Hook(NetSession.Instance);
+        }
+
+        void Hook(NetSession ns)
+        {
+            ns.On("chat", OnChat);
+            ns.Changed += OnSessionChanged;
+            lastMode = ns.Current;
+            hooked = true;
         }
 
         void OnDestroy()
@@ -96,12 +107,7 @@ namespace Enterprise.Net
             var ns = NetSession.Instance;
             if (ns == null || inputRoot == null) return;
 
-            if (!hooked)
-            {
-                ns.On("chat", OnChat);
-                ns.Changed += OnSessionChanged;
-                hooked = true;
-            }
+            if (!hooked) Hook(ns);
 
             // the pad counts as busy too, so Enter opens one thing at a time
             var host = PaddHost.Instance;

@@ -279,12 +279,11 @@ static class Program
         var labels = new HashSet<string>(f.Keys.SelectMany(k => k.Split(' ')));
         foreach (var kv in f.Where(kv => Regex.IsMatch(kv.Key, "officer|person|speaker|diner|crew|people", RegexOptions.IgnoreCase)))
         {
+            // One field, one person: the whole name before the first comma, rank and all ("Lt. zh'Lian").
             var parts = kv.Value.Split(',').Select(x => x.Trim()).ToArray();
-            var names = Regex.Matches(parts[0], @"\b[A-Z][\w'-]+").Select(m => m.Value).ToList();
             var trait = Regex.Match(kv.Value, @"traits? (\w+)");
-            foreach (var name in names)
-                people.Add(new Person { Name = name, Title = names.Count == 1 && parts.Length > 2 && !parts[2].StartsWith("trait") ? parts[2] : "",
-                                        Trait = names.Count == 1 && trait.Success ? trait.Groups[1].Value.ToLowerInvariant() : "" });
+            people.Add(new Person { Name = parts[0], Title = parts.Length > 2 && !parts[2].StartsWith("trait") ? parts[2] : "",
+                                    Trait = trait.Success ? trait.Groups[1].Value.ToLowerInvariant() : "" });
         }
         foreach (Match m in Regex.Matches(user, @"\b[A-Z][\w'-]{2,}"))
             if (!labels.Contains(m.Value) && people.All(p => p.Name != m.Value)) people.Add(new Person { Name = m.Value });

@@ -1,3 +1,5 @@
+using Enterprise.Carry;
+using UnityEngine;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -24,6 +26,18 @@ namespace Enterprise.Tests
             Assert.Contains("of 8 in use", s[2]);
             Assert.Contains("Press E to take PADD", s[3]);             // resting on the table where it was put
             Assert.Contains("Press E to take PADD", s[4]);             // fallen and resting on the floor
+        }
+
+        [Fact]
+        public void AReplicatedCoffeesColliderIsTheSizeOfTheCupNotOfItsSteam()
+        {
+            var coffee = Replicables.Make(Replicables.Find("coffee"));
+            try
+            {
+                var size = ((BoxCollider)coffee.PickupCollider).size;
+                Assert.InRange(Mathf.Max(size.x, Mathf.Max(size.y, size.z)), 0.05f, 0.25f);
+            }
+            finally { Object.Destroy(coffee.gameObject); EngineHost.Frame(); }
         }
     }
 }

@@ -290,6 +290,16 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void TheStationEditStepsThroughEveryStationUpToMedicalAndNurse()
+        {
+            using var crew = new Crew();
+            var c = crew[CrewStation.Tactical, CrewShift.Alpha];
+            var seen = new List<CrewStation>();
+            for (int i = 0; i < 4; i++) { crew.M.CycleStation(c.id, 1); seen.Add(c.station); }
+            Assert.Equal(new[] { CrewStation.Command, CrewStation.Medical, CrewStation.Nurse, CrewStation.Helm }, seen);
+        }
+
+        [Fact]
         public void ShiftsFatigueMoraleInjuriesAlertsAndDeathsFollowTheRules()
         {
             using var c = new Crew(s =>

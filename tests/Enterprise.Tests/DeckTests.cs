@@ -74,6 +74,22 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void EOnACabinPanelWithAChairInReachUsesThePanelAndLeavesThePlayerStanding()
+        {
+            using var run = new GameRun();
+            // Into the captain's quarters, through the bedroom into the office, aimed at the STATUS REPORT button
+            // with the desk chair in reach.
+            var s = GameRun.Screens(run.Play(Start + IntoBridgeLift + "look 40 -180\nwait 3\nkey e\nwait 2s\n" + Walk("9.28")
+                                             + "look 900 0\nwait 3\nlook 272 -92\nwait 3\nkey e\nwait 5\nlook -272 92\nwait 2\n" + Walk("2")
+                                             + "wait 4s\nscreen\nlook 900 0\nwait 3\n" + Walk("1.71") + "look -900 0\nwait 3\n" + Walk("0.8")
+                                             + "look 1358 -126\nwait 3\nscreen\nkey e\nwait 1s\nscreen\n"));
+            Assert.DoesNotContain("Press E to sit", s[1]);                 // the panel has the key, not the chair
+            Assert.Contains("Press E - send a status report to the ship channel", s[1]);
+            Assert.Contains("Status report sent to the ship channel", s[2]);
+            Assert.Equal(1.78f, Eye(s[2]).y, 0.1f);                   // still on their feet
+        }
+
+        [Fact]
         public void InjuredCrewAreInSickbayAndThePrivacyGlassSwitches()
         {
             using var run = new GameRun();

@@ -9,11 +9,18 @@ namespace Enterprise.Tests
         public void HostAndJoinerBothSeeBothOnTheRoster()
         {
             using var relay = GameRun.StartRelay(out string at);
-            using GameRun alice = new GameRun(), bob = new GameRun();
+            using GameRun alice = new GameRun(), bob = new GameRun(), carol = new GameRun();
             using var host = alice.Host(at, out string code);
             using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
             join.WaitFor("[Net] Roster: 2 aboard");
             host.WaitFor("[Net] Roster: 2 aboard");
+            using var third = carol.Start("-netjoin", code, "-netname", "Carol", "-netrelay", at);
+            join.WaitFor("[Net] Roster: 3 aboard");
+            // Started from the command line, each is told in the chat where they stand, and the joiner of the next arrival.
+            Assert.Contains("You are hosting. Join code: " + code, host.Screen());
+            string chat = join.Screen();
+            Assert.Contains("You joined the game.", chat);
+            Assert.Contains("Carol came aboard.", chat);
             foreach (var (game, me) in new[] { (host, "Alice"), (join, "Bob") })
             {
                 game.Send("key f10");
