@@ -80,15 +80,36 @@ namespace Enterprise.Tests
             // Ctrl+F5 five times: a major event hurts some of the crew on duty.
             string output = run.Play(Start + "down leftCtrl\n" + string.Concat(System.Linq.Enumerable.Repeat("key f5\nwait 2\n", 5))
                                      + "up leftCtrl\nwait 1s\n" + IntoBridgeLift + "look 200 -180\nwait 3\nkey e\nwait 2s\n"
-                                     + Walk("18.12") + "screen\n"
-                                     // Left into the doctor's office, left again to the privacy switch.
+                                     + Walk("18.12")
+                                     // Left, along the ward; into the doctor's office, left again to the privacy switch.
                                      + "look -900 0\nwait 2\nscreen\n" + Walk("3.68") + "look -900 0\nwait 2\n" + Walk("0.48")
                                      + "look -13 -290\nwait 3\nscreen\nkey e\nwait 3\nscreen\n");
             var s = GameRun.Screens(output);
-            // Patients on the beds and waiting, seen from the door and looking along the ward.
-            Assert.Matches(@"\d\.\d m  [^\n]+\(TextMesh ""Label""\)", s[0] + s[1]);
-            Assert.Contains("Press E - office privacy glass on", s[2]);
-            Assert.Contains("Press E - office privacy glass off", s[3]);
+            // The first patient has biobed 1, in sight along the ward.
+            Assert.True(LabelsOnBeds(s[0]) > 0, s[0]);
+            Assert.Contains("Press E - office privacy glass on", s[1]);
+            Assert.Contains("Press E - office privacy glass off", s[2]);
+        }
+
+        // The name labels in a screen's world text that hang where a patient lying on a biobed wears one: on the chest,
+        // 1.08 m over the middle of the bed's pad. Each label is put back in the world from where it is drawn, how far
+        // away it is and the player's camera (75 degrees high, on a 1920x1080 screen).
+        static int LabelsOnBeds(string screen)
+        {
+            float F(Match m, int i) => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture);
+            var cam = Regex.Match(screen, @"at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\) looking \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
+            Assert.True(cam.Success, screen);
+            Vector3 eye = new Vector3(F(cam, 1), F(cam, 2), F(cam, 3)), look = new Vector3(F(cam, 4), F(cam, 5), F(cam, 6)).normalized;
+            Vector3 right = Vector3.Cross(Vector3.up, look).normalized, up = Vector3.Cross(look, right);
+            float perPixel = Mathf.Tan(37.5f * Mathf.Deg2Rad) / 540f;
+            int n = 0;
+            foreach (Match m in Regex.Matches(screen, @"\((\d+),(\d+)\) ([\d.]+) m  [^\n]+\(TextMesh ""Label"""))
+            {
+                var at = eye + (look + right * ((F(m, 1) - 960f) * perPixel) + up * ((F(m, 2) - 540f) * perPixel)).normalized * F(m, 3);
+                for (int bed = 0; bed < 8; bed++)
+                    if (Vector3.Distance(at, Sickbay.Origin + new Vector3(SickbayBuilder.BedX(bed), 0.75f + 1.08f, SickbayBuilder.BedZ(bed))) < 0.15f) n++;
+            }
+            return n;
         }
 
         [Fact]
@@ -122,13 +143,14 @@ namespace Enterprise.Tests
             using var run = new GameRun();
             string output = run.Play(Start + "down leftCtrl\nkey f12\nwait 3\nscreen\nup leftCtrl\nwait 30\nlook 110 -440\nwait 3\nscreen\nlook -110 440\nwait 3\n"
                                      + "rclick\nwait 30\nclick\nwait 30\nscreen\n"
-                                     + "down leftCtrl\ndown leftShift\nkey f12\nwait 3\nscreen\nup leftShift\nup leftCtrl\n");
+                                     // Off-duty crew come down for a meal: within a minute and a half one has sat down to eat.
+                                     + "wait 90s\ndown leftCtrl\ndown leftShift\nkey f12\nwait 3\nscreen\nup leftShift\nup leftCtrl\n");
             Assert.Matches(@"\[Mess\] Cook lines: [1-9]\d* in [1-9]\d* groups\.", output);
             var s = GameRun.Screens(output);
             Assert.Contains("Sample items: 6 made, 4 on the table", s[0]);
             Assert.Contains("Your hands are full", s[1]);              // coffee and water in hand, the rest laid out
             Assert.Matches(@"Crewman takes a sip of the \w+", s[2]);   // coffee or water, raised in the right hand
-            Assert.Matches(@"is served gagh|Nobody is sitting in the mess hall", s[3]);
+            Assert.Contains(" is served gagh", s[3]);
         }
 
         // ------------------------------------------------------------------ in-process
