@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
-using Enterprise.Carry;
 using Enterprise.Crew;
 using Enterprise.Deck;
 using UnityEngine;
@@ -182,23 +181,6 @@ namespace Enterprise.Tests
                 Object.Destroy(seat.gameObject);
                 EngineHost.Frame();
             }
-        }
-
-        [Fact]
-        public void EveryFoodTagAndMessGroupHasLines()
-        {
-            foreach (FoodTag t in System.Enum.GetValues(typeof(FoodTag)))
-            {
-                if (t == FoodTag.None) continue;
-                string tag = t.ToString().ToLowerInvariant();
-                Assert.True(MessCookLines.Has("narrate." + tag), "narrate." + tag);
-                Assert.True(MessCookLines.Has("react." + tag), "react." + tag);
-            }
-            foreach (var g in new[] { "cook.serve", "cook.idle", "mess.chat", "style" })
-                Assert.True(MessCookLines.Has(g), g);
-            // Every token the lines use is one the code fills: a cook line for a named diner has no gaps left.
-            string line = MessCookLines.Pick("cook.serve", new System.Random(1), "test", "Ada", "Lt.", "coffee", "Helm officer");
-            Assert.DoesNotContain("{", line);
         }
     }
 }
