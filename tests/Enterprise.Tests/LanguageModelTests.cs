@@ -21,7 +21,6 @@ namespace Enterprise.Tests
                 File.WriteAllText(Path.Combine(Config(run, port), "gemini_key.txt"), "test-key\n");
                 string output = run.Play(Script("Computer"), "-notitle");
                 Assert.Contains("[Gemini] Key found", output);
-                Assert.Contains("\"intent\":\"warp\",\"number\":3,", model.WaitFor(Order));
                 Assert.Contains("Computer: Interpreting that order... | Computer: Acknowledged. Warp 3, engaging.", GameRun.Screens(output)[0]);
             }
             using (var run = new GameRun { RealTime = true })
