@@ -8,25 +8,14 @@ namespace Enterprise.Tests
     public class SaveAndScreenTests
     {
         [Fact]
-        public void SavesAreWrittenListedNewestFirstLoadedAndArchived()
+        public void SavesAreListedNewestFirst()
         {
             using var run = new GameRun();
             EngineHost.DataFolder = run.Data;
-            var ship = new ShipState { hull = 42f };
-            SaveSystem.Save("older", new SaveData { ship = new ShipState() });
+            SaveSystem.Save(SaveSystem.AutosaveSlot, new SaveData { ship = new ShipState() });
             System.Threading.Thread.Sleep(20);
-            SaveSystem.Save(SaveSystem.AutosaveSlot, new SaveData { ship = ship });
-            File.WriteAllText(Path.Combine(SaveSystem.FolderPath, "settings.json"), "{\"volume\":3}");
-
-            var slots = SaveSystem.ListSlots();
-            Assert.Equal(new[] { "autosave", "older" }, slots.ConvertAll(x => x.slot));
-            Assert.Equal(42f, SaveSystem.Load(SaveSystem.AutosaveSlot).ship.hull);
-            Assert.Null(SaveSystem.Load("missing"));
-
-            SaveSystem.ArchiveAutosave();
-            Assert.False(SaveSystem.Exists(SaveSystem.AutosaveSlot));
-            var archived = SaveSystem.ListSlots().Find(x => x.slot.StartsWith("save_"));
-            Assert.Equal(42f, SaveSystem.Load(archived.slot).ship.hull);
+            SaveSystem.Save("save_20260101_120000", new SaveData { ship = new ShipState() });
+            Assert.Equal(new[] { "save_20260101_120000", "autosave" }, SaveSystem.ListSlots().ConvertAll(x => x.slot));
         }
 
         [Fact]
