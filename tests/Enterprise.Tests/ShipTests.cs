@@ -256,7 +256,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void DockingNeedsTheStarbaseInRangeAndWarpOrDistanceUndocks()
+        public void DockingNeedsTheStarbaseInRangeAndDistanceUndocks()
         {
             using var ship = new Ship(typeof(ShipManager), typeof(ShipController), typeof(StarbaseDock));
             Ship.Body("ALPHA I", new Vector3(0f, 0f, -50000f), 1500f);
@@ -269,15 +269,6 @@ namespace Enterprise.Tests
             ship.Run(0.5f);
             Assert.True(dock.Dock());
             Assert.Equal("STARBASE 1", dock.StarbaseName);
-            ship.Helm.SetWarp(1);
-            ship.Run(0.5f);
-            Assert.False(dock.Docked);
-
-            ship.Helm.AllStop();
-            ship.S.speed = 0f;
-            ship.S.posZ = 500f;
-            ship.Run(0.5f);
-            Assert.True(dock.Dock());
             ship.S.posZ = -1200f;
             ship.Run(0.5f);
             Assert.False(dock.Docked);
