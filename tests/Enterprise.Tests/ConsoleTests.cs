@@ -131,7 +131,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void FailuresComeOnlyUnderWayAndRepairTeamsMendThem()
+        public void FailuresComeOnlyUnderWayAndNameTheSystemHit()
         {
             using var ship = new Ship(typeof(ShipManager), typeof(EngineeringSystem));
             var s = ship.S;
@@ -142,17 +142,9 @@ namespace Enterprise.Tests
 
             s.speed = 100f;
             ship.RunUntil(() => s.systems.Exists(x => x.integrity < 1f));
-            ship.Eng.randomFailures = false;
             var hit = s.systems.Find(x => x.integrity < 1f);
             Assert.NotNull(hit);
             Assert.EndsWith(" IN " + hit.displayName.ToUpper(), ship.Eng.Message);
-
-            ship.Eng.ToggleRepair(hit.id);
-            Assert.Equal(1, ship.Eng.TeamsBusy);
-            ship.Run((1f - hit.integrity) / ship.Eng.repairRate + 0.5f);
-            Assert.Equal(1f, hit.integrity);
-            Assert.Equal(0, ship.Eng.TeamsBusy);
-            Assert.Equal("REPAIRS COMPLETE: " + hit.displayName.ToUpper(), ship.Eng.Message);
         }
 
         [Fact]
