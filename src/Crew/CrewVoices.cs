@@ -143,9 +143,6 @@ namespace Enterprise.Crew
             // The time reported is real play time: a 3 s clip at pitch 1.2 lasts 2.5 s. The pitch
             // is floored at 0.5 to keep the division sane.
             float secs = it.clip.length / Mathf.Max(0.5f, it.pitch);
-            // Logged with the game time, so a silent or overlapping crew can be traced.
-            Debug.Log("[Crew voices] At " + Time.time.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)
-                + " s, " + it.line.speaker + " for " + secs.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " s: " + it.line.text);
             if (ClipStarted != null) ClipStarted(it.line, secs);
         }
 

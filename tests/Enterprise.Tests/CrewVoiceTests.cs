@@ -1,7 +1,9 @@
-using System.Globalization;
+using System;
+using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
+using System.Threading;
+using Enterprise.Crew;
+using UnityEngine;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -11,34 +13,49 @@ namespace Enterprise.Tests
         [Fact]
         public void HeardCrewLinesAreSpokenByPiperAndPlayedOneAfterAnother()
         {
-            using var run = new GameRun { RealTime = true };
+            string data = Path.Combine(Path.GetTempPath(), "enterprise-voices-" + Guid.NewGuid().ToString("N"));
+            EngineHost.DataFolder = data;
             // The voice model is missing art: a blank file of the size the game accepts, with its config and genders.
-            string voices = Path.Combine(run.Data, "data", "StreamingAssets", "Piper", "voices");
+            string voices = Path.Combine(Application.streamingAssetsPath, "Piper", "voices");
             Directory.CreateDirectory(voices);
             using (var f = File.Create(Path.Combine(voices, "en_US-test-medium.onnx"))) f.SetLength(1000000);
             File.WriteAllText(Path.Combine(voices, "en_US-test-medium.onnx.json"), "{\"num_speakers\":2,\"espeak\":{\"voice\":\"en-us\"}}");
             File.WriteAllText(Path.Combine(voices, "voice_genders.json"), "{\"voices\":[{\"name\":\"en_US-test-medium\",\"male\":[0],\"female\":[1]}]}");
-            string piper = Path.Combine(GameRun.Root, "stubs", "Piper", "piper");
-            Directory.CreateDirectory(Path.Combine(run.Data, "persistent", "Config"));
-            File.WriteAllText(Path.Combine(run.Data, "persistent", "Config", "piper_path.txt"), piper + "\n");
+            Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, "Config"));
+            File.WriteAllText(Path.Combine(Application.persistentDataPath, "Config", "piper_path.txt"),
+                              Path.Combine(GameRun.Root, "stubs", "Piper", "piper") + "\n");
 
-            // The computer acknowledges at once; the science officer answers while the computer's line is still playing.
-            string output = run.Play("wait 2s\nkey t\nwait 5\ntype Computer, full impulse\nkey enter\nkey t\nwait 5\ntype Science, scan Alpha\nkey enter\nwait 8s\n", "-notitle");
-            Assert.Contains("[Crew voices] Voices ready: 1 voice file(s). Piper: " + piper, output);
-            // "[Crew voices] At <game time> s, <speaker> for <seconds> s: <line>", one a clip played.
-            var spoken = Regex.Matches(output, @"\[Crew voices\] At ([\d.]+) s, (.+?) for ([\d.]+) s: (.*)").Select(m => new
+            var go = new GameObject("Crew", typeof(CrewChat), typeof(CrewVoices));
+            try
             {
-                at = float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), who = m.Groups[2].Value,
-                end = float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) + float.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture),
-                text = m.Groups[4].Value,
-            }).ToList();
-            int ack = spoken.FindIndex(x => x.who == "Computer" && x.text == "Acknowledged. Impulse at 100 percent.");
-            Assert.True(ack >= 0 && ack + 1 < spoken.Count && spoken[ack].end - spoken[ack].at > 1f, output);
-            Assert.EndsWith(")", spoken[ack + 1].who);   // a crew member: "Lt. Name (Science)", as a rule
-            // The queue moves when a clip ends: the next line waited for it and starts within a few frames.
-            Assert.InRange(spoken[ack + 1].at - spoken[ack].end, -0.02f, 0.1f);
-            for (int i = 1; i < spoken.Count; i++)
-                Assert.True(spoken[i].at >= spoken[i - 1].end - 0.02f, "played over the line before:\n" + output);
+                EngineHost.Frame();
+                Assert.True(CrewVoices.Instance.Ready, CrewVoices.Instance.Status);
+                var source = GameObject.Find("CrewVoiceSource").GetComponent<AudioSource>();
+                var played = new List<(string text, float at, float secs, AudioClip clip)>();
+                CrewVoices.Instance.ClipStarted += (line, secs) => played.Add((line.text, Time.time, secs, source.clip));
+                EngineHost.Frame();
+
+                // The computer acknowledges; the science officer answers at once, while the computer's line still plays.
+                CrewChat.Instance.SayComputer("Acknowledged. Impulse at 100 percent.");
+                CrewChat.Instance.Say(new CrewMember { id = "s1", name = "Ada Vell", rank = "Lt.", station = CrewStation.Science },
+                                      "Aye, Captain. Scanning ALPHA I.", ChatKind.Ack, false);
+                // Frames at the pace of real time, as piper speaks in real time, until both lines have played.
+                for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until && (played.Count < 2 || source.isPlaying); Thread.Sleep(16))
+                    EngineHost.Frame();
+
+                Assert.Equal(new[] { "Acknowledged. Impulse at 100 percent.", "Aye, Captain. Scanning ALPHA I." },
+                             played.ConvertAll(p => p.text).ToArray());
+                var speech = new float[played[0].clip.samples];
+                played[0].clip.GetData(speech, 0);
+                Assert.True(played[0].secs > 1f && Array.Exists(speech, x => Math.Abs(x) > 0.05f));   // spoken, not silence
+                // The queue moves when a clip ends: the next line waited for it and starts within a few frames.
+                Assert.InRange(played[1].at - (played[0].at + played[0].secs), -0.02f, 0.1f);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(go);
+                try { Directory.Delete(data, true); } catch (Exception) { }
+            }
         }
     }
 }
