@@ -1,4 +1,9 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using Enterprise.Crew;
+using UnityEngine;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -13,9 +18,7 @@ namespace Enterprise.Tests
         [Fact]
         public void AnOrderTheParserMissesGoesToTheModelWithAKeyAndIsNotUnderstoodWithout()
         {
-            int port = GameRun.FreePort();
-            using var model = new GameRun.Live(GameRun.Dotnet(GameRun.Built("LanguageModel"), "--port", port.ToString()));
-            model.WaitFor("listening on");
+            using var model = Model(out int port);
             using (var run = new GameRun { RealTime = true })
             {
                 File.WriteAllText(Path.Combine(Config(run, port), "gemini_key.txt"), "test-key\n");
@@ -30,6 +33,52 @@ namespace Enterprise.Tests
                 Assert.Contains("[Gemini] An order was not understood. Add a Gemini key", output);
                 Assert.Contains("(Helm): Captain, I didn't understand that order.", GameRun.Screens(output)[0]);
             }
+        }
+
+        [Fact]
+        public void WithAKeyBridgeBanterComesFromTheModel()
+        {
+            using var model = Model(out int port);
+            using var run = new GameRun();
+            File.WriteAllText(Path.Combine(Config(run, port), "gemini_key.txt"), "test-key\n");
+            EngineHost.DataFolder = run.Data;
+            var go = new GameObject("Crew", typeof(CrewManager), typeof(CrewChat), typeof(GeminiClient), typeof(CrewBanter));
+            go.GetComponent<CrewBanter>().geminiChance = 1f;   // every exchange asked of the model, not one in four
+            try
+            {
+                string[] Banter() => CrewChat.Instance.Transcript.Where(l => l.kind == ChatKind.Banter).Select(l => l.text).ToArray();
+                // The first exchange comes within a minute of play; the model answers in real time.
+                for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until && Banter().Length < 2; Thread.Sleep(1))
+                    EngineHost.Frame();
+                var said = Banter();
+                Assert.Equal(2, said.Length);   // one speaks, the other answers
+                // The model's lines are made from the situation it is given; the game's own have no alert in them.
+                Assert.Contains(said, l => l.Contains(" shift on green alert"));
+            }
+            finally { UnityEngine.Object.DestroyImmediate(go); }
+        }
+
+        [Fact]
+        public void WithAKeyAnEpisodesStoryComesFromTheModel()
+        {
+            using var model = Model(out int port);
+            using var run = new GameRun { RealTime = true };
+            File.WriteAllText(Path.Combine(Config(run, port), "gemini_key.txt"), "test-key\n");
+            // Ctrl+F1 starts an episode, which asks for its story first; Ctrl+F8 skips its steps to the debrief.
+            string skip = string.Concat(Enumerable.Repeat("down leftCtrl\nkey f8\nup leftCtrl\nwait 10\n", 25));
+            var s = GameRun.Screens(run.Play(PaddPlay.Start + PaddPlay.TakeChairPadd + "down leftCtrl\nkey f1\nup leftCtrl\nwait 1s\n" + skip
+                                             + $"key p\nwait 3\nclick {PaddPlay.Orders}\nwait 3\nscreen\n"));
+            // The model's debrief, made from the episode's title, place and type; the game's own are none of these.
+            Assert.Matches(@"Debrief: ([^|]+) \| \1 at [^|]+: the [^|]+ is logged and the crew stand down\.", s[0]);
+        }
+
+        // The language model stand-in on a free port.
+        static GameRun.Live Model(out int port)
+        {
+            port = GameRun.FreePort();
+            var model = new GameRun.Live(GameRun.Dotnet(GameRun.Built("LanguageModel"), "--port", port.ToString()));
+            model.WaitFor("listening on");
+            return model;
         }
 
         // The game's Config folder with the model's address in it (Config/gemini_url.txt), so no run asks off this machine.
