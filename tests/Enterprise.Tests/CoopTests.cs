@@ -19,6 +19,8 @@ namespace Enterprise.Tests
         const string ToHelm = "look -255 0\nwait 2\ndown w\nwait 60\nup w\nwait 5";
         const string TableToHelm = "look 1230 400\nwait 2\ndown w\nwait 20\nup w\nwait 5\nlook -1015 0\nwait 5";
         const string FullImpulse = "key e\nwait 1s\nlook -246 -122\nwait 2\nclick";
+        // The lobby (F10) and its LEAVE THE GAME button.
+        const string LeaveTheGame = "key f10\nwait 5\nclick 710 494";
 
         [Fact]
         public void TheHostKicksAClientOfAnotherBuildAndTheClientChecksForUpdates()
@@ -162,6 +164,32 @@ namespace Enterprise.Tests
             b.Send("key enter\nwait 2\ntype one\nwait 2\nkey enter\nwait 5\nkey enter\nwait 2\ntype two\nwait 2\nkey enter");
             c.WaitFor("[Net] Chat from 1: two");
             Assert.Single(Regex.Matches(c.Output.ToString(), @"\[Net\] Chat from 1: one"));
+        }
+
+        [Fact]
+        public void AJoinerWhoLeavesIsToldSoAndTheHostSeesThemGo()
+        {
+            using var relay = GameRun.StartRelay(out string at);
+            using GameRun alice = new GameRun(), bob = new GameRun();
+            using var host = alice.Host(at, out string code);
+            using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
+            host.WaitFor("[Net] Roster: 2 aboard");
+            join.Send(LeaveTheGame);
+            ScreenWith(join, "You left the game.");
+            ScreenWith(host, "Bob left the ship.");
+        }
+
+        [Fact]
+        public void WhenTheHostLeavesAJoinerIsToldSo()
+        {
+            using var relay = GameRun.StartRelay(out string at);
+            using GameRun alice = new GameRun(), bob = new GameRun();
+            using var host = alice.Host(at, out string code);
+            using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
+            join.WaitFor("[Net] Roster: 2 aboard");
+            host.Send(LeaveTheGame);
+            join.Send("key f10");
+            ScreenWith(join, "The host left the game.");
         }
 
         [Fact]
