@@ -46,17 +46,18 @@ namespace Enterprise.Crew
             public string hold = "";
             public int portions = -1;
             public float until, leaveAt, nextBite, nextTalk, talkUntil, stinkUntil;
+            public string answer;           // the reply in a model's exchange, said at answerAt
+            public float answerAt;
         }
 
         readonly Dictionary<string, Actor> actors = new Dictionary<string, Actor>();
-        readonly Dictionary<string, float> lastVisit = new Dictionary<string, float>();
         readonly List<Replicables.Def> menu = new List<Replicables.Def>();
         readonly System.Random rng = new System.Random();
         MessDeck deck;
         Transform mess;
         MessNav nav;
         CrewMember cookCrew;
-        bool hooked, wasClient, filled;
+        bool hooked, wasClient;
         float nextArrival, sendTimer, cookQuiet, cookIdleAt, chatAt;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
@@ -126,18 +127,17 @@ namespace Enterprise.Crew
             if (!actors.ContainsKey(CookId)) AddCook();
             if (cm != null && cm.Data != null && !red)
             {
-                // A few are already at their meal when the hall first comes to life.
-                if (!filled) { filled = true; for (var i = 0; i < 3; i++) Arrive(cm, now, true); }
                 if (now >= nextArrival)
                 {
                     nextArrival = now + R(20f, 45f);
-                    if (actors.Count - 1 < MaxDiners) Arrive(cm, now, false);
+                    if (actors.Count - 1 < MaxDiners) Arrive(cm, now);
                 }
             }
 
             var gone = new List<Actor>();
             foreach (var a in actors.Values)
             {
+                if (a.answer != null && now >= a.answerAt) { SayAs(a.id, a.answer); a.answer = null; }
                 switch (a.step)
                 {
                     case Step.ToRep:
@@ -173,10 +173,10 @@ namespace Enterprise.Crew
                         if (Move(a, dt)) gone.Add(a);
                         break;
                     case Step.Cook:
-                        CookIdle(a, now, dt);
+                        CookIdle(now);
                         break;
                 }
-                if (!a.cook && a.step != Step.Leave && (now >= a.leaveAt || red || !OffDuty(a.crew))) Leave(a, now);
+                if (!a.cook && a.step != Step.Leave && (now >= a.leaveAt || red || !OffDuty(a.crew))) Leave(a);
                 a.view.Set(mess.TransformPoint(a.pos), mess.eulerAngles.y + a.yaw, a.sit, a.hold, now < a.talkUntil,
                            a.hold.Length > 0 ? a.portions : -1, now < a.stinkUntil);
             }
@@ -188,27 +188,18 @@ namespace Enterprise.Crew
             return c != null && !c.retired && (c.status == CrewStatus.OffShift || c.status == CrewStatus.Weekend);
         }
 
-        // Someone off duty, not here and not here in the last five minutes, comes for a meal.
-        void Arrive(CrewManager cm, float now, bool seated)
+        // Someone off duty and not here comes for a meal.
+        void Arrive(CrewManager cm, float now)
         {
             var pool = new List<CrewMember>();
             foreach (var c in cm.Roster)
-                if (OffDuty(c) && !actors.ContainsKey(c.id)
-                    && !(lastVisit.TryGetValue(c.id, out var t) && now - t < 300f)) pool.Add(c);
+                if (OffDuty(c) && !actors.ContainsKey(c.id)) pool.Add(c);
             var seat = FreeSeat();
-            if (pool.Count == 0 || seat == null || (!seated && deck.Replicators.Count == 0)) return;
+            if (pool.Count == 0 || seat == null || deck.Replicators.Count == 0) return;
             var who = pool[rng.Next(pool.Count)];
             var a = Add(who.id, who, false, false, CrewInfo.DivisionOf(who.station));
             a.seat = seat;
             a.leaveAt = now + R(150f, 360f);
-            if (seated)
-            {
-                var d = menu.Count > 0 ? menu[rng.Next(menu.Count)] : null;
-                a.hold = d != null ? d.id : "";
-                a.portions = d != null ? rng.Next(1, Consumables.Portions(d) + 1) : -1;
-                Settle(a, now);
-                return;
-            }
             a.rep = deck.Replicators[rng.Next(deck.Replicators.Count)];
             a.step = Step.ToRep;
             a.pos = new Vector3(Lift.x, 0f, Lift.y);
@@ -247,7 +238,7 @@ namespace Enterprise.Crew
             if (a.seat == null || a.seat.seat == null || PlayerOn(a.seat.seat.transform))
             {
                 a.seat = FreeSeat();
-                if (a.seat == null) { Leave(a, now); return; }
+                if (a.seat == null) { Leave(a); return; }
                 Route(a, SeatFloor(a.seat));
                 return;
             }
@@ -277,11 +268,55 @@ namespace Enterprise.Crew
             var mate = Mate(a);
             if (mate == null) return;
             a.talkUntil = now + R(1.5f, 4f);
-            // Now and then a line out loud, when the pack has table talk.
-            if (now < chatAt || rng.NextDouble() > 0.2 || !MessCookLines.Has("mess.chat")) return;
+            // Now and then a line out loud: an exchange of the language model's about the two and what
+            // they eat, or else the pack's table talk.
+            if (now < chatAt || rng.NextDouble() > 0.2) return;
+            var gem = GeminiClient.Instance;
+            Actor fa = a, fb = mate;
+            if (gem != null && gem.CanBanter && gem.RequestMessBanter(MessContext(fa, fb), (lineA, lineB) =>
+                {
+                    if (lineA == null) { TableTalk(fa, fb); return; }
+                    if (!SayAs(fa.id, lineA)) return;
+                    // The other answers after the first line, as on the bridge.
+                    fb.answer = lineB;
+                    fb.answerAt = Time.time + 2.4f + lineA.Length * 0.045f;
+                }))
+            {
+                chatAt = now + 45f;
+                return;
+            }
+            TableTalk(a, mate);
+        }
+
+        void TableTalk(Actor a, Actor mate)
+        {
+            if (!MessCookLines.Has("mess.chat")) return;
             var line = MessCookLines.Pick("mess.chat", rng, a.id, CrewChat.ShortName(mate.crew), mate.crew.rank,
                                           MessCookLines.Spoken(Replicables.Find(a.hold)?.name), Role(mate.crew));
-            if (line != null && SayAs(a.id, line)) chatAt = now + 45f;
+            if (line != null && SayAs(a.id, line)) chatAt = Time.time + 45f;
+        }
+
+        static string MessContext(Actor a, Actor b)
+        {
+            var sb = new System.Text.StringBuilder();
+            Diner(sb, "Diner A: ", a.crew);
+            Diner(sb, "Diner B: ", b.crew);
+            sb.Append(FoodNote(a)).Append(FoodNote(b));
+            sb.Append("They are having dinner at one table in the mess hall.\nWrite one short exchange: A speaks, B replies.");
+            return sb.ToString();
+        }
+
+        static void Diner(System.Text.StringBuilder sb, string label, CrewMember c)
+        {
+            sb.Append(label).Append(CrewChat.ShortName(c)).Append(", ").Append(c.species).Append(", ").Append(Role(c))
+              .Append(", traits ").Append(c.traitA).Append(" and ").Append(c.traitB).Append(".\n");
+        }
+
+        // What the food in front of them does to how they sound; empty when nothing is left or it has no say.
+        static string FoodNote(Actor a)
+        {
+            var d = a.portions > 0 ? Replicables.Find(a.hold) : null;
+            return d != null ? FoodFx.GeminiNote(d, null, CrewChat.ShortName(a.crew)) : "";
         }
 
         // Someone eating at the same table, or on the next bar stool.
@@ -296,17 +331,8 @@ namespace Enterprise.Crew
             return null;
         }
 
-        void CookIdle(Actor a, float now, float dt)
+        void CookIdle(float now)
         {
-            // Watches whoever is at a replicator close by, otherwise looks out over the bar.
-            var look = 90f; var best = 25f;
-            foreach (var o in actors.Values)
-            {
-                if (o.step != Step.Fetch) continue;
-                var to = new Vector2(o.pos.x - a.pos.x, o.pos.z - a.pos.z);
-                if (to.sqrMagnitude < best) { best = to.sqrMagnitude; look = Mathf.Atan2(to.x, to.y) * Mathf.Rad2Deg; }
-            }
-            a.yaw = Mathf.MoveTowardsAngle(a.yaw, look, 180f * dt);
             if (now < cookIdleAt) return;
             cookIdleAt = now + R(90f, 200f);
             if (CameraInMess()) CookSays("cook.idle", null, "", now);
@@ -327,9 +353,8 @@ namespace Enterprise.Crew
             return string.IsNullOrEmpty(c.job) ? CrewInfo.Title(c.station) : c.job;
         }
 
-        void Leave(Actor a, float now)
+        void Leave(Actor a)
         {
-            lastVisit[a.id] = now;
             if (a.sit) a.pos = new Vector3(a.pos.x, 0f, a.pos.z);
             a.sit = false;
             a.seat = null;
@@ -414,15 +439,8 @@ namespace Enterprise.Crew
         MessSeatInfo FreeSeat()
         {
             var free = new List<MessSeatInfo>();
-            var company = new List<MessSeatInfo>();
             foreach (var s in MessFurniture.Seats)
-            {
-                if (s.seat == null || Used(s) || PlayerOn(s.seat.transform)) continue;
-                free.Add(s);
-                if (s.table != null && s.table.seats.Exists(o => o != s && Used(o))) company.Add(s);
-            }
-            // Most would rather sit with someone.
-            if (company.Count > 0 && rng.NextDouble() < 0.6) return company[rng.Next(company.Count)];
+                if (s.seat != null && !Used(s) && !PlayerOn(s.seat.transform)) free.Add(s);
             return free.Count > 0 ? free[rng.Next(free.Count)] : null;
         }
 
@@ -478,7 +496,6 @@ namespace Enterprise.Crew
         void Clear()
         {
             foreach (var a in new List<Actor>(actors.Values)) Remove(a);
-            filled = false;
         }
 
         bool CameraInMess()

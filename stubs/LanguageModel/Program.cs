@@ -1,6 +1,6 @@
 // Stands in for the Gemini language model (Google's generateContent API) behind src/Crew/GeminiClient.cs: on this machine it
 // answers POST .../models/<model>:generateContent with JSON worked out from the request's own words (an order's intent and
-// numbers, banter from the names and mood given, story fields from the episode notes). Usage: LanguageModel [--port N]
+// numbers, banter from the names, mood and food given, story fields from the episode notes). Usage: LanguageModel [--port N]
 // (default 8791); the game is pointed at it by <persistent>/Config/gemini_url.txt = http://127.0.0.1:N/v1beta/models/
 using System;
 using System.Collections.Generic;
@@ -298,6 +298,8 @@ static class Program
         string topic = mission.Success ? mission.Groups[1].Value
             : shift.Success ? shift.Groups[1].Value + " shift" + (alert.Success ? " on " + alert.Groups[1].Value + " alert" : "")
             : b.Title != "" ? "the " + b.Title + " board" : "this watch";
+        // A diner's food, from the note on what it does to them ("Speaker NAME is eating FOOD, which ...").
+        var food = Regex.Match(user, @"Speaker (.+?) is (?:eating|drinking) (.+?), which");
         string board = b.Title != "" ? "your " + b.Title.ToLowerInvariant() + " board" : "your station";
 
         string lineA, lineB;
@@ -305,6 +307,8 @@ static class Program
         else if (mood.StartsWith("lowmorale")) { lineA = "Does " + topic + " feel heavy to you, " + b.Name + "?"; lineB = "A little, " + a.Name + ". We'll get through it."; }
         else if (rel.Contains("tense")) { lineA = b.Name + ", " + board + " was meant to be squared away before " + topic + "."; lineB = "It is squared away, " + a.Name + ". Check your own."; }
         else if (rel.Contains("friend")) { lineA = b.Name + ", " + topic + " again. Save me a seat at the mess?"; lineB = "Only if you stop being so " + (a.Trait != "" ? a.Trait : "modest") + ", " + a.Name + "."; }
+        else if (food.Success && food.Groups[1].Value == a.Name) { lineA = "This " + food.Groups[2].Value + " is just what I needed, " + b.Name + "."; lineB = "Save me a bite, " + a.Name + "."; }
+        else if (food.Success) { lineA = b.Name + ", how is the " + food.Groups[2].Value + "?"; lineB = "Better than it looks, " + a.Name + "."; }
         else { lineA = "Anything on " + board + ", " + b.Name + "?"; lineB = "Quiet so far, " + a.Name + ". " + Cap(topic) + " suits me."; }
         return new JsonObject { ["a"] = Fit(lineA, 108), ["b"] = Fit(lineB, 108) };
     }

@@ -1,8 +1,12 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
+using Enterprise.Carry;
 using Enterprise.Crew;
+using Enterprise.Deck;
 using UnityEngine;
 using Xunit;
 
@@ -56,6 +60,50 @@ namespace Enterprise.Tests
                 Assert.Contains(said, l => l.Contains(" shift on green alert"));
             }
             finally { UnityEngine.Object.DestroyImmediate(go); }
+        }
+
+        [Fact]
+        public void DinersComeToTheMessHallAreServedEatAndTalkAtTheirTableThroughTheModelAboutTheirFood()
+        {
+            using var model = Model(out int port);
+            using var run = new GameRun();
+            File.WriteAllText(Path.Combine(Config(run, port), "gemini_key.txt"), "test-key\n");
+            EngineHost.DataFolder = run.Data;
+            var sickbay = new GameObject("Sickbay");
+            MessDeck.Create(sickbay.transform);
+            var crew = new GameObject("Crew", typeof(CrewManager), typeof(CrewChat), typeof(GeminiClient));
+            crew.GetComponent<GeminiClient>().banterMinSeconds = 0f;   // every table talk asked of the model
+            var life = new GameObject("MessLife").AddComponent<MessLife>();
+            var said = new List<string>();
+            CrewChat.Instance.LineSpoken += l => said.Add(l.speaker + ": " + l.text);
+            int bites = 0;
+            System.Action<string, string, float, ConsumableInfo> eat = (who, item, part, info) => bites++;
+            Consumables.OnConsumed += eat;
+            try
+            {
+                // "[model] MODEL: Diner A: NAME, ... | Diner B: NAME, ... | Food mood: Speaker ... -> {"a":"...","b":"..."}"
+                var exchange = new Regex(@"Diner A: (.+?), .*Diner B: (.+?), .*\| Food mood: Speaker .* -> \{""a"":""(.*)"",""b"":""(.*)""\}");
+                Match m = Match.Empty;
+                // Where in what was said the diner (1 or 2) says the model's line (3 or 4); -1 until then.
+                int At(int who, int line) => m.Success ? said.FindIndex(x => x.StartsWith(m.Groups[who].Value + " (") && x.EndsWith("): " + m.Groups[line].Value)) : -1;
+                for (var until = DateTime.UtcNow.AddSeconds(90); DateTime.UtcNow < until && At(2, 4) < 0; )
+                {
+                    EngineHost.Frame();
+                    if (!m.Success) try { m = exchange.Match(model.WaitFor("| Food mood: Speaker ", 0)); } catch (TimeoutException) { }
+                }
+                Assert.Contains(said, l => l.StartsWith("Mess Bot (Cook): "));   // the cook serves them at the replicators
+                Assert.True(bites > 0);                                          // they eat at their table
+                // One says the model's first line, the other answers with its second.
+                Assert.True(At(1, 3) >= 0 && At(2, 4) > At(1, 3), model.Output + "\n" + string.Join("\n", said));
+            }
+            finally
+            {
+                Consumables.OnConsumed -= eat;
+                UnityEngine.Object.DestroyImmediate(life.gameObject);
+                UnityEngine.Object.DestroyImmediate(crew);
+                UnityEngine.Object.DestroyImmediate(sickbay);
+                MessFurniture.Clear();
+            }
         }
 
         [Fact]
