@@ -23,14 +23,6 @@ namespace UnityEngine
             else base.SetNameInternal(value);
         }
 
-        public string tag
-        {
-            get => m_GameObject.tag;
-            set => m_GameObject.tag = value;
-        }
-
-        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
-
         /// <summary>Called right after the component is added to its GameObject (before Awake).</summary>
         internal virtual void OnAttachedInternal() { }
 
@@ -38,15 +30,11 @@ namespace UnityEngine
         internal virtual void OnDetachedInternal() { }
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
     }
 
     public partial class Behaviour : Component
@@ -89,18 +77,6 @@ namespace UnityEngine
                 return null;
             }
             return Coroutines.Start(this, routine);
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && ReferenceEquals(routine.m_Owner, this)) Coroutines.Stop(routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            if (routine == null || m_Coroutines == null) return;
-            for (int i = 0; i < m_Coroutines.Count; i++)
-                if (m_Coroutines[i].m_Root == routine) { Coroutines.Stop(m_Coroutines[i]); return; }
         }
 
         public void StopAllCoroutines()

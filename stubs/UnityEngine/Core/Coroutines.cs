@@ -25,7 +25,6 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
@@ -63,14 +62,12 @@ namespace UnityEngine
     public sealed class WaitUntil : CustomYieldInstruction
     {
         readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
         public override bool keepWaiting => !m_Predicate();
     }
 
     public sealed class WaitWhile : CustomYieldInstruction
     {
         readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
         public override bool keepWaiting => m_Predicate();
     }
 
@@ -80,18 +77,6 @@ namespace UnityEngine
         bool m_CompletedInvoked;
 
         public virtual bool isDone => false;
-        public virtual float progress => isDone ? 1f : 0f;
-
-        /// <summary>A handler added after completion is called at once, as Unity does.</summary>
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (m_CompletedInvoked) value?.Invoke(this);
-                else m_Completed += value;
-            }
-            remove { m_Completed -= value; }
-        }
 
         protected void InvokeCompleted()
         {

@@ -1,4 +1,4 @@
-// Stand-in for Unity (UnityEngine): EngineHost, the engine side the Player drives (boot, one frame, quit, focus).
+// Stand-in for Unity (UnityEngine): EngineHost, the engine side the Player drives (boot, one frame, quit).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -107,14 +107,6 @@ namespace UnityEngine
                     Messages.Call(mb.m_Messages.OnApplicationQuit, mb);
             PlayerLoop.DestroyAll();
             PlayerLoop.Compact();
-        }
-
-        /// <summary>Sends OnApplicationFocus(focus) to every behaviour on an active object.</summary>
-        public static void SendFocus(bool focus)
-        {
-            foreach (MonoBehaviour mb in PlayerLoop.AwakeBehaviours())
-                if (!mb.m_Destroyed && mb.m_GameObject.activeInHierarchy)
-                    Messages.Call(mb.m_Messages.OnApplicationFocus, mb, focus);
         }
     }
 }

@@ -72,7 +72,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
 
         public int layer
         {
@@ -89,8 +88,6 @@ namespace UnityEngine
             get => m_Tag;
             set => m_Tag = string.IsNullOrEmpty(value) ? "Untagged" : value;
         }
-
-        public bool CompareTag(string tag) => m_Tag == tag;
 
         // ---- activation ----
         public bool activeSelf => m_ActiveSelf;
@@ -191,20 +188,12 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var res = new List<T>();
             foreach (Component c in m_Components) if (c is T t) res.Add(t);
             return res.ToArray();
         }
-
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive)
         {
@@ -248,8 +237,6 @@ namespace UnityEngine
             }
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = m_Transform; (object)t != null; t = t.m_Parent)
@@ -289,19 +276,6 @@ namespace UnityEngine
                 if (rootOnly && (object)g.m_Transform.m_Parent != null) continue;
                 Transform t = rest == null ? g.m_Transform : g.m_Transform.Find(rest);
                 if ((object)t != null && t.m_GameObject.activeInHierarchy) return t.m_GameObject;
-            }
-            return null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            var all = CoreRegistry.GameObjects;
-            for (int i = 0; i < all.Count; i++)
-            {
-                GameObject g = all[i];
-                if ((object)g != null && !g.m_Destroyed && g.m_Tag == tag && g.activeInHierarchy) return g;
             }
             return null;
         }

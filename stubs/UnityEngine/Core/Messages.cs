@@ -14,7 +14,6 @@ namespace UnityEngine
         internal Func<Object, object> Start;
         internal Action<Object, bool> OnApplicationFocus;
         internal int Order;
-        internal Type[] Required;
 
         static readonly Dictionary<Type, Messages> s_Cache = new Dictionary<Type, Messages>();
 
@@ -108,13 +107,6 @@ namespace UnityEngine
         {
             if (message == null) return;
             try { message(target); }
-            catch (Exception e) { Debug.LogException(e); }
-        }
-
-        internal static void Call(Action<Object, bool> message, Object target, bool value)
-        {
-            if (message == null) return;
-            try { message(target, value); }
             catch (Exception e) { Debug.LogException(e); }
         }
 

@@ -71,22 +71,8 @@ namespace UnityEngine
         }
 
         // ---- Instantiate ----
-        public static Object Instantiate(Object original) => Cloner.Instantiate(original, null, false, false, default, default);
         public static Object Instantiate(Object original, Transform parent) => Cloner.Instantiate(original, parent, false, false, default, default);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-            => Cloner.Instantiate(original, parent, instantiateInWorldSpace, false, default, default);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-            => Cloner.Instantiate(original, null, false, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-            => Cloner.Instantiate(original, parent, false, true, position, rotation);
-        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-            => (T)Instantiate((Object)original, parent, worldPositionStays);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-            => (T)Instantiate((Object)original, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => (T)Instantiate((Object)original, position, rotation, parent);
 
         internal Object CloneMemberwiseInternal()
         {
@@ -105,14 +91,6 @@ namespace UnityEngine
             foreach (Object o in CoreRegistry.Find(typeof(T), findObjectsInactive == FindObjectsInactive.Include))
                 if ((object)best == null || o.m_Id < best.m_Id) best = o;
             return (T)best;
-        }
-
-        public static T FindAnyObjectByType<T>() where T : Object => FindAnyObjectByType<T>(FindObjectsInactive.Exclude);
-
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-        {
-            foreach (Object o in CoreRegistry.Find(typeof(T), findObjectsInactive == FindObjectsInactive.Include)) return (T)o;
-            return null;
         }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object

@@ -16,7 +16,6 @@ namespace UnityEngine
         public static float deltaTime => s_InFixedStep ? s_FixedDeltaTime : s_DeltaTime;
         public static float unscaledTime => (float)s_UnscaledTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-        public static float fixedTime => (float)s_FixedTime;
         public static int frameCount => s_FrameCount;
         public static float realtimeSinceStartup => (float)s_Realtime;
 

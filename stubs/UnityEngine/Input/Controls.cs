@@ -35,7 +35,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => pressed;
         public bool wasPressedThisFrame => pressedThisFrame;
-        public bool wasReleasedThisFrame => releasedThisFrame;
         internal override float ValueInternal => pressed ? 1f : 0f;
 
         // A change of state; a press and a release in one frame both count for that frame.

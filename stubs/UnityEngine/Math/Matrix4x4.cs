@@ -12,14 +12,6 @@ namespace UnityEngine
         public float m02, m12, m22, m32;
         public float m03, m13, m23, m33;
 
-        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
-        {
-            m00 = column0.x; m01 = column1.x; m02 = column2.x; m03 = column3.x;
-            m10 = column0.y; m11 = column1.y; m12 = column2.y; m13 = column3.y;
-            m20 = column0.z; m21 = column1.z; m22 = column2.z; m23 = column3.z;
-            m30 = column0.w; m31 = column1.w; m32 = column2.w; m33 = column3.w;
-        }
-
         public float this[int row, int column]
         {
             get => this[row + column * 4];
@@ -56,35 +48,7 @@ namespace UnityEngine
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
         public Vector4 GetColumn(int i) => new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
-        public Vector4 GetRow(int i) => new Vector4(this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
-        public void SetColumn(int i, Vector4 c) { this[0, i] = c.x; this[1, i] = c.y; this[2, i] = c.z; this[3, i] = c.w; }
-        public void SetRow(int i, Vector4 r) { this[i, 0] = r.x; this[i, 1] = r.y; this[i, 2] = r.z; this[i, 3] = r.w; }
         public Vector3 GetPosition() => new Vector3(m03, m13, m23);
-
-        public bool isIdentity => this == identity;
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                Matrix4x4 r = new Matrix4x4();
-                for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i];
-                return r;
-            }
-        }
-        public static Matrix4x4 Transpose(Matrix4x4 m) => m.transpose;
-
-        public float determinant
-        {
-            get
-            {
-                float s0 = m00 * m11 - m10 * m01, s1 = m00 * m12 - m10 * m02, s2 = m00 * m13 - m10 * m03;
-                float s3 = m01 * m12 - m11 * m02, s4 = m01 * m13 - m11 * m03, s5 = m02 * m13 - m12 * m03;
-                float c5 = m22 * m33 - m32 * m23, c4 = m21 * m33 - m31 * m23, c3 = m21 * m32 - m31 * m22;
-                float c2 = m20 * m33 - m30 * m23, c1 = m20 * m32 - m30 * m22, c0 = m20 * m31 - m30 * m21;
-                return s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
-            }
-        }
-        public static float Determinant(Matrix4x4 m) => m.determinant;
 
         public Matrix4x4 inverse => Inverse(this);
         public static Matrix4x4 Inverse(Matrix4x4 m)
@@ -116,29 +80,6 @@ namespace UnityEngine
             return r;
         }
 
-        public Quaternion rotation
-        {
-            get
-            {
-                Vector3 c1 = new Vector3(m01, m11, m21), c2 = new Vector3(m02, m12, m22);
-                Vector3 f = c2.normalized, u = c1.normalized;
-                if (f.sqrMagnitude == 0f || u.sqrMagnitude == 0f) return Quaternion.identity;
-                Vector3 r = Vector3.Cross(u, f).normalized;
-                u = Vector3.Cross(f, r);
-                return Quaternion.FromBasis(r, u, f);
-            }
-        }
-        public Vector3 lossyScale
-        {
-            get
-            {
-                float sx = new Vector3(m00, m10, m20).magnitude, sy = new Vector3(m01, m11, m21).magnitude, sz = new Vector3(m02, m12, m22).magnitude;
-                if (determinant < 0f) sx = -sx;
-                return new Vector3(sx, sy, sz);
-            }
-        }
-
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
             Matrix4x4 r = Rotate(q);
@@ -146,12 +87,6 @@ namespace UnityEngine
             r.m01 *= s.y; r.m11 *= s.y; r.m21 *= s.y;
             r.m02 *= s.z; r.m12 *= s.z; r.m22 *= s.z;
             r.m03 = pos.x; r.m13 = pos.y; r.m23 = pos.z;
-            return r;
-        }
-        public static Matrix4x4 Translate(Vector3 v)
-        {
-            Matrix4x4 r = identity;
-            r.m03 = v.x; r.m13 = v.y; r.m23 = v.z;
             return r;
         }
         public static Matrix4x4 Scale(Vector3 v)
@@ -197,49 +132,11 @@ namespace UnityEngine
             r.m23 = -(zFar + zNear) / (zFar - zNear);
             return r;
         }
-        public static Matrix4x4 Frustum(float left, float right, float bottom, float top, float zNear, float zFar)
-        {
-            Matrix4x4 r = new Matrix4x4();
-            r.m00 = 2f * zNear / (right - left);
-            r.m11 = 2f * zNear / (top - bottom);
-            r.m02 = (right + left) / (right - left);
-            r.m12 = (top + bottom) / (top - bottom);
-            r.m22 = -(zFar + zNear) / (zFar - zNear);
-            r.m23 = -2f * zFar * zNear / (zFar - zNear);
-            r.m32 = -1f;
-            return r;
-        }
-        // Object-to-world matrix placing an object at 'from' looking at 'to' (+z forward).
-        public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up)
-        {
-            Vector3 f = (to - from).normalized;
-            Vector3 r = Vector3.Cross(up, f).normalized;
-            Vector3 u = Vector3.Cross(f, r);
-            Matrix4x4 m = identity;
-            m.SetColumn(0, new Vector4(r.x, r.y, r.z, 0f));
-            m.SetColumn(1, new Vector4(u.x, u.y, u.z, 0f));
-            m.SetColumn(2, new Vector4(f.x, f.y, f.z, 0f));
-            m.SetColumn(3, new Vector4(from.x, from.y, from.z, 1f));
-            return m;
-        }
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
-            float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
-            float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            w = 1f / w;
-            return new Vector3(x * w, y * w, z * w);
-        }
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -254,9 +151,6 @@ namespace UnityEngine
             m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
             m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
             m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) =>
-            a.GetColumn(0) == b.GetColumn(0) && a.GetColumn(1) == b.GetColumn(1) && a.GetColumn(2) == b.GetColumn(2) && a.GetColumn(3) == b.GetColumn(3);
-        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !(a == b);
 
         public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
         public bool Equals(Matrix4x4 o)
@@ -266,7 +160,6 @@ namespace UnityEngine
         }
         public override int GetHashCode() => GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider formatProvider)
         {
             if (string.IsNullOrEmpty(format)) format = "F5";

@@ -6,11 +6,6 @@ using System.Text.Json;
 
 namespace UnityEngine
 {
-    public class PlayerPrefsException : Exception
-    {
-        public PlayerPrefsException(string error) : base(error) { }
-    }
-
     public class PlayerPrefs
     {
         static readonly object gate = new object();
@@ -80,17 +75,11 @@ namespace UnityEngine
         }
 
         public static void SetInt(string key, int value) => Set(key, value);
-        public static void SetFloat(string key, float value) => Set(key, value);
         public static void SetString(string key, string value) => Set(key, value ?? "");
         public static int GetInt(string key, int defaultValue) => Get(key, defaultValue);
         public static int GetInt(string key) => Get(key, 0);
-        public static float GetFloat(string key, float defaultValue) => Get(key, defaultValue);
-        public static float GetFloat(string key) => Get(key, 0f);
         public static string GetString(string key, string defaultValue) => Get(key, defaultValue);
-        public static string GetString(string key) => Get(key, "");
         public static bool HasKey(string key) { lock (gate) return key != null && Prefs.ContainsKey(key); }
-        public static void DeleteKey(string key) { lock (gate) { if (key != null && Prefs.Remove(key)) Write(); } }
-        public static void DeleteAll() { lock (gate) { Prefs.Clear(); Write(); } }
         public static void Save() { lock (gate) { if (prefs != null) Write(); } }
     }
 }

@@ -5,9 +5,6 @@ namespace UnityEngine
 {
     public static class Random
     {
-        [Serializable]
-        public struct State { internal int s0, s1, s2, s3; }
-
         static uint s0, s1, s2, s3;
 
         static Random() { InitState(Environment.TickCount ^ (int)DateTime.UtcNow.Ticks); }
@@ -18,12 +15,6 @@ namespace UnityEngine
             s1 = s0 * 1812433253u + 1u;
             s2 = s1 * 1812433253u + 1u;
             s3 = s2 * 1812433253u + 1u;
-        }
-
-        public static State state
-        {
-            get => new State { s0 = (int)s0, s1 = (int)s1, s2 = (int)s2, s3 = (int)s3 };
-            set { s0 = (uint)value.s0; s1 = (uint)value.s1; s2 = (uint)value.s2; s3 = (uint)value.s3; }
         }
 
         static uint Next()
@@ -61,35 +52,6 @@ namespace UnityEngine
                 float r = (float)Math.Sqrt(Math.Max(0f, 1f - z * z));
                 return new Vector3(r * (float)Math.Cos(phi), r * (float)Math.Sin(phi), z);
             }
-        }
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                float phi = Range(0f, Mathf.PI * 2f), r = (float)Math.Sqrt(value);
-                return new Vector2(r * (float)Math.Cos(phi), r * (float)Math.Sin(phi));
-            }
-        }
-        public static Quaternion rotation
-        {
-            get
-            {
-                float u1 = value, u2 = value * Mathf.PI * 2f, u3 = value * Mathf.PI * 2f;
-                float a = (float)Math.Sqrt(1f - u1), b = (float)Math.Sqrt(u1);
-                return new Quaternion(a * (float)Math.Sin(u2), a * (float)Math.Cos(u2), b * (float)Math.Sin(u3), b * (float)Math.Cos(u3));
-            }
-        }
-        public static Quaternion rotationUniform => rotation;
-
-        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax) => ColorHSV(hueMin, hueMax, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax) => ColorHSV(hueMin, hueMax, saturationMin, saturationMax, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax) => ColorHSV(hueMin, hueMax, saturationMin, saturationMax, valueMin, valueMax, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax, float alphaMin, float alphaMax)
-        {
-            Color c = Color.HSVToRGB(Mathf.Lerp(hueMin, hueMax, value), Mathf.Lerp(saturationMin, saturationMax, value), Mathf.Lerp(valueMin, valueMax, value), true);
-            c.a = Mathf.Lerp(alphaMin, alphaMax, value);
-            return c;
         }
     }
 }

@@ -28,17 +28,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>World-space AABB of the collider (empty when disabled or inactive).</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                if (!m_Enabled || !gameObject.activeInHierarchy) return new Bounds(Vector3.zero, Vector3.zero);
-                Prepare();
-                return new Bounds((wmin + wmax) * 0.5f, wmax - wmin);
-            }
-        }
-
         // Set on the first attach; a clone made by Instantiate keeps the copied settings instead of refitting.
         bool m_Fitted;
 

@@ -1,31 +1,27 @@
-// Stand-in for Unity (UnityEngine): physics enums (query triggers, force modes, rigidbody settings, controller flags).
+// Stand-in for Unity (UnityEngine): physics enums (query triggers, rigidbody settings, controller flags).
 using System;
 
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
 
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+    public enum RigidbodyInterpolation { Interpolate = 1 }
 
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+    public enum CollisionDetectionMode { ContinuousDynamic = 2 }
 
     [Flags]
     public enum RigidbodyConstraints
     {
-        None = 0,
         FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8,
-        FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
-        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+        FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64
     }
 
     [Flags]
     public enum CollisionFlags
     {
         None = 0,
-        Sides = 1, CollidedSides = 1,
-        Above = 2, CollidedAbove = 2,
-        Below = 4, CollidedBelow = 4
+        Sides = 1,
+        Above = 2,
+        Below = 4
     }
 }

@@ -7,7 +7,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         Mesh m_Mesh;
-        bool m_Convex;
 
         // The mesh is baked (vertices and triangles copied) on first use after sharedMesh is set.
         bool m_Baked;
@@ -25,8 +24,6 @@ namespace UnityEngine
             get => m_Mesh;
             set { m_Mesh = value; m_Baked = false; m_WorldValid = false; }
         }
-
-        public bool convex { get => m_Convex; set => m_Convex = value; }
 
         /// <summary>The collider takes the mesh.</summary>
         internal override void FitToMesh(Mesh mesh) { sharedMesh = mesh; }

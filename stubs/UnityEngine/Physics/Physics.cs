@@ -15,8 +15,6 @@ namespace UnityEngine
         public static Vector3 gravity { get => s_Gravity; set => s_Gravity = value; }
 
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
-        public static float defaultContactOffset { get; set; } = 0.01f;
         public static float sleepThreshold { get; set; } = 0.005f;
 
         /// <summary>Queries read transforms live, so there is nothing to push.</summary>
@@ -47,40 +45,6 @@ namespace UnityEngine
 
         /// <summary>The Core loop calls this after each FixedUpdate step.</summary>
         internal static void StepInternal(float dt) => Rigidbody.StepAllInternal(dt);
-
-        // ---- Raycast ----
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            bool any = false;
-            if (!Direction(direction, out Vector3 d) || maxDistance < 0f) return false;
-            bool trig = HitTriggers(queryTriggerInteraction);
-            foreach (Collider c in Object.LiveComponents<Collider>())
-            {
-                if (!c.QueryableInternal(layerMask, trig)) continue;
-                c.Prepare();
-                if (!Geo.RayHitsAabb(origin, d, maxDistance, c.wmin, c.wmax)) continue;
-                if (c.RaycastInternal(origin, d, maxDistance, out RaycastHit h) && (!any || h.m_Distance < hitInfo.m_Distance))
-                {
-                    hitInfo = h;
-                    any = true;
-                }
-            }
-            return any;
-        }
-
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         /// <summary>One hit per collider met, in no particular order.</summary>
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
@@ -131,28 +95,6 @@ namespace UnityEngine
             return m > 1e-12f && !float.IsNaN(m);
         }
 
-        // ---- SphereCast ----
-        /// <summary>Nearest hit of a swept sphere; colliders the sphere overlaps at the start are not reported.</summary>
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            bool any = false;
-            var list = new List<RaycastHit>();
-            SphereAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, list, false);
-            foreach (RaycastHit h in list)
-                if (!any || h.m_Distance < hitInfo.m_Distance) { hitInfo = h; any = true; }
-            return any;
-        }
-
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
         /// <summary>
         /// Every collider the swept sphere meets; one the sphere overlaps at the start comes back with
         /// distance 0, point zero and the normal opposite the sweep, as in Unity.
@@ -197,24 +139,6 @@ namespace UnityEngine
             var list = new List<Collider>();
             Overlap(position, position, radius, layerMask, queryTriggerInteraction, list, int.MaxValue);
             return list.ToArray();
-        }
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            if (results == null || results.Length == 0) return 0;
-            var list = new List<Collider>();
-            Overlap(position, position, radius, layerMask, queryTriggerInteraction, list, results.Length);
-            for (int i = 0; i < list.Count; i++) results[i] = list[i];
-            return list.Count;
-        }
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var list = new List<Collider>(1);
-            Overlap(position, position, radius, layerMask, queryTriggerInteraction, list, 1);
-            return list.Count > 0;
         }
 
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,

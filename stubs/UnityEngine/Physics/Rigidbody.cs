@@ -20,8 +20,6 @@ namespace UnityEngine
         public float mass { get => m_Mass; set => m_Mass = Math.Max(value, 1e-7f); }
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public bool useGravity { get; set; } = true;
         public bool detectCollisions { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
@@ -40,39 +38,14 @@ namespace UnityEngine
             set { m_Velocity = value; if (value.sqrMagnitude > 0f) WakeUp(); }
         }
 
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-
         public Vector3 angularVelocity
         {
             get => m_AngularVelocity;
             set { m_AngularVelocity = value; if (value.sqrMagnitude > 0f) WakeUp(); }
         }
 
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-
-        /// <summary>Applied at the next physics step, as in Unity.</summary>
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            switch (mode)
-            {
-                case ForceMode.Force: m_Force += force; break;
-                case ForceMode.Acceleration: m_Accel += force; break;
-                case ForceMode.Impulse: m_Impulse += force; break;
-                case ForceMode.VelocityChange: m_VelChange += force; break;
-            }
-            WakeUp();
-        }
-
-        /// <summary>Moves the body to the pose during the next physics step.</summary>
-        public void MovePosition(Vector3 position) { m_MovePos = position; m_HasMovePos = true; }
-        public void MoveRotation(Quaternion rot) { m_MoveRot = rot; m_HasMoveRot = true; }
-
         public void Sleep() { m_Sleeping = true; m_Velocity = m_AngularVelocity = Vector3.zero; }
         public void WakeUp() { m_Sleeping = false; m_CalmSteps = 0; }
-        public bool IsSleeping() => m_Sleeping;
 
         // ---- simulation ----
         const float Skin = 0.01f;

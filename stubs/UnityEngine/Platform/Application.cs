@@ -10,10 +10,8 @@ namespace UnityEngine
         OSXPlayer = 1,
         WindowsPlayer = 2,
         WindowsEditor = 7,
-        IPhonePlayer = 8,
         Android = 11,
         LinuxPlayer = 13,
-        LinuxEditor = 16,
     }
 
     public static class Application
@@ -31,7 +29,6 @@ namespace UnityEngine
         public static string persistentDataPath => Folder("persistent");
         public static string dataPath => Folder("data");
         public static string streamingAssetsPath => Folder("data", "StreamingAssets");
-        public static string temporaryCachePath => Folder("cache");
 
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static bool isMobilePlatform => false;

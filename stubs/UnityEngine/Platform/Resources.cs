@@ -24,8 +24,6 @@ namespace UnityEngine
             }
         }
 
-        public byte[] bytes => (byte[])content.Clone();
-
         public override string ToString() => text;
     }
 

@@ -1,9 +1,9 @@
 // Stand-in for Unity (UnityEngine): Screen (a 1920x1080 display; resolution changes land at the end of the frame, as in Unity).
 namespace UnityEngine
 {
-    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
+    public enum FullScreenMode { FullScreenWindow = 1, Windowed = 3 }
 
-    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
+    public enum ScreenOrientation { LandscapeLeft = 3, AutoRotation = 5 }
 
     public sealed class SleepTimeout
     {
@@ -61,12 +61,6 @@ namespace UnityEngine
         {
             get { Settle(); return curMode; }
             set { Settle(); if (pending) pendingMode = value; else Request(curWidth, curHeight, value); }
-        }
-
-        public static bool fullScreen
-        {
-            get => fullScreenMode != FullScreenMode.Windowed;
-            set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed;
         }
 
         public static Rect safeArea => new Rect(0f, 0f, width, height);

@@ -4,9 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-
     public sealed class AudioClip : Object
     {
         float[] data;
@@ -25,12 +22,6 @@ namespace UnityEngine
         }
 
         public float length => (float)frames / freq;
-        public int samples => frames;
-        public int channels => chans;
-        public int frequency => freq;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
 
         // Interleaved samples from a frame offset; writing past the end wraps to the start, as in Unity.
         public bool SetData(float[] data, int offsetSamples)
@@ -57,8 +48,6 @@ namespace UnityEngine
     {
         static bool paused;
         static float pausedAt, pausedTotal;
-
-        public static float volume { get; set; } = 1f;
 
         // While paused, sources that do not ignore the listener's pause stop advancing.
         public static bool pause
@@ -93,12 +82,6 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
-        public float dopplerLevel { get; set; } = 1f;
-        public float spread { get; set; }
-        public bool mute { get; set; }
-        public int priority { get; set; } = 128;
-        public bool ignoreListenerPause { get { return ignorePause; } set { Advance(); ignorePause = value; stamp = Clock; } }
         bool ignorePause;
 
         float Clock => ignorePause ? Time.time : AudioListener.ClockInternal;
@@ -137,26 +120,12 @@ namespace UnityEngine
             }
         }
 
-        public float time
-        {
-            get { Advance(); return pos; }
-            set { Advance(); pos = clipRef != null ? Mathf.Clamp(value, 0f, clipRef.length) : 0f; }
-        }
-
-        public int timeSamples
-        {
-            get { Advance(); return clipRef != null ? (int)(pos * clipRef.frequency) : 0; }
-            set => time = clipRef != null ? (float)value / clipRef.frequency : 0f;
-        }
-
         public void Play()
         {
             Advance();
             if (clipRef == null) return;
             playing = true; paused = false; pos = 0f;
         }
-        public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) => Play();
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
@@ -166,13 +135,7 @@ namespace UnityEngine
             oneShots.Add(clip.length);
         }
 
-        public void Stop() { Advance(); playing = false; paused = false; pos = 0f; oneShots.Clear(); }
-        public void Stop(bool stopOneShots) { Advance(); playing = false; paused = false; pos = 0f; if (stopOneShots) oneShots.Clear(); }
-        public void Pause() { Advance(); if (playing || oneShots.Count > 0) paused = true; }
-        public void UnPause() { Advance(); paused = false; }
-
         // Plays a clip from a temporary object at a point, destroyed once the clip has played.
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
         {
             if (clip == null) return;

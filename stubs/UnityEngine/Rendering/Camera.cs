@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public class Camera : Behaviour
     {
@@ -19,14 +19,11 @@ namespace UnityEngine
         public float nearClipPlane { get => near; set => near = value; }
         public float farClipPlane { get => far; set => far = value; }
         public bool orthographic { get; set; }
-        public float orthographicSize { get => orthoSize; set => orthoSize = value; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0.019607844f);
-        public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
         public RenderTexture targetTexture { get; set; }
         public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
 
         public Rect rect
         {
@@ -56,7 +53,6 @@ namespace UnityEngine
             get => aspectSet > 0f ? aspectSet : (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f);
             set => aspectSet = value;
         }
-        public void ResetAspect() => aspectSet = -1f;
 
         public Matrix4x4 projectionMatrix
         {
@@ -72,7 +68,6 @@ namespace UnityEngine
             }
             set { projection = value; customProjection = true; }
         }
-        public void ResetProjectionMatrix() => customProjection = false;
 
         // Camera space is OpenGL's: the camera looks down its -Z axis, so Unity flips Z.
         public Matrix4x4 worldToCameraMatrix
@@ -85,7 +80,6 @@ namespace UnityEngine
             }
             set { worldToCamera = value; customWorldToCamera = true; }
         }
-        public void ResetWorldToCameraMatrix() => customWorldToCamera = false;
         public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
         // ---- conversions: viewport (0..1), screen (pixels from bottom-left), world; z is depth in world units
@@ -128,17 +122,6 @@ namespace UnityEngine
             farPt = new Vector3(b.x, b.y, b.z) / b.w;
         }
 
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            ViewRay(position, out var a, out var b);
-            float da = -a.z, db = -b.z;
-            float t = Mathf.Abs(db - da) > 1e-12f ? (position.z - da) / (db - da) : 0f;
-            Vector3 cp = a + (b - a) * t;
-            return cameraToWorldMatrix.MultiplyPoint3x4(cp);
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-
         public Ray ViewportPointToRay(Vector3 pos)
         {
             ViewRay(pos, out var a, out var b);
@@ -148,39 +131,14 @@ namespace UnityEngine
         }
 
         public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(ScreenToViewportPoint(pos));
-        public Ray ScreenPointToRay(Vector2 pos) => ScreenPointToRay(new Vector3(pos.x, pos.y, 0f));
-
-        // Whether any part of a world box is inside this camera's view volume.
-        internal bool SeesInternal(Bounds b)
-        {
-            var vp = projectionMatrix * worldToCameraMatrix;
-            Vector3 c = b.center, e = b.extents;
-            int outMask = 0x3F;
-            for (int i = 0; i < 8; i++)
-            {
-                var p = c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z);
-                Vector4 k = vp * new Vector4(p.x, p.y, p.z, 1f);
-                int m = 0;
-                if (k.x < -k.w) m |= 1; if (k.x > k.w) m |= 2;
-                if (k.y < -k.w) m |= 4; if (k.y > k.w) m |= 8;
-                if (k.z < -k.w) m |= 16; if (k.z > k.w) m |= 32;
-                outMask &= m;
-                if (outMask == 0) return true;
-            }
-            return false;
-        }
 
         // Drawing is not stood in for: these do the bookkeeping only.
-        public void Render() { }
         public bool RenderToCubemap(RenderTexture cubemap, int faceMask)
         {
             if (cubemap == null || cubemap.dimension != Rendering.TextureDimension.Cube) return false;
             if (!cubemap.IsCreated()) cubemap.Create();
             return true;
         }
-        public bool RenderToCubemap(RenderTexture cubemap) => RenderToCubemap(cubemap, 63);
-        public bool RenderToCubemap(Cubemap cubemap, int faceMask) => cubemap != null;
-        public bool RenderToCubemap(Cubemap cubemap) => cubemap != null;
 
         static bool Usable(Camera c) => c != null && c.enabled && c.gameObject.activeInHierarchy;
 
@@ -192,16 +150,6 @@ namespace UnityEngine
                 foreach (var c in LiveComponents<Camera>())
                     if (Usable(c) && c.gameObject.tag == "MainCamera") return c;
                 return null;
-            }
-        }
-
-        public static Camera[] allCameras
-        {
-            get
-            {
-                var list = new List<Camera>();
-                foreach (var c in LiveComponents<Camera>()) if (Usable(c)) list.Add(c);
-                return list.ToArray();
             }
         }
     }

@@ -4,12 +4,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum AmbientMode { Skybox = 0, Flat = 3 }
     public enum DefaultReflectionMode { Skybox = 0, Custom = 1 }
     public enum ReflectionProbeMode { Baked = 0, Realtime = 1, Custom = 2 }
-    public enum ReflectionProbeRefreshMode { OnAwake = 0, EveryFrame = 1, ViaScripting = 2 }
-    public enum ReflectionProbeTimeSlicingMode { AllFacesAtOnce = 0, IndividualFaces = 1, NoTimeSlicing = 2 }
-    public enum ReflectionProbeClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum ReflectionProbeRefreshMode { OnAwake = 0, ViaScripting = 2 }
+    public enum ReflectionProbeTimeSlicingMode { AllFacesAtOnce = 0, NoTimeSlicing = 2 }
 
     public abstract class RenderPipelineAsset : ScriptableObject { }
 
@@ -49,10 +48,8 @@ namespace UnityEngine.Rendering.Universal
 
 namespace UnityEngine
 {
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None = 0 }
 
     public sealed class Light : Behaviour
     {
@@ -60,11 +57,7 @@ namespace UnityEngine
         public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
-        public int cullingMask { get; set; } = -1;
-        public float bounceIntensity { get; set; } = 1f;
     }
 
     public sealed class ReflectionProbe : Behaviour
@@ -83,19 +76,7 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public int importance { get; set; } = 1;
-        public float intensity { get; set; } = 1f;
-        public float blendDistance { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
-        public ReflectionProbeClearFlags clearFlags { get; set; } = ReflectionProbeClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public Texture customBakedTexture { get; set; }
-        public Texture bakedTexture { get; set; }
-        public RenderTexture realtimeTexture { get => realtime; set => realtime = value; }
-
-        public Texture texture => mode == ReflectionProbeMode.Realtime ? realtime
-                                : mode == ReflectionProbeMode.Custom ? customBakedTexture : bakedTexture;
-
-        public Bounds bounds => new Bounds(transform.position + center, size);
 
         // Unity renders the six faces into the probe's cubemap and returns the render's id; here the
         // cubemap target is made and the render counts as finished at once.
@@ -112,7 +93,6 @@ namespace UnityEngine
             }
             return ++nextRender;
         }
-        public bool IsFinishedRendering(int renderId) => renderId > 0 && renderId <= nextRender;
     }
 
     public static class RenderSettings
@@ -121,22 +101,8 @@ namespace UnityEngine
         // ambientLight is another name for the sky colour, as in Unity.
         public static Color ambientSkyColor { get; set; } = new Color(0.212f, 0.227f, 0.259f, 1f);
         public static Color ambientLight { get => ambientSkyColor; set => ambientSkyColor = value; }
-        public static Color ambientEquatorColor { get; set; } = new Color(0.114f, 0.125f, 0.133f, 1f);
-        public static Color ambientGroundColor { get; set; } = new Color(0.047f, 0.043f, 0.035f, 1f);
-        public static float ambientIntensity { get; set; } = 1f;
-        public static Material skybox { get; set; }
-        public static Light sun { get; set; }
-        public static bool fog { get; set; }
-        public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-        public static float fogDensity { get; set; } = 0.01f;
-        public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; } = 300f;
         public static DefaultReflectionMode defaultReflectionMode { get; set; } = DefaultReflectionMode.Skybox;
-        public static int defaultReflectionResolution { get; set; } = 128;
         public static Texture customReflectionTexture { get; set; }
-        public static float reflectionIntensity { get; set; } = 1f;
-        public static int reflectionBounces { get; set; } = 1;
     }
 
     public static class QualitySettings
@@ -146,7 +112,6 @@ namespace UnityEngine
         public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
         public static float shadowDistance { get; set; } = 150f;
         public static int pixelLightCount { get; set; } = 4;
-        public static float lodBias { get; set; } = 1f;
         public static RenderPipelineAsset renderPipeline { get; set; }
     }
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+    public enum RenderQueue { Background = 1000, Geometry = 2000, Transparent = 3000 }
     public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4, Int = 5 }
 }
 
@@ -15,12 +15,11 @@ namespace UnityEngine
     [Flags]
     public enum MaterialGlobalIlluminationFlags
     {
-        None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = RealtimeEmissive | BakedEmissive
+        RealtimeEmissive = 1, EmissiveIsBlack = 4
     }
 
     public sealed class Shader : Object
     {
-        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         static readonly Dictionary<string, Shader> loaded = new Dictionary<string, Shader>();
 
         // The properties each built-in shader declares: name -> (type, default value).
@@ -31,22 +30,6 @@ namespace UnityEngine
 
         Shader(string n) { name = n; Declare(n); }
 
-        public static int PropertyToID(string name)
-        {
-            if (name == null) throw new ArgumentNullException(nameof(name));
-            lock (ids)
-            {
-                if (!ids.TryGetValue(name, out int id)) { id = ids.Count + 1; ids[name] = id; }
-                return id;
-            }
-        }
-
-        internal static string NameOfID(int id)
-        {
-            lock (ids) foreach (var kv in ids) if (kv.Value == id) return kv.Key;
-            return null;
-        }
-
         // Every shader the game names is built into its player (URP, legacy and sprite shaders).
         public static Shader Find(string name)
         {
@@ -54,8 +37,6 @@ namespace UnityEngine
             if (!loaded.TryGetValue(name, out var s) || s == null) { s = new Shader(name); loaded[name] = s; }
             return s;
         }
-
-        public int renderQueue => queue;
 
         static readonly Color White = new Color(1f, 1f, 1f, 1f), Black = new Color(0f, 0f, 0f, 1f);
 
@@ -213,9 +194,6 @@ namespace UnityEngine
         }
 
         public bool HasProperty(string name) => sh != null && name != null && sh.props.ContainsKey(name);
-        public bool HasProperty(int nameID) => HasProperty(Shader.NameOfID(nameID));
-
-        static string N(int id) => Shader.NameOfID(id) ?? ("<id " + id + ">");
 
         // Material.color / mainTexture use the shader's [MainColor] / [MainTexture] property:
         // _BaseColor / _BaseMap in URP shaders, _Color / _MainTex in legacy ones.
@@ -225,61 +203,33 @@ namespace UnityEngine
         public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
         public Texture mainTexture { get => GetTexture(MainTex); set => SetTexture(MainTex, value); }
         public Vector2 mainTextureScale { get => GetTextureScale(MainTex); set => SetTextureScale(MainTex, value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset(MainTex); set => SetTextureOffset(MainTex, value); }
 
         public void SetColor(string name, Color value) => colors[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(N(nameID), value);
         public Color GetColor(string name)
         {
             if (colors.TryGetValue(name, out var c)) return c;
             if (vectors.TryGetValue(name, out var v)) return new Color(v.x, v.y, v.z, v.w);
             return new Color(0f, 0f, 0f, 0f);
         }
-        public Color GetColor(int nameID) => GetColor(N(nameID));
 
         public void SetFloat(string name, float value) => floats[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(N(nameID), value);
         public float GetFloat(string name)
         {
             return floats.TryGetValue(name, out var f) ? f : 0f;
         }
-        public float GetFloat(int nameID) => GetFloat(N(nameID));
-
-        // Unity stores SetInt values as floats, so GetFloat and GetInt read them back either way.
-        public void SetInt(string name, int value) => floats[name] = value;
-        public void SetInt(int nameID, int value) => SetInt(N(nameID), value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => GetInt(N(nameID));
-
-        public void SetVector(string name, Vector4 value) => vectors[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(N(nameID), value);
-        public Vector4 GetVector(string name)
-        {
-            if (vectors.TryGetValue(name, out var v)) return v;
-            if (colors.TryGetValue(name, out var c)) return new Vector4(c.r, c.g, c.b, c.a);
-            return new Vector4(0f, 0f, 0f, 0f);
-        }
-        public Vector4 GetVector(int nameID) => GetVector(N(nameID));
 
         public void SetTexture(string name, Texture value) => textures[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(N(nameID), value);
         public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
-        public Texture GetTexture(int nameID) => GetTexture(N(nameID));
         public void SetTextureScale(string name, Vector2 value) => texScale[name] = value;
         public Vector2 GetTextureScale(string name) => texScale.TryGetValue(name, out var v) ? v : new Vector2(1f, 1f);
-        public void SetTextureOffset(string name, Vector2 value) => texOffset[name] = value;
-        public Vector2 GetTextureOffset(string name) => texOffset.TryGetValue(name, out var v) ? v : new Vector2(0f, 0f);
 
         public void EnableKeyword(string keyword) { if (keyword != null) keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { if (keyword != null) keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) => keyword != null && keywords.Contains(keyword);
 
         public void SetOverrideTag(string tag, string val)
         {
             if (string.IsNullOrEmpty(val)) tags.Remove(tag); else tags[tag] = val;
         }
-        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => tags.TryGetValue(tag, out var v) ? v : defaultValue;
 
         // -1 means "from the shader", as in Unity.
         public int renderQueue
@@ -298,27 +248,9 @@ namespace UnityEngine
         internal readonly Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
         internal readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
 
-        public bool isEmpty => colors.Count + floats.Count + vectors.Count + textures.Count == 0;
         public void Clear() { colors.Clear(); floats.Clear(); vectors.Clear(); textures.Clear(); }
 
-        static string N(int id) => Shader.NameOfID(id) ?? ("<id " + id + ">");
-
         public void SetColor(string name, Color value) => colors[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(N(nameID), value);
-        public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : new Color(0f, 0f, 0f, 0f);
-        public Color GetColor(int nameID) => GetColor(N(nameID));
-        public void SetFloat(string name, float value) => floats[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(N(nameID), value);
-        public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0f;
-        public float GetFloat(int nameID) => GetFloat(N(nameID));
-        public void SetInt(string name, int value) => floats[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 value) => vectors[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(N(nameID), value);
-        public Vector4 GetVector(string name) => vectors.TryGetValue(name, out var v) ? v : new Vector4(0f, 0f, 0f, 0f);
-        public void SetTexture(string name, Texture value) => textures[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(N(nameID), value);
-        public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
 
         internal void CopyTo(MaterialPropertyBlock d)
         {

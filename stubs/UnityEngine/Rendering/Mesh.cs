@@ -23,7 +23,6 @@ namespace UnityEngine
 
         public Mesh() { }
 
-        public int vertexCount => verts.Length;
         public IndexFormat indexFormat { get => idxFormat; set => idxFormat = value; }
 
         public Vector3[] vertices
@@ -53,21 +52,8 @@ namespace UnityEngine
         static void Resize<T>(ref T[] a, int n) { if (a.Length != 0) Array.Resize(ref a, n); }
 
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = Channel(value, "normals") ?? norms; }
-        public Vector4[] tangents { get => (Vector4[])tans.Clone(); set => tans = Channel(value, "tangents") ?? tans; }
         public Vector2[] uv { get => (Vector2[])uv0.Clone(); set => uv0 = Channel(value, "uv") ?? uv0; }
         public Vector2[] uv2 { get => (Vector2[])uv1.Clone(); set => uv1 = Channel(value, "uv2") ?? uv1; }
-        public Color[] colors { get => (Color[])cols.Clone(); set => cols = Channel(value, "colors") ?? cols; }
-
-        public Color32[] colors32
-        {
-            get { var r = new Color32[cols.Length]; for (int i = 0; i < r.Length; i++) r[i] = cols[i]; return r; }
-            set
-            {
-                if (value == null) { cols = new Color[0]; return; }
-                var c = new Color[value.Length]; for (int i = 0; i < c.Length; i++) c[i] = value[i];
-                cols = Channel(c, "colors") ?? cols;
-            }
-        }
 
         // A copy of a new channel, or null (channel kept) when its length does not match the vertices.
         T[] Channel<T>(T[] value, string what)
@@ -127,12 +113,6 @@ namespace UnityEngine
             return true;
         }
 
-        public int[] GetTriangles(int submesh)
-        {
-            if (submesh < 0 || submesh >= subs.Count) throw new IndexOutOfRangeException("Specified sub mesh is out of range. Must be greater or equal to 0 and less than subMeshCount.");
-            return (int[])subs[submesh].Clone();
-        }
-
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetTrianglesImpl(triangles, submesh, calculateBounds);
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles, submesh, true);
@@ -153,12 +133,7 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs?.ToArray());
         public void SetUVs(int channel, Vector2[] uvs)
         {
@@ -208,27 +183,6 @@ namespace UnityEngine
         }
 
         public void MarkDynamic() { }
-
-        public void Clear() => Clear(true);
-        public void Clear(bool keepVertexLayout)
-        {
-            verts = new Vector3[0]; norms = new Vector3[0]; tans = new Vector4[0];
-            uv0 = new Vector2[0]; uv1 = new Vector2[0]; cols = new Color[0];
-            subs = new List<int[]> { new int[0] };
-            bnds = new Bounds(Vector3.zero, Vector3.zero);
-        }
-
-        // Copy used by Instantiate and by MeshFilter.mesh's per-renderer instance.
-        internal Mesh CloneInternal()
-        {
-            var m = new Mesh();
-            m.verts = (Vector3[])verts.Clone(); m.norms = (Vector3[])norms.Clone(); m.tans = (Vector4[])tans.Clone();
-            m.uv0 = (Vector2[])uv0.Clone(); m.uv1 = (Vector2[])uv1.Clone(); m.cols = (Color[])cols.Clone();
-            m.subs = new List<int[]>();
-            foreach (var s in subs) m.subs.Add((int[])s.Clone());
-            m.bnds = bnds; m.idxFormat = idxFormat;
-            return m;
-        }
     }
 
     public sealed class MeshFilter : Component
@@ -240,22 +194,5 @@ namespace UnityEngine
 
         // A clone made by Instantiate shares its source's mesh; .mesh then makes the clone's own copy.
         internal override void OnAttachedInternal() { base.OnAttachedInternal(); instanced = false; }
-
-        // Reading .mesh gives this filter its own copy of the shared mesh, as in Unity.
-        public Mesh mesh
-        {
-            get
-            {
-                if (shared == null) { shared = new Mesh(); instanced = true; }
-                else if (!instanced)
-                {
-                    var copy = shared.CloneInternal();
-                    copy.name = shared.name + " Instance";
-                    shared = copy; instanced = true;
-                }
-                return shared;
-            }
-            set { shared = value; instanced = true; }
-        }
     }
 }

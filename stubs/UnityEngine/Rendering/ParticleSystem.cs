@@ -4,16 +4,14 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0 }
+    public enum ParticleSystemSimulationSpace { Local = 0 }
+    public enum ParticleSystemCurveMode { Constant = 0, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1 }
+    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1 }
     public enum ParticleSystemShapeType
     {
-        Sphere = 0, SphereShell = 1, Hemisphere = 2, HemisphereShell = 3, Cone = 4, Box = 5, Mesh = 6, ConeShell = 7,
-        ConeVolume = 8, ConeVolumeShell = 9, Circle = 10, CircleEdge = 11, SingleSidedEdge = 12, MeshRenderer = 13,
-        SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20
+        Cone = 4, Circle = 10
     }
 
     public sealed class ParticleSystemRenderer : Renderer
@@ -22,10 +20,6 @@ namespace UnityEngine
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }
         public float cameraVelocityScale { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public float sortingFudge { get; set; }
-        public Mesh mesh { get; set; }
     }
 
     public sealed class ParticleSystem : Component
@@ -33,7 +27,6 @@ namespace UnityEngine
         public struct MinMaxCurve
         {
             public ParticleSystemCurveMode mode { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
             public float curveMultiplier { get; set; }
@@ -41,7 +34,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMax = constant; curveMultiplier = 1f; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; curveMultiplier = 1f; }
 
-            public float Evaluate(float time) => Evaluate(time, 1f);
             public float Evaluate(float time, float lerpFactor)
                 => mode == ParticleSystemCurveMode.TwoConstants ? Mathf.Lerp(constantMin, constantMax, lerpFactor) : constantMax;
 
@@ -51,32 +43,11 @@ namespace UnityEngine
         public struct MinMaxGradient
         {
             public ParticleSystemGradientMode mode { get; set; }
-            public Color color { get => colorMax; set => colorMax = value; }
-            public Color colorMin { get; set; }
             public Color colorMax { get; set; }
-            public Gradient gradient { get => gradientMax; set => gradientMax = value; }
-            public Gradient gradientMin { get; set; }
             public Gradient gradientMax { get; set; }
 
             public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; colorMax = color; }
-            public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = gradient; }
-            public MinMaxGradient(Gradient min, Gradient max) : this() { mode = ParticleSystemGradientMode.TwoGradients; gradientMin = min; gradientMax = max; }
-
-            public Color Evaluate(float time) => Evaluate(time, 1f);
-            public Color Evaluate(float time, float lerpFactor)
-            {
-                switch (mode)
-                {
-                    case ParticleSystemGradientMode.TwoColors: return Color.Lerp(colorMin, colorMax, lerpFactor);
-                    case ParticleSystemGradientMode.Gradient: return gradientMax != null ? gradientMax.Evaluate(time) : Color.white;
-                    case ParticleSystemGradientMode.TwoGradients:
-                        return Color.Lerp(gradientMin != null ? gradientMin.Evaluate(time) : Color.white,
-                                          gradientMax != null ? gradientMax.Evaluate(time) : Color.white, lerpFactor);
-                    case ParticleSystemGradientMode.RandomColor: return gradientMax != null ? gradientMax.Evaluate(lerpFactor) : Color.white;
-                    default: return colorMax;
-                }
-            }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
@@ -87,16 +58,16 @@ namespace UnityEngine
         {
             public Settings Copy() => (Settings)MemberwiseClone();
             public float duration = 5f; public bool loop = true, playOnAwake = true; public float startDelay;
-            public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, gravityModifier = 0f;
+            public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f;
             public MinMaxGradient startColor = Color.white;
             public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
             public float simulationSpeed = 1f; public bool useUnscaledTime; public int maxParticles = 1000;
-            public bool emissionEnabled = true; public MinMaxCurve rateOverTime = 10f, rateOverDistance = 0f;
+            public bool emissionEnabled = true; public MinMaxCurve rateOverTime = 10f;
             public bool shapeEnabled = true; public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-            public float radius = 1f, radiusThickness = 1f, angle = 25f, arc = 360f;
-            public Vector3 shapePosition, shapeRotation, shapeScale = Vector3.one;
+            public float radius = 1f, radiusThickness = 1f;
+            public Vector3 shapePosition, shapeRotation;
             public bool velEnabled; public ParticleSystemSimulationSpace velSpace = ParticleSystemSimulationSpace.Local;
-            public MinMaxCurve velX = 0f, velY = 0f, velZ = 0f, speedModifier = 1f;
+            public MinMaxCurve velX = 0f, velY = 0f, velZ = 0f;
             public bool colEnabled; public MinMaxGradient colColor = Color.white;
         }
 
@@ -107,16 +78,11 @@ namespace UnityEngine
             public float duration { get => s.duration; set => s.duration = Mathf.Max(0.05f, value); }
             public bool loop { get => s.loop; set => s.loop = value; }
             public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; }
-            public MinMaxCurve startDelay { get => s.startDelay; set => s.startDelay = value.constant; }
             public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value; }
             public MinMaxCurve startSpeed { get => s.startSpeed; set => s.startSpeed = value; }
             public MinMaxCurve startSize { get => s.startSize; set => s.startSize = value; }
-            public MinMaxCurve startRotation { get => s.startRotation; set => s.startRotation = value; }
             public MinMaxGradient startColor { get => s.startColor; set => s.startColor = value; }
-            public MinMaxCurve gravityModifier { get => s.gravityModifier; set => s.gravityModifier = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => s.simulationSpace; set => s.simulationSpace = value; }
-            public float simulationSpeed { get => s.simulationSpeed; set => s.simulationSpeed = value; }
-            public bool useUnscaledTime { get => s.useUnscaledTime; set => s.useUnscaledTime = value; }
             public int maxParticles { get => s.maxParticles; set => s.maxParticles = Math.Max(0, value); }
         }
 
@@ -126,8 +92,6 @@ namespace UnityEngine
             internal EmissionModule(Settings s) { this.s = s; }
             public bool enabled { get => s.emissionEnabled; set => s.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value; }
-            public float rateOverTimeMultiplier { get => s.rateOverTime.constant; set { var c = s.rateOverTime; c.constant = value; s.rateOverTime = c; } }
-            public MinMaxCurve rateOverDistance { get => s.rateOverDistance; set => s.rateOverDistance = value; }
         }
 
         public struct ShapeModule
@@ -138,11 +102,8 @@ namespace UnityEngine
             public ParticleSystemShapeType shapeType { get => s.shapeType; set => s.shapeType = value; }
             public float radius { get => s.radius; set => s.radius = Mathf.Max(0.0001f, value); }
             public float radiusThickness { get => s.radiusThickness; set => s.radiusThickness = Mathf.Clamp01(value); }
-            public float angle { get => s.angle; set => s.angle = Mathf.Clamp(value, 0f, 90f); }
-            public float arc { get => s.arc; set => s.arc = Mathf.Clamp(value, 0f, 360f); }
             public Vector3 position { get => s.shapePosition; set => s.shapePosition = value; }
             public Vector3 rotation { get => s.shapeRotation; set => s.shapeRotation = value; }
-            public Vector3 scale { get => s.shapeScale; set => s.shapeScale = value; }
         }
 
         public struct VelocityOverLifetimeModule
@@ -154,7 +115,6 @@ namespace UnityEngine
             public MinMaxCurve x { get => s.velX; set => s.velX = value; }
             public MinMaxCurve y { get => s.velY; set => s.velY = value; }
             public MinMaxCurve z { get => s.velZ; set => s.velZ = value; }
-            public MinMaxCurve speedModifier { get => s.speedModifier; set => s.speedModifier = value; }
         }
 
         public struct ColorOverLifetimeModule
@@ -244,8 +204,6 @@ namespace UnityEngine
             }
         }
 
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var p in Systems(withChildren))
@@ -258,34 +216,5 @@ namespace UnityEngine
                 if (!p.playing) { p.clock = 0f; p.sysTime = 0f; }
             }
         }
-
-        public void Pause() => Pause(true);
-        public void Pause(bool withChildren) { foreach (var p in Systems(withChildren)) { p.Advance(); p.paused = true; } }
-
-        public void Clear() => Clear(true);
-        public void Clear(bool withChildren) { foreach (var p in Systems(withChildren)) { p.Advance(); p.deaths.Clear(); } }
-
-        public void Emit(int count)
-        {
-            Advance();
-            for (int i = 0; i < count; i++) Spawn(clock);
-        }
-
-        public bool IsAlive() => IsAlive(true);
-        public bool IsAlive(bool withChildren)
-        {
-            foreach (var p in Systems(withChildren)) { p.Advance(); if (p.emitting || p.deaths.Count > 0) return true; }
-            return false;
-        }
-
-        public bool isPlaying { get { Advance(); return playing && !paused; } }
-        public bool isEmitting { get { Advance(); return playing && emitting && !paused; } }
-        public bool isPaused { get { Advance(); return paused; } }
-        public bool isStopped { get { Advance(); return !playing && !paused; } }
-        public int particleCount { get { Advance(); deaths.RemoveAll(d => d <= clock); return deaths.Count; } }
-        public float time { get { Advance(); return sysTime; } set { Advance(); sysTime = value; } }
-        public float totalTime { get { Advance(); return clock; } }
-        public uint randomSeed { get; set; }
-        public bool useAutoRandomSeed { get; set; } = true;
     }
 }

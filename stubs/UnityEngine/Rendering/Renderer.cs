@@ -4,8 +4,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 }
 
 namespace UnityEngine
@@ -35,22 +34,6 @@ namespace UnityEngine
 
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public int sortingOrder { get; set; }
-
-        // Nothing is drawn, so "visible" means what Unity's culling would most plausibly say:
-        // enabled on an active object, in front of some enabled camera's frustum.
-        public bool isVisible
-        {
-            get
-            {
-                if (!on || gameObject == null || !gameObject.activeInHierarchy) return false;
-                var b = bounds;
-                foreach (var cam in Object.LiveComponents<Camera>())
-                    if (cam.enabled && cam.gameObject.activeInHierarchy && cam.SeesInternal(b)) return true;
-                return false;
-            }
-        }
 
         public Material sharedMaterial
         {
@@ -83,17 +66,6 @@ namespace UnityEngine
             set => sharedMaterial = value;
         }
 
-        public Material[] materials
-        {
-            get
-            {
-                var r = new Material[mats.Length];
-                for (int i = 0; i < r.Length; i++) r[i] = Instance(i);
-                return r;
-            }
-            set => sharedMaterials = value;
-        }
-
         Material Instance(int i)
         {
             if (mats[i] == null) return null;
@@ -111,11 +83,6 @@ namespace UnityEngine
             if (properties == null) { block = null; return; }
             block = new MaterialPropertyBlock();
             properties.CopyTo(block);
-        }
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            if (dest == null) throw new ArgumentNullException(nameof(dest));
-            if (block == null) dest.Clear(); else block.CopyTo(dest);
         }
 
         // The object-space box this renderer draws; a point at the pivot for renderers without a mesh.

@@ -1,7 +1,7 @@
 // Stand-in for Unity (UnityEngine, UnityEngine.UI): Canvas, RenderMode, CanvasGroup, CanvasScaler, UIBehaviour.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0, WorldSpace = 2 }
 
     // A screen-space root canvas drives its RectTransform, as Unity does at canvas update time: the rect is
     // the screen size / scaleFactor with the pivot at its centre, placed at the screen centre with
@@ -52,17 +52,6 @@ namespace UnityEngine
                 if ((object)c != null && !c.m_Destroyed) found = c;
             }
             return found;
-        }
-
-        /// <summary>The nearest Canvas at or above the given transform, or null.</summary>
-        internal static Canvas NearestCanvasOf(Transform t)
-        {
-            for (; (object)t != null; t = t.m_Parent)
-            {
-                var c = t.m_GameObject.GetComponent<Canvas>();
-                if ((object)c != null && !c.m_Destroyed) return c;
-            }
-            return null;
         }
 
         internal static void DriveRootOf(Transform t)

@@ -5,11 +5,11 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
+    public enum FontStyle { Normal = 0, Bold = 1 }
 
     public enum TextAnchor
     {
-        UpperLeft = 0, UpperCenter = 1, UpperRight = 2,
+        UpperLeft = 0, UpperCenter = 1,
         MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5,
         LowerLeft = 6, LowerCenter = 7, LowerRight = 8
     }
@@ -18,7 +18,7 @@ namespace UnityEngine
 
     public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
 
-    public enum TextAlignment { Left = 0, Center = 1, Right = 2 }
+    public enum TextAlignment { Left = 0, Center = 1 }
 
     public sealed class Font : Object
     {

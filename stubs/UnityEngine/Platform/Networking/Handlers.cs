@@ -14,8 +14,6 @@ namespace UnityEngine.Networking
         internal virtual void AbortInternal() { }
         internal virtual byte[] GetDataInternal() => null;
 
-        public byte[] data => GetDataInternal();
-
         public string text
         {
             get { var d = GetDataInternal(); return d == null ? null : Encoding.UTF8.GetString(d); }

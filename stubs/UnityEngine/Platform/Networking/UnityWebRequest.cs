@@ -289,8 +289,6 @@ namespace UnityEngine.Networking
             }
         }
 
-        public override float progress => request.isDone ? 1f : Math.Max(0f, request.downloadProgress);
-
         internal void RaiseCompletedInternal()
         {
             if (Interlocked.Exchange(ref raised, 1) != 0) return;
