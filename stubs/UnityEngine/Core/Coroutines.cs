@@ -1,4 +1,4 @@
-// Stand-in for Unity (UnityEngine): coroutines and yield instructions (Coroutine, WaitForSeconds, ..., AsyncOperation).
+// Stand-in for Unity (UnityEngine): coroutines and yield instructions (Coroutine, WaitForSecondsRealtime, AsyncOperation).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,24 +10,15 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_Owner;
-        internal IEnumerator m_Root;
         internal readonly List<IEnumerator> m_Stack = new List<IEnumerator>(2);
         internal bool m_Done;
         internal Coroutines.Wait m_Wait;
         internal int m_YieldFrame;
-        internal double m_Until;
         internal AsyncOperation m_Op;
         internal List<Coroutine> m_Waiters;
 
         internal Coroutine() { }
     }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal float m_Seconds;
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -59,48 +50,22 @@ namespace UnityEngine
         public override void Reset() { m_WaitUntilTime = -1f; }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public override bool keepWaiting => m_Predicate();
-    }
-
     public abstract class AsyncOperation : YieldInstruction
     {
-        Action<AsyncOperation> m_Completed;
-        bool m_CompletedInvoked;
-
         public virtual bool isDone => false;
-
-        protected void InvokeCompleted()
-        {
-            if (m_CompletedInvoked) return;
-            m_CompletedInvoked = true;
-            Action<AsyncOperation> c = m_Completed;
-            m_Completed = null;
-            if (c == null) return;
-            try { c(this); }
-            catch (Exception e) { Debug.LogException(e); }
-        }
     }
 
     /// <summary>Runs coroutines: started at once up to the first yield, then resumed by the frame loop.</summary>
     internal static class Coroutines
     {
-        internal enum Wait { NextFrame, Seconds, EndOfFrame, Async, Coroutine }
+        internal enum Wait { NextFrame, Async, Coroutine }
 
         static readonly List<Coroutine> s_Running = new List<Coroutine>();
         static readonly Predicate<Coroutine> s_IsDone = c => c.m_Done;
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { m_Owner = owner, m_Root = routine };
+            var co = new Coroutine { m_Owner = owner };
             co.m_Stack.Add(routine);
             (owner.m_Coroutines ??= new List<Coroutine>()).Add(co);
             s_Running.Add(co);
@@ -157,13 +122,6 @@ namespace UnityEngine
                     case null:
                         co.m_Wait = Wait.NextFrame;
                         return;
-                    case WaitForSeconds w:
-                        co.m_Wait = Wait.Seconds;
-                        co.m_Until = Time.s_Time + w.m_Seconds;
-                        return;
-                    case WaitForEndOfFrame _:
-                        co.m_Wait = Wait.EndOfFrame;
-                        return;
                     case Coroutine other:
                         if (other.m_Done) continue;
                         co.m_Wait = Wait.Coroutine;
@@ -184,8 +142,8 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The frame loop's coroutine pass: after Update (endOfFrame false) or after OnGUI (true).</summary>
-        internal static void Tick(bool endOfFrame)
+        /// <summary>The frame loop's coroutine pass, after Update.</summary>
+        internal static void Tick()
         {
             int frame = Time.s_FrameCount;
             int n = s_Running.Count;
@@ -196,10 +154,8 @@ namespace UnityEngine
                 bool resume;
                 switch (co.m_Wait)
                 {
-                    case Wait.NextFrame: resume = !endOfFrame && co.m_YieldFrame < frame; break;
-                    case Wait.Seconds: resume = !endOfFrame && co.m_YieldFrame < frame && Time.s_Time >= co.m_Until - 1e-9; break;
-                    case Wait.EndOfFrame: resume = endOfFrame; break;
-                    case Wait.Async: resume = !endOfFrame && IsDone(co.m_Op); break;
+                    case Wait.NextFrame: resume = co.m_YieldFrame < frame; break;
+                    case Wait.Async: resume = IsDone(co.m_Op); break;
                     default: resume = false; break;
                 }
                 if (resume) Step(co);

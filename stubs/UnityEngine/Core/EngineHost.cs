@@ -83,13 +83,11 @@ namespace UnityEngine
             }
 
             PlayerLoop.RunPass(PlayerLoop.Pass.Update);
-            Coroutines.Tick(false);
-            Networking.UnityWebRequest.PumpInternal();
+            Coroutines.Tick();
             PlayerLoop.RunPass(PlayerLoop.Pass.LateUpdate);
 
             GUI.BeginFrameInternal();
             PlayerLoop.RunPass(PlayerLoop.Pass.OnGUI);
-            Coroutines.Tick(true);
 
             PlayerLoop.ProcessDestroys();
             Coroutines.Compact();

@@ -10,7 +10,6 @@ namespace UnityEngine
         internal Transform m_Transform;
         internal bool m_ActiveSelf = true;
         internal bool m_Destroying;
-        internal bool m_DontDestroyOnLoad;
         internal int m_RegIndex = -1;
         string m_Tag = "Untagged";
         int m_Layer;

@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         internal Action<Object> Awake, OnEnable, OnDisable, OnDestroy, Update, LateUpdate, FixedUpdate, OnGUI, OnApplicationQuit;
         internal Func<Object, object> Start;
-        internal Action<Object, bool> OnApplicationFocus;
         internal int Order;
 
         static readonly Dictionary<Type, Messages> s_Cache = new Dictionary<Type, Messages>();
@@ -32,7 +31,6 @@ namespace UnityEngine
                 OnGUI = Void(type, "OnGUI"),
                 OnApplicationQuit = Void(type, "OnApplicationQuit"),
                 Start = Returning(type, "Start"),
-                OnApplicationFocus = WithBool(type, "OnApplicationFocus"),
             };
             var order = (DefaultExecutionOrder)Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder), true);
             m.Order = order != null ? order.order : 0;
@@ -78,18 +76,6 @@ namespace UnityEngine
                 : mi.ReturnType.IsValueType ? Expression.Convert(call, typeof(object)) : Expression.TypeAs(call, typeof(object));
             try { return Expression.Lambda<Func<Object, object>>(body, p).Compile(); }
             catch (Exception) { return o => Invoke(mi, o, null); }
-        }
-
-        static Action<Object, bool> WithBool(Type type, string name)
-        {
-            MethodInfo mi = Find(type, name, new[] { typeof(bool) });
-            if (mi == null) return null;
-            var p = Expression.Parameter(typeof(Object), "o");
-            var b = Expression.Parameter(typeof(bool), "b");
-            Expression call = Expression.Call(Expression.Convert(p, mi.DeclaringType), mi, b);
-            if (mi.ReturnType != typeof(void)) call = Expression.Block(typeof(void), call);
-            try { return Expression.Lambda<Action<Object, bool>>(call, p, b).Compile(); }
-            catch (Exception) { return (o, v) => Invoke(mi, o, new object[] { v }); }
         }
 
         static object Invoke(MethodInfo mi, object target, object[] args)

@@ -63,12 +63,8 @@ namespace UnityEngine
             PlayerLoop.DestroyNow(obj);
         }
 
-        public static void DontDestroyOnLoad(Object target)
-        {
-            GameObject go = target as GameObject;
-            if ((object)go == null && target is Component c) go = c.m_GameObject;
-            if ((object)go != null) go.m_DontDestroyOnLoad = true;
-        }
+        // There is one scene and it is never unloaded, so there is nothing to keep.
+        public static void DontDestroyOnLoad(Object target) { }
 
         // ---- Instantiate ----
         public static Object Instantiate(Object original, Transform parent) => Cloner.Instantiate(original, parent, false, false, default, default);

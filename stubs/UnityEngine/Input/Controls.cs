@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
@@ -31,7 +30,7 @@ namespace UnityEngine.InputSystem.Controls
 
     public class ButtonControl : AxisControl
     {
-        bool pressed, pressedThisFrame, releasedThisFrame;
+        bool pressed, pressedThisFrame;
 
         public bool isPressed => pressed;
         public bool wasPressedThisFrame => pressedThisFrame;
@@ -42,11 +41,11 @@ namespace UnityEngine.InputSystem.Controls
         {
             if (down == pressed) return false;
             pressed = down;
-            if (down) pressedThisFrame = true; else releasedThisFrame = true;
+            if (down) pressedThisFrame = true;
             return true;
         }
 
-        internal void BeginFrameInternal() { pressedThisFrame = releasedThisFrame = false; }
+        internal void BeginFrameInternal() { pressedThisFrame = false; }
     }
 
     public class KeyControl : ButtonControl

@@ -213,7 +213,6 @@ namespace UnityEngine
             hit.m_Normal = n;
             hit.m_Distance = t;
             hit.m_Collider = this;
-            hit.m_FaceID = -1;
             return true;
         }
 

@@ -79,9 +79,8 @@ namespace UnityEngine
         }
 
         /// <summary>Ray (unit d) against triangle; t >= 0 or -1. cullBack skips faces whose front (Cross(b-a, c-a)) looks along d.</summary>
-        internal static float RayTriangle(Vector3 o, Vector3 d, Vector3 a, Vector3 b, Vector3 c, bool cullBack, out float u, out float v)
+        internal static float RayTriangle(Vector3 o, Vector3 d, Vector3 a, Vector3 b, Vector3 c, bool cullBack)
         {
-            u = v = 0f;
             Vector3 e1 = b - a, e2 = c - a;
             Vector3 p = Cross(d, e2);
             float det = Dot(e1, p);
@@ -89,10 +88,10 @@ namespace UnityEngine
             if (cullBack ? det < 1e-12f : Math.Abs(det) < 1e-12f) return -1f;
             float inv = 1f / det;
             Vector3 s = o - a;
-            u = Dot(s, p) * inv;
+            float u = Dot(s, p) * inv;
             if (u < 0f || u > 1f) return -1f;
             Vector3 q = Cross(s, e1);
-            v = Dot(d, q) * inv;
+            float v = Dot(d, q) * inv;
             if (v < 0f || u + v > 1f) return -1f;
             float t = Dot(e2, q) * inv;
             return t >= 0f ? t : -1f;
@@ -199,7 +198,7 @@ namespace UnityEngine
             Vector3 d = q - p;
             float len = d.magnitude;
             if (len < Eps) return false;
-            float t = RayTriangle(p, d / len, a, b, c, false, out _, out _);
+            float t = RayTriangle(p, d / len, a, b, c, false);
             if (t < 0f || t > len) return false;
             at = p + d * (t / len);
             return true;
@@ -237,7 +236,7 @@ namespace UnityEngine
                 n /= nl;
                 // Face region: the triangle pushed out by r towards the side the sphere comes from.
                 Vector3 off = Dot(o - a, n) >= 0f ? n * r : n * -r;
-                float t = RayTriangle(o, d, a + off, b + off, c + off, false, out _, out _);
+                float t = RayTriangle(o, d, a + off, b + off, c + off, false);
                 if (t >= 0f) best = t;
             }
             for (int e = 0; e < 3; e++)

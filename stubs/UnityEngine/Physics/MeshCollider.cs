@@ -82,13 +82,13 @@ namespace UnityEngine
             hit = default;
             if (kind != Shape.Mesh) return false;
             int n = m_Tris.Length / 3, best = -1;
-            float bt = maxDist, bu = 0f, bv = 0f;
+            float bt = maxDist;
             for (int i = 0; i < n; i++)
             {
                 if (!Geo.RayHitsAabb(o, d, bt, m_TriMin[i], m_TriMax[i])) continue;
                 Tri(i, out Vector3 a, out Vector3 b, out Vector3 c);
-                float t = Geo.RayTriangle(o, d, a, b, c, true, out float u, out float v);
-                if (t >= 0f && t <= bt) { bt = t; best = i; bu = u; bv = v; }
+                float t = Geo.RayTriangle(o, d, a, b, c, true);
+                if (t >= 0f && t <= bt) { bt = t; best = i; }
             }
             if (best < 0) return false;
             Tri(best, out Vector3 ta, out Vector3 tb, out Vector3 tc);
@@ -96,8 +96,6 @@ namespace UnityEngine
             hit.m_Normal = Geo.SafeNormal(Geo.Cross(tb - ta, tc - ta), -d);
             hit.m_Distance = bt;
             hit.m_Collider = this;
-            hit.m_FaceID = best;
-            hit.m_Barycentric = new Vector3(1f - bu - bv, bu, bv);
             return true;
         }
 

@@ -125,7 +125,7 @@ namespace UnityEngine
                 if (!Geo.RayHitsAabb(origin, d, maxDistance, c.wmin - e, c.wmax + e)) continue;
                 int r = c.SphereCastInternal(origin, d, radius, maxDistance, out float t, out Vector3 point, out Vector3 normal);
                 if (r == 0 || (r == 2 && !withOverlaps)) continue;
-                var h = new RaycastHit { m_Collider = c, m_FaceID = -1 };
+                var h = new RaycastHit { m_Collider = c };
                 if (r == 2) { h.m_Distance = 0f; h.m_Point = Vector3.zero; h.m_Normal = -d; }
                 else { h.m_Distance = t; h.m_Point = point; h.m_Normal = normal; }
                 into.Add(h);

@@ -5,9 +5,7 @@ namespace UnityEngine
     {
         internal Vector3 m_Point;
         internal Vector3 m_Normal;
-        internal Vector3 m_Barycentric;
         internal float m_Distance;
-        internal int m_FaceID;
         internal Collider m_Collider;
 
         public Vector3 point { get => m_Point; set => m_Point = value; }

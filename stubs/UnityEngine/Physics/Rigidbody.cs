@@ -1,4 +1,4 @@
-// Stand-in for Unity (UnityEngine): Rigidbody (gravity, forces, damping; its colliders swept along the motion so it
+// Stand-in for Unity (UnityEngine): Rigidbody (gravity, damping; its colliders swept along the motion so it
 // stops and rests on the colliders it meets; no bounce; sleeps when at rest).
 using System;
 using System.Collections.Generic;
@@ -8,14 +8,10 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         Vector3 m_Velocity, m_AngularVelocity;
-        Vector3 m_Force, m_Accel, m_Impulse, m_VelChange;
         float m_Mass = 1f;
         bool m_Kinematic;
         bool m_Sleeping;
         int m_CalmSteps;
-        bool m_HasMovePos, m_HasMoveRot;
-        Vector3 m_MovePos;
-        Quaternion m_MoveRot;
 
         public float mass { get => m_Mass; set => m_Mass = Math.Max(value, 1e-7f); }
         public float linearDamping { get; set; }
@@ -68,19 +64,16 @@ namespace UnityEngine
         void Step(float dt)
         {
             Transform t = transform;
-            if (m_HasMovePos) { t.position = m_MovePos; m_HasMovePos = false; }
-            if (m_HasMoveRot) { t.rotation = m_MoveRot; m_HasMoveRot = false; }
-            if (m_Kinematic) { ClearForces(); return; }
+            if (m_Kinematic) return;
 
             if (m_Sleeping)
             {
                 // Stays asleep while something still holds it up.
-                if (Sweep(Vector3.down * (2f * Skin), out _, out _)) { ClearForces(); return; }
+                if (Sweep(Vector3.down * (2f * Skin), out _, out _)) return;
                 m_Sleeping = false;
             }
 
-            Vector3 v = m_Velocity + m_Force * (dt / m_Mass) + m_Accel * dt + m_Impulse / m_Mass + m_VelChange;
-            ClearForces();
+            Vector3 v = m_Velocity;
             if (useGravity) v += Physics.gravity * dt;
             v *= 1f / (1f + Math.Max(0f, linearDamping) * dt);
             Vector3 w = m_AngularVelocity * (1f / (1f + Math.Max(0f, angularDamping) * dt));
@@ -131,8 +124,6 @@ namespace UnityEngine
             }
             else m_CalmSteps = 0;
         }
-
-        void ClearForces() { m_Force = m_Accel = m_Impulse = m_VelChange = Vector3.zero; }
 
         /// <summary>
         /// Sweeps the body's colliders by delta against the other non-trigger colliders: points of its shapes are

@@ -5,9 +5,7 @@ namespace UnityEngine
 {
     public class AndroidJavaObject : IDisposable
     {
-        readonly string className;
-
-        public AndroidJavaObject(string className, params object[] args) { this.className = className; }
+        public AndroidJavaObject(string className, params object[] args) { }
 
         public T CallStatic<T>(string methodName, params object[] args) => default;
         public void CallStatic(string methodName, params object[] args) { }

@@ -49,7 +49,7 @@ namespace UnityEngine
         static bool paused;
         static float pausedAt, pausedTotal;
 
-        // While paused, sources that do not ignore the listener's pause stop advancing.
+        // While paused, the sources stop advancing.
         public static bool pause
         {
             get => paused;
@@ -82,13 +82,10 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        bool ignorePause;
-
-        float Clock => ignorePause ? Time.time : AudioListener.ClockInternal;
 
         void Advance()
         {
-            float now = Clock;
+            float now = AudioListener.ClockInternal;
             // Time.time reads the fixed clock inside FixedUpdate, which can lag the frame's: never step back.
             if (!float.IsNaN(stamp) && now <= stamp) return;
             float dt = float.IsNaN(stamp) ? 0f : (now - stamp) * Mathf.Abs(pit);

@@ -1,6 +1,5 @@
 // Stand-in for Unity (UnityEngine): Camera with real view and projection math (draws nothing), and Skybox.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {

@@ -1,5 +1,4 @@
 // Stand-in for Unity (UnityEngine): Light, ReflectionProbe, RenderSettings, QualitySettings, GraphicsSettings as data.
-using System;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering

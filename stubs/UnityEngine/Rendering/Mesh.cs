@@ -188,11 +188,7 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         Mesh shared;
-        bool instanced;
 
-        public Mesh sharedMesh { get => shared; set { shared = value; instanced = false; } }
-
-        // A clone made by Instantiate shares its source's mesh; .mesh then makes the clone's own copy.
-        internal override void OnAttachedInternal() { base.OnAttachedInternal(); instanced = false; }
+        public Mesh sharedMesh { get => shared; set => shared = value; }
     }
 }

@@ -1,6 +1,5 @@
-// Stand-in for Unity (UnityEngine): ParticleSystem settings as data, with particle counts simulated from emission and lifetime.
+// Stand-in for Unity (UnityEngine): ParticleSystem settings as data (no particles are simulated).
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -34,9 +33,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMax = constant; curveMultiplier = 1f; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; curveMultiplier = 1f; }
 
-            public float Evaluate(float time, float lerpFactor)
-                => mode == ParticleSystemCurveMode.TwoConstants ? Mathf.Lerp(constantMin, constantMax, lerpFactor) : constantMax;
-
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -57,11 +53,11 @@ namespace UnityEngine
         internal sealed class Settings
         {
             public Settings Copy() => (Settings)MemberwiseClone();
-            public float duration = 5f; public bool loop = true, playOnAwake = true; public float startDelay;
+            public float duration = 5f; public bool loop = true, playOnAwake = true;
             public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f;
             public MinMaxGradient startColor = Color.white;
             public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
-            public float simulationSpeed = 1f; public bool useUnscaledTime; public int maxParticles = 1000;
+            public int maxParticles = 1000;
             public bool emissionEnabled = true; public MinMaxCurve rateOverTime = 10f;
             public bool shapeEnabled = true; public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
             public float radius = 1f, radiusThickness = 1f;
@@ -126,10 +122,6 @@ namespace UnityEngine
         }
 
         Settings set = new Settings();
-        readonly List<float> deaths = new List<float>();   // each live particle's death, in system time
-        readonly System.Random rng = new System.Random();
-        bool playing, paused, emitting;
-        float clock, sysTime, emitCarry, lastStamp = -1f;
 
         public MainModule main => new MainModule(set);
         public EmissionModule emission => new EmissionModule(set);
@@ -143,78 +135,10 @@ namespace UnityEngine
             // A clone made by Instantiate gets its own settings.
             set = set.Copy();
             if (GetComponent<ParticleSystemRenderer>() == null) gameObject.AddComponent<ParticleSystemRenderer>();
-            lastStamp = Now;
-            if (set.playOnAwake) { playing = emitting = true; }
         }
 
-        float Now => set.useUnscaledTime ? Time.unscaledTime : Time.time;
+        public void Play() { }
 
-        // Brings the particle count up to the present: births from the emission rate, deaths from lifetimes.
-        void Advance()
-        {
-            float now = Now;
-            if (lastStamp < 0f) { lastStamp = now; return; }
-            if (now <= lastStamp) return;
-            float dt = (now - lastStamp) * set.simulationSpeed;
-            lastStamp = now;
-            if (!playing || paused || dt <= 0f) return;
-            float start = clock;
-            clock += dt;
-            if (emitting && set.emissionEnabled && clock > set.startDelay)
-            {
-                float from = Mathf.Max(start, set.startDelay), to = clock;
-                if (!set.loop) to = Mathf.Min(to, set.startDelay + set.duration);
-                if (to > from)
-                {
-                    emitCarry += set.rateOverTime.Evaluate(0f, (float)rng.NextDouble()) * (to - from);
-                    int n = (int)emitCarry;
-                    emitCarry -= n;
-                    for (int i = 0; i < n; i++) Spawn(from + (to - from) * (i + 1) / n);
-                }
-            }
-            sysTime = set.loop ? (clock - set.startDelay) % set.duration : Mathf.Min(clock - set.startDelay, set.duration);
-            if (sysTime < 0f) sysTime = 0f;
-            deaths.RemoveAll(d => d <= clock);
-            if (!set.loop && clock >= set.startDelay + set.duration) emitting = false;
-            if (!emitting && deaths.Count == 0) { playing = false; clock = 0f; sysTime = 0f; }
-        }
-
-        void Spawn(float at)
-        {
-            deaths.RemoveAll(d => d <= at);
-            if (deaths.Count >= set.maxParticles) return;
-            float life = set.startLifetime.Evaluate(0f, (float)rng.NextDouble());
-            if (life > 0f) deaths.Add(at + life);
-        }
-
-        IEnumerable<ParticleSystem> Systems(bool withChildren)
-        {
-            if (!withChildren) { yield return this; yield break; }
-            foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) yield return p;
-        }
-
-        public void Play() => Play(true);
-        public void Play(bool withChildren)
-        {
-            foreach (var p in Systems(withChildren))
-            {
-                p.Advance();
-                if (!p.playing) { p.clock = 0f; p.emitCarry = 0f; }
-                p.playing = p.emitting = true; p.paused = false;
-            }
-        }
-
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
-        {
-            foreach (var p in Systems(withChildren))
-            {
-                p.Advance();
-                p.emitting = false; p.paused = false;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.deaths.Clear();
-                // The system stays alive while emitted particles live out their lifetimes.
-                p.playing = p.deaths.Count > 0;
-                if (!p.playing) { p.clock = 0f; p.sysTime = 0f; }
-            }
-        }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { }
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for Unity (UnityEngine): PrimitiveType and GameObject.CreatePrimitive with real built-in meshes.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine

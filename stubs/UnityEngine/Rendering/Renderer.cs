@@ -1,5 +1,4 @@
 // Stand-in for Unity (UnityEngine): Renderer and MeshRenderer (materials, shadows, world bounds) as data.
-using System;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering

@@ -35,29 +35,18 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
         public uint updateCount { get; protected set; }
-
-        protected static int Mips(int w, int h, bool mipChain)
-        {
-            if (!mipChain) return 1;
-            int n = 1, s = Math.Max(w, h);
-            while (s > 1) { s >>= 1; n++; }
-            return n;
-        }
     }
 
     public class Texture2D : Texture
     {
         Color[] px;
-        int mips;
-        TextureFormat fmt;
         bool readable = true;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             if (width < 0 || height < 0) throw new ArgumentException("Texture dimensions must be non-negative.");
-            w = width; h = height; fmt = textureFormat;
-            mips = Mips(width, height, mipChain);
+            w = width; h = height;
             name = "";
             // A new texture's pixels are undefined in Unity; they start as opaque white here.
             px = new Color[width * height];
@@ -132,12 +121,10 @@ namespace UnityEngine
     public sealed class Cubemap : Texture
     {
         readonly Color[][] faces = new Color[6][];
-        readonly TextureFormat fmt;
-        readonly int mips;
 
         public Cubemap(int width, TextureFormat textureFormat, bool mipChain)
         {
-            w = h = width; fmt = textureFormat; mips = Mips(width, width, mipChain);
+            w = h = width;
             name = "";
             for (int f = 0; f < 6; f++) faces[f] = new Color[width * width];
         }
@@ -199,13 +186,6 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        Texture2D tex;
-        Rect r;
-        Vector2 piv;
-        float ppu;
-        Vector4 brd;
-        SpriteMeshType meshType;
-
         Sprite() { }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
@@ -219,11 +199,7 @@ namespace UnityEngine
                 throw new ArgumentException("Could not create sprite (" + rect.x + ", " + rect.y + ", " + rect.width + ", "
                     + rect.height + ") from a " + texture.width + "x" + texture.height + " texture.");
             if (pixelsPerUnit <= 0f) throw new ArgumentException("Sprite pixelsPerUnit must be positive.");
-            return new Sprite
-            {
-                tex = texture, r = rect, piv = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                ppu = pixelsPerUnit, brd = border, meshType = meshType, name = ""
-            };
+            return new Sprite { name = "" };
         }
     }
 }

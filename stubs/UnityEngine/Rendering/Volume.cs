@@ -40,8 +40,6 @@ namespace UnityEngine.Rendering
 
     public class VolumeComponent : ScriptableObject
     {
-        public string displayName { get; protected set; } = "";
-
         // The component's parameters are its VolumeParameter fields, in declaration order.
         public IReadOnlyList<VolumeParameter> parameters
         {
@@ -63,7 +61,6 @@ namespace UnityEngine.Rendering
     public sealed class VolumeProfile : ScriptableObject
     {
         public List<VolumeComponent> components = new List<VolumeComponent>();
-        public bool isDirty = true;
 
         public T Add<T>(bool overrides = false) where T : VolumeComponent => (T)Add(typeof(T), overrides);
 
@@ -73,7 +70,6 @@ namespace UnityEngine.Rendering
             var c = (VolumeComponent)ScriptableObject.CreateInstance(type);
             c.SetAllOverridesTo(overrides);
             components.Add(c);
-            isDirty = true;
             return c;
         }
 
@@ -103,13 +99,11 @@ namespace UnityEngine.Rendering.Universal
         public MinFloatParameter threshold = new MinFloatParameter(0.9f, 0f);
         public MinFloatParameter intensity = new MinFloatParameter(0f, 0f);
         public ClampedFloatParameter scatter = new ClampedFloatParameter(0.7f, 0f, 1f);
-        public Bloom() { displayName = "Bloom"; }
     }
 
     public sealed class Tonemapping : VolumeComponent
     {
         public TonemappingModeParameter mode = new TonemappingModeParameter(TonemappingMode.None);
-        public Tonemapping() { displayName = "Tonemapping"; }
     }
 
     public class UniversalAdditionalCameraData : MonoBehaviour

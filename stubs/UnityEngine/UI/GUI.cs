@@ -68,10 +68,7 @@ namespace UnityEngine
             public string text;   // label text, or the texture's name
             public Color color;
             public int depth;
-            public int fontSize;
         }
-
-        internal const int DefaultFontSize = 13;
 
         static GUISkin s_Skin;
         static readonly List<DrawnInternal> s_Drawn = new List<DrawnInternal>();
@@ -106,7 +103,7 @@ namespace UnityEngine
             s_Drawn.Add(new DrawnInternal
             {
                 kind = "Label", rect = position, text = shown, color = color * style.normal.textColor,
-                depth = depth, fontSize = style.fontSize > 0 ? style.fontSize : DefaultFontSize
+                depth = depth
             });
         }
 

@@ -14,7 +14,6 @@ namespace UnityEngine
         internal Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
         internal Vector2 m_SizeDelta = new Vector2(100f, 100f);
         internal Vector2 m_AnchoredPosition;
-        internal Transform m_SyncParent;
         internal Vector2 m_SyncLocal;
 
         RectTransform() { }
@@ -22,7 +21,6 @@ namespace UnityEngine
         internal override void OnAttachedInternal()
         {
             base.OnAttachedInternal();
-            m_SyncParent = m_Parent;
             m_SyncLocal = new Vector2(m_LocalPosition.x, m_LocalPosition.y);
             m_AnchoredPosition = m_SyncLocal - AnchorReference();
         }
@@ -120,7 +118,6 @@ namespace UnityEngine
         // Writes localPosition.xy from the anchored position.
         void Place()
         {
-            m_SyncParent = m_Parent;
             Vector2 want = AnchorReference() + m_AnchoredPosition;
             m_LocalPosition = new Vector3(want.x, want.y, m_LocalPosition.z);
             m_SyncLocal = want;
@@ -131,10 +128,7 @@ namespace UnityEngine
         {
             Vector2 lp = new Vector2(m_LocalPosition.x, m_LocalPosition.y);
             if (!Same(lp, m_SyncLocal))
-            {
-                m_SyncParent = m_Parent;
                 m_AnchoredPosition = lp - AnchorReference();
-            }
             Place();
         }
 

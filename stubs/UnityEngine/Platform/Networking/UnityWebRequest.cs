@@ -23,9 +23,6 @@ namespace UnityEngine.Networking
             UseCookies = false,
         }) { Timeout = Timeout.InfiniteTimeSpan };
 
-        // Requests whose `completed` event has not been raised yet; PumpInternal raises it on the main thread.
-        static readonly List<UnityWebRequestAsyncOperation> unraised = new List<UnityWebRequestAsyncOperation>();
-
         readonly object gate = new object();
         readonly string url, method;
         readonly List<KeyValuePair<string, string>> headers = new List<KeyValuePair<string, string>>();
@@ -95,7 +92,6 @@ namespace UnityEngine.Networking
             state = 1;
             cancel = new CancellationTokenSource();
             var op = new UnityWebRequestAsyncOperation(this);
-            lock (unraised) unraised.Add(op);
             Uri uri = ParseUrl(url);
             int seconds = timeout;
             if (uri == null) Finish(Result.ConnectionError, "Malformed URL");
@@ -253,47 +249,14 @@ namespace UnityEngine.Networking
             if (disposeDownloadHandlerOnDispose) download?.Dispose();
             if (disposeUploadHandlerOnDispose) upload?.Dispose();
         }
-
-        // Raises `completed` for every finished request. The lead calls this once a frame, on the main thread.
-        internal static void PumpInternal()
-        {
-            UnityWebRequestAsyncOperation[] ops;
-            lock (unraised)
-            {
-                if (unraised.Count == 0) return;
-                ops = unraised.ToArray();
-            }
-            foreach (var op in ops)
-                if (op.request.isDone) op.RaiseCompletedInternal();
-        }
-
-        internal static void ForgetInternal(UnityWebRequestAsyncOperation op) { lock (unraised) unraised.Remove(op); }
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
         internal readonly UnityWebRequest request;
-        readonly int mainThread = Environment.CurrentManagedThreadId;
-        int raised;
 
         internal UnityWebRequestAsyncOperation(UnityWebRequest request) { this.request = request; }
 
-        public override bool isDone
-        {
-            get
-            {
-                if (!request.isDone) return false;
-                // Unity raises `completed` on the main thread: the first time the main thread sees the request done.
-                if (Environment.CurrentManagedThreadId == mainThread) RaiseCompletedInternal();
-                return true;
-            }
-        }
-
-        internal void RaiseCompletedInternal()
-        {
-            if (Interlocked.Exchange(ref raised, 1) != 0) return;
-            UnityWebRequest.ForgetInternal(this);
-            InvokeCompleted();
-        }
+        public override bool isDone => request.isDone;
     }
 }
