@@ -23,13 +23,11 @@ static class Program
         Console.SetOut(TextWriter.Synchronized(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true }));
         // The Player's own options use a double dash; everything else is the game's (Environment.GetCommandLineArgs()).
         string data = Environment.GetEnvironmentVariable("ENTERPRISE_DATA");
-        bool fast = Environment.GetEnvironmentVariable("ENTERPRISE_FAST") == "1";
-        long maxFrames = -1;
+        bool fast = false;
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--data" && i + 1 < args.Length) data = args[++i];
             else if (args[i] == "--fast") fast = true;
-            else if (args[i] == "--frames" && i + 1 < args.Length) maxFrames = long.Parse(args[++i], CultureInfo.InvariantCulture);
         }
         if (string.IsNullOrEmpty(data))
             data = Path.Combine(Path.GetTempPath(), "enterprise-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Environment.ProcessId);
@@ -50,19 +48,18 @@ static class Program
 
         var clock = Stopwatch.StartNew();
         double next = 0, step = 1.0 / 60.0;
-        bool inputEnded = false;
-        for (long frame = 0; !quit && frame != maxFrames; frame++)
+        while (!quit)
         {
             // Frame boundary: finish last frame's click, then take at most one command unless waiting.
             // Fast runs wait for the next command, so a script gives the same frames every time.
             var pending = nextBoundary; nextBoundary = null; pending?.Invoke();
             if (waitFrames > 0) waitFrames--;
-            else if (!inputEnded && (fast || lines.Count > 0))
+            else if (fast || lines.Count > 0)
             {
                 string line = lines.Take();
-                // The end of input quits, unless --frames says how long to run.
-                if (line == null) { inputEnded = true; if (maxFrames < 0) break; }
-                else Run(line.TrimStart());
+                // The end of input quits.
+                if (line == null) break;
+                Run(line.TrimStart());
             }
             if (quit) break;
 
