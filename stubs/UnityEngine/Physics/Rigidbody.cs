@@ -1,4 +1,4 @@
-// Stand-in for Unity (UnityEngine): Rigidbody (gravity, forces, damping; its colliders swept along the motion so it
+// Stand-in for Unity (UnityEngine): Rigidbody (gravity, damping; its colliders swept along the motion so it
 // stops and rests on the colliders it meets; no bounce; sleeps when at rest).
 using System;
 using System.Collections.Generic;
@@ -8,20 +8,14 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         Vector3 m_Velocity, m_AngularVelocity;
-        Vector3 m_Force, m_Accel, m_Impulse, m_VelChange;
         float m_Mass = 1f;
         bool m_Kinematic;
         bool m_Sleeping;
         int m_CalmSteps;
-        bool m_HasMovePos, m_HasMoveRot;
-        Vector3 m_MovePos;
-        Quaternion m_MoveRot;
 
         public float mass { get => m_Mass; set => m_Mass = Math.Max(value, 1e-7f); }
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public bool useGravity { get; set; } = true;
         public bool detectCollisions { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
@@ -40,39 +34,14 @@ namespace UnityEngine
             set { m_Velocity = value; if (value.sqrMagnitude > 0f) WakeUp(); }
         }
 
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-
         public Vector3 angularVelocity
         {
             get => m_AngularVelocity;
             set { m_AngularVelocity = value; if (value.sqrMagnitude > 0f) WakeUp(); }
         }
 
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-
-        /// <summary>Applied at the next physics step, as in Unity.</summary>
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            switch (mode)
-            {
-                case ForceMode.Force: m_Force += force; break;
-                case ForceMode.Acceleration: m_Accel += force; break;
-                case ForceMode.Impulse: m_Impulse += force; break;
-                case ForceMode.VelocityChange: m_VelChange += force; break;
-            }
-            WakeUp();
-        }
-
-        /// <summary>Moves the body to the pose during the next physics step.</summary>
-        public void MovePosition(Vector3 position) { m_MovePos = position; m_HasMovePos = true; }
-        public void MoveRotation(Quaternion rot) { m_MoveRot = rot; m_HasMoveRot = true; }
-
         public void Sleep() { m_Sleeping = true; m_Velocity = m_AngularVelocity = Vector3.zero; }
         public void WakeUp() { m_Sleeping = false; m_CalmSteps = 0; }
-        public bool IsSleeping() => m_Sleeping;
 
         // ---- simulation ----
         const float Skin = 0.01f;
@@ -95,19 +64,16 @@ namespace UnityEngine
         void Step(float dt)
         {
             Transform t = transform;
-            if (m_HasMovePos) { t.position = m_MovePos; m_HasMovePos = false; }
-            if (m_HasMoveRot) { t.rotation = m_MoveRot; m_HasMoveRot = false; }
-            if (m_Kinematic) { ClearForces(); return; }
+            if (m_Kinematic) return;
 
             if (m_Sleeping)
             {
                 // Stays asleep while something still holds it up.
-                if (Sweep(Vector3.down * (2f * Skin), out _, out _)) { ClearForces(); return; }
+                if (Sweep(Vector3.down * (2f * Skin), out _, out _)) return;
                 m_Sleeping = false;
             }
 
-            Vector3 v = m_Velocity + m_Force * (dt / m_Mass) + m_Accel * dt + m_Impulse / m_Mass + m_VelChange;
-            ClearForces();
+            Vector3 v = m_Velocity;
             if (useGravity) v += Physics.gravity * dt;
             v *= 1f / (1f + Math.Max(0f, linearDamping) * dt);
             Vector3 w = m_AngularVelocity * (1f / (1f + Math.Max(0f, angularDamping) * dt));
@@ -158,8 +124,6 @@ namespace UnityEngine
             }
             else m_CalmSteps = 0;
         }
-
-        void ClearForces() { m_Force = m_Accel = m_Impulse = m_VelChange = Vector3.zero; }
 
         /// <summary>
         /// Sweeps the body's colliders by delta against the other non-trigger colliders: points of its shapes are
