@@ -22,6 +22,7 @@ namespace UnityEngine
         }
 
         public float length => (float)frames / freq;
+        public int samples => frames;
 
         // Interleaved samples from a frame offset; writing past the end wraps to the start, as in Unity.
         public bool SetData(float[] data, int offsetSamples)
