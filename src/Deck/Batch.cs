@@ -49,7 +49,9 @@ namespace Enterprise.Deck
         readonly Dictionary<Material, Part>[] parts = { new Dictionary<Material, Part>(), new Dictionary<Material, Part>() };
         readonly List<Material>[] mats = { new List<Material>(), new List<Material>() };
         readonly List<Col> cols = new List<Col>();
-        readonly List<(Vector3, Quaternion)> stack = new List<(Vector3, Quaternion)>();
+        // The frames opened so far: where each one's parent frame stood and how it was turned.
+        readonly List<Vector3> stackPos = new List<Vector3>();
+        readonly List<Quaternion> stackRot = new List<Quaternion>();
         Vector3 fp = Vector3.zero;
         Quaternion fr = Quaternion.identity;
         readonly Vector3[] V = new Vector3[4], N = new Vector3[4];
@@ -63,17 +65,20 @@ namespace Enterprise.Deck
         /// <summary>Opens a frame at pos (in the current frame) turned by rot.</summary>
         public FrameScope Frame(Vector3 pos, Quaternion rot)
         {
-            stack.Add((fp, fr));
+            stackPos.Add(fp);
+            stackRot.Add(fr);
             fp += fr * pos;
             fr = fr * rot;
-            return new FrameScope(this, stack.Count - 1);
+            return new FrameScope(this, stackPos.Count - 1);
         }
 
         void PopTo(int depth)
         {
-            if (depth >= stack.Count) return;
-            (fp, fr) = stack[depth];
-            stack.RemoveRange(depth, stack.Count - depth);
+            if (depth >= stackPos.Count) return;
+            fp = stackPos[depth];
+            fr = stackRot[depth];
+            stackPos.RemoveRange(depth, stackPos.Count - depth);
+            stackRot.RemoveRange(depth, stackRot.Count - depth);
         }
 
         // -------------------------------------------------------------- primitives

@@ -1,7 +1,5 @@
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Rendering;
 using Enterprise.Access;
 using Enterprise.Missions;
 using Enterprise.Net;
@@ -200,10 +198,8 @@ namespace Enterprise.Deck
             slide.side = new[] { -1f, 1f };
             slide.centerHeight = 1.2f;
 
-            Station("Station_Medical", SickbayBuilder.DoctorChair, SickbayBuilder.DoctorChairYaw, SickbayBuilder.DoctorDesk,
-                    "Sickbay (Doctor)", (int)Role.Doctor);
-            Station("Station_Nurse", SickbayBuilder.NurseChair, 0f, SickbayBuilder.NurseDesk,
-                    "Sickbay (Nurse)", (int)Role.Doctor, (int)Role.Nurse);
+            Station("Station_Medical", SickbayBuilder.DoctorChair, SickbayBuilder.DoctorChairYaw, SickbayBuilder.DoctorDesk);
+            Station("Station_Nurse", SickbayBuilder.NurseChair, 0f, SickbayBuilder.NurseDesk);
 
             // The privacy switch on the front wall inside the office, beside its door: it frosts
             // the office glass.
@@ -214,15 +210,6 @@ namespace Enterprise.Deck
                                       LookKit.MedDrawerGlow).GetComponent<Renderer>();
             SetPrivacy(false);
 
-            foreach (float x in new[] { -10.5f, -4f, 2.5f, 9f })
-                foreach (float z in new[] { 2.6f, 7.6f })
-                    DeckKit.PointLight(root, new Vector3(x, 2.9f, z), 7f, 2.2f, new Color(1f, 0.97f, 0.92f));
-            var probe = DeckKit.Node("Probe", root, new Vector3(0f, 1.6f, 5.4f)).gameObject.AddComponent<ReflectionProbe>();
-            probe.mode = ReflectionProbeMode.Realtime;
-            probe.refreshMode = ReflectionProbeRefreshMode.ViaScripting;
-            probe.size = new Vector3(26.4f, 3.4f, 11.2f);
-            StartCoroutine(RenderProbe(probe));
-
             MessDeck.Create(root);
 
             Debug.Log("[Deck] Sickbay built: " + Beds.Count + " biobeds, the doctor's office and the nurse's desk, "
@@ -230,8 +217,8 @@ namespace Enterprise.Deck
         }
 
         // A station the way the bridge has them: Station_X with its desk, a Chair and the
-        // SitPoint in it facing the desk, and an AccessPoint the medical roles pass.
-        void Station(string name, Vector3 chair, float yaw, System.Action<Batch> desk, string title, params int[] roles)
+        // SitPoint in it facing the desk; AccessPoint's bridge defaults grade it as they do any Station_.
+        void Station(string name, Vector3 chair, float yaw, System.Action<Batch> desk)
         {
             var st = DeckKit.Node(name, transform, new Vector3(chair.x, 0f, chair.z), 0f);
             var b = new Batch();
@@ -241,19 +228,6 @@ namespace Enterprise.Deck
             var sit = DeckKit.Node("SitPoint", DeckKit.Node("Chair", st, Vector3.zero), new Vector3(0f, chair.y, 0f), yaw);
             // Built after the scene's seats were gathered, so registered like the cabins' seats.
             PlayerController.ExtraSeats.Add(sit);
-            var ap = st.gameObject.AddComponent<AccessPoint>();
-            ap.displayName = title;
-            ap.stationId = name.Replace("Station_", "");
-            ap.requiredClearance = 4;
-            ap.allowedRoles.AddRange(roles);
-        }
-
-        IEnumerator RenderProbe(ReflectionProbe probe)
-        {
-            // Two frames, so the built geometry and lights exist before the probe renders.
-            yield return null;
-            yield return null;
-            if (probe != null) probe.RenderProbe();
         }
 
         // ------------------------------------------------------------------ privacy
