@@ -25,7 +25,7 @@ namespace Enterprise.Tests
             using GameRun alice = new GameRun(), bob = new GameRun();
             Remember(alice, "{\"name\":\"Bob\",\"role\":9,\"rank\":6,\"clr\":5,\"grants\":[]}");   // a first officer
             using var host = alice.Host(at, out string code);
-            using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
+            using var join = bob.Join(at, code, "Bob");
             join.WaitFor("[Net] Got the host's crew (36)");
 
             // A typed order goes to the host, whose crew line comes back.
@@ -48,7 +48,7 @@ namespace Enterprise.Tests
             // A lieutenant commander of officer clearance: Large Cabin 1 is his, and its door only opens to him by that.
             Remember(alice, "{\"name\":\"Bob\",\"role\":3,\"rank\":5,\"clr\":4,\"grants\":[]}");
             using var host = alice.Host(at, out string code);
-            using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
+            using var join = bob.Join(at, code, "Bob");
             join.WaitFor("[Net] Roster: 2 aboard");
             join.Send(ToCabinLock);
             ScreenWith(join, "Press E - lock the door (unlocked)");
@@ -63,7 +63,7 @@ namespace Enterprise.Tests
             using var relay = GameRun.StartRelay(out string at);
             using GameRun alice = new GameRun(), bob = new GameRun();
             using var host = alice.Host(at, out string code);
-            using (var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at))
+            using (var join = bob.Join(at, code, "Bob"))
             {
                 join.WaitFor("[Net] Roster: 2 aboard");
                 join.Send(SitAtHelm);
@@ -88,7 +88,7 @@ namespace Enterprise.Tests
             string saved = File.ReadAllText(Path.Combine(alice.Data, "persistent", "Saves", "profiles.json"));
             Assert.Matches("\"clr\": 4,\\s*\"grants\": \\[\\s*\"Helm\"\\s*\\]", saved);
             Assert.DoesNotContain("Test1", saved);
-            using var back = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
+            using var back = bob.Join(at, code, "Bob");
             host.WaitFor("[Net] Restored profile: Guest Bob, Guest, clearance 4");
         }
 

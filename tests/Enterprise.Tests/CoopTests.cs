@@ -65,7 +65,7 @@ namespace Enterprise.Tests
                 "{\"list\":[{\"name\":\"Bob\",\"role\":3,\"rank\":4,\"clr\":2,\"grants\":[\"Helm\"]}]}");
             using var host = alice.Host(at, out string code);
             host.Send("down leftCtrl\nkey f3\nup leftCtrl");   // docked (the test starbase) before Bob comes
-            using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
+            using var join = bob.Join(at, code, "Bob");
             join.WaitFor("[Net] Roster: 2 aboard");
 
             // Bob takes the spare PADD: its DOCKING app has the host's dock.
@@ -91,7 +91,7 @@ namespace Enterprise.Tests
             using var host = alice.Host(at, out string code);
             host.Send(ToHelm + "\nkey e");
             ScreenWith(host, "E: stand");
-            using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
+            using var join = bob.Join(at, code, "Bob");
             join.WaitFor("[Net] Showing Alice");
 
             // Bob walks to the helm: Alice is in its chair.
@@ -124,7 +124,7 @@ namespace Enterprise.Tests
             ScreenWith(host, "Press G to put it down here");
 
             // Bob joins while Alice holds the PADD, and stands behind her aiming at its spot on the table.
-            using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
+            using var join = bob.Join(at, code, "Bob");
             join.WaitFor("[Net] Showing Alice");
             join.Send(BehindTable);
             Assert.DoesNotContain("Press E to take PADD", ScreenWith(join, "at (-1.40, 1.78, -1.69)"));
@@ -154,9 +154,9 @@ namespace Enterprise.Tests
             using var relay = GameRun.StartRelay(out string at);
             using GameRun alice = new GameRun(), bob = new GameRun(), carol = new GameRun();
             using var host = alice.Host(at, out string code);
-            using var b = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
+            using var b = bob.Join(at, code, "Bob");
             b.WaitFor("[Net] Roster: 2 aboard");   // Bob is peer 1
-            using var c = carol.Start("-netjoin", code, "-netname", "Carol", "-netrelay", at);
+            using var c = carol.Join(at, code, "Carol");
             c.WaitFor("[Net] Roster: 3 aboard");
             host.Send("down leftCtrl\nkey f11\nup leftCtrl");   // a test player, peer -1
             c.WaitFor("[Net] Roster: 4 aboard");
@@ -172,7 +172,7 @@ namespace Enterprise.Tests
             using var relay = GameRun.StartRelay(out string at);
             using GameRun alice = new GameRun(), bob = new GameRun();
             using var host = alice.Host(at, out string code);
-            using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
+            using var join = bob.Join(at, code, "Bob");
             host.WaitFor("[Net] Roster: 2 aboard");
             join.Send(LeaveTheGame);
             ScreenWith(join, "You left the game.");
@@ -185,7 +185,7 @@ namespace Enterprise.Tests
             using var relay = GameRun.StartRelay(out string at);
             using GameRun alice = new GameRun(), bob = new GameRun();
             using var host = alice.Host(at, out string code);
-            using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
+            using var join = bob.Join(at, code, "Bob");
             join.WaitFor("[Net] Roster: 2 aboard");
             host.Send(LeaveTheGame);
             join.Send("key f10");

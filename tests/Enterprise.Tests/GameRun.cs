@@ -119,6 +119,9 @@ namespace Enterprise.Tests
             return host;
         }
 
+        /// <summary>Starts a Player joining the room `code` on the relay at `at` as `name`.</summary>
+        public Live Join(string at, string code, string name) { return Start("-netjoin", code, "-netname", name, "-netrelay", at); }
+
         ProcessStartInfo PlayerInfo(bool fast, string[] gameArgs)
         {
             var psi = Dotnet(Built("Player"));

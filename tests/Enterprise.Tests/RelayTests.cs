@@ -11,10 +11,10 @@ namespace Enterprise.Tests
             using var relay = GameRun.StartRelay(out string at);
             using GameRun alice = new GameRun(), bob = new GameRun(), carol = new GameRun();
             using var host = alice.Host(at, out string code);
-            using var join = bob.Start("-netjoin", code, "-netname", "Bob", "-netrelay", at);
+            using var join = bob.Join(at, code, "Bob");
             join.WaitFor("[Net] Roster: 2 aboard");
             host.WaitFor("[Net] Roster: 2 aboard");
-            using var third = carol.Start("-netjoin", code, "-netname", "Carol", "-netrelay", at);
+            using var third = carol.Join(at, code, "Carol");
             join.WaitFor("[Net] Roster: 3 aboard");
             // Started from the command line, each is told in the chat where they stand, and the joiner of the next arrival.
             Assert.Contains("You are hosting. Join code: " + code, host.Screen());
