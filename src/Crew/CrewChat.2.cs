@@ -22,6 +22,7 @@ namespace Enterprise.Crew
         ScrollText list;
         float next;
         int shownCount = -1;
+        ChatLine shownLast;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void Register() { PaddRegistry.Register("transcript", () => new TranscriptApp()); }
@@ -48,14 +49,16 @@ namespace Enterprise.Crew
 
             CrewChat c = CrewChat.Instance;
             if (c == null) { list.SetText(UiKit.Dm("The crew chat is not running."), false, false); return; }
-            // Only a change in count triggers a redraw. Lines edited in place would not show until
-            // a new line arrives.
-            if (c.Transcript.Count == shownCount) return;
+            // Only a change in count or in the newest line triggers a redraw. Lines edited in place
+            // would not show until a new line arrives.
+            ChatLine last = c.Transcript.Count > 0 ? c.Transcript[c.Transcript.Count - 1] : null;
+            if (c.Transcript.Count == shownCount && last == shownLast) return;
 
             // shownCount starts at -1 on open, so the first fill can scroll differently from later
             // updates, through the last SetText argument.
             bool first = shownCount < 0;
             shownCount = c.Transcript.Count;
+            shownLast = last;
             if (shownCount == 0) { list.SetText(UiKit.Dm("Nothing has been said yet. Give an order with O, T or V."), true, true); return; }
 
             StringBuilder sb = new StringBuilder();

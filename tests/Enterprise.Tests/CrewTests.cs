@@ -277,6 +277,23 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void TheTranscriptPageKeepsShowingNewLinesOnceItIsFull()
+        {
+            using var crew = new Crew();
+            var app = new TranscriptApp();
+            app.Attach(null, new GameObject("Page", typeof(RectTransform)).GetComponent<RectTransform>());
+            app.OnOpen();
+            for (int i = 0; i <= CrewChat.Instance.maxTranscript; i++) CrewChat.Instance.SayComputer("Line " + i + ".");
+            app.Tick(new Enterprise.Padd.PaddFrame());
+            crew.Run(0.5f);
+            CrewChat.Instance.SayComputer("The newest line.");
+            app.Tick(new Enterprise.Padd.PaddFrame());
+            string shown = app.Root.GetComponentInChildren<UnityEngine.UI.Text>().text;
+            Assert.Contains("The newest line.", shown);
+            Assert.DoesNotContain("Line 1.", shown);
+        }
+
+        [Fact]
         public void TheStationEditStepsThroughEveryStationUpToMedicalAndNurse()
         {
             using var crew = new Crew();
