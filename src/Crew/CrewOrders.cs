@@ -40,6 +40,7 @@ namespace Enterprise.Crew
         public Func<string, Action<ParsedOrder>, bool> FallbackParser;
 
         private bool hooked;
+        private bool speechHooked;
         private bool awaitingVoice;
         private readonly List<Pending> pending = new List<Pending>();
         private readonly System.Random rng = new System.Random();
@@ -52,8 +53,8 @@ namespace Enterprise.Crew
         void Update()
         {
             // The input hosts may appear after Awake, so subscription is retried every frame until
-            // PaddHost exists. SpeechInput is only checked once, on the frame that succeeds.
-            if (!hooked) TryHook();
+            // each of PaddHost and SpeechInput exists.
+            if (!hooked || !speechHooked) TryHook();
 
             // pending crew responses
             for (int i = pending.Count - 1; i >= 0; i--)
@@ -67,9 +68,9 @@ namespace Enterprise.Crew
 
         void TryHook()
         {
-            if (PaddHost.Instance == null) return;
+            if (!speechHooked && SpeechInput.Instance != null) { SpeechInput.Instance.Transcribed += OnSpeech; speechHooked = true; }
+            if (hooked || PaddHost.Instance == null) return;
             PaddHost.Instance.OrderSubmitted += OnTyped;
-            if (SpeechInput.Instance != null) SpeechInput.Instance.Transcribed += OnSpeech;
             hooked = true;
         }
 
