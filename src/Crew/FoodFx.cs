@@ -22,7 +22,12 @@ namespace Enterprise.Crew
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Boot()
         {
-            if (Instance == null) new GameObject("FoodFx").AddComponent<FoodFx>();
+            if (Instance == null)
+            {
+                var go = new GameObject("FoodFx");
+                DontDestroyOnLoad(go);
+                go.AddComponent<FoodFx>();
+            }
         }
 
         void OnEnable()  { Consumables.OnConsumed += OnConsumed; }
