@@ -109,7 +109,7 @@ namespace Enterprise.Crew
             {
                 transform.position = pos;
                 transform.rotation = Quaternion.Euler(0f, yaw, 0f);
-                lastPos = pos;
+                if (first) lastPos = pos;
                 first = false;
             }
         }
