@@ -218,7 +218,8 @@ namespace Enterprise.Crew
             bool isVeryShort = t.Length <= 4;
 
             // ---- the small answers, on their own
-            if (isVeryShort && HasAny(rest, "yes", "aye", "affirmative", "proceed", "go ahead", "do it", "ja", "akkoord", "doe maar", "bevestigd")) { o.kind = OrderKind.Yes; return o; }
+            if (isVeryShort && HasAny(rest, "yes", "aye", "affirmative", "proceed", "go ahead", "do it", "ja", "akkoord", "doe maar", "bevestigd")
+                && !(Has(rest, "proceed to") && FindBody(rest, bodyNames) != -1)) { o.kind = OrderKind.Yes; return o; }
             if (isVeryShort && HasAny(rest, "no", "negative", "belay that", "belay", "nee", "negatief", "niet doen", "laat maar")) { o.kind = OrderKind.No; return o; }
 
             // ---- alerts

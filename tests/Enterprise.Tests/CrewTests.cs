@@ -255,6 +255,7 @@ namespace Enterprise.Tests
             Assert.Equal((OrderKind.Warp, 5), (P("warp factor five").kind, P("warp factor five").number));
             Assert.Equal(0, P("drop out of warp 5").number);
             Assert.Equal(-1, P("go to warp").number);
+            Assert.Equal((OrderKind.CourseTo, 2), (P("proceed to ALPHA II").kind, P("proceed to ALPHA II").bodyIndex));   // not a "yes"
             Assert.Equal(0.5f, P("impulse 50").amount);
             Assert.Equal(OrderKind.Unknown, P("impulse").kind);
             var course = P("set course for ALPHA I MOON, warp 3, engage");
