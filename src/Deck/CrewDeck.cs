@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Enterprise.Ship;
 
 namespace Enterprise.Deck
@@ -48,11 +49,15 @@ namespace Enterprise.Deck
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Boot()
         {
+            SceneManager.sceneLoaded -= OnSceneLoaded;
+            SceneManager.sceneLoaded += OnSceneLoaded;
             if (Instance != null) return;
             // Build only in scenes that contain the turbolift door, once per load.
             if (GameObject.Find("TurboliftDoor") == null) return;   // only where a turbolift leads here
             new GameObject("CrewDeck").AddComponent<CrewDeck>();
         }
+
+        static void OnSceneLoaded(Scene scene, LoadSceneMode mode) { Boot(); }
 
         void Awake()
         {
