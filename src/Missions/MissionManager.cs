@@ -912,7 +912,7 @@ namespace Enterprise.Missions
                 {
                     // A player is there: the crew only step in when time runs out.
                     j.npcAt = 0f;
-                    if (elapsed >= j.seconds) NpcDo(m, j);
+                    if (j.seconds > 0f && elapsed >= j.seconds) NpcDo(m, j);
                     continue;
                 }
                 if (j.npcAt <= 0f)
