@@ -29,9 +29,9 @@ namespace Enterprise.Net
         {
             NetSession ns = NetSession.Instance;
             if (ns == null || !ns.IsClient) return false;
-            // Clients below officer clearance are refused locally, with a chat line explaining
-            // why, instead of sending an order the host would drop.
-            if (Profiles.Local.clr < OrderClearance)
+            // Clients below officer clearance who are not the captain are refused locally, with a
+            // chat line explaining why, instead of sending an order the host would drop.
+            if (Profiles.Local.clr < OrderClearance && !Profiles.IsCaptain(Profiles.Local))
             {
                 // the host would refuse anyway; refuse here
                 NetChat lg = ns.GetComponent<NetChat>();
