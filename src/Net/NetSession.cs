@@ -382,6 +382,7 @@ namespace Enterprise.Net
                 }
                 Dispatch(from, m.t, m.j);
             }
+            else if ((m.t == "roster" || m.t == "kick") && (relayPeer != 0 || m.f != 0)) return; // only the host's own seat issues these
             else if (m.t == "roster") ApplyRoster(m.j);
             else if (m.t == "kick") { Leave(m.j); if (m.j != null && m.j.IndexOf("version", StringComparison.OrdinalIgnoreCase) >= 0) Enterprise.Update.UpdateChecker.CheckNow(true); }
             else if (m.f == MyPeer) return; // the host echoes a crewman's own packet back
