@@ -80,7 +80,7 @@ namespace Enterprise.Padd
             Delta(root.transform, 0.006f, top + 0.0023f, 0.10825f, 0.022f);
 
             // ribbed grip on the back, horizontal runs across the slate
-            float back = -0.0065f;
+            float back = -0.0033f;
             for (int i = 0; i < 6; i++)
             {
                 // Six runs 40 mm apart, from z 0.10 down to -0.10, each 17 mm short of the slate's
