@@ -74,6 +74,7 @@ namespace Enterprise.Player
             // Active stays true for as long as this object lives. OnDestroy clears it along with
             // held movement, so the character does not keep walking.
             TouchState.Active = true;
+            DontDestroyOnLoad(gameObject);
             UiKit.InitFont();
 
             var go = new GameObject("TouchCanvas");
