@@ -67,6 +67,7 @@ namespace Enterprise.Update
             if (Instance == null)
             {
                 var g = new GameObject("UpdateChecker");
+                DontDestroyOnLoad(g);
                 g.AddComponent<UpdateChecker>();
             }
             // Runs even when an instance already exists, so every scene load checks again.
