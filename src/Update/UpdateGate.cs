@@ -25,6 +25,7 @@ namespace Enterprise.Update
         {
             if (Instance != null) return;
             var g = new GameObject("UpdateGate");
+            DontDestroyOnLoad(g);
             g.AddComponent<UpdateGate>();
         }
 
