@@ -36,7 +36,7 @@ namespace Enterprise.Update
             // event is never subscribed twice.
             if (FindFirstObjectByType<WindowsUpdater>() == null)
             {
-                new GameObject("WindowsUpdater").AddComponent<WindowsUpdater>();
+                DontDestroyOnLoad(new GameObject("WindowsUpdater").AddComponent<WindowsUpdater>().gameObject);
             }
         }
 
