@@ -25,7 +25,7 @@ namespace Enterprise.Update
         {
             if (Application.platform != RuntimePlatform.Android) return;
             if (FindFirstObjectByType<AndroidUpdater>() != null) return;
-            new GameObject("AndroidUpdater").AddComponent<AndroidUpdater>();
+            DontDestroyOnLoad(new GameObject("AndroidUpdater").AddComponent<AndroidUpdater>().gameObject);
         }
 
         private void Awake()

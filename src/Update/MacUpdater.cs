@@ -13,7 +13,7 @@ namespace Enterprise.Update
         {
             if (Application.platform != RuntimePlatform.OSXPlayer) return;
             if (FindFirstObjectByType<MacUpdater>() != null) return;
-            new GameObject("MacUpdater").AddComponent<MacUpdater>();
+            DontDestroyOnLoad(new GameObject("MacUpdater").AddComponent<MacUpdater>().gameObject);
         }
 
         private void Awake() { UpdateGate.UpdateClicked += OnClick; }
