@@ -125,12 +125,11 @@ namespace Enterprise.Crew
             for (int i = 0; i < 7; i++)
             {
                 if (station[i] == null) continue;
-                // Despite the name, this holds true when the station is sat at; sitting stations
-                // stop 0.7 m short, the standing XO 0.5 m.
-                bool standing = Sits((CrewStation)i);
+                // Sitting stations stop 0.7 m short, the standing XO 0.5 m.
+                bool sits = Sits((CrewStation)i);
                 // Flat keeps the offset horizontal, so a tilted anchor cannot push the approach
                 // point up or down before Floor sets the height.
-                Vector3 p = station[i].position - Flat(station[i].forward) * (standing ? 0.7f : 0.5f);
+                Vector3 p = station[i].position - Flat(station[i].forward) * (sits ? 0.7f : 0.5f);
                 approach[i] = Point(autoRoot, "Approach_" + (CrewStation)i, Floor(p), station[i].rotation);
             }
 
