@@ -15,7 +15,7 @@ namespace Enterprise.Crew
         /// Nine slots, one per CrewStation value up to Nurse; Awake grows a shorter inspector array
         /// to nine so indices 7 and 8 are always valid.
         /// </summary>
-        public Transform[] station = new Transform[9];                 // indexed by CrewStation
+        public Transform[] station = new Transform[CrewInfo.StationCount];                 // indexed by CrewStation
         public Transform turbolift;
         public Transform entry;                                        // where the person steps on the bridge
         public List<Transform> waypoints = new List<Transform>();      // optional hand-placed path
@@ -23,7 +23,7 @@ namespace Enterprise.Crew
         /// Same indexing as station; stays null for any station whose anchor could not be found,
         /// and PathIn then skips it.
         /// </summary>
-        private readonly Transform[] approach = new Transform[9];      // per-station stopping point, built in code
+        private readonly Transform[] approach = new Transform[CrewInfo.StationCount];      // per-station stopping point, built in code
 
         // Automatic walkway. Crew walk the ring on the walkway around the centre of the bridge to their
         // station; inner stations are entered through the gap in the rail. Built in code, so there is
@@ -55,8 +55,8 @@ namespace Enterprise.Crew
         {
             // Last one awake wins; anything reading Instance before this runs sees null.
             Instance = this;
-            if (station == null) station = new Transform[9];
-            else if (station.Length < 9) System.Array.Resize(ref station, 9);
+            if (station == null) station = new Transform[CrewInfo.StationCount];
+            else if (station.Length < CrewInfo.StationCount) System.Array.Resize(ref station, CrewInfo.StationCount);
             // Manual anchors must be read before BuildAuto, which only fills the slots still
             // empty.
             FindManual();

@@ -52,7 +52,7 @@ namespace Enterprise.Crew
         /// One timer per station, indexed by the CrewStation value cast to int, so Routine assumes
         /// stations 0 to 8. Zero means not yet scheduled.
         /// </summary>
-        private readonly float[] nextRoutine = new float[9];
+        private readonly float[] nextRoutine = new float[CrewInfo.StationCount];
         /// <summary>
         /// Starts far in the past so the first routine report is not held back by the gap.
         /// </summary>
@@ -485,7 +485,7 @@ namespace Enterprise.Crew
             // Global gap between any two reports: 10 seconds when chatty, 30 otherwise.
             if (Time.time - lastRoutineLine < gap) return;
 
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < CrewInfo.StationCount; i++)
             {
                 // First roll never fires immediately; stagger so nine bridge
                 // officers don't file at the same instant.

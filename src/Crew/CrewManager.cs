@@ -1043,8 +1043,8 @@ namespace Enterprise.Crew
         {
             RemoteCrew rc = new RemoteCrew();
             rc.data = Data;
-            rc.occ = new string[9];
-            for (int i = 0; i < 9; i++)
+            rc.occ = new string[CrewInfo.StationCount];
+            for (int i = 0; i < CrewInfo.StationCount; i++)
             {
                 CrewMember c = GetOccupant((CrewStation)i);
                 rc.occ[i] = c != null ? c.id : "";
@@ -1108,7 +1108,7 @@ namespace Enterprise.Crew
             int oldAlert = Data != null ? (int)Data.alert : (int)ShipAlert.Green;
             if (rc.data.coverKeys == null) rc.data.coverKeys = new List<string>();
             Data = rc.data;
-            for (int i = 0; i < 9 && i < rc.occ.Length; i++)
+            for (int i = 0; i < CrewInfo.StationCount && i < rc.occ.Length; i++)
             {
                 CrewStation s = (CrewStation)i;
                 // Occupant ids are resolved against the incoming roster, so occupants point at the
@@ -1143,7 +1143,7 @@ namespace Enterprise.Crew
         {
             var set = new HashSet<CrewStation>();
             foreach (int i in stations)
-                if (i >= 0 && i < 9) set.Add((CrewStation)i);
+                if (i >= 0 && i < CrewInfo.StationCount) set.Add((CrewStation)i);
             // An unchanged set returns early, so repeated detection every quarter second does not
             // force a tick each time.
             if (set.SetEquals(remoteStations)) return;

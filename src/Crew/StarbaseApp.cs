@@ -96,7 +96,7 @@ namespace Enterprise.Crew
                 entries.Add(new Entry { label = o.label, station = o.station, shift = o.shift });
 
             // Extra crew, so you can also staff up past the full complement
-            for (int s = 0; s < 9; s++)
+            for (int s = 0; s < CrewInfo.StationCount; s++)
                 entries.Add(new Entry
                 {
                     station = (CrewStation)s, shift = CrewShift.Relief, reserve = true,

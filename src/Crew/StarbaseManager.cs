@@ -221,7 +221,7 @@ namespace Enterprise.Crew
             }
             // Walks every pair of the 9 stations and 4 shifts, 36 slots, in station order then
             // shift order.
-            for (int s = 0; s < 9; s += 1)
+            for (int s = 0; s < CrewInfo.StationCount; s += 1)
             {
                 for (int sh = 0; sh < 4; sh += 1)
                 {
@@ -338,7 +338,7 @@ namespace Enterprise.Crew
                 // About 65% of applicants are trained for the asked station; the rest draw any of
                 // the 9, which can still hit it.
                 CrewStation trained = rng.NextDouble() < 0.65
-                    ? station : (CrewStation)rng.Next(9);
+                    ? station : (CrewStation)rng.Next(CrewInfo.StationCount);
                 // Generated for the Relief shift; the real shift comes from the requisition at
                 // hire time.
                 CrewMember member = CrewGenerator.Generate(
