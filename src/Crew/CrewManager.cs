@@ -1105,7 +1105,7 @@ namespace Enterprise.Crew
                     previous[Data.roster[i].id] = Data.roster[i].status;
             // Stored before Data is replaced, so the alert change below is compared with the
             // pre-sync state.
-            int oldAlert = Data != null ? (int)Data.alert : (int)ShipAlert.Green;
+            ShipAlert oldAlert = Data != null ? Data.alert : ShipAlert.Green;
             if (rc.data.coverKeys == null) rc.data.coverKeys = new List<string>();
             Data = rc.data;
             for (int i = 0; i < CrewInfo.StationCount && i < rc.occ.Length; i++)
@@ -1134,7 +1134,7 @@ namespace Enterprise.Crew
                     && was != CrewStatus.Dead && CrewDied != null)
                     CrewDied(c, c.causeOfDeath);
             }
-            if (Data.alert != (ShipAlert)oldAlert && AlertChanged != null)
+            if (Data.alert != oldAlert && AlertChanged != null)
                 AlertChanged(Data.alert);
             if (RosterChanged != null) RosterChanged();
         }
