@@ -217,7 +217,7 @@ namespace Enterprise.Deck
                 new CabinPanels.Btn("OPEN", DoorControl.Exit, 0),
                 new CabinPanels.Btn("LET IN", DoorControl.LetIn, 0),
                 new CabinPanels.Btn("LOCK", DoorControl.LockInside, 0),
-                new CabinPanels.Btn("ROOM", DoorControl.Lights, 255));
+                new CabinPanels.Btn("ROOM", DoorControl.Lights, CabinPanels.AllLights));
 
             // The spot the chime sounds from.
             view.insideSpot = DeckKit.Node("ChimeSpot", root,

@@ -671,12 +671,12 @@ namespace Enterprise.Deck
             panels.Add(new CabinPanels.PanelSpec
             {
                 pos = uL + inward * 0.005f, yaw = shelfYaw, code = "Q-C1", title = "LIVING AREA", subtitle = "SWITCHES",
-                btns = new[] { new CabinPanels.Btn("LIVING", DoorControl.Lights, 0), new CabinPanels.Btn("COMMS", DoorControl.Comms, 0), new CabinPanels.Btn("ALL", DoorControl.Lights, 255) },
+                btns = new[] { new CabinPanels.Btn("LIVING", DoorControl.Lights, 0), new CabinPanels.Btn("COMMS", DoorControl.Comms, 0), new CabinPanels.Btn("ALL", DoorControl.Lights, CabinPanels.AllLights) },
             });
             panels.Add(new CabinPanels.PanelSpec
             {
                 pos = new Vector3(5.5f, 1.45f, 3.54f), yaw = 0, code = "Q-C2", title = "BEDROOM", subtitle = "SWITCHES",
-                btns = new[] { new CabinPanels.Btn("BED", DoorControl.Lights, 1), new CabinPanels.Btn("COMMS", DoorControl.Comms, 0), new CabinPanels.Btn("ALL", DoorControl.Lights, 255) },
+                btns = new[] { new CabinPanels.Btn("BED", DoorControl.Lights, 1), new CabinPanels.Btn("COMMS", DoorControl.Comms, 0), new CabinPanels.Btn("ALL", DoorControl.Lights, CabinPanels.AllLights) },
             });
             panels.Add(new CabinPanels.PanelSpec
             {

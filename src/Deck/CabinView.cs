@@ -98,7 +98,7 @@ namespace Enterprise.Deck
         {
             // A group counts as on unless every bit in groupMask is off. A single bit is on when
             // its bit is clear.
-            return bit == 255 ? (lightsOff & groupMask) != groupMask : (lightsOff & (1 << bit)) == 0;
+            return bit == CabinPanels.AllLights ? (lightsOff & groupMask) != groupMask : (lightsOff & (1 << bit)) == 0;
         }
 
         public void ApplyLights(int mask)

@@ -541,7 +541,7 @@ namespace Enterprise.Deck
             if (!Access.AccessCheck.Check(who, v.access).allowed) { Reply(peer, "Access denied: only the occupants can use the lights"); return; }
             // Bit 255 is the all-lights control. If any light in the cabin's group is on, all of
             // them go off. Only when all are already off do they all come on.
-            if (bit == 255)
+            if (bit == CabinPanels.AllLights)
                 c.lightsOff = (c.lightsOff & v.groupMask) != v.groupMask ? v.groupMask : 0;
             else
                 c.lightsOff ^= 1 << bit;
