@@ -380,7 +380,7 @@ namespace Enterprise.Deck
         void Lights()
         {
             if (interior.lights.Count == 0)
-                interior.lights.Add(DeckKit.PointLight(root, new Vector3(0f, H - DoorHalf, D * 0.5f),
+                interior.lights.Add(DeckKit.PointLight(root, new Vector3(0f, H - 0.55f, D * 0.5f),
                                                        Mathf.Max(3.8f, D * 0.85f), 3f, LookKit.WarmLight));
             foreach (var l in interior.lights) l.transform.SetParent(root, false);
         }

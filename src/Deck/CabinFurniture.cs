@@ -219,7 +219,7 @@ namespace Enterprise.Deck
             else
             {
                 var outer = LookKit.Shift(LookKit.RoundRect(0.50f, 0.9f, 0.20f, 4), new Vector2(x, y));
-                var inner = LookKit.Shift(LookKit.RoundRect(0.36f, CabinFurniture.DeskTop, 0.13f, 4), new Vector2(x, y));
+                var inner = LookKit.Shift(LookKit.RoundRect(0.36f, 0.76f, 0.13f, 4), new Vector2(x, y));
                 b.Frame3D(LookKit.Bronze, outer, inner, 0.02f, -0.08f, true);
                 var hole = LookKit.Shift(LookKit.RoundRect(0.345f, 0.745f, 0.12f, 4), new Vector2(x, y));
                 b.Tube(LookKit.WarmGlow, hole, 0.010f, 0.014f, true, false);

@@ -114,7 +114,7 @@ namespace Enterprise.Deck
                 Rug(4.1f, 6f, 3.4f, 5.6f, border: true);
             }
             else
-                Rug(0, ((0.7f + D - DoorHalf) * 0.5f), W - 1.1f, D - 1.25f);
+                Rug(0, ((0.7f + D - 0.55f) * 0.5f), W - 1.1f, D - 1.25f);
 
             bool warmCeiling = Captn;
             // Shadow casting is switched off while the ceiling and its lamps are built, and
@@ -302,8 +302,8 @@ namespace Enterprise.Deck
         {
             Place(new Vector3(-hw + 0.13f + 1.05f, 0, 3.0f), -90, () => CabinFurniture.Bed(b, 1.6f, 2.1f, true));
             Place(new Vector3(-hw + 0.3f, 0, 1.8f), -90, () => CabinFurniture.BedsideTable(b));
-            Place(new Vector3(-hw + 0.3f, 0, BarArcZ), -90, () => CabinFurniture.BedsideTable(b));
-            Place(new Vector3(0, 0, D - 0.275f), 0, () => CabinFurniture.Bench(b, 2.6f, DoorHalf));
+            Place(new Vector3(-hw + 0.3f, 0, 4.2f), -90, () => CabinFurniture.BedsideTable(b));
+            Place(new Vector3(0, 0, D - 0.275f), 0, () => CabinFurniture.Bench(b, 2.6f, 0.55f));
             DeskAt(hw - 0.325f, 0.85f, 90, 1.0f, 0.65f);
         }
 
@@ -313,7 +313,7 @@ namespace Enterprise.Deck
             Place(new Vector3(-hw + 0.13f + 1.05f, 0, 3.55f), -90, () => CabinFurniture.Bed(b, 1.5f, 2.1f, true));
             Place(new Vector3(-hw + 0.3f, 0, 2.5f), -90, () => CabinFurniture.BedsideTable(b));
             Place(new Vector3(-hw + 0.3f, 0, 4.52f), -90, () => CabinFurniture.BedsideTable(b));
-            Place(new Vector3(-0.3f, 0, D - 0.275f), 0, () => CabinFurniture.Bench(b, 2.6f, DoorHalf));
+            Place(new Vector3(-0.3f, 0, D - 0.275f), 0, () => CabinFurniture.Bench(b, 2.6f, 0.55f));
             Place(new Vector3(0.8f, 0, 3.2f), 90, () => CabinFurniture.Armchair(b));
             Place(new Vector3(2.0f, 0, 4.4f), 180, () => CabinFurniture.Armchair(b));
             Place(new Vector3(2.0f, 0, 3.2f), 0, () => CabinFurniture.CoffeeTable(b, 0.4f, 0.46f));
