@@ -238,8 +238,8 @@ namespace Enterprise.Deck
             for (int d = 0; d < drawers; d++)
             {
                 float k = y0 + h * (d + 0.5f) / drawers;
-                // Groove width is scaled by ChX (0.8), making it 80% of the plate width.
-                b.Box(LookKit.Groove, new Vector3(x, k + h / drawers * 0.28f, -0.0225f), new Vector3(w * ChX, 0.012f, 0.004f));
+                // The groove is 80% of the plate width.
+                b.Box(LookKit.Groove, new Vector3(x, k + h / drawers * 0.28f, -0.0225f), new Vector3(w * 0.8f, 0.012f, 0.004f));
                 b.Box(LookKit.Chrome, new Vector3(x, k, -0.026f), new Vector3(w * 0.28f, 0.012f, 0.012f));
             }
         }
