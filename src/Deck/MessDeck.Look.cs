@@ -88,8 +88,7 @@ namespace Enterprise.Deck
         public static readonly Color WarmLamp = new Color(1f, .82f, .58f);
 
         /// <summary>
-        /// Target arc length of one booth face. Pillar() also uses it as the factor 0.25 to average
-        /// four corners, so changing it bends pillar normals too.
+        /// Target arc length of one booth face.
         /// </summary>
         const float ChannelWidth = .25f;
 
@@ -181,9 +180,9 @@ namespace Enterprise.Deck
                 {
                     var p = cells[ring][k]; var q = cells[ring][k + 1];
                     var w = cells[ring + 1][k + 1]; var e = cells[ring + 1][k];
-                    // ChannelWidth is 0.25, so this is the quad's centre minus the apex midpoint.
-                    // That yields a normal bending outward from the pillar's core.
-                    Vector3 mix = (p + q + e + w) * ChannelWidth - (apex[ring] + apex[ring + 1]) * .5f;
+                    // The quad's centre minus the apex midpoint. That yields a normal bending outward
+                    // from the pillar's core.
+                    Vector3 mix = (p + q + e + w) * .25f - (apex[ring] + apex[ring + 1]) * .5f;
                     b.Quad(LookKit.Cream, p, q, w, e, k == 2 ? I : mix);
                 }
             // Glow strips must not cast shadows. The caller's flag is restored afterwards.

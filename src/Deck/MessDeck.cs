@@ -236,7 +236,7 @@ namespace Enterprise.Deck
         List<CorridorBuilder.ProbeSpec> Hallway()
         {
             var prof = new CorridorBuilder.Prof(WallOuterX);
-            var lb = new CorridorBuilder.Prof(Pitch);
+            var lb = new CorridorBuilder.Prof(3.5f);
 
             // Rib, floor and wall section per bay, and a light every other bay.
             var probes = new List<CorridorBuilder.ProbeSpec>();
@@ -260,16 +260,16 @@ namespace Enterprise.Deck
                 if (i % 2 == 0) hallLights.Add(DeckKit.PointLight(Root, new Vector3(0f, 2.7f, z0 + 1.75f), 7.0f, 4.2f, LookKit.WarmLight));
             }
 
-            // The lobby profile uses Pitch (3.5) as its half width against the hall's 1.8.
+            // The lobby profile has a half width of 3.5 against the hall's 1.8.
             CorridorBuilder.Lobby(Root, lb, 35.5f, LiftWallZ, "Lobby", 1f, HallLength);
-            DeckKit.Box("EndCap", Root, new Vector3(0f, Pitch, -0.1f), new Vector3(3.8f, 0.4f, 0.2f), LookKit.Cream, false);
+            DeckKit.Box("EndCap", Root, new Vector3(0f, 3.5f, -0.1f), new Vector3(3.8f, 0.4f, 0.2f), LookKit.Cream, false);
 
             // Three probes along the hall, one in the lobby.
             for (int g = 0; g < 3; g++)
-                probes.Add(new CorridorBuilder.ProbeSpec { pos = new Vector3(0f, WallOuterX, HallLength * (g + 0.5f) / 3f),
+                probes.Add(new CorridorBuilder.ProbeSpec { pos = new Vector3(0f, 1.8f, HallLength * (g + 0.5f) / 3f),
                                                            size = new Vector3(3.8f, 3.7f, 12.75f) });
             // Centred 3 m past the hall end, which is about the middle of the 6 m lobby.
-            probes.Add(new CorridorBuilder.ProbeSpec { pos = new Vector3(0f, WallOuterX, HallLength + 3f),
+            probes.Add(new CorridorBuilder.ProbeSpec { pos = new Vector3(0f, 1.8f, HallLength + 3f),
                                                        size = new Vector3(7.4f, 3.7f, 6.6f) });
 
             return probes;
@@ -333,7 +333,7 @@ namespace Enterprise.Deck
         void HallwayColliders()
         {
             var cb = new Batch();
-            float wt = 0.2f, ch = 3.6f, cen = WallOuterX, outerF = cen + wt, lobbyF = Pitch + wt;
+            float wt = 0.2f, ch = 3.6f, cen = WallOuterX, outerF = cen + wt, lobbyF = 3.5f + wt;
             float lobbyL = LobbyDepth;
             float len = HallLength;
             cb.Solid(new Vector3(0f, -wt * 0.5f, len * 0.5f), new Vector3(2f * outerF, wt, len));
@@ -456,7 +456,7 @@ namespace Enterprise.Deck
                 Replicators.Add(rep);
             }
 
-            foreach (var pp in new[] { new[] { 1.8f, -3.5f }, new[] { 1.8f, Pitch }, new[] { 9.5f, -4f }, new[] { 9.5f, 4f } })
+            foreach (var pp in new[] { new[] { 1.8f, -3.5f }, new[] { 1.8f, 3.5f }, new[] { 9.5f, -4f }, new[] { 9.5f, 4f } })
                 messLights.Add(DeckKit.PointLight(Mess, new Vector3((float)pp[0], 3.3f, (float)pp[1]), 7.5f, 0.9f, MessLook.WarmLamp));
 
             // The mess hall's own probe is baked on demand: the first time the
