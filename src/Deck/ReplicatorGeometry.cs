@@ -98,8 +98,8 @@ namespace Enterprise.Deck
 
             // The pad on the niche floor.
             Vector3 pad = new Vector3(PadLocal.x, ShelfY + 0.002f, 0f);
-            b.Disc(LookKit.MedBlueGlow, pad, Vector3.up, WallT, 28);
-            b.Disc(LookKit.Dark, pad + new Vector3(0, 0.002f, 0), Vector3.up, WallT * 0.9f, 28);
+            b.Disc(LookKit.MedBlueGlow, pad, Vector3.up, 0.20f, 28);
+            b.Disc(LookKit.Dark, pad + new Vector3(0, 0.002f, 0), Vector3.up, 0.20f * 0.9f, 28);
             b.Disc(LookKit.MedBlueGlow, pad + new Vector3(0, 0.004f, 0), Vector3.up, 0.025f, 14);
             b.noShadow = false;
 
