@@ -68,7 +68,6 @@ namespace Enterprise.Deck
         public static List<ProbeSpec> Build(Transform root)
         {
             float zLen = CrewDeck.CorridorLength;
-            float lobbyDepth = 3.5f;
             Prof narrow = new Prof(1.8f);
             Prof wide = new Prof(3.5f);
             var probes = new List<ProbeSpec>();
@@ -78,7 +77,7 @@ namespace Enterprise.Deck
                 Batch b = new Batch();
                 // Bays step by 3.5, the slot pitch, so bay n spans n*3.5 to (n+1)*3.5 and eleven
                 // bays end at CorridorLength.
-                float z0 = bay * lobbyDepth, z1 = z0 + lobbyDepth;
+                float z0 = bay * CrewDeck.Pitch, z1 = z0 + CrewDeck.Pitch;
                 Rib(b, narrow, z0);
                 // Only the last bay closes its far end; every other far rib is the next bay's
                 // first.
@@ -94,7 +93,7 @@ namespace Enterprise.Deck
                 // A point light over every other bay, at wall-top height in the bay's centre; odd
                 // bays rely on their neighbours.
                 if (bay % 2 == 0)
-                    DeckKit.PointLight(root, new Vector3(0f, WallH, z0 + lobbyDepth * 0.5f), 7f, 4.2f, LookKit.WarmLight);
+                    DeckKit.PointLight(root, new Vector3(0f, WallH, z0 + CrewDeck.Pitch * 0.5f), 7f, 4.2f, LookKit.WarmLight);
             }
 
             // The aft lobby stops at -0.25, one StepT short of the first rib's face at z=0.
