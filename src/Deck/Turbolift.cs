@@ -323,8 +323,8 @@ namespace Enterprise.Deck
                 float outer = 2f * plankHalf - DoorHalf;
                 DeckKit.Box("Wall", frag, new Vector3(side * (plankHalf - outer * 0.5f), height * 0.5f, 0),
                     new Vector3(outer, height, plankThick), wallMat, true);
-                DeckKit.Box("Lintel", frag, new Vector3(side * (-plankHalf + 0.35f), (2.4f + height) * 0.5f, 0),
-                    new Vector3(0.7f, height - 2.4f, plankThick), wallMat, true);
+                DeckKit.Box("Lintel", frag, new Vector3(side * (-plankHalf + 0.35f), (DoorHeight + height) * 0.5f, 0),
+                    new Vector3(0.7f, height - DoorHeight, plankThick), wallMat, true);
 
                 // the old plank is hidden and no longer collides
                 if (r != null) r.enabled = false;
@@ -366,7 +366,7 @@ namespace Enterprise.Deck
             {
                 // the standard doorway surround
                 var frame = new Batch();
-                DoorLook.Surround(frame, DoorHalf, 2.4f, 0.4f, 0.07f, 0.18f);
+                DoorLook.Surround(frame, DoorHalf, DoorHeight, 0.4f, 0.07f, 0.18f);
                 frame.Build(parent, "DoorFrame");
             }
             else
@@ -392,7 +392,7 @@ namespace Enterprise.Deck
             float[] sign = { -1, 1 };
             if (lobby)
             {
-                leaves = DoorLook.Leaves(doors, DoorHalf, 2.4f, true);
+                leaves = DoorLook.Leaves(doors, DoorHalf, DoorHeight, true);
             }
             else
             {
@@ -406,7 +406,7 @@ namespace Enterprise.Deck
                 for (int i = 0; i < 2; i++)
                 {
                     var leaf = DeckKit.Node("Leaf", doors, new Vector3(sign[i] * DoorHalf * 0.5f, 1.2f, 0), 0f);
-                    DeckKit.Box("Body", leaf, Vector3.zero, new Vector3(DoorHalf, 2.4f, 0.05f), metal, true);
+                    DeckKit.Box("Body", leaf, Vector3.zero, new Vector3(DoorHalf, DoorHeight, 0.05f), metal, true);
                     DeckKit.Box("Edge", leaf, new Vector3(-sign[i] * 0.32f, 0, -0.03f),
                         new Vector3(0.04f, 2.2f, 0.015f), warm);
                     DeckKit.Box("Inset", leaf, new Vector3(sign[i] * 0.03f, 0.1f, -0.03f),
