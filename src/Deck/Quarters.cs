@@ -436,7 +436,7 @@ namespace Enterprise.Deck
                     if (Mathf.Abs(d.y) > 2.5f) continue;
                     d.y = 0f;
                     // Squared lengths are compared, so the horizontal radius here is 1.4 units.
-                    if (d.sqrMagnitude > 1.4f * 1.4f) continue;
+                    if (d.sqrMagnitude > CabinDoor.Radius * CabinDoor.Radius) continue;
                     // Only occupants who also pass the cabin's access check open the door by
                     // standing near it. A visitor must ring and be let in.
                     if (!IsOccupant(c.id, bodies[j].p.name)) continue;
