@@ -227,7 +227,6 @@ namespace Enterprise.Deck {
         /// at seat height, each a separate CabinSeat you click-walk to.
         /// </summary>
         static void BoothSeats(Transform mess) {
-            const float stand = 0.48f; // seat height
             float backC = MessLook.BoothBack - 0.5f;
             foreach (Vector2 bay in MessLook.BoothArcs) {
                 // One seat per 0.6 of arc length at the seat radius, never fewer than one; e.g. a
@@ -237,7 +236,7 @@ namespace Enterprise.Deck {
                     // Each seat sits at the middle of its share of the bay, so the two ends keep
                     // half a spacing clear.
                     float th = Mathf.Lerp(bay.x, bay.y, (i + 0.5f) / n);
-                    Vector3 p = MessLook.P(th, backC, stand);
+                    Vector3 p = MessLook.P(th, backC, MessLook.BoothSeatHeight);
                     Vector3 dir = MessLook.In(th);
                     // Faces inward, toward the middle of the hall.
                     CabinSeat s = CabinSeat.Create(mess, p, Mathf.Atan2(dir.x, dir.z) * Mathf.Rad2Deg,

@@ -116,7 +116,7 @@ namespace Enterprise.Deck
         /// <summary>
         /// Its height equals ShelfY, so items placed on the pad sit on the niche floor.
         /// </summary>
-        public static readonly Vector3 PadLocal = new Vector3(-0.25f, 0.24f * 4f, 0f);
+        public static readonly Vector3 PadLocal = new Vector3(-0.25f, ShelfY, 0f);
     }
 
     /// <summary>
