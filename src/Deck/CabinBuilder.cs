@@ -173,11 +173,11 @@ namespace Enterprise.Deck
 
             var doors = DeckKit.Node("Doors", opening, new Vector3(0f, 0f, 0.1f), 0f);
             var leaves = DoorLook.Leaves(doors, DoorHalf, DoorHeight, false);
-            var veilSides = new float[] { -1f, 1f };
+            var leafSides = new float[] { -1f, 1f };
 
             var cd = doors.gameObject.AddComponent<CabinDoor>();
             cd.leaves = leaves;
-            cd.side = veilSides;
+            cd.side = leafSides;
             cd.halfWidth = DoorHalf;
             cd.centerHeight = 1.15f;
             // The door opens by itself for the cabin's occupants.

@@ -22,14 +22,14 @@ namespace Enterprise.Deck
 
             // The cushion width is capped at 0.7. For example, w = 1.6 gives 0.576, so the two
             // pillows at ±0.23·w do not overlap.
-            float off = Mathf.Min(0.7f, w * 0.36f);
+            float pillowW = Mathf.Min(0.7f, w * 0.36f);
             for (int s = -1; s <= 1; s += 2)
             {
                 Vector3 corner = new Vector3(s * (w * 0.23f), 0.5f, l * 0.5f - 0.30f);
                 // Pillows lean back 8 degrees about x toward the head end, which is at +z.
                 using (b.Frame(corner, Quaternion.Euler(-8f, 0f, 0f)))
                 {
-                    b.Box(LookKit.Pillow, Vector3.zero, new Vector3(off, 0.12f, 0.42f));
+                    b.Box(LookKit.Pillow, Vector3.zero, new Vector3(pillowW, 0.12f, 0.42f));
                     Delta(b, new Vector3(0f, 0.0615f, 0f), 0.20f, LookKit.Steel);
                 }
             }
