@@ -164,16 +164,16 @@ namespace Enterprise.Deck
             var apex = new Vector3[n];
             for (int r = 0; r < n; r++)
             {
-                float y = RingY[r], hw = Half(y), demi = Depth(y);
+                float y = RingY[r], hw = Half(y), depth = Depth(y);
                 // The corner chamfer is capped at 0.10 and at 40% of the depth, so shallow rings
                 // keep a real front face.
-                float t = Mathf.Min(.10f, demi * .4f);
+                float t = Mathf.Min(.10f, depth * .4f);
                 Vector3 c = P(a, R, y);
-                cells[r] = new[] { c - T * hw, c - T * hw + I * (demi - t), c - T * (hw - t) + I * demi,
-                                   c + T * (hw - t) + I * demi, c + T * hw + I * (demi - t), c + T * hw };
+                cells[r] = new[] { c - T * hw, c - T * hw + I * (depth - t), c - T * (hw - t) + I * depth,
+                                   c + T * (hw - t) + I * depth, c + T * hw + I * (depth - t), c + T * hw };
                 // A point halfway into the pillar on its centreline. Side normals point away from
                 // it.
-                apex[r] = c + I * (demi * .5f);
+                apex[r] = c + I * (depth * .5f);
             }
             for (int ring = 0; ring + 1 < n; ring++)
                 for (int k = 0; k < 5; k++)                       // k == 2 is the centreline
@@ -641,7 +641,7 @@ namespace Enterprise.Deck
             float tx = W / arcWidth, ty = Hpx / arcHeight;
             // Streaks radiate from a point 74% across the arc at mid-height.
             var orb = new Vector2(arcWidth * .74f, arcHeight * .5f);
-            var cream = new Color(.62f, .92f, 1);
+            var tint = new Color(.62f, .92f, 1);
             for (int k = 0; k < Frames; k++)
             {
                 var px = new Color32[W * Hpx];
@@ -665,7 +665,7 @@ namespace Enterprise.Deck
                         // Overlapping streaks keep the brighter value rather than adding, so
                         // crossings do not blow out.
                         byte b = (byte)Mathf.Clamp(Mathf.Max(px[y * W + x].r, v * 255), 0, 255);
-                        var c32 = new Color32((byte)(b * cream.r), (byte)(b * cream.g), (byte)(b * cream.b), 255);
+                        var c32 = new Color32((byte)(b * tint.r), (byte)(b * tint.g), (byte)(b * tint.b), 255);
                         px[y * W + x] = c32;
                         // The pixel below gets half brightness, which thickens each streak to two
                         // rows.

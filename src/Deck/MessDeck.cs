@@ -317,11 +317,11 @@ namespace Enterprise.Deck
             fb.Build(node, "Frame");
 
             var slide = DeckKit.Node("Doors", node, new Vector3(0f, 0f, 0.1f), 0f);
-            var pist = slide.gameObject.AddComponent<LiftDoor>();
-            pist.leaves = DoorLook.Leaves(slide, DoorHalf, DoorHeight, false);
+            var door = slide.gameObject.AddComponent<LiftDoor>();
+            door.leaves = DoorLook.Leaves(slide, DoorHalf, DoorHeight, false);
             // Leaves slide in opposite directions, one to each side.
-            pist.side = new[] { -1f, 1f };
-            pist.centerHeight = 1.2f;
+            door.side = new[] { -1f, 1f };
+            door.centerHeight = 1.2f;
 
             // Turned the other way from the outer frame, so it faces into the mess hall.
             var node2 = DeckKit.Node("DoorFrameIn_" + k, Root, new Vector3(WallInnerX, 0f, zc), -90f);
@@ -341,10 +341,10 @@ namespace Enterprise.Deck
             cb.Solid(new Vector3(0f, -wt * 0.5f, len + (lobbyL + wt) * 0.5f), new Vector3(2f * lobbyF, wt, lobbyL + wt));
             cb.Solid(new Vector3(0f, ch + wt * 0.5f, len + (lobbyL + wt) * 0.5f), new Vector3(2f * lobbyF, wt, lobbyL + wt));
             cb.Solid(new Vector3(-(cen + wt * 0.5f), ch * 0.5f, len * 0.5f), new Vector3(wt, ch, len));
-            float doorCy = 1.5f;
+            float gapHalf = 1.5f;
             // Pairs of z values bound solid stretches of the outer wall: 0 to 11, 14 to 25 and 28
             // to 35.25. This leaves a 3 m gap centred on each door.
-            var pieces = new[] { 0f, BayZ(DoorBayA) - doorCy, BayZ(DoorBayA) + doorCy, BayZ(DoorBayB) - doorCy, BayZ(DoorBayB) + doorCy, len };
+            var pieces = new[] { 0f, BayZ(DoorBayA) - gapHalf, BayZ(DoorBayA) + gapHalf, BayZ(DoorBayB) - gapHalf, BayZ(DoorBayB) + gapHalf, len };
             for (int i = 0; i < pieces.Length; i += 2)
                 cb.Solid(new Vector3(cen + wt * 0.5f, ch * 0.5f, 0.5f * (pieces[i] + pieces[i + 1])),
                          new Vector3(wt, ch, pieces[i + 1] - pieces[i]));
@@ -392,25 +392,25 @@ namespace Enterprise.Deck
             float at = -chord - 0.2f;
             foreach (var d in dpts)
             {
-                float hi = (float)d[0], hw = (float)d[1];
-                float lo = hi - hw;
+                float zc = (float)d[0], hw = (float)d[1];
+                float lo = zc - hw;
                 // No filler is made when openings touch or overlap; gaps of 1 cm or less are
                 // skipped.
                 if (lo - at > 0.01f) b.Box(wallMat, new Vector3(-0.1f, H * 0.5f, 0.5f * (at + lo)), new Vector3(0.2f, H, lo - at), true);
                 if (d[2] < 0.5f)
                 {
                     // Over a door only a lintel is built, from DoorHeight up to the ceiling.
-                    b.Box(wallMat, new Vector3(-0.1f, 0.5f * (DoorHeight + H), hi), new Vector3(0.2f, H - DoorHeight, 2f * hw), true);
+                    b.Box(wallMat, new Vector3(-0.1f, 0.5f * (DoorHeight + H), zc), new Vector3(0.2f, H - DoorHeight, 2f * hw), true);
                 }
                 else
                 {
-                    using (var _f = b.Frame(new Vector3(0f, 0f, hi), 0f))
+                    using (var _f = b.Frame(new Vector3(0f, 0f, zc), 0f))
                     {
                         ReplicatorGeometry.WallAround(b, wallMat, H);
                         ReplicatorGeometry.Niche(b);
                     }
                 }
-                at = hi + hw;
+                at = zc + hw;
             }
             // The last stretch, from the final opening to the far end wall at +11.2.
             b.Box(wallMat, new Vector3(-0.1f, H * 0.5f, 0.5f * (at + chord + 0.2f)), new Vector3(0.2f, H, chord + 0.2f - at), true);
