@@ -636,10 +636,10 @@ namespace Enterprise.Deck
             if (ns == null || views == null) return;
             if (!hooked) Hook(ns);
 
-            bool wasClientNow = ns.IsClient;
+            bool isClient = ns.IsClient;
             // This runs once, on the frame a client stops being one. The host's state must not
             // linger in a solo game.
-            if (wasClient && !wasClientNow)
+            if (wasClient && !isClient)
             {
                 // the player has left the session: roll back to their own saved quarters
                 State.occ.Clear();
@@ -651,7 +651,7 @@ namespace Enterprise.Deck
                 // Clearing the signature forces a roster check and reconcile on this same frame.
                 lastSig = "";
             }
-            wasClient = wasClientNow;
+            wasClient = isClient;
 
             // The roster is looked at only a few times a second.
             sigTimer -= Time.unscaledDeltaTime;
@@ -662,15 +662,15 @@ namespace Enterprise.Deck
                 if (sig != lastSig)
                 {
                     // someone joined: send the state promptly rather than waiting for the next change
-                    if (!wasClientNow && ns.IsOnline && ns.Roster.Count > 1 && lastSig.Length < sig.Length) stateDirty = true;
+                    if (!isClient && ns.IsOnline && ns.Roster.Count > 1 && lastSig.Length < sig.Length) stateDirty = true;
                     lastSig = sig;
                     viewsDirty = true;
                     // Clients never reconcile. They wait for the host's snapshot.
-                    if (!wasClientNow) Reconcile();
+                    if (!isClient) Reconcile();
                 }
             }
 
-            if (!wasClientNow)
+            if (!isClient)
             {
                 HostDoors();
                 sendTimer -= Time.unscaledDeltaTime;
