@@ -78,9 +78,9 @@ namespace Enterprise.Deck
             b.SolidYaw(top, topSize, 0f);
 
             // Dark back panel.
-            Vector3 deck = new Vector3(-nicheW, midY, 0f);
-            b.Box(LookKit.Dark, deck, new Vector3(0.03f, padH, OpenW));
-            b.SolidYaw(deck, new Vector3(0.03f, padH, OpenW), 0f);
+            Vector3 backPanel = new Vector3(-nicheW, midY, 0f);
+            b.Box(LookKit.Dark, backPanel, new Vector3(0.03f, padH, OpenW));
+            b.SolidYaw(backPanel, new Vector3(0.03f, padH, OpenW), 0f);
 
             // Glowing strips on the back panel.
             b.noShadow = true;
