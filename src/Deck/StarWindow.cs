@@ -38,9 +38,9 @@ namespace Enterprise.Deck
             var rng = new System.Random(seed);
             // The star counts scale with the pane's width per 2.2 m, never below 0.8 of that: a
             // 4.4 m pane gives a factor 2, or 60, 110 and 180 white stars.
-            float district = Mathf.Max(0.8f, period / 2.2f);
-            var whiteTier = new[] { Mathf.RoundToInt(30f * district), Mathf.RoundToInt(55f * district), Mathf.RoundToInt(90f * district) };
-            var warmTier = new[] { Mathf.RoundToInt(6f * district), Mathf.RoundToInt(10f * district), Mathf.RoundToInt(16f * district) };
+            float widthScale = Mathf.Max(0.8f, period / 2.2f);
+            var whiteTier = new[] { Mathf.RoundToInt(30f * widthScale), Mathf.RoundToInt(55f * widthScale), Mathf.RoundToInt(90f * widthScale) };
+            var warmTier = new[] { Mathf.RoundToInt(6f * widthScale), Mathf.RoundToInt(10f * widthScale), Mathf.RoundToInt(16f * widthScale) };
             count = 0;
             for (int t = 0; t < 3; t++) count += whiteTier[t] + warmTier[t];
             x0 = new float[count];
