@@ -392,7 +392,7 @@ namespace Enterprise.Deck
             float at = -chord - 0.2f;
             foreach (var d in dpts)
             {
-                float zc = (float)d[0], hw = (float)d[1];
+                float zc = d[0], hw = d[1];
                 float lo = zc - hw;
                 // No filler is made when openings touch or overlap; gaps of 1 cm or less are
                 // skipped.
@@ -404,7 +404,7 @@ namespace Enterprise.Deck
                 }
                 else
                 {
-                    using (var _f = b.Frame(new Vector3(0f, 0f, zc), 0f))
+                    using (b.Frame(new Vector3(0f, 0f, zc), 0f))
                     {
                         ReplicatorGeometry.WallAround(b, wallMat, H);
                         ReplicatorGeometry.Niche(b);
@@ -457,7 +457,7 @@ namespace Enterprise.Deck
             }
 
             foreach (var pp in new[] { new[] { 1.8f, -3.5f }, new[] { 1.8f, 3.5f }, new[] { 9.5f, -4f }, new[] { 9.5f, 4f } })
-                messLights.Add(DeckKit.PointLight(Mess, new Vector3((float)pp[0], 3.3f, (float)pp[1]), 7.5f, 0.9f, MessLook.WarmLamp));
+                messLights.Add(DeckKit.PointLight(Mess, new Vector3(pp[0], 3.3f, pp[1]), 7.5f, 0.9f, MessLook.WarmLamp));
 
             // The mess hall's own probe is baked on demand: the first time the
             // camera stands in this room, and again when the window view changes.

@@ -190,14 +190,14 @@ namespace Enterprise.Deck {
             float rotY = facingRad * Mathf.Rad2Deg;
             // Chair parts are placed in the chair's own frame at p, turned by the facing, so their
             // offsets hold for any direction.
-            using (Batch.FrameScope f = b.Frame(p, rotY)) {
+            using (b.Frame(p, rotY)) {
                 Material m = LookKit.White;
                 b.Cyl(m, new Vector3(0, 0.012f, 0), 0.21f, 0.024f, 18);
                 b.Cyl(m, new Vector3(0, 0.13f, 0), 0.18f, 0.20f, 16, true, false, 0.04f);
                 b.Cyl(m, new Vector3(0, 0.33f, 0), 0.04f, 0.24f, 10);
                 b.Ellipsoid(m, new Vector3(0, TopY - 0.32f, 0), 0.235f, 0.065f, 0.235f, 14, 5, false);
                 // The back sits behind the seat at -z local and leans back by 12 degrees.
-                using (Batch.FrameScope b2 = b.Frame(new Vector3(0, TopY - 0.11f, -0.21f), Quaternion.Euler(-12, 0, 0)))
+                using (b.Frame(new Vector3(0, TopY - 0.11f, -0.21f), Quaternion.Euler(-12, 0, 0)))
                     b.Ellipsoid(m, Vector3.zero, 0.2f, 0.17f, 0.04f, 14, 6, false);
             }
             // The seat is made at seat height, not at floor level like the chair mesh.
