@@ -355,7 +355,6 @@ namespace Enterprise.Deck
                 new Vector2(hw, 0),
             };
             // The fan's arc, thirteen points across it.
-            var add = pts;
             float ang = Mathf.Asin(0.2060086f);
             for (int k = 0; k <= 12; k++)
             {
@@ -365,7 +364,7 @@ namespace Enterprise.Deck
                 float a = ang - 2f * ang * k / 12;
                 // At a = 0 this gives (0, D), the deepest point of the back wall, on the same
                 // circle as BackZ.
-                add.Add(new Vector2(FanR * Mathf.Sin(a), D - FanR + FanR * Mathf.Cos(a)));
+                pts.Add(new Vector2(FanR * Mathf.Sin(a), D - FanR + FanR * Mathf.Cos(a)));
             }
             return pts;
         }
