@@ -38,7 +38,7 @@ namespace Enterprise.Net
 
         // The relay the window starts with; the address you type replaces it, and is
         // remembered across sessions.
-        public string RelayAddress = "127.0.0.1:7777"; const string DefaultRelay = "127.0.0.1:7777";
+        public string RelayAddress = DefaultRelay; const string DefaultRelay = "127.0.0.1:7777";
         /// <summary>
         /// Null whenever offline; every use checks for null first.
         /// </summary>
@@ -417,7 +417,7 @@ namespace Enterprise.Net
         public void Send(string type, string json)
         {
             // Target 65535 is used for everyone in the room and target 0 for the host.
-            if (IsHost) SendRaw(65535, type, json, MyPeer);
+            if (IsHost) SendRaw(RelayClient.All, type, json, MyPeer);
             else if (IsClient) SendRaw(0, type, json, MyPeer);
         }
 
@@ -469,7 +469,7 @@ namespace Enterprise.Net
             msg.players = Roster;
 
             Debug.Log("[Net] Roster: " + Roster.Count + " aboard");
-            SendRaw(65535, "roster", JsonUtility.ToJson(msg));
+            SendRaw(RelayClient.All, "roster", JsonUtility.ToJson(msg));
             Raise();
         }
 
