@@ -301,7 +301,7 @@ namespace Enterprise.Menu
         {
             string when = s.savedAt.ToString("yyyy-MM-dd  HH:mm");
             // The "autosave" slot is the ship currently in play, so it is labelled as such.
-            return (s.slot == "autosave" ? "CURRENT SHIP   " : "SAVE   ") + when;
+            return (s.slot == SaveSystem.AutosaveSlot ? "CURRENT SHIP   " : "SAVE   ") + when;
         }
 
         private void Click(Vector2 mp)
