@@ -378,10 +378,10 @@ namespace Enterprise.Net
             panel.Space(6);
             panel.Text(UiKit.H("RANK"), 20, UiKit.Light);
             // Ranks 0 to 6 give rows (0,1), (2,3), (4,5), (6). The last row has a single tile.
-            for (int i = 0; i < 7; i += 2)
+            for (int i = 0; i < (int)Rank.Captain; i += 2)
             {
                 int a = i, b = i + 1;
-                bool two = b < 7;
+                bool two = b < (int)Rank.Captain;
                 panel.Row(new[] { Profiles.RankName(a), two ? Profiles.RankName(b) : "" }, 18, 42,
                     new Action[]
                     {
