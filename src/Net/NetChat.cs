@@ -3,8 +3,6 @@ using Enterprise.Missions;
 using Enterprise.Padd;
 using UnityEngine;
 using UnityEngine.UI;
-using Color = UnityEngine.Color;
-using CanvasGroup = UnityEngine.CanvasGroup;
 
 namespace Enterprise.Net
 {
