@@ -34,8 +34,8 @@ namespace Enterprise.Net
             if (Profiles.Local.clr < OrderClearance && !Profiles.IsCaptain(Profiles.Local))
             {
                 // the host would refuse anyway; refuse here
-                NetChat lg = ns.GetComponent<NetChat>();
-                if (lg != null) lg.AddLine(UiKit.Dm("Only officers (clearance " + OrderClearance + ") can give the crew orders."));
+                NetChat chat = ns.GetComponent<NetChat>();
+                if (chat != null) chat.AddLine(UiKit.Dm("Only officers (clearance " + OrderClearance + ") can give the crew orders."));
                 return true;
             }
             ns.Send("crewcmd", JsonUtility.ToJson(new CrewOrderMsg { t = text, src = source ?? "" }));
