@@ -8,7 +8,7 @@ namespace Enterprise.Ship
     /// <summary>
     /// Power, damage, and repairs.
     ///
-    /// POWER MODEL (l.md 9.15, 11.8). Every powered system has a reactor draw
+    /// POWER MODEL. Every powered system has a reactor draw
     /// and a desired output. The warp core has a power RATING - the most power
     /// it can supply, which falls as the core takes damage. When the sum of
     /// allocations exceeds that rating, every powered system is scaled down
@@ -21,7 +21,7 @@ namespace Enterprise.Ship
     ///  - Random failures are weighted toward high-draw systems, mirroring
     ///    Star Trek 2 where the transporter and shields were the usual targets.
     ///
-    /// AUTO ENGINEER (l.md 11.6) is a simple priority allocator and is toggled
+    /// AUTO ENGINEER is a simple priority allocator and is toggled
     /// on by default. Manual allocation turns it off.
     /// </summary>
     public class EngineeringSystem : MonoBehaviour
