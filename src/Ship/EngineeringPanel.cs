@@ -195,7 +195,7 @@ namespace Enterprise.Ship
             // negative or above the 150 maximum.
             float frac = Mathf.Clamp01((localX - left) / TrackW);
             // snap to steps of 5 so it is easy to read and repeat
-            float value = Mathf.Round(frac * 150f / 5f) * 5f;
+            float value = Mathf.Round(frac * EngineeringSystem.MaxPower / 5f) * 5f;
             EngineeringSystem.Instance.SetPower(id, value);
         }
 
@@ -224,7 +224,7 @@ namespace Enterprise.Ship
                     // uses, so a bar dragged to a point redraws at that same point. Power above
                     // 150 draws as a full bar, but the number beside it still shows the real
                     // value.
-                    float frac = Mathf.Clamp01(sys.power / 150f);
+                    float frac = Mathf.Clamp01(sys.power / EngineeringSystem.MaxPower);
                     row.fill.sizeDelta = new Vector2(TrackW * frac, 28f);
                     // The handle has a centre pivot and moves from -165 at zero power to +165 at
                     // 150. The fill starts at the left edge, -165, with a left pivot, so the
