@@ -259,7 +259,7 @@ namespace Enterprise.Ship
             // GetSide keeps presses to viewers on the face side of the plane, whose normal is the
             // reverse of the canvas forward. A gaze from behind the desk, or meeting the screen
             // more than 2m away, never hovers anything.
-            if (plane.GetSide(head.position) && plane.Raycast(gaze, out float along) && along <= 2f)
+            if (plane.GetSide(head.position) && plane.Raycast(gaze, out float along) && along <= ConsoleAim.Reach)
             {
                 // Geometry between the camera and the plane owns this crosshair.
                 if (!ConsoleAim.Blocked(gaze, along, cam))

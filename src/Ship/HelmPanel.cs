@@ -758,7 +758,7 @@ namespace Enterprise.Ship
             float dist;
             // GetSide is true only on the side the plane normal points to, here the reader's side
             // of the glass (-canvasRT.forward), so aiming from behind the console never hits it.
-            if (plane.GetSide(eye.position) && plane.Raycast(ray, out dist) && dist <= 2f &&
+            if (plane.GetSide(eye.position) && plane.Raycast(ray, out dist) && dist <= ConsoleAim.Reach &&
                 !ConsoleAim.Blocked(ray, dist, cam))
             {
                 Vector3 p3 = canvasRT.InverseTransformPoint(ray.GetPoint(dist));
