@@ -197,19 +197,19 @@ namespace Enterprise.Ship
         private void BuildConsole()
         {
             Material gunmetal = RuntimeMat(new Color(0.30f, 0.32f, 0.36f), false, 0.6f, 0.2f);
-            Material matChrome = RuntimeMat(new Color(0.03f, 0.03f, 0.04f), false, 0.8f, 0.2f);
+            Material glass = RuntimeMat(new Color(0.03f, 0.03f, 0.04f), false, 0.8f, 0.2f);
             Material edge = RuntimeMat(SnwStyle.EdgeGlow, true, 0.5f, 0f);
 
             float w = 1600f * scale;
             float h = 800f * scale;
             // The slab is larger than the glass so the bezel has room around it.
-            float run = w + 0.06f;
-            float rise = h + 0.06f;
+            float slabWidth = w + 0.06f;
+            float slabDepth = h + 0.06f;
             float theta = tiltDegrees * Mathf.Deg2Rad;
-            // Rise is the glass depth along the slope; with tilt 32°, rise of 0.66 gives depth
-            // about 0.56 and height about 0.35.
-            float topZ = rise * Mathf.Cos(theta);
-            float topY = rise * Mathf.Sin(theta);
+            // slabDepth is the glass depth along the slope; with tilt 32°, a slabDepth of 0.66
+            // gives depth about 0.56 and height about 0.35.
+            float topZ = slabDepth * Mathf.Cos(theta);
+            float topY = slabDepth * Mathf.Sin(theta);
 
             GameObject root = new GameObject("HelmConsole");
             Transform leftWing = FindLeftWing();
@@ -219,11 +219,11 @@ namespace Enterprise.Ship
                 root.transform.SetParent(leftWing, worldPositionStays: false);
                 Transform top = leftWing.Find("Top");
                 // Without a Top child the default height 0.77 and depth 0.95 are used.
-                float textY = top != null ? top.localPosition.y + top.localScale.y * 0.5f : 0.77f;
-                float textDepth = top != null ? top.localScale.z : 0.95f;
+                float wingTopY = top != null ? top.localPosition.y + top.localScale.y * 0.5f : 0.77f;
+                float wingDepth = top != null ? top.localScale.z : 0.95f;
                 // Pushed back from the front edge of the wing top by 0.075 so the console sits on
                 // the desk.
-                root.transform.localPosition = new Vector3(0.05f, textY, -textDepth * 0.5f + 0.075f);
+                root.transform.localPosition = new Vector3(0.05f, wingTopY, -wingDepth * 0.5f + 0.075f);
                 root.transform.localRotation = Quaternion.identity;
             }
             else
@@ -245,7 +245,7 @@ namespace Enterprise.Ship
             // The gunmetal bed under the glass.
             GameObject deck = new GameObject("Wedge");
             deck.transform.SetParent(root.transform, worldPositionStays: false);
-            deck.AddComponent<MeshFilter>().sharedMesh = MakeWedge(run, topZ, topY);
+            deck.AddComponent<MeshFilter>().sharedMesh = MakeWedge(slabWidth, topZ, topY);
             deck.AddComponent<MeshRenderer>().sharedMaterial = gunmetal;
 
             Transform tilt = new GameObject("Tilt").transform;
@@ -255,13 +255,13 @@ namespace Enterprise.Ship
             tilt.localPosition = new Vector3(0f, topY * 0.5f, topZ * 0.5f);
             tilt.localRotation = Quaternion.Euler(-tiltDegrees, 0f, 0f);
 
-            Block("Slab", tilt, Vector3.zero, new Vector3(run, 0.03f, rise), matChrome);
-            Block("BezelLeft", tilt, new Vector3(-run * 0.5f, 0.012f, 0f), new Vector3(0.04f, 0.05f, rise + 0.04f), gunmetal);
-            Block("BezelRight", tilt, new Vector3(run * 0.5f, 0.012f, 0f), new Vector3(0.04f, 0.05f, rise + 0.04f), gunmetal);
-            Block("BezelFar", tilt, new Vector3(0f, 0.012f, rise * 0.5f), new Vector3(run + 0.04f, 0.05f, 0.04f), gunmetal);
-            Block("BezelNear", tilt, new Vector3(0f, 0.012f, -rise * 0.5f), new Vector3(run + 0.04f, 0.05f, 0.05f), gunmetal);
-            Block("GlowNear", tilt, new Vector3(0f, 0.04f, -rise * 0.5f + 0.012f), new Vector3(run - 0.02f, 0.006f, 0.008f), edge);
-            Block("GlowFar", tilt, new Vector3(0f, 0.04f, rise * 0.5f - 0.012f), new Vector3(run - 0.02f, 0.006f, 0.008f), edge);
+            Block("Slab", tilt, Vector3.zero, new Vector3(slabWidth, 0.03f, slabDepth), glass);
+            Block("BezelLeft", tilt, new Vector3(-slabWidth * 0.5f, 0.012f, 0f), new Vector3(0.04f, 0.05f, slabDepth + 0.04f), gunmetal);
+            Block("BezelRight", tilt, new Vector3(slabWidth * 0.5f, 0.012f, 0f), new Vector3(0.04f, 0.05f, slabDepth + 0.04f), gunmetal);
+            Block("BezelFar", tilt, new Vector3(0f, 0.012f, slabDepth * 0.5f), new Vector3(slabWidth + 0.04f, 0.05f, 0.04f), gunmetal);
+            Block("BezelNear", tilt, new Vector3(0f, 0.012f, -slabDepth * 0.5f), new Vector3(slabWidth + 0.04f, 0.05f, 0.05f), gunmetal);
+            Block("GlowNear", tilt, new Vector3(0f, 0.04f, -slabDepth * 0.5f + 0.012f), new Vector3(slabWidth - 0.02f, 0.006f, 0.008f), edge);
+            Block("GlowFar", tilt, new Vector3(0f, 0.04f, slabDepth * 0.5f - 0.012f), new Vector3(slabWidth - 0.02f, 0.006f, 0.008f), edge);
 
             GameObject canvasObj = new GameObject("HelmPanelCanvas",
                 new Type[] { typeof(RectTransform) });
@@ -525,9 +525,9 @@ namespace Enterprise.Ship
                 w.repeat = true;
             }
 
-            Widget turn = AddButton(root, "-5", new Vector2(-320f, -240f), new Vector2(84f, 56f), 26,
+            Widget dive = AddButton(root, "-5", new Vector2(-320f, -240f), new Vector2(84f, 56f), 26,
                 delegate { ShipController.Instance.PitchBy(-5f); });
-            turn.repeat = true;
+            dive.repeat = true;
 
             AddButton(root, "LEVEL", new Vector2(-210f, -240f), new Vector2(120f, 56f), 24,
                 delegate { ShipController.Instance.LevelOut(); });
@@ -1050,13 +1050,13 @@ namespace Enterprise.Ship
         {
             RectTransform rt = NewRect("Button", parent, pos, size);
             Image bg = AddImage(rt, SnwStyle.ButtonSprite, Dim, true);
-            Image bar = SnwStyle.AddButtonFill(rt);
+            Image fill = SnwStyle.AddButtonFill(rt);
             Text label = AddText(rt, text, fontSize, Amber, TextAnchor.MiddleCenter, Vector2.zero, size);
             Widget w = new Widget
             {
                 rt = rt,
                 bg = bg,
-                fill = bar,
+                fill = fill,
                 label = label,
                 onClick = click,
                 isActive = active
