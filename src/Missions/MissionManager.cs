@@ -712,7 +712,7 @@ namespace Enterprise.Missions
             get
             {
                 object j = JobForMe;
-                return j != null ? j : (object)PendingDecision;
+                return j != null ? j : PendingDecision;
             }
         }
 
