@@ -1103,9 +1103,9 @@ namespace Enterprise.Missions
             if (used >= MaxStoryCallsPerEpisode) return false;
             storyCalls[m.id] = used + 1;
 
-            int wi;
-            var wrong = ByTag(m, "wrong", out wi);
-            var twist = ByTag(m, "twist", out wi);
+            int index;
+            var wrong = ByTag(m, "wrong", out index);
+            var twist = ByTag(m, "twist", out index);
             string system = "You write short story text for a family-friendly Star Trek style roleplay game. English only, warm and a little funny, no violence, no real brands. Reply with JSON only: {\"hook\":\"1-2 sentences\",\"wrong\":\"1-2 sentences\",\"endBold\":\"1-2 sentences\",\"endCareful\":\"1-2 sentences\",\"endKind\":\"1-2 sentences\",\"debrief\":\"1 sentence\",\"lines\":[\"short in-character reply\",\"another\",\"another\"]}. Keep every name from the notes. Do not invent rules, numbers or game mechanics.";
             string user = "Episode type: " + m.epType + ". Title: " + m.title + ". Place: " + m.locationName
                 + ". Hook: " + m.teaser + " Complication: " + (wrong != null ? wrong.text : "")
@@ -1133,22 +1133,22 @@ namespace Enterprise.Missions
 
         void ApplyStory(Mission m, StoryJson s)
         {
-            int wi;
+            int index;
             string v;
             v = Clean(s.hook, 320);
             if (v != null)
             {
                 m.teaser = v;
-                var st = ByTag(m, "hook", out wi);
-                if (st != null && Editable(m, wi))
+                var st = ByTag(m, "hook", out index);
+                if (st != null && Editable(m, index))
                     st.text = v + "\n\nLocation: " + m.locationName
                         + ".\n\nStand by, Captain. The bridge crew are at their stations.";
             }
             v = Clean(s.wrong, 320);
             if (v != null)
             {
-                var st = ByTag(m, "wrong", out wi);
-                if (st != null && Editable(m, wi)) st.text = v;
+                var st = ByTag(m, "wrong", out index);
+                if (st != null && Editable(m, index)) st.text = v;
             }
             v = Clean(s.endBold, 320); if (v != null) m.endBold = v;
             v = Clean(s.endCareful, 320); if (v != null) m.endCareful = v;
