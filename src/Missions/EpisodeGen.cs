@@ -481,10 +481,10 @@ namespace Enterprise.Missions
             m.steps.AddRange(steps);
 
             // Endings: one per captain's style (bold / careful / kind), each closing on the twist.
-            string by = " " + char.ToUpperInvariant(twistS[0]) + twistS.Substring(1) + ".";
-            m.endBold = Pick(r, EndBold) + by;
-            m.endCareful = Pick(r, EndCareful) + by;
-            m.endKind = Pick(r, EndKind) + by;
+            string twistEnding = " " + char.ToUpperInvariant(twistS[0]) + twistS.Substring(1) + ".";
+            m.endBold = Pick(r, EndBold) + twistEnding;
+            m.endCareful = Pick(r, EndCareful) + twistEnding;
+            m.endKind = Pick(r, EndKind) + twistEnding;
             m.debrief = Pick(r, Debrief);
             // The debrief is appended after the time split, so it gets no beat seconds.
             m.steps.Add(new MissionStep { type = StepType.Wrapup, title = "Debrief", tag = "debrief" });
@@ -604,11 +604,11 @@ namespace Enterprise.Missions
                 float[] w = new float[pool.Count]; float sum = 0f;
                 for (int i = 0; i < pool.Count; i++)
                 {
-                    int recentIdx = 0;
-                    for (int k = 0; k < save.recentStations.Count; k++) if (save.recentStations[k] == pool[i]) recentIdx++;
+                    int recentCount = 0;
+                    for (int k = 0; k < save.recentStations.Count; k++) if (save.recentStations[k] == pool[i]) recentCount++;
                     // A station never seen in the history weighs 3, one seen once weighs 1.5, and
                     // one seen two or more times weighs 0.7.
-                    w[i] = recentIdx == 1 ? 1.5f : (recentIdx == 0 ? 3f : 0.7f); // a fresh station is a bit more likely
+                    w[i] = recentCount == 1 ? 1.5f : (recentCount == 0 ? 3f : 0.7f); // a fresh station is a bit more likely
                     // For example, a fresh Nurse weighs 3 × 0.4 = 1.2 in an exploration episode
                     // and 3 × 0.8 = 2.4 in a crisis or social one.
                     if (IsMedStation(pool[i])) w[i] *= (type == 2 || type == 3) ? 0.8f : 0.4f;
