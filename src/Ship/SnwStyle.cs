@@ -114,12 +114,12 @@ namespace Enterprise.Ship
             {
                 for (int x = 0; x < size; x++)
                 {
-                    float px5 = x + 0.5f;
-                    float py5 = y + 0.5f;
+                    float centreX = x + 0.5f;
+                    float centreY = y + 0.5f;
                     // Distance from the pixel centre to the nearest left or right edge, measured
                     // from the half-pixel centre so the shape is symmetric.
-                    float dx = Mathf.Min(px5, size - px5);
-                    float dy = Mathf.Min(py5, size - py5);
+                    float dx = Mathf.Min(centreX, size - centreX);
+                    float dy = Mathf.Min(centreY, size - centreY);
                     float d = Mathf.Min(dx, dy);
                     // The chamfer cut is the distance to the 45-degree corner edge, scaled by
                     // 1/sqrt(2); a pixel is inside when both the straight edges and the cut are
