@@ -90,13 +90,10 @@ namespace Enterprise.Ship
                 row.handle = NewRect("Handle", track, Vector2.zero, new Vector2(6f, 44f));
                 AddImage(row.handle, null, Amber, false);
 
-                // Copies the loop's id into its own local for the drag closure. The row id then
-                // stays fixed for each track's callback.
-                string captured = id;
                 widgets.Add(new Widget
                 {
                     rt = track,
-                    onDrag = local => SetFromTrack(captured, local.x),
+                    onDrag = local => SetFromTrack(id, local.x),
                 });
 
                 row.value = AddText(root, "", 26, Blue, TextAnchor.MiddleCenter,
@@ -119,10 +116,9 @@ namespace Enterprise.Ship
             row.status = AddText(root, "", 22, Amber, TextAnchor.MiddleCenter, new Vector2(130f, y), new Vector2(120f, 40f));
 
             // --- repair ---
-            string repId = id;
             row.repair = AddButton(root, "REPAIR", new Vector2(265f, y), new Vector2(130f, 46f), 22,
-                () => { if (EngineeringSystem.Instance != null) EngineeringSystem.Instance.ToggleRepair(repId); },
-                () => { ShipState s = S(); ShipSystemState sy = s != null ? s.GetSystem(repId) : null; return sy != null && sy.repairing; });
+                () => { if (EngineeringSystem.Instance != null) EngineeringSystem.Instance.ToggleRepair(id); },
+                () => { ShipState s = S(); ShipSystemState sy = s != null ? s.GetSystem(id) : null; return sy != null && sy.repairing; });
 
             rows.Add(row);
         }
