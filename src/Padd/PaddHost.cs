@@ -187,7 +187,7 @@ namespace Enterprise.Padd
                 float f = t < 0.10f ? 880f : 1320f;
                 // Fades out linearly over the last 0.05 s (2205 samples) to avoid a click at the
                 // end.
-                float env = Mathf.Clamp01((n - i) / (float)(rate * 0.05f));
+                float env = Mathf.Clamp01((n - i) / (rate * 0.05f));
                 s[i] = Mathf.Sin(2f * Mathf.PI * f * t) * 0.28f * env;
             }
             var c = AudioClip.Create("padd_beep", n, 1, rate, false);
