@@ -311,7 +311,7 @@ namespace Enterprise.Padd
             panel.sizeDelta = new Vector2(DevW, DevH);
             panel.anchoredPosition = Vector2.zero;
             PaddStyle.RImg(panel, PaddStyle.FrameEdge, 46);
-            PaddStyle.RImg(UiKit.Rect(panel, "Body", 4, 4, 600 - 8, 1030 - 8), PaddStyle.FrameBody, 42);
+            PaddStyle.RImg(UiKit.Rect(panel, "Body", 4, 4, DevW - 8, DevH - 8), PaddStyle.FrameBody, 42);
 
             // Slots at top and bottom, and the four side buttons
             PaddStyle.RImg(UiKit.Rect(panel, "TopSlot", 150, 16, 300, 26), PaddStyle.FrameDark, 8);

@@ -41,7 +41,7 @@ namespace Enterprise.Padd
             tex.filterMode = FilterMode.Point;
             tex.wrapMode = TextureWrapMode.Clamp;
 
-            RawImage img = UiKit.Rect(Root, "Board", 0, 0, 476, 616).gameObject.AddComponent<RawImage>();
+            RawImage img = UiKit.Rect(Root, "Board", 0, 0, AreaW, 616).gameObject.AddComponent<RawImage>();
             img.texture = tex;
             img.raycastTarget = false;
 
