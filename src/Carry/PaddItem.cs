@@ -42,7 +42,7 @@ namespace Enterprise.Carry
             // One collider, used both raised and lowered.
             var col = gameObject.AddComponent<BoxCollider>();
             // Flat box matching the tablet, in metres.
-            col.size = new Vector3(0.17f, 0.02f, 0.29f);
+            col.size = new Vector3(Padd.PaddModel.W, 0.02f, Padd.PaddModel.L);
 
             Setup(Id, "PADD", CarryGrip.OneHand, col);
         }
