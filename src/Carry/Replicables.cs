@@ -466,66 +466,66 @@ namespace Enterprise.Carry
         {
             // ---------------- hot drinks ----------------
             D("cocoa", "Hot Chocolate", ReplicaCategory.HotDrink,
-                () => MugItem("cocoa", new Color(0.75f, 0.18f, 0.12f), new Color(0.32f, 0.16f, 0.09f), White, 4, false, 0.09f, 0.042f, true)),
+                () => MugItem("cocoa", new Color(0.75f, 0.18f, 0.12f), new Color(0.32f, 0.16f, 0.09f), White, GMarsh, false, 0.09f, 0.042f, true)),
             D("chamomile", "Chamomile Tea", ReplicaCategory.HotDrink,
-                () => MugItem("chamomile", White, new Color(0.9f, 0.78f, 0.38f), Color.clear, 6, true, 0.06f, 0.045f, true)),
+                () => MugItem("chamomile", White, new Color(0.9f, 0.78f, 0.38f), Color.clear, GTeabag, true, 0.06f, 0.045f, true)),
             D("mint", "Mint Tea", ReplicaCategory.HotDrink,
-                () => GlassItem("mint", new Color(0.72f, 0.82f, 0.42f), 0.085f, 0.033f, 2, false, false, Color.clear)),
+                () => GlassItem("mint", new Color(0.72f, 0.82f, 0.42f), 0.085f, 0.033f, GMint, false, false, Color.clear)),
             D("vulcantea", "Vulcan Spice Tea", ReplicaCategory.HotDrink,
-                () => MugItem("vulcantea", new Color(0.68f, 0.42f, 0.14f), new Color(0.72f, 0.28f, 0.1f), Color.clear, 1, true, 0.06f, 0.042f, true)),
+                () => MugItem("vulcantea", new Color(0.68f, 0.42f, 0.14f), new Color(0.72f, 0.28f, 0.1f), Color.clear, GCinnamon, true, 0.06f, 0.042f, true)),
             D("cappuccino", "Cappuccino", ReplicaCategory.HotDrink,
-                () => MugItem("cappuccino", White, new Color(0.45f, 0.28f, 0.16f), new Color(0.95f, 0.9f, 0.8f), 11, true, 0.06f, 0.05f, true)),
+                () => MugItem("cappuccino", White, new Color(0.45f, 0.28f, 0.16f), new Color(0.95f, 0.9f, 0.8f), GDust, true, 0.06f, 0.05f, true)),
             D("cider", "Hot Apple Cider", ReplicaCategory.HotDrink,
-                () => MugItem("cider", new Color(0.45f, 0.28f, 0.16f), new Color(0.78f, 0.46f, 0.12f), Color.clear, 1, false, 0.09f, 0.042f, true)),
+                () => MugItem("cider", new Color(0.45f, 0.28f, 0.16f), new Color(0.78f, 0.46f, 0.12f), Color.clear, GCinnamon, false, 0.09f, 0.042f, true)),
             D("chai", "Chai", ReplicaCategory.HotDrink,
-                () => MugItem("chai", new Color(0.9f, 0.85f, 0.72f), new Color(0.7f, 0.5f, 0.3f), new Color(0.9f, 0.82f, 0.68f), 1, false, 0.09f, 0.040f, true)),
+                () => MugItem("chai", new Color(0.9f, 0.85f, 0.72f), new Color(0.7f, 0.5f, 0.3f), new Color(0.9f, 0.82f, 0.68f), GCinnamon, false, 0.09f, 0.040f, true)),
             D("greentea", "Green Tea", ReplicaCategory.HotDrink,
-                () => MugItem("greentea", new Color(0.88f, 0.9f, 0.85f), new Color(0.58f, 0.72f, 0.3f), Color.clear, 0, false, 0.07f, 0.036f, false)),
+                () => MugItem("greentea", new Color(0.88f, 0.9f, 0.85f), new Color(0.58f, 0.72f, 0.3f), Color.clear, GNone, false, 0.07f, 0.036f, false)),
             D("espresso", "Espresso", ReplicaCategory.HotDrink,
-                () => MugItem("espresso", White, new Color(0.16f, 0.09f, 0.05f), new Color(0.55f, 0.36f, 0.2f), 0, true, 0.045f, 0.030f, true)),
+                () => MugItem("espresso", White, new Color(0.16f, 0.09f, 0.05f), new Color(0.55f, 0.36f, 0.2f), GNone, true, 0.045f, 0.030f, true)),
             D("latte", "Latte", ReplicaCategory.HotDrink,
-                () => GlassItem("latte", new Color(0.66f, 0.46f, 0.3f), 0.12f, 0.036f, 0, false, false, new Color(0.96f, 0.92f, 0.84f))),
+                () => GlassItem("latte", new Color(0.66f, 0.46f, 0.3f), 0.12f, 0.036f, GNone, false, false, new Color(0.96f, 0.92f, 0.84f))),
             D("mocha", "Mocha", ReplicaCategory.HotDrink,
-                () => MugItem("mocha", new Color(0.3f, 0.3f, 0.34f), new Color(0.3f, 0.17f, 0.1f), White, 5, false, 0.09f, 0.044f, true)),
+                () => MugItem("mocha", new Color(0.3f, 0.3f, 0.34f), new Color(0.3f, 0.17f, 0.1f), White, GCream, false, 0.09f, 0.044f, true)),
 
             // ---------------- cold drinks ----------------
             D("lemonade", "Lemonade", ReplicaCategory.ColdDrink,
-                () => GlassItem("lemonade", new Color(0.98f, 0.92f, 0.5f), 0.13f, 0.035f, 3, true, true, Color.clear)),
+                () => GlassItem("lemonade", new Color(0.98f, 0.92f, 0.5f), 0.13f, 0.035f, GLemon, true, true, Color.clear)),
             D("icedtea", "Iced Tea", ReplicaCategory.ColdDrink,
-                () => GlassItem("icedtea", new Color(0.62f, 0.34f, 0.1f), 0.13f, 0.035f, 3, true, true, Color.clear)),
+                () => GlassItem("icedtea", new Color(0.62f, 0.34f, 0.1f), 0.13f, 0.035f, GLemon, true, true, Color.clear)),
             D("rootbeer", "Root Beer", ReplicaCategory.ColdDrink,
-                () => MugItem("rootbeer", new Color(0.8f, 0.88f, 0.9f), new Color(0.22f, 0.1f, 0.05f), new Color(0.95f, 0.9f, 0.8f), 0, false, 0.12f, 0.045f, true)),
+                () => MugItem("rootbeer", new Color(0.8f, 0.88f, 0.9f), new Color(0.22f, 0.1f, 0.05f), new Color(0.95f, 0.9f, 0.8f), GNone, false, 0.12f, 0.045f, true)),
             D("prune", "Prune Juice", ReplicaCategory.ColdDrink,
-                () => GlassItem("prune", new Color(0.25f, 0.08f, 0.18f), 0.10f, 0.034f, 0, false, false, Color.clear)),
+                () => GlassItem("prune", new Color(0.25f, 0.08f, 0.18f), 0.10f, 0.034f, GNone, false, false, Color.clear)),
             D("milkshake", "Milkshake", ReplicaCategory.ColdDrink,
-                () => GlassItem("milkshake", new Color(0.96f, 0.66f, 0.76f), 0.16f, 0.038f, 9, true, false, White)),
+                () => GlassItem("milkshake", new Color(0.96f, 0.66f, 0.76f), 0.16f, 0.038f, GCherry, true, false, White)),
             D("cola", "Cola", ReplicaCategory.ColdDrink,
                 () => BottleItem("cola", new Color(0.2f, 0.1f, 0.06f), new Color(0.75f, 0.1f, 0.08f), new Color(0.8f, 0.8f, 0.82f), 0.22f, 0.032f, false)),
             D("synthehol", "Synthehol", ReplicaCategory.ColdDrink,
                 () => WineItem("synthehol", new Color(0.7f, 0.5f, 0.88f), 1f, GlassPale)),
             D("milk", "Milk", ReplicaCategory.ColdDrink,
-                () => GlassItem("milk", new Color(0.97f, 0.97f, 0.95f), 0.11f, 0.034f, 0, false, false, Color.clear)),
+                () => GlassItem("milk", new Color(0.97f, 0.97f, 0.95f), 0.11f, 0.034f, GNone, false, false, Color.clear)),
             D("chocmilk", "Chocolate Milk", ReplicaCategory.ColdDrink,
-                () => GlassItem("chocmilk", new Color(0.46f, 0.28f, 0.17f), 0.11f, 0.034f, 0, true, false, Color.clear)),
+                () => GlassItem("chocmilk", new Color(0.46f, 0.28f, 0.17f), 0.11f, 0.034f, GNone, true, false, Color.clear)),
             D("applejuice", "Apple Juice", ReplicaCategory.ColdDrink,
-                () => GlassItem("applejuice", new Color(0.92f, 0.72f, 0.20f), 0.10f, 0.034f, 0, false, false, Color.clear)),
+                () => GlassItem("applejuice", new Color(0.92f, 0.72f, 0.20f), 0.10f, 0.034f, GNone, false, false, Color.clear)),
             D("grapejuice", "Grape Juice", ReplicaCategory.ColdDrink,
-                () => GlassItem("grapejuice", new Color(0.40f, 0.12f, 0.46f), 0.10f, 0.034f, 0, false, false, Color.clear)),
+                () => GlassItem("grapejuice", new Color(0.40f, 0.12f, 0.46f), 0.10f, 0.034f, GNone, false, false, Color.clear)),
             D("cranberry", "Cranberry Juice", ReplicaCategory.ColdDrink,
-                () => GlassItem("cranberry", new Color(0.76f, 0.10f, 0.20f), 0.10f, 0.034f, 0, false, false, Color.clear)),
+                () => GlassItem("cranberry", new Color(0.76f, 0.10f, 0.20f), 0.10f, 0.034f, GNone, false, false, Color.clear)),
             D("tomatojuice", "Tomato Juice", ReplicaCategory.ColdDrink,
-                () => GlassItem("tomatojuice", new Color(0.82f, 0.20f, 0.10f), 0.12f, 0.035f, 10, false, false, Color.clear)),
+                () => GlassItem("tomatojuice", new Color(0.82f, 0.20f, 0.10f), 0.12f, 0.035f, GCelery, false, false, Color.clear)),
             D("coconut", "Coconut Water", ReplicaCategory.ColdDrink, Coconut),
             D("gingerale", "Ginger Ale", ReplicaCategory.ColdDrink,
-                () => GlassItem("gingerale", new Color(0.9f, 0.78f, 0.45f), 0.12f, 0.035f, 0, false, true, Color.clear)),
+                () => GlassItem("gingerale", new Color(0.9f, 0.78f, 0.45f), 0.12f, 0.035f, GNone, false, true, Color.clear)),
             D("sparkling", "Sparkling Water", ReplicaCategory.ColdDrink,
                 () => BottleItem("sparkling", new Color(0.72f, 0.9f, 0.95f), new Color(0.2f, 0.5f, 0.8f), new Color(0.2f, 0.5f, 0.8f), 0.24f, 0.03f, false)),
             D("icedcoffee", "Iced Coffee", ReplicaCategory.ColdDrink,
-                () => GlassItem("icedcoffee", new Color(0.40f, 0.24f, 0.14f), 0.14f, 0.036f, 0, true, true, Color.clear)),
+                () => GlassItem("icedcoffee", new Color(0.40f, 0.24f, 0.14f), 0.14f, 0.036f, GNone, true, true, Color.clear)),
             D("smoothie", "Smoothie", ReplicaCategory.ColdDrink,
-                () => GlassItem("smoothie", new Color(0.50f, 0.76f, 0.30f), 0.16f, 0.038f, 0, true, false, Color.clear)),
+                () => GlassItem("smoothie", new Color(0.50f, 0.76f, 0.30f), 0.16f, 0.038f, GNone, true, false, Color.clear)),
             D("fruitpunch", "Fruit Punch", ReplicaCategory.ColdDrink,
-                () => GlassItem("fruitpunch", new Color(0.90f, 0.24f, 0.30f), 0.13f, 0.036f, 8, true, true, Color.clear)),
+                () => GlassItem("fruitpunch", new Color(0.90f, 0.24f, 0.30f), 0.13f, 0.036f, GOrange, true, true, Color.clear)),
             D("synred", "Synthehol Red Wine", ReplicaCategory.ColdDrink,
                 () => WineItem("synred", new Color(0.52f, 0.06f, 0.14f), 1f, GlassPale)),
             D("synwhite", "Synthehol White Wine", ReplicaCategory.ColdDrink,
@@ -585,7 +585,7 @@ namespace Enterprise.Carry
             D("bloodwine", "Bloodwine (synthehol)", ReplicaCategory.Alien,
                 () => WineItem("bloodwine", new Color(0.42f, 0.02f, 0.05f), 1.15f, new Color(0.82f, 0.66f, 0.25f))),
             D("andorianale", "Andorian Ale (synthehol)", ReplicaCategory.Alien,
-                () => GlassItem("andorianale", new Color(0.35f, 0.62f, 0.96f), 0.15f, 0.037f, 0, false, false, new Color(0.9f, 0.95f, 1f))),
+                () => GlassItem("andorianale", new Color(0.35f, 0.62f, 0.96f), 0.15f, 0.037f, GNone, false, false, new Color(0.9f, 0.95f, 1f))),
             D("kanar", "Kanar (synthehol)", ReplicaCategory.Alien,
                 () => WineItem("kanar", new Color(0.88f, 0.5f, 0.14f), 0.8f, GlassPale)),
         };
@@ -707,30 +707,30 @@ namespace Enterprise.Carry
             // outside 1..11, including GNone, add nothing.
             switch (kind)
             {
-                case 1: Tilted(Cyl(t, r * 0.30f, topY + 0.02f, 0, 0.006f, 0.13f, C(0.55f, 0.30f, 0.12f)), 0, 0, -14); break; // cinnamon
-                case 2: for (int i = 0; i < 3; i++)                                                                          // mint
+                case GCinnamon: Tilted(Cyl(t, r * 0.30f, topY + 0.02f, 0, 0.006f, 0.13f, C(0.55f, 0.30f, 0.12f)), 0, 0, -14); break; // cinnamon
+                case GMint: for (int i = 0; i < 3; i++)                                                                          // mint
                         Ball(t, Mathf.Cos(i * 2.1f) * r * 0.35f, topY + 0.006f, Mathf.Sin(i * 2.1f) * r * 0.35f, 0.020f, 0.005f, 0.012f, Leaf);
                         break;
-                case 3: Tilted(Cyl(t, r * 0.92f, topY - 0.012f, 0, 0.028f, 0.006f, Lemon), 0, 0, 90); break;                 // lemon slice
+                case GLemon: Tilted(Cyl(t, r * 0.92f, topY - 0.012f, 0, 0.028f, 0.006f, Lemon), 0, 0, 90); break;                 // lemon slice
                 // Kind 8 uses the lemon-slice shape in orange.
-                case 8: Tilted(Cyl(t, r * 0.92f, topY - 0.012f, 0, 0.028f, 0.006f, C(0.97f, 0.6f, 0.15f)), 0, 0, 90); break;
-                case 4: for (int i = 0; i < 4; i++)                                                                          // marshmallows
+                case GOrange: Tilted(Cyl(t, r * 0.92f, topY - 0.012f, 0, 0.028f, 0.006f, C(0.97f, 0.6f, 0.15f)), 0, 0, 90); break;
+                case GMarsh: for (int i = 0; i < 4; i++)                                                                          // marshmallows
                         Box(t, Mathf.Cos(i * 1.7f) * r * 0.45f, topY + 0.008f, Mathf.Sin(i * 1.7f) * r * 0.45f, 0.016f, 0.014f, 0.016f, White);
                         break;
-                case 5: Ball(t, 0, topY + 0.012f, 0, r * 0.72f, 0.020f, r * 0.72f, White);                           // cream ring
+                case GCream: Ball(t, 0, topY + 0.012f, 0, r * 0.72f, 0.020f, r * 0.72f, White);                           // cream ring
                         Ball(t, 0, topY + 0.030f, 0, r * 0.40f, 0.016f, r * 0.40f, White);
                         break;
-                case 6: Box(t, r * 0.2f, topY + 0.004f, 0, 0.070f, 0.002f, 0.003f, White);                           // tea string
+                case GTeabag: Box(t, r * 0.2f, topY + 0.004f, 0, 0.070f, 0.002f, 0.003f, White);                           // tea string
                         Box(t, r + 0.012f, topY - 0.012f, 0, 0.014f, 0.022f, 0.002f, C(0.85f, 0.3f, 0.25f));           // tag
                         break;
-                case 7: Box(t, r * 0.9f, topY - 0.004f, 0, 0.030f, 0.012f, 0.020f, C(0.85f, 0.15f, 0.12f));          // apple slice
+                case GApple: Box(t, r * 0.9f, topY - 0.004f, 0, 0.030f, 0.012f, 0.020f, C(0.85f, 0.15f, 0.12f));          // apple slice
                         break;
-                case 9: Ball(t, 0, topY + 0.030f, 0, 0.013f, 0.013f, 0.013f, Red);
+                case GCherry: Ball(t, 0, topY + 0.030f, 0, 0.013f, 0.013f, 0.013f, Red);
                         Cyl(t, 0.004f, topY + 0.052f, 0, 0.0015f, 0.03f, Green);                                      // cherry + stem pick
                         break;
-                case 10: Tilted(Cyl(t, r * 0.4f, topY + 0.04f, 0, 0.008f, 0.14f, C(0.5f, 0.75f, 0.3f)), 0, 0, -9);   // celery stick
+                case GCelery: Tilted(Cyl(t, r * 0.4f, topY + 0.04f, 0, 0.008f, 0.14f, C(0.5f, 0.75f, 0.3f)), 0, 0, -9);   // celery stick
                         break;
-                case 11: Cyl(t, 0, topY + 0.001f, 0, r * 0.55f, 0.002f, C(0.25f, 0.13f, 0.08f));                     // cocoa dust
+                case GDust: Cyl(t, 0, topY + 0.001f, 0, r * 0.55f, 0.002f, C(0.25f, 0.13f, 0.08f));                     // cocoa dust
                         break;
             }
         }
