@@ -172,8 +172,7 @@ namespace Enterprise.Carry
 
         private static GameObject BuildPadd()
         {
-            var go = PaddModel.Build("Replica_padd", out _);
-            return go;
+            return PaddModel.Build("Replica_padd", out _);
         }
 
         private static GameObject Pizza()
