@@ -41,10 +41,10 @@ namespace Enterprise.Carry
             for (int n = 0; n < all.Length; n++)
             {
                 // Only the bridge, the captain's chair and the stations.
-                string n2 = all[n].name;
+                string name = all[n].name;
                 // Only these roots and what is under them; everything else in the scene is left
                 // without colliders.
-                if (n2 != "Bridge" && n2 != "CaptainChair" && !n2.StartsWith("Station_")) continue;
+                if (name != "Bridge" && name != "CaptainChair" && !name.StartsWith("Station_")) continue;
 
                 // Inactive renderers are skipped and get no collider.
                 MeshRenderer[] mrs = all[n].GetComponentsInChildren<MeshRenderer>(false);

@@ -68,10 +68,10 @@ namespace Enterprise.Carry
                 pos += d.normalized * towardSeat;
             }
             // Only the xz of pos is used; the ray starts at rayFrom and reaches 6m down.
-            if (SurfaceBelow(pos, rayFrom, out RaycastHit growndon))
+            if (SurfaceBelow(pos, rayFrom, out RaycastHit hit))
             {
-                pos = growndon.point;                       // rest on the surface the ray found
-                normal = growndon.normal;
+                pos = hit.point;                            // rest on the surface the ray found
+                normal = hit.normal;
             }
             else
             {
