@@ -209,10 +209,9 @@ namespace Enterprise.Carry
                 p.t.gameObject.SetActive(!stay);
                 if (stay) continue;
 
-                bool stub = drop;
                 // Stub is 28% of start size; otherwise food shrinks from 100% to 40% as portions
                 // go.
-                float k = stub ? 0.28f : foodK;
+                float k = drop ? 0.28f : foodK;
                 // Scaled about the pivot.
                 var lp = new Vector3(p.pos.x * k,
                     pivotY + (p.pos.y - pivotY) * k, p.pos.z * k);
