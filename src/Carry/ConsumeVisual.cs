@@ -82,8 +82,8 @@ namespace Enterprise.Carry
         void Collect()
         {
             Transform root = transform;
-            float liqTop = float.MaxValue, liqBot = float.MinValue,
-                  surfBot = float.MinValue, dish = float.MaxValue,
+            float liqLo = float.MaxValue, liqHi = float.MinValue,
+                  surfTop = float.MinValue, dish = float.MaxValue,
                   pivot = float.MaxValue, top = 0f;
 
             foreach (var r in GetComponentsInChildren<MeshRenderer>(true))
@@ -127,14 +127,12 @@ namespace Enterprise.Carry
                         break;
                     case "liq":
                         liq.Add(p);
-                        // Names are swapped on purpose: liqTop keeps the lowest point, liqBot the
-                        // highest; liqBottom and liqDepth read them that way.
-                        liqTop = Mathf.Min(liqTop, lo);
-                        liqBot = Mathf.Max(liqBot, hi);
+                        liqLo = Mathf.Min(liqLo, lo);
+                        liqHi = Mathf.Max(liqHi, hi);
                         break;
                     case "surf":
                         surf.Add(p);
-                        surfBot = Mathf.Max(surfBot, hi);
+                        surfTop = Mathf.Max(surfTop, hi);
                         break;
                     default:
                         food.Add(p);
@@ -146,14 +144,14 @@ namespace Enterprise.Carry
             topY = top;
             // With no food parts the pivot defaults to the holder origin.
             pivotY = pivot == float.MaxValue ? 0f : pivot;
-            liqBottom = liqTop;
+            liqBottom = liqLo;
             // At least 0.01 so a flat liquid mesh still has some depth.
-            liqDepth = liq.Count > 0 ? Mathf.Max(0.01f, liqBot - liqTop) : 0f;
+            liqDepth = liq.Count > 0 ? Mathf.Max(0.01f, liqHi - liqLo) : 0f;
             float floorY = dish == float.MaxValue ? 0f : dish + 0.018f;
             // With a liquid, the surface drops as far as the liquid; otherwise from its top to
             // 0.018 above the lowest dish point.
             surfDepth = liq.Count > 0 ? liqDepth
-                : Mathf.Max(0.01f, surfBot - floorY);
+                : Mathf.Max(0.01f, surfTop - floorY);
 
             // Sorted roughly left to right with depth weighted 0.6, so pieces vanish in a sweep
             // across the plate.
@@ -197,21 +195,21 @@ namespace Enterprise.Carry
             foodK = Mathf.Lerp(1f, 0.4f, eaten);
             // Pieces hide one by one only on models with more than four food parts; smaller models
             // just shrink.
-            bool modelGone = food.Count > 4;
+            bool oneByOne = food.Count > 4;
             for (int i = 0; i < food.Count; i++)
             {
                 var p = food[i];
                 // With no dish to show, a small stub of the core remains so an empty item is not
                 // invisible.
-                bool drop = gone && dishCount == 0 && p == core;
-                bool stay = gone ? !drop
-                    : modelGone && !p.big && eaten >= p.rank * 0.9f;
-                p.t.gameObject.SetActive(!stay);
-                if (stay) continue;
+                bool stub = gone && dishCount == 0 && p == core;
+                bool hidden = gone ? !stub
+                    : oneByOne && !p.big && eaten >= p.rank * 0.9f;
+                p.t.gameObject.SetActive(!hidden);
+                if (hidden) continue;
 
                 // Stub is 28% of start size; otherwise food shrinks from 100% to 40% as portions
                 // go.
-                float k = drop ? 0.28f : foodK;
+                float k = stub ? 0.28f : foodK;
                 // Scaled about the pivot.
                 var lp = new Vector3(p.pos.x * k,
                     pivotY + (p.pos.y - pivotY) * k, p.pos.z * k);
