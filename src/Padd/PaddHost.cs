@@ -340,7 +340,7 @@ namespace Enterprise.Padd
             PaddStyle.RImg(screen, PaddStyle.ScreenBlack, 27);
 
             // Logo at the top of the screen
-            PaddStyle.Delta(screen, "Logo", sw / 2 - 28, AreaX, 56, UiKit.Orange, ring: false);
+            PaddStyle.Delta(screen, "Logo", sw / 2 - 28, 14, 56, UiKit.Orange, ring: false);
             clockText = UiKit.Txt(screen, "Clock", 0, 74, sw, 22, 15, UiKit.Dim, TextAnchor.MiddleCenter);
             titleText = UiKit.Txt(screen, "Title", 10, 98, sw - 20, 34, 25, UiKit.Orange, TextAnchor.MiddleCenter);
             titleText.fontStyle = FontStyle.Bold;
@@ -357,7 +357,7 @@ namespace Enterprise.Padd
             // Key hints beside the device, up top
             var hints = UiKit.Rect(panel, "Hints", 630, 60, 340, 300);
             PaddStyle.RImg(hints, new Color(0.02f, 0.02f, 0.02f, 0.8f), 14);
-            hintText = UiKit.Txt(hints, "Text", 16, AreaX, 308, 272, 19, UiKit.Dim, TextAnchor.UpperLeft);
+            hintText = UiKit.Txt(hints, "Text", 16, 14, 308, 272, 19, UiKit.Dim, TextAnchor.UpperLeft);
         }
 
         private void BuildHome()

@@ -46,7 +46,7 @@ namespace Enterprise.Padd
             img.raycastTarget = false;
 
             info = UiKit.Txt(Root, "Info", 0, 624, AreaW, 56, 19, UiKit.Light, TextAnchor.UpperLeft);
-            newBtn = UiKit.Btn(Root, "New", 0, 684, AreaW, 50, "NEW GAME", Rows);
+            newBtn = UiKit.Btn(Root, "New", 0, 684, AreaW, 50, "NEW GAME", 22);
             newBtn.label.alignment = TextAnchor.MiddleCenter;
 
             // The best score persists in PlayerPrefs under BestKey and is written only when a game
