@@ -92,13 +92,13 @@ namespace Enterprise.Player
             ring = MakeImage(go.transform, "StickRing", Circle(false), out ringImage, 220f);
             knob = MakeImage(go.transform, "StickKnob", Circle(true), out knobImage, 92f);
 
-            Add(B.Use, "USE", false, 50, 60, 170, StickRadius);
+            Add(B.Use, "USE", false, 50, 60, 170, 110);
             Add(B.Jump, "JUMP", false, 50, 190, 170, 80);
-            Add(B.Duck, "DUCK", false, 240, 60, StickRadius, 80);
-            Add(B.Raise, "RAISE", false, 240, 160, StickRadius, 80);
-            Add(B.Drop, "DROP", false, 370, 60, StickRadius, 80);
-            Add(B.Eat, "EAT", false, 370, 160, StickRadius, 80);
-            Add(B.Padd, "PADD", true, 40, 40, StickRadius, 62);
+            Add(B.Duck, "DUCK", false, 240, 60, 110, 80);
+            Add(B.Raise, "RAISE", false, 240, 160, 110, 80);
+            Add(B.Drop, "DROP", false, 370, 60, 110, 80);
+            Add(B.Eat, "EAT", false, 370, 160, 110, 80);
+            Add(B.Padd, "PADD", true, 40, 40, 110, 62);
             Add(B.Net, "NET", true, 165, 40, 90, 62);
             Add(B.Chat, "CHAT", true, 270, 40, 100, 62);
             Add(B.Talk, "TALK", true, 385, 40, 100, 62);
