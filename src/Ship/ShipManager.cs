@@ -25,7 +25,7 @@ namespace Enterprise.Ship
             }
             Instance = this;
 
-            var loaded = SaveSystem.Load("autosave");
+            var loaded = SaveSystem.Load(SaveSystem.AutosaveSlot);
             if (loaded != null && loaded.ship != null)
             {
                 State = loaded.ship;
@@ -54,7 +54,7 @@ namespace Enterprise.Ship
         {
             // Only the host saves the ship; a client takes what it is given.
             if (NetGate.IsClient) return;
-            SaveSystem.Save("autosave", new SaveData { ship = State });
+            SaveSystem.Save(SaveSystem.AutosaveSlot, new SaveData { ship = State });
         }
 
         public void NewGame()
@@ -80,7 +80,7 @@ namespace Enterprise.Ship
             if (NetGate.IsClient) return false;
             var loaded = SaveSystem.Load(slot);
             if (loaded == null || loaded.ship == null) return false;
-            if (slot != "autosave")
+            if (slot != SaveSystem.AutosaveSlot)
             {
                 // Keep what we had, then become the loaded ship (it will also be re-saved as autosave).
                 SaveNow();
@@ -101,7 +101,7 @@ namespace Enterprise.Ship
         {
             // Runs on clients too and reads the local autosave, with a default ship when none is
             // found. Unlike LoadSlot, it does not save.
-            var l = SaveSystem.Load("autosave");
+            var l = SaveSystem.Load(SaveSystem.AutosaveSlot);
             State = (l != null && l.ship != null) ? l.ship : ShipState.CreateDefault();
             Debug.Log("[ShipManager] Back to your own ship.");
         }
